@@ -2,8 +2,9 @@
 // and the state word of each frame. In potentiostat mode (ECMODE 0) the applied value is a potential
 // in mV and I = E / R; in galvanostat mode (ECMODE 1) it is a current in counts of the range's full
 // scale / 2000, the full scale being the plug-in's GetMaxCurrent (twice the range, the 1 A range
-// once), and E = I * R. The applied value comes from the running program (a WaveProgram);
-// after a program it holds its last level, or leaves the cell open (E = 0, I = 0) when the program was told to end at open circuit.
+// once), and E = I * R. The applied value comes from the running ramp or pulse program (a
+// WaveProgram); after a program it holds its last level, or leaves the cell open (E = 0, I = 0)
+// when the program was told to end at open circuit.
 // State word: I range (IRANGE, bits 4-7), voltmeter range (EADCRG, bits 8-10), averaging exponent
 // (bits 15-18), sample counter (bits 24-31), and the program's bits.
 using System;
@@ -15,7 +16,7 @@ namespace ECSim
     {
         static readonly double[] RangeMilliamps = { 1000, 100, 10, 1, 0.1, 0.01, 1e-3, 1e-4, 1e-5, 1e-6 };
         static readonly double[] MaxRateMilliampsPerSecond = { 1000, 200, 20, 2, 0.2, 0.02, 2e-3, 2e-4, 2e-5, 2e-6 };
-        WaveProgram program;   // the running or last program
+        WaveProgram program;   // the running or last ramp or pulse program
         double level;          // the applied value: mV, or current counts
         bool open;             // the cell is disconnected
 
@@ -79,8 +80,8 @@ namespace ECSim
             }
         }
 
-        // A program played from Start (us on the clock): its active bit is set from the
-        // start until the last segment has passed (in the start frame at least), its cycle bit
+        // A ramp or pulse program played from Start (us on the clock): its active bit is set from
+        // the start until the last segment has passed (in the start frame at least), its cycle bit
         // toggles with each loop, and its edge bit (pulses) toggles at each change to a new segment.
         sealed class WaveProgram
         {

@@ -7,7 +7,7 @@
 // bad argument queues an error code for errlst? (text on errdcd? n).
 // The parts of the device are split over this partial class: this file (connections, commands,
 // settings, errors, identification), Stream.cs (the binary data stream), Cell.cs (the dummy cell
-// and the state word), and Ramp.cs (the ramp program).
+// and the state word), Ramp.cs and Pulse.cs (the waveform programs).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -73,6 +73,7 @@ namespace ECSim
             actions["SMPRT"] = args => { double.Parse(args[0], Inv); SetAveraging(args[1]); return null; };
             AddStreamCommands();
             AddRampCommands();
+            AddPulseCommands();
         }
 
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
