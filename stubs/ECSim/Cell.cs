@@ -3,8 +3,8 @@
 // in mV and I = E / R; in galvanostat mode (ECMODE 1) it is a current in counts of the range's full
 // scale / 2000, the full scale being the plug-in's GetMaxCurrent (twice the range, the 1 A range
 // once), and E = I * R. The applied value comes from the running ramp or pulse program (a
-// WaveProgram); after a program it holds its last level, or leaves the cell open (E = 0, I = 0)
-// when the program was told to end at open circuit.
+// WaveProgram), or from the sine generator; after a program it holds its last level, or leaves the
+// cell open (E = 0, I = 0) when the program was told to end at open circuit.
 // State word: I range (IRANGE, bits 4-7), voltmeter range (EADCRG, bits 8-10), averaging exponent
 // (bits 15-18), sample counter (bits 24-31), and the program's bits.
 using System;
@@ -47,21 +47,31 @@ namespace ECSim
         {
             state = (uint)Range << 4 | (uint)Number("EADCRG") << 8 | (uint)Number("AVGEXP") << 15 | frames << 24;
             if (program != null) state |= program.Play(clock - program.Start, ref level, ref open);
-            if (open)
+            double dc = level, ac = 0;
+            bool sine = SineOn;
+            if (sine)
+            {
+                dc = Number("EISOFS");
+                ac = NextSine(period);
+            }
+            else phase = 0;
+            if (open && !sine)
             {
                 e = i = 0;
                 return;
             }
+            // The current channel carries the sine's part with the sign ECSweepSine expects: it
+            // inverts the current before comparing it with E (ECSweepSine.cs, RunFrequency).
             if (Galvanostat)
             {
                 double amps = FullScaleMilliamps / 2000 / 1000;
-                e = (float)(level * amps * resistance);
-                i = (float)(level * amps);
+                e = (float)((dc + ac) * amps * resistance);
+                i = (float)((dc - ac) * amps);
             }
             else
             {
-                e = (float)(level / 1000);
-                i = (float)(level / 1000 / resistance);
+                e = (float)((dc + ac) / 1000);
+                i = (float)((dc - ac) / 1000 / resistance);
             }
         }
 

@@ -7,7 +7,7 @@
 // bad argument queues an error code for errlst? (text on errdcd? n).
 // The parts of the device are split over this partial class: this file (connections, commands,
 // settings, errors, identification), Stream.cs (the binary data stream), Cell.cs (the dummy cell
-// and the state word), Ramp.cs and Pulse.cs (the waveform programs).
+// and the state word), Ramp.cs and Pulse.cs (the waveform programs), Sine.cs (the sine generator).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -74,6 +74,7 @@ namespace ECSim
             AddStreamCommands();
             AddRampCommands();
             AddPulseCommands();
+            AddSineCommands();
         }
 
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
