@@ -7,7 +7,8 @@
 // bad argument queues an error code for errlst? (text on errdcd? n).
 // The parts of the device are split over this partial class: this file (connections, commands,
 // settings, errors, identification), Stream.cs (the binary data stream), Cell.cs (the dummy cell
-// and the state word), Ramp.cs and Pulse.cs (the waveform programs), Sine.cs (the sine generator).
+// and the state word), Ramp.cs and Pulse.cs (the waveform programs), Sine.cs (the sine generator),
+// Calibration.cs (calibration table and field calibration).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -75,6 +76,7 @@ namespace ECSim
             AddRampCommands();
             AddPulseCommands();
             AddSineCommands();
+            AddCalibrationCommands();
         }
 
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
