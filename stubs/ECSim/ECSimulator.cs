@@ -8,7 +8,7 @@
 // The parts of the device are split over this partial class: this file (connections, commands,
 // settings, errors, identification), Stream.cs (the binary data stream), Cell.cs (the dummy cell
 // and the state word), Ramp.cs and Pulse.cs (the waveform programs), Sine.cs (the sine generator),
-// Calibration.cs (calibration table and field calibration).
+// Calibration.cs (calibration table and field calibration) and Firmware.cs (the loader).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -77,6 +77,7 @@ namespace ECSim
             AddPulseCommands();
             AddSineCommands();
             AddCalibrationCommands();
+            AddFirmwareCommands();
         }
 
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
