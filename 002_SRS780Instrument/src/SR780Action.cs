@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.Serialization;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 
 namespace SRS780Instrument

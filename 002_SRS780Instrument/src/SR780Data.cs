@@ -2,7 +2,7 @@ using System;
 using System.Runtime.Serialization;
 
 using System.Windows.Forms;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 namespace SRS780Instrument
 {

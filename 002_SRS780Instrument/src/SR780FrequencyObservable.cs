@@ -1,6 +1,6 @@
 using System;
 
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 namespace SRS780Instrument
 {

@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 using System.Runtime.Serialization;
 using System.Threading;
 using ECUtilLib;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 namespace SRS780Instrument
 {

@@ -3,8 +3,8 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using System.Runtime.Serialization;
 
-using UtilLib;
-using SRSInstrumentPool;
+using ECUtilLib;
+using NORRELIXInstrumentPool;
 
 namespace SRS780Instrument
 {

@@ -1,10 +1,10 @@
 using System;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 namespace SRS780Instrument
 {
     [Serializable]
-    class SR780LabObservableInfo : SRSInstrumentPool.ObservableInfo
+    class SR780LabObservableInfo : NORRELIXInstrumentPool.ObservableInfo
     {
         public SR780LabObservableInfo
             (ObservableState activeState, string tag,

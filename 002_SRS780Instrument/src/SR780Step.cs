@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.Serialization;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 namespace SRS780Instrument
 {
@@ -111,12 +111,12 @@ namespace SRS780Instrument
         /// </summary>
         protected void CommonInit()
         {
-            RegisterObservable(new SR780LabObservableInfo(ObservableState.NORMAL, ObservableTag.F, ObservableType.FREQUENCY, FrequencyUnits.Hz, typeof(double), AxisType.FREQUENCY, ObservableInfoType.REAL, "", true, true));
-            RegisterObservable(new SR780LabObservableInfo(ObservableState.NORMAL, ObservableTag.Z, ObservableType.IMPEDANCE, ResistanceUnits.Ohm, typeof(double), AxisType.IMPEDANCE, ObservableInfoType.REAL, "", true, true));
-            RegisterObservable(new SR780LabObservableInfo(ObservableState.NORMAL, ObservableTag.ZR, ObservableType.IMPEDANCE, ResistanceUnits.Ohm, typeof(double), AxisType.IMPEDANCE, ObservableInfoType.REAL, "", true, true));
-            RegisterObservable(new SR780LabObservableInfo(ObservableState.NORMAL, ObservableTag.ZI, ObservableType.IMPEDANCE, ResistanceUnits.Ohm, typeof(double), AxisType.IMPEDANCE, ObservableInfoType.REAL, "", true, true));
-            RegisterObservable(new SR780LabObservableInfo(ObservableState.NORMAL, ObservableTag.PHASE, ObservableType.PHASE, AngleUnits.Degrees, typeof(double), AxisType.PHASE, ObservableInfoType.REAL, "", true, true));
-            RegisterObservable(new SR780LabObservableInfo(ObservableState.NORMAL, ObservableTag.T, ObservableType.TIME, TimeUnits.usec, typeof(double), AxisType.TIME, ObservableInfoType.REAL, "", true, true));
+            RegisterObservable(new SR780LabObservableInfo(ObservableState.UserSelectable, ObservableTag.F, ObservableType.Frequency, FrequencyUnits.Hz, typeof(double), AxisType.FREQUENCY, ObservableInfoType.Measured, "", true, true));
+            RegisterObservable(new SR780LabObservableInfo(ObservableState.UserSelectable, ObservableTag.Z, ObservableType.Resistance, ResistanceUnits.Ohm, typeof(double), AxisType.IMPEDANCE, ObservableInfoType.Measured, "", true, true));
+            RegisterObservable(new SR780LabObservableInfo(ObservableState.UserSelectable, ObservableTag.ZR, ObservableType.Resistance, ResistanceUnits.Ohm, typeof(double), AxisType.IMPEDANCE, ObservableInfoType.Measured, "", true, true));
+            RegisterObservable(new SR780LabObservableInfo(ObservableState.UserSelectable, ObservableTag.ZI, ObservableType.Resistance, ResistanceUnits.Ohm, typeof(double), AxisType.IMPEDANCE, ObservableInfoType.Measured, "", true, true));
+            RegisterObservable(new SR780LabObservableInfo(ObservableState.UserSelectable, ObservableTag.PHASE, ObservableType.Phase, AngleUnits.Degrees, typeof(double), AxisType.PHASE, ObservableInfoType.Measured, "", true, true));
+            RegisterObservable(new SR780LabObservableInfo(ObservableState.UserSelectable, ObservableTag.T, ObservableType.Time, TimeUnits.usec, typeof(double), AxisType.TIME, ObservableInfoType.Measured, "", true, true));
         }
         #endregion
 
@@ -197,7 +197,7 @@ namespace SRS780Instrument
         {
             // do not unlock at end.  EC plot instrument will unlock.
 
-            if (ordinateInfo.ObservableInfoType == ObservableInfoType.IMPEDANCE || ordinateInfo.ObservableInfoType == ObservableInfoType.BOTH)
+            if (ordinateInfo.ObservableInfoType == ObservableInfoType.Calculated || ordinateInfo.ObservableInfoType == ObservableInfoType.Processed)
             {
                 // A fresh point carries only the timestamp, given in microseconds, for impedance
                 // or BOTH ordinates. Other ordinate types go through the base class.
@@ -223,9 +223,9 @@ namespace SRS780Instrument
             foreach (ObservableInfo i in _list)
             {
                 // Only if it is visible or real (note - plot axes are visibile and real)          
-                if (i.ObsState != ObservableState.SPECIAL)
+                if (i.ActiveState != ObservableState.Calculated)
                 {
-                    if (i.BVisible || i.ObservableInfoType == ObservableInfoType.REAL)
+                    if (i.BVisible || i.ObservableInfoType == ObservableInfoType.Measured)
                     {
                         LabObservable obs = i.Processing(this, point);
                         if (obs != null)
@@ -236,7 +236,7 @@ namespace SRS780Instrument
                             {
                                 timeObs = obs;
                                 // Only lock in time if it is REAL. Means it will be plotted or stored
-                                if (i.ObservableInfoType == ObservableInfoType.REAL)
+                                if (i.ObservableInfoType == ObservableInfoType.Measured)
                                 {
                                     // Each store is wrapped in a lock and unlock of its own, so
                                     // other readers see whole values.
@@ -248,7 +248,7 @@ namespace SRS780Instrument
                             else
                             {
                                 blob.AddObservable(obs);
-                                if (i.ObservableInfoType == ObservableInfoType.REAL)
+                                if (i.ObservableInfoType == ObservableInfoType.Measured)
                                 {
                                     _dataNew.LockData();
                                     _dataNew.StoreObservable(obs);

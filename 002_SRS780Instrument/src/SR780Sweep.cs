@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 using System.ComponentModel;
 using ECUtilLib;
 using System.Timers;
@@ -220,7 +220,7 @@ namespace SRS780Instrument
             cmdBuilder.Append("OUTX 1");
             cmdBuilder.Append(RemoteCommands.DELIMITER);
             // STRT is sent only when repeat mode is off.
-            if (InstrumentSettings.RepeatMode1 == SR780Instrument.RepeateMode.eOff)
+            if (InstrumentSettings.RepeatMode1 == SR780Instrument.RepeatMode.Single)
             {
                 cmdBuilder.Append("STRT");
                 cmdBuilder.Append(RemoteCommands.DELIMITER);
@@ -369,7 +369,7 @@ namespace SRS780Instrument
                     for (int i = 0; i < pointArray.Length; i++)
                     {
                         LabDataBlob aBlob = new LabDataBlob();
-                        this.Processing(aBlob, (LabDataPoint) pointArray[i]);
+                        this.Processing(aBlob, pointArray[i]);
                         points.Add(aBlob);
                     }
                     

@@ -1,0 +1,310 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Runtime.Serialization;
+
+namespace NORRELIXInstrumentPool
+{
+    /// <summary>
+    /// Told true before and false after a step's run.
+    /// </summary>
+    public delegate void CallBackDelegate(bool bStarting);
+
+    /// <summary>
+    /// The data access of a step, as observable infos use it.
+    /// </summary>
+    public interface IStep
+    {
+        void LockStepData();
+        void UnlockStepData();
+        List<LabObservable> getObservableList(ObservableInfo info);
+        List<LabObservable> getTimeStampList(ObservableInfo info);
+        List<LabObservable> getTimeStampList();
+        double GetObservableValue(ObservableInfo info);
+        LabObservable GetObservable(ObservableInfo abcissaInfo, ObservableInfo ordinateInfo, LabObservable timeObservable, int index);
+        List<ObservableInfo> getObservableInfoList();
+    }
+
+    /// <summary>
+    /// A node of the project's tree: a step, a control holding steps, or an instrument. It holds
+    /// the observable infos it registered (_list) and, for steps, their data (_dataNew).
+    /// Run protocol: the project calls Prerun, then GeneralRun, which runs Run.
+    /// </summary>
+    [Serializable]
+    public abstract class LabAction : ISerializable
+    {
+        protected string _title;
+        protected LabProject _parentProject;
+        protected List<ObservableInfo> _list = new List<ObservableInfo>();
+        protected LabData _dataNew;
+        private LabControl _parent;
+
+        protected LabAction()
+        {
+        }
+
+        /// <summary>
+        /// Framework keys carry the class name, so they never meet the subclasses' own keys.
+        /// </summary>
+        protected LabAction(SerializationInfo info, StreamingContext context)
+        {
+            _title = info.GetString("LabAction._title");
+            _list = (List<ObservableInfo>)info.GetValue("LabAction._list", typeof(List<ObservableInfo>));
+        }
+
+        public virtual void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            info.AddValue("LabAction._title", _title);
+            info.AddValue("LabAction._list", _list);
+        }
+
+        [OnDeserialized]
+        private void RelinkObservableInfos(StreamingContext context)
+        {
+            foreach (ObservableInfo i in _list)
+                i.ParentAction = this;
+        }
+
+        public virtual string Title
+        {
+            get { return _title; }
+            set { _title = value; }
+        }
+
+        /// <summary>
+        /// The control the action was added to.
+        /// </summary>
+        public LabControl Parent
+        {
+            get { return _parent; }
+        }
+
+        internal void Attach(LabControl parent, LabProject project)
+        {
+            _parent = parent;
+            _parentProject = project;
+        }
+
+        /// <summary>
+        /// Runs the action: the callback is told before and after Run.
+        /// </summary>
+        public virtual void GeneralRun(List<LabInstrument> instrumentList, LabControl parentCtl, BackgroundWorker worker, CallBackDelegate callback = null)
+        {
+            if (callback != null)
+                callback(true);
+            Run(instrumentList, parentCtl, worker);
+            if (callback != null)
+                callback(false);
+        }
+
+        protected virtual void Run(List<LabInstrument> instrumentList, LabControl parentCtl, BackgroundWorker worker)
+        {
+        }
+
+        /// <summary>
+        /// Called by the project before GeneralRun.
+        /// </summary>
+        public virtual void Prerun()
+        {
+        }
+
+        public virtual TimeObservable GetTotalStepTime()
+        {
+            return new TimeObservable(0, TimeUnits.sec);
+        }
+
+        /// <summary>
+        /// Called when the action is added to a project, to register its observable infos.
+        /// </summary>
+        public virtual void RegisterObservables(LabProject project)
+        {
+        }
+
+        public virtual List<ObservableInfo> getObservableInfoList()
+        {
+            return _list;
+        }
+    }
+
+    /// <summary>
+    /// A step that measures: its registered infos turn data points into observables, which it
+    /// stores in _dataNew.
+    /// </summary>
+    [Serializable]
+    public abstract class LabAtomicStep : LabAction
+    {
+        protected TimeObservable _duration = new TimeObservable(0, TimeUnits.sec);
+        protected TimeObservable _samplingRate = new TimeObservable(1024, TimeUnits.usec);
+        protected string _shortName;
+
+        protected LabAtomicStep()
+        {
+        }
+
+        protected LabAtomicStep(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+            _samplingRate = (TimeObservable)info.GetValue("LabAtomicStep._samplingRate", typeof(TimeObservable));
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("LabAtomicStep._samplingRate", _samplingRate);
+        }
+
+        public virtual TimeObservable Duration
+        {
+            get { return _duration; }
+            set { _duration = value; }
+        }
+
+        public virtual TimeObservable SamplingRate
+        {
+            get { return _samplingRate; }
+            set { _samplingRate = value; }
+        }
+
+        public override TimeObservable GetTotalStepTime()
+        {
+            return Duration;
+        }
+
+        /// <summary>
+        /// Empties the stored data.
+        /// </summary>
+        public virtual void ClearData()
+        {
+            if (_dataNew != null)
+                _dataNew.ClearData();
+        }
+
+        /// <summary>
+        /// Marks the stored data to be cleared by the next store.
+        /// </summary>
+        public virtual void MarkToClear()
+        {
+            if (_dataNew != null)
+                _dataNew.ClearFlag = true;
+        }
+
+        /// <summary>
+        /// The run on an offline link.
+        /// </summary>
+        public virtual void VirtualRun(ECVirtualLink virtLink, List<LabInstrument> instrumentList, LabControl parentCtl, BackgroundWorker worker)
+        {
+        }
+
+        /// <summary>
+        /// Registers an info with this step: an info with the same tag is replaced in place,
+        /// and the data gets a series for the tag.
+        /// </summary>
+        protected void RegisterObservable(ObservableInfo info)
+        {
+            info.ParentAction = this;
+            int i = _list.FindIndex(o => o.Tag == info.Tag);
+            if (i >= 0)
+                _list[i] = info;
+            else
+                _list.Add(info);
+            if (_dataNew != null)
+                _dataNew.CreateObservableStorage(info, info.StorageType);
+        }
+
+        /// <summary>
+        /// A copy of the stored value of the ordinate at the given time (or index); null when
+        /// there is none. It is a copy, so callers may change it.
+        /// </summary>
+        public virtual LabObservable GetObservable(ObservableInfo abcissaInfo, ObservableInfo ordinateInfo, LabObservable timeObservable, int index)
+        {
+            LabObservable ob = _dataNew == null ? null : _dataNew.GetObservable(ordinateInfo.Tag, timeObservable, index);
+            return ob == null ? null : (LabObservable)ob.Clone();
+        }
+
+        public void LockStepData()
+        {
+            if (_dataNew != null)
+                _dataNew.LockData();
+        }
+
+        public void UnlockStepData()
+        {
+            if (_dataNew != null)
+                _dataNew.UnlockData();
+        }
+
+        /// <summary>
+        /// The stored values of an info's tag.
+        /// </summary>
+        public List<LabObservable> getObservableList(ObservableInfo info)
+        {
+            return _dataNew == null || info == null ? new List<LabObservable>() : _dataNew.GetObservableList(info.Tag);
+        }
+
+        /// <summary>
+        /// The time stamps stored with an info's values, or the time series when it has none.
+        /// </summary>
+        public List<LabObservable> getTimeStampList(ObservableInfo info)
+        {
+            List<LabObservable> stamps = _dataNew == null || info == null ? new List<LabObservable>() : _dataNew.GetTimeStamps(info.Tag);
+            return stamps.Count > 0 ? stamps : getTimeStampList();
+        }
+
+        /// <summary>
+        /// The stored time series (tag T).
+        /// </summary>
+        public List<LabObservable> getTimeStampList()
+        {
+            return _dataNew == null ? new List<LabObservable>() : _dataNew.GetObservableList(ObservableTag.T);
+        }
+
+        /// <summary>
+        /// The stored value of an info at its TimeStamp, in its units; 0 when there is none.
+        /// </summary>
+        public double GetObservableValue(ObservableInfo info)
+        {
+            if (_dataNew == null || info.TimeStamp == null)
+                return 0.0;
+            double usec = info.TimeStamp.getValue(TimeUnits.usec);
+            int index = getTimeStampList().FindIndex(t => Math.Abs(t.getValue(TimeUnits.usec) - usec) < 0.5);
+            LabObservable ob = _dataNew.GetObservable(info.Tag, info.TimeStamp, index);
+            return ob == null ? 0.0 : ob.getValue(info.Units);
+        }
+    }
+
+    /// <summary>
+    /// An action that holds other actions.
+    /// </summary>
+    [Serializable]
+    public abstract class LabControl : LabAction
+    {
+        protected List<LabAction> _labactions = new List<LabAction>();
+
+        protected LabControl()
+        {
+        }
+
+        protected LabControl(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+            _labactions = (List<LabAction>)info.GetValue("LabControl._labactions", typeof(List<LabAction>));
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("LabControl._labactions", _labactions);
+        }
+
+        internal void AddChild(LabAction action)
+        {
+            _labactions.Add(action);
+        }
+
+        /// <summary>
+        /// True while the project runs.
+        /// </summary>
+        public virtual bool IsRunning()
+        {
+            return _parentProject != null && _parentProject.IsRunning();
+        }
+    }
+}

@@ -1,0 +1,151 @@
+using System;
+
+namespace NORRELIXInstrumentPool
+{
+    /// <summary>
+    /// A value with its unit and the tag that names it.
+    /// </summary>
+    [Serializable]
+    public abstract class LabObservable : ICloneable
+    {
+        private string _tag = string.Empty;
+        private LabUnits _unit = LabUnits.None;
+
+        public string Tag
+        {
+            get { return _tag; }
+            set { _tag = value ?? string.Empty; }
+        }
+
+        /// <summary>
+        /// Setting the unit only relabels the value; ConvertTo converts it.
+        /// </summary>
+        public LabUnits Unit
+        {
+            get { return _unit; }
+            set { _unit = value ?? LabUnits.None; }
+        }
+
+        /// <summary>
+        /// The number in the current unit.
+        /// </summary>
+        public abstract double Value { get; set; }
+
+        /// <summary>
+        /// The value converted into the given unit.
+        /// </summary>
+        public virtual double getValue(LabUnits units)
+        {
+            return LabUnits.Convert(Value, _unit, units);
+        }
+
+        /// <summary>
+        /// Converts the value into the given unit and keeps it in that unit.
+        /// </summary>
+        public virtual void ConvertTo(LabUnits units)
+        {
+            Value = getValue(units);
+            Unit = units;
+        }
+
+        /// <summary>
+        /// Takes the value from a data point; each kind of observable knows its field.
+        /// </summary>
+        public virtual void UpdateValue(LabDataPoint point)
+        {
+        }
+
+        /// <summary>
+        /// A copy of the same runtime type.
+        /// </summary>
+        public virtual object Clone()
+        {
+            return MemberwiseClone();
+        }
+
+        public override string ToString()
+        {
+            return (Value.ToString() + " " + Unit).TrimEnd();
+        }
+    }
+
+    /// <summary>
+    /// An observable holding a double.
+    /// </summary>
+    [Serializable]
+    public class StandardObservable : LabObservable
+    {
+        protected double _value;
+
+        public StandardObservable()
+        {
+        }
+
+        public StandardObservable(string tag, double value, LabUnits unit)
+        {
+            Tag = tag;
+            _value = value;
+            Unit = unit;
+        }
+
+        public override double Value
+        {
+            get { return _value; }
+            set { _value = value; }
+        }
+    }
+
+    [Serializable]
+    public class TimeObservable : StandardObservable
+    {
+        public TimeObservable() : base(string.Empty, 0, TimeUnits.sec) { }
+        public TimeObservable(double value, TimeUnits unit) : base(string.Empty, value, unit) { }
+        public TimeObservable(string tag, double value, TimeUnits unit) : base(tag, value, unit) { }
+
+        /// <summary>
+        /// Sets value and unit together.
+        /// </summary>
+        public void Assign(double value, LabUnits unit)
+        {
+            _value = value;
+            Unit = unit;
+        }
+    }
+
+    [Serializable]
+    public class VoltageObservable : StandardObservable
+    {
+        public VoltageObservable() : base(string.Empty, 0, VoltageUnits.V) { }
+        public VoltageObservable(double value, VoltageUnits unit) : base(string.Empty, value, unit) { }
+        public VoltageObservable(string tag, double value, VoltageUnits unit) : base(tag, value, unit) { }
+    }
+
+    [Serializable]
+    public class CurrentObservable : StandardObservable
+    {
+        public CurrentObservable() : base(string.Empty, 0, CurrentUnits.A) { }
+        public CurrentObservable(double value, CurrentUnits unit) : base(string.Empty, value, unit) { }
+        public CurrentObservable(string tag, double value, CurrentUnits unit) : base(tag, value, unit) { }
+    }
+
+    [Serializable]
+    public class FrequencyObservable : StandardObservable
+    {
+        public FrequencyObservable(double value, FrequencyUnits unit) : base(string.Empty, value, unit) { }
+        public FrequencyObservable(string tag, double value, FrequencyUnits unit) : base(tag, value, unit) { }
+    }
+
+    [Serializable]
+    public class ResistanceObservable : StandardObservable
+    {
+        public ResistanceObservable(double value, ResistanceUnits unit) : base(string.Empty, value, unit) { }
+        public ResistanceObservable(string tag, double value, ResistanceUnits unit) : base(tag, value, unit) { }
+    }
+
+    [Serializable]
+    public class PhaseObservable : StandardObservable
+    {
+        public PhaseObservable(double value, AngleUnits unit) : base(string.Empty, value, unit) { }
+        public PhaseObservable(string tag, double value, AngleUnits unit) : base(tag, value, unit) { }
+    }
+}

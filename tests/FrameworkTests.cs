@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using NORRELIXInstrumentPool;
+using Xunit;
+
+// Mono's WinForms is not safe for controls made on several threads at once; the tests run one by one.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class FrameworkTests
+{
+    /// <summary>
+    /// A step that exposes its store, and reports three blobs when run.
+    /// </summary>
+    private class Step : LabAtomicStep
+    {
+        public Step() { _dataNew = new LabData(this); }
+        public void Store(LabObservable ob) { _dataNew.StoreObservable(ob); }
+        protected override void Run(List<LabInstrument> instrumentList, LabControl parentCtl, BackgroundWorker worker)
+        {
+            for (int i = 0; i < 3; i++)
+                worker.ReportProgress(i, new[] { new LabDataBlob() });
+        }
+    }
+
+    [Fact]
+    public void UnitsConvertByTheirFactorsWithinOneKind()
+    {
+        Assert.Equal(1500, new TimeObservable(1.5, TimeUnits.msec).getValue(TimeUnits.usec), 9);
+        Assert.Equal(2e-6, new FrequencyObservable(2, FrequencyUnits.uHz).getValue(FrequencyUnits.Hz), 15);
+        Assert.Equal(1003, new ResistanceObservable(1.003, ResistanceUnits.kOhm).getValue(ResistanceUnits.Ohm), 9);
+        Assert.Equal(0.02, new CurrentObservable(20, CurrentUnits.mA).getValue(CurrentUnits.A), 12);
+
+        VoltageObservable v = new VoltageObservable(250, VoltageUnits.mV);
+        v.ConvertTo(VoltageUnits.V);
+        Assert.Equal(0.25, v.Value, 12);
+        VoltageUnits unit = v.Unit;
+        Assert.Equal(VoltageUnits.V, unit);
+
+        Assert.Throws<InvalidCastException>(() => v.getValue(TimeUnits.sec));
+        Assert.Throws<InvalidCastException>(() => (TimeUnits)v.Unit);
+    }
+
+    [Fact]
+    public void DataStoreHandsOutCopiesAndClearsLazily()
+    {
+        Step step = new Step();
+        ObservableInfo z = new ObservableInfo(ObservableState.UserSelectable, ObservableTag.Z, ObservableType.Resistance,
+            ResistanceUnits.Ohm, typeof(double), AxisType.IMPEDANCE, ObservableInfoType.Measured);
+        step.Store(new ResistanceObservable(ObservableTag.Z, 5, ResistanceUnits.Ohm));
+
+        LabObservable copy = step.GetObservable(null, z, null, 0);
+        copy.Tag = "other";
+        copy.Value = 7;
+        Assert.Equal(ObservableTag.Z, step.GetObservable(null, z, null, 0).Tag);
+        Assert.Equal(5, step.getObservableList(z)[0].Value);
+
+        step.MarkToClear();
+        Assert.Single(step.getObservableList(z));
+        step.Store(new ResistanceObservable(ObservableTag.Z, 9, ResistanceUnits.Ohm));
+        Assert.Equal(9, Assert.Single(step.getObservableList(z)).Value);
+    }
+
+    [Fact]
+    public void LinkReadsLinesAndBytesFromOneBuffer()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        ComLink link = new ComLink("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+        Assert.True(link.Connect());
+        using (Socket peer = listener.AcceptSocket())
+        {
+            StringBuilder sb = new StringBuilder();
+            peer.Send(Encoding.ASCII.GetBytes("12"));
+            Assert.Equal(0, link.ReadLine(ref sb, 100));
+            peer.Send(Encoding.ASCII.GetBytes("3\r\n"));
+            Assert.Equal(3, link.ReadLine(ref sb, 2000));
+            Assert.Equal("123", sb.ToString());
+
+            peer.Send(new byte[] { 0x1F, 0xB5, 0xFF, (byte)'\r', (byte)'\n', 0x80, 0x0A, 0x0D });
+            Assert.Equal(3, link.ReadLine(ref sb, 2000));
+            Assert.Equal("\u001F\u00B5\u00FF", sb.ToString());
+            byte[] buffer = new byte[8];
+            Assert.Equal(3, link.ReadBytes(3, buffer, 2000));
+            Assert.Equal(new byte[] { 0x80, 0x0A, 0x0D }, new ArraySegment<byte>(buffer, 0, 3));
+
+            peer.Send(new byte[] { 1, 2 });
+            Assert.Equal(2, link.ReadBytes(5, buffer, timeout: 300));
+        }
+        link.Close();
+        listener.Stop();
+    }
+
+    [Fact]
+    public void ProjectRunDeliversProgressInOrderToAWaitingThread()
+    {
+        using (new UserControl())
+        {
+            LabProject project = new LabProject();
+            Step step = new Step();
+            project.AddAction(step);
+            List<int> percents = new List<int>();
+            bool completed = false;
+            project.Progress += (s, e) => { Assert.Same(step, e.Action); percents.Add(e.Percent); };
+            project.Completed += (s, e) => completed = e.Error == null;
+            project.Run();
+            Assert.True(project.Wait(5000));
+            Assert.Equal(new[] { 0, 1, 2 }, percents);
+            Assert.True(completed);
+            Assert.False(project.IsRunning());
+        }
+    }
+}
