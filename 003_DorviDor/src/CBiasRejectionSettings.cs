@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing.Design;
 
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 namespace DorviDor
 {

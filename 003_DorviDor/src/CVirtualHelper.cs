@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 using System.Threading;
 using System.ComponentModel;
 using System.Timers;
@@ -234,7 +234,7 @@ namespace DorviDor
 
                 foreach (var item in _info)
                 {
-                    if (item.ActiveState == ObservableState.Active)
+                    if (item.ActiveState == ObservableState.UserSelectable)
                         newInfo.Add(item);
                 }
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Security.Permissions;
 
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 namespace DorviDor
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.ComponentModel;
 
 using System.Runtime.Serialization;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 namespace DorviDor  
 {

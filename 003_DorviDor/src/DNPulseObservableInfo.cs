@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 using System.Security.Permissions;
 
 
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 namespace DorviDor
 {

@@ -69,6 +69,13 @@ namespace DorviDor
 
         protected TimeObservable _elapsedTime = new TimeObservable(0.0, TimeUnits.usec);
 
+        [Browsable(false)]
+        public TimeObservable ElapsedTime
+        {
+            get { return _elapsedTime; }
+            set { _elapsedTime = value; }
+        }
+
         protected TimeObservable _actualSamplingRate = new TimeObservable(1.0, TimeUnits.usec);
 
         protected TimeObservable timeToAcquire = new TimeObservable(3000.0, TimeUnits.msec);
@@ -981,7 +988,7 @@ namespace DorviDor
 
             // The elapsed time is advanced by the instrument through the ref argument.
             points = instrument.getDataPoints(ref startTime, resolution, _binningRate, totalTime, _settle, _bacquiresettledata, ref bSkipPoints, waveType);
-            if (waveType == WaveType.eLinearSweep)
+            if (waveType == WaveType.ePulse)
             {
                 _bInitialEdgeMarker = instrument.BInitialEdgeMarker;
             }
@@ -995,7 +1002,7 @@ namespace DorviDor
         {
             foreach (ObservableInfo info in _list)
             {
-                if (info.ObsState != ObservableState.Calculated && info.BVisible)
+                if (info.ActiveState != ObservableState.Calculated && info.BVisible)
                 {
                     info.Preprocessing(this);
                 }
@@ -1009,7 +1016,7 @@ namespace DorviDor
             {
                 // Measured observables are processed even when hidden, so stored data is complete
                 // whatever is on display.
-                if (info.ObsState != ObservableState.Calculated && (info.BVisible || info.ObservableInfoType == ObservableInfoType.Measured))
+                if (info.ActiveState != ObservableState.Calculated && (info.BVisible || info.ObservableInfoType == ObservableInfoType.Measured))
                 {
                     LabObservable tempObs = info.Processing(this, point);
 
@@ -1051,7 +1058,7 @@ namespace DorviDor
 
             foreach (ObservableInfo info in _list)
             {
-                if (info.ObsState != ObservableState.Calculated && info.BVisible)
+                if (info.ActiveState != ObservableState.Calculated && info.BVisible)
                 {
                     List<LabDataBlob> tempList = info.PostProcessing(this);
                     if (tempList != null)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using NORRELIXInstrumentPool;
 using System.Threading;
-using Owf.Controls;
 using System.Runtime.Serialization;
 using System.Security.Permissions;
 

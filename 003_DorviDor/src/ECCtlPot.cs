@@ -2,7 +2,7 @@ using System;
 using System.Xml.Serialization;
 using System.ComponentModel;
 using System.Runtime.Serialization;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 namespace DorviDor
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 using ECUtilLib;

@@ -216,25 +216,25 @@ namespace DorviDor
         {
             base.CommonInit();
             CalculatedFormObservableInfo eInfo = new CalculatedFormObservableInfo(
-                  ObservableState.eNone
+                  ObservableState.UserSelectable
                 , ObservableTag.CALC_E
-                , ObservableType.eVoltage
+                , ObservableType.Voltage
                 , VoltageUnits.mV
                 , typeof(System.Double)
-                , AxisType.eYAxis
-                , ObservableInfoType.eData
+                , AxisType.YAxis
+                , ObservableInfoType.Calculated
                 , "Calculated Potential"
                 , true
                 , true);
             this.RegisterObservable(eInfo);
             CalculatedFormObservableInfo iInfo = new CalculatedFormObservableInfo(
-                  ObservableState.eNone
+                  ObservableState.UserSelectable
                 , ObservableTag.CALC_I
-                , ObservableType.eCurrent
+                , ObservableType.Current
                 , CurrentUnits.A
                 , typeof(System.Double)
-                , AxisType.eYAxis
-                , ObservableInfoType.eData
+                , AxisType.YAxis
+                , ObservableInfoType.Calculated
                 , "Calculated Current"
                 , true
                 , true);

@@ -150,13 +150,13 @@ namespace DorviDor
         {
             switch (type)
             {
-                case ObservableType.CURRENT:
+                case ObservableType.Current:
                     return getCurrent();
-                case ObservableType.VOLTAGE:
+                case ObservableType.Voltage:
                     return getVoltage();
-                case ObservableType.TEMPERATURE:
+                case ObservableType.Temperature:
                     return getTemperature();
-                case ObservableType.TIME:
+                case ObservableType.Time:
                     return getTime();
                 default:
                     return null;

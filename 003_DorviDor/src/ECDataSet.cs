@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 using System.Threading;
 using System.Linq;
 

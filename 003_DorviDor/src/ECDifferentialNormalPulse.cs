@@ -5,7 +5,7 @@ using System.ComponentModel;
 using System.Runtime.Serialization;
 using System.Windows.Forms;
 
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 using ECUtilLib;
 
 namespace DorviDor
@@ -268,33 +268,33 @@ namespace DorviDor
         protected override void CommonInit()
         {
             base.CommonInit();
-            CalculatedFormObservableInfo e = new CalculatedFormObservableInfo(ObservableState.eEnabled, ObservableTag.CALC_E, ObservableType.eSingle, VoltageUnits.V, typeof(double), AxisType.eLinear, ObservableInfoType.e_X_Axis, "Calculated Potential", true, true);
+            CalculatedFormObservableInfo e = new CalculatedFormObservableInfo(ObservableState.UserSelectable, ObservableTag.CALC_E, ObservableType.Voltage, VoltageUnits.V, typeof(double), AxisType.eLinear, ObservableInfoType.Calculated, "Calculated Potential", true, true);
             this.RegisterObservable(e);
-            CalculatedFormObservableInfo i = new CalculatedFormObservableInfo(ObservableState.eEnabled, ObservableTag.CALC_I, ObservableType.eMultiple, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.e_X_Axis, "Calculated Current", true, true);
+            CalculatedFormObservableInfo i = new CalculatedFormObservableInfo(ObservableState.UserSelectable, ObservableTag.CALC_I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Calculated, "Calculated Current", true, true);
             this.RegisterObservable(i);
             // Each sampled trace uses E as its edge source, so edges are always detected on the
             // potential signal, even for current traces.
-            DNPulseObservableInfo p = new DNPulseObservableInfo(ObservableState.eEnabled, ObservableTag.E_SAMPLED, ObservableTag.E, ObservableType.eSingle, VoltageUnits.V, typeof(double), AxisType.eLinear, ObservableInfoType.e_Y_Axis, "", true, true);
+            DNPulseObservableInfo p = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.E_SAMPLED, ObservableTag.E, ObservableType.Voltage, VoltageUnits.V, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
             p.EdgeObservableTag = ObservableTag.E;
             this.RegisterObservable(p);
 
-            DNPulseObservableInfo q = new DNPulseObservableInfo(ObservableState.eEnabled, ObservableTag.I_SAMPLED, ObservableTag.I, ObservableType.eMultiple, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.e_Y_Axis, "", true, true);
+            DNPulseObservableInfo q = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
             q.EdgeObservableTag = ObservableTag.E;
             this.RegisterObservable(q);
 
-            DNPulseObservableInfo r = new DNPulseObservableInfo(ObservableState.eEnabled, ObservableTag.I_SAMPLED_FORWARD, ObservableTag.I, ObservableType.eMultiple, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.e_Y_Axis, "", true, true);
+            DNPulseObservableInfo r = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED_FORWARD, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
             r.EdgeObservableTag = ObservableTag.E;
             this.RegisterObservable(r);
 
-            DNPulseObservableInfo s = new DNPulseObservableInfo(ObservableState.eEnabled, ObservableTag.I_SAMPLED_REVERSED, ObservableTag.I, ObservableType.eMultiple, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.e_Y_Axis, "", true, true);
+            DNPulseObservableInfo s = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED_REVERSED, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
             s.EdgeObservableTag = ObservableTag.E;
             this.RegisterObservable(s);
 
-            DNPulseObservableInfo t = new DNPulseObservableInfo(ObservableState.eEnabled, ObservableTag.I_SAMPLED_NORMAL, ObservableTag.I, ObservableType.eMultiple, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.e_Y_Axis, "", true, true);
+            DNPulseObservableInfo t = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED_NORMAL, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
             t.EdgeObservableTag = ObservableTag.E;
             this.RegisterObservable(t);
 
-            DNPulseObservableInfo u = new DNPulseObservableInfo(ObservableState.eEnabled, ObservableTag.I_SAMPLED_NORMAL_DIFF, ObservableTag.I, ObservableType.eMultiple, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.e_Y_Axis, "", true, true);
+            DNPulseObservableInfo u = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED_NORMAL_DIFF, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
             u.EdgeObservableTag = ObservableTag.E;
             this.RegisterObservable(u);
 
@@ -653,12 +653,12 @@ namespace DorviDor
         {
             // Each step runs a forward pulse and a reverse pulse, and each pulse lasts T2 + T3 +
             // T4. With the defaults this is 2 × (300 + 400 + 500) = 2400 ms per step.
-            double t = 2 * (this._T2.getValue(SRSInstrumentPool.TimeUnits.msec) 
-                + this._T3.getValue(SRSInstrumentPool.TimeUnits.msec) 
-                + this._T4.getValue(SRSInstrumentPool.TimeUnits.msec));
+            double t = 2 * (this._T2.getValue(NORRELIXInstrumentPool.TimeUnits.msec) 
+                + this._T3.getValue(NORRELIXInstrumentPool.TimeUnits.msec) 
+                + this._T4.getValue(NORRELIXInstrumentPool.TimeUnits.msec));
             // The total is the step time multiplied by the step count, plus the settle time once.
             // For 3 steps this is 7200 ms + settle.
-            return new TimeObservable(t * _nsteps + this._settle.getValue(SRSInstrumentPool.TimeUnits.msec), SRSInstrumentPool.TimeUnits.msec);
+            return new TimeObservable(t * _nsteps + this._settle.getValue(NORRELIXInstrumentPool.TimeUnits.msec), NORRELIXInstrumentPool.TimeUnits.msec);
         }
 
         protected override void SendStartExptCommand(LabInstrument instrument)

@@ -187,20 +187,20 @@ namespace DorviDor
         protected override void CommonInit()
         {
             base.CommonInit();
-            CalculatedFormObservableInfo potential = new CalculatedFormObservableInfo(ObservableState.eEnabled, ObservableTag.CALC_E, ObservableType.ePrimary, VoltageUnits.V, typeof(double), AxisType.eXTime, ObservableInfoType.eIndependent, "Calculated Potential");
+            CalculatedFormObservableInfo potential = new CalculatedFormObservableInfo(ObservableState.UserSelectable, ObservableTag.CALC_E, ObservableType.Voltage, VoltageUnits.V, typeof(double), AxisType.eXTime, ObservableInfoType.Calculated, "Calculated Potential");
             RegisterObservable(potential);
 
-            CalculatedFormObservableInfo current = new CalculatedFormObservableInfo(ObservableState.eEnabled, ObservableTag.CALC_I, ObservableType.eSecondary, CurrentUnits.A, typeof(double), AxisType.eXTime, ObservableInfoType.eIndependent, "Calculated Current"); 
+            CalculatedFormObservableInfo current = new CalculatedFormObservableInfo(ObservableState.UserSelectable, ObservableTag.CALC_I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eXTime, ObservableInfoType.Calculated, "Calculated Current"); 
             RegisterObservable(current);
 
-            SampledDifferentialPulseObservableInfo sampledPotential = new SampledDifferentialPulseObservableInfo(ObservableState.eEnabled, ObservableTag.E_SAMPLED, ObservableTag.E, ObservableType.ePrimary, VoltageUnits.V, typeof(double), AxisType.eXTime, ObservableInfoType.eDependent, "");
+            SampledDifferentialPulseObservableInfo sampledPotential = new SampledDifferentialPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.E_SAMPLED, ObservableTag.E, ObservableType.Voltage, VoltageUnits.V, typeof(double), AxisType.eXTime, ObservableInfoType.Sampled, "");
             sampledPotential.EdgeObservableTag = ObservableTag.E;
             RegisterObservable(sampledPotential);
 
-            SampledDifferentialPulseObservableInfo sampledCurrent = new SampledDifferentialPulseObservableInfo(ObservableState.eEnabled, ObservableTag.I_SAMPLED, ObservableTag.I, ObservableType.eSecondary, CurrentUnits.A, typeof(double), AxisType.eXTime, ObservableInfoType.eDependent, "");
+            SampledDifferentialPulseObservableInfo sampledCurrent = new SampledDifferentialPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eXTime, ObservableInfoType.Sampled, "");
             sampledCurrent.EdgeObservableTag = ObservableTag.E;
             RegisterObservable(sampledCurrent);
-            SampledDifferentialPulseObservableInfo sampledDiffCurrent = new SampledDifferentialPulseObservableInfo(ObservableState.eEnabled, ObservableTag.I_SAMPLED_DIFF, ObservableTag.I, ObservableType.eSecondary, CurrentUnits.A, typeof(double), AxisType.eXTime, ObservableInfoType.eDependent, "");
+            SampledDifferentialPulseObservableInfo sampledDiffCurrent = new SampledDifferentialPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED_DIFF, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eXTime, ObservableInfoType.Sampled, "");
             sampledDiffCurrent.EdgeObservableTag = ObservableTag.E; 
             RegisterObservable(sampledDiffCurrent);
  

@@ -246,23 +246,23 @@ namespace DorviDor
         public override void RegisterObservables(LabProject project)
         {
             base.RegisterObservables(project);
-            base.RegisterObservable(new ECObservableInfo(ObservableState.MEASURED, ObservableTag.E,
-                ObservableType.VOLTAGE, VoltageUnits.mV, typeof(Double), AxisType.VERTICAL_AXIS, ObservableInfoType.REAL,"",true,true));
-            base.RegisterObservable(new ECObservableInfo(ObservableState.MEASURED, ObservableTag.I,
-               ObservableType.CURRENT, CurrentUnits.mA, typeof(Double), AxisType.X_AXIS, ObservableInfoType.REAL, "", true, true));
-            base.RegisterObservable(new ECObservableInfo(ObservableState.MEASURED, ObservableTag.T,
-               ObservableType.TIME, TimeUnits.usec, typeof(Double), AxisType.HORIZONTAL_AXIS, ObservableInfoType.REAL, "", true, true));
-            base.RegisterObservable(new ECObservableInfo(ObservableState.MEASURED, ObservableTag.TEMP,
-               ObservableType.TEMP, TemperatureUnits.celcius, typeof(Double), AxisType.VERTICAL_AXIS, ObservableInfoType.REAL, "", true, true));
+            base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.E,
+                ObservableType.Voltage, VoltageUnits.mV, typeof(Double), AxisType.VERTICAL_AXIS, ObservableInfoType.Measured,"",true,true));
+            base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.I,
+               ObservableType.Current, CurrentUnits.mA, typeof(Double), AxisType.XAxis, ObservableInfoType.Measured, "", true, true));
+            base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.T,
+               ObservableType.Time, TimeUnits.usec, typeof(Double), AxisType.HORIZONTAL_AXIS, ObservableInfoType.Measured, "", true, true));
+            base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.TEMP,
+               ObservableType.Temperature, TemperatureUnits.celcius, typeof(Double), AxisType.VERTICAL_AXIS, ObservableInfoType.Measured, "", true, true));
             //State Observables
-            base.RegisterObservable(new ECObservableInfo(ObservableState.STATE, ObservableTag.S_AUX,
-             ObservableType.VOLTAGE, VoltageUnits.mV, typeof(Double), AxisType.VERTICAL_AXIS, ObservableInfoType.REAL, "", true, true));
-            base.RegisterObservable(new ECObservableInfo(ObservableState.STATE, ObservableTag.AUX1,
-             ObservableType.VOLTAGE, VoltageUnits.mV, typeof(Double), AxisType.VERTICAL_AXIS, ObservableInfoType.REAL, "", true, true));
-            base.RegisterObservable(new ECObservableInfo(ObservableState.STATE, ObservableTag.AUX2,
-             ObservableType.VOLTAGE, VoltageUnits.mV, typeof(Double), AxisType.VERTICAL_AXIS, ObservableInfoType.REAL, "", true, true));
-            base.RegisterObservable(new ECObservableInfo(ObservableState.STATE, ObservableTag.AUX3,
-            ObservableType.VOLTAGE, VoltageUnits.mV, typeof(Double), AxisType.VERTICAL_AXIS, ObservableInfoType.REAL, "", true, true));
+            base.RegisterObservable(new ECObservableInfo(ObservableState.Hidden, ObservableTag.S_AUX,
+             ObservableType.Voltage, VoltageUnits.mV, typeof(Double), AxisType.VERTICAL_AXIS, ObservableInfoType.Measured, "", true, true));
+            base.RegisterObservable(new ECObservableInfo(ObservableState.Hidden, ObservableTag.AUX1,
+             ObservableType.Voltage, VoltageUnits.mV, typeof(Double), AxisType.VERTICAL_AXIS, ObservableInfoType.Measured, "", true, true));
+            base.RegisterObservable(new ECObservableInfo(ObservableState.Hidden, ObservableTag.AUX2,
+             ObservableType.Voltage, VoltageUnits.mV, typeof(Double), AxisType.VERTICAL_AXIS, ObservableInfoType.Measured, "", true, true));
+            base.RegisterObservable(new ECObservableInfo(ObservableState.Hidden, ObservableTag.AUX3,
+            ObservableType.Voltage, VoltageUnits.mV, typeof(Double), AxisType.VERTICAL_AXIS, ObservableInfoType.Measured, "", true, true));
             RegisterStateObservables();
         }
 

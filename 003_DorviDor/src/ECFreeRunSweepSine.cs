@@ -529,36 +529,36 @@ namespace DorviDor
             base.RegisterObservables(project);
             //you need to register and add all these observables!. a persistant observable is an observable which 
             //cannot be deleted.
-            base.RegisterObservable(new ECObservableInfo(ObservableState.OnByDefault, ObservableTag.E,
-            ObservableType.Independent, VoltageUnits.mV, typeof(double), AxisType.XAXIS, ObservableInfoType.Measured,
+            base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.E,
+            ObservableType.Voltage, VoltageUnits.mV, typeof(double), AxisType.XAxis, ObservableInfoType.Measured,
             "", true, true));
 
-            base.RegisterObservable(new ECObservableInfo(ObservableState.OnByDefault, ObservableTag.I,
-            ObservableType.Dependent, CurrentUnits.mA, typeof(double), AxisType.YAXIS, ObservableInfoType.Measured,
+            base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.I,
+            ObservableType.Current, CurrentUnits.mA, typeof(double), AxisType.YAxis, ObservableInfoType.Measured,
             "", true, true));
 
-            base.RegisterObservable(new ECObservableInfo(ObservableState.OnByDefault, ObservableTag.T,
-            ObservableType.Derived, TimeUnits.usec, typeof(double), AxisType.ZAXIS, ObservableInfoType.Measured,
+            base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.T,
+            ObservableType.Time, TimeUnits.usec, typeof(double), AxisType.ZAXIS, ObservableInfoType.Measured,
             "", true, true));
 
-            base.RegisterObservable(new ECObservableInfo(ObservableState.OnByDefault, ObservableTag.TEMP,
-            ObservableType.Informational, TemperatureUnits.celcius, typeof(double), AxisType.NOAXIS, ObservableInfoType.Measured,
+            base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.TEMP,
+            ObservableType.Temperature, TemperatureUnits.celcius, typeof(double), AxisType.None, ObservableInfoType.Measured,
             "", true, true));
 
-            base.RegisterObservable(new ECObservableInfo(ObservableState.AlwaysOn, ObservableTag.S_AUX,
-            ObservableType.Independent, VoltageUnits.mV, typeof(double), AxisType.NOAXIS,
+            base.RegisterObservable(new ECObservableInfo(ObservableState.Hidden, ObservableTag.S_AUX,
+            ObservableType.Voltage, VoltageUnits.mV, typeof(double), AxisType.None,
             ObservableInfoType.Measured, "", true, true));
 
-            base.RegisterObservable(new ECObservableInfo(ObservableState.AlwaysOn, ObservableTag.AUX1,
-            ObservableType.Independent, VoltageUnits.mV, typeof(double), AxisType.NOAXIS,
+            base.RegisterObservable(new ECObservableInfo(ObservableState.Hidden, ObservableTag.AUX1,
+            ObservableType.Voltage, VoltageUnits.mV, typeof(double), AxisType.None,
             ObservableInfoType.Measured, "", true, true));
 
-            base.RegisterObservable(new ECObservableInfo(ObservableState.AlwaysOn, ObservableTag.AUX2,
-            ObservableType.Independent, VoltageUnits.mV, typeof(double), AxisType.NOAXIS,
+            base.RegisterObservable(new ECObservableInfo(ObservableState.Hidden, ObservableTag.AUX2,
+            ObservableType.Voltage, VoltageUnits.mV, typeof(double), AxisType.None,
             ObservableInfoType.Measured, "", true, true));
 
-            base.RegisterObservable(new ECObservableInfo(ObservableState.AlwaysOn, ObservableTag.AUX3,
-            ObservableType.Independent, VoltageUnits.mV, typeof(double), AxisType.NOAXIS,
+            base.RegisterObservable(new ECObservableInfo(ObservableState.Hidden, ObservableTag.AUX3,
+            ObservableType.Voltage, VoltageUnits.mV, typeof(double), AxisType.None,
             ObservableInfoType.Measured, "", true, true));
 
             RegisterStateObservables();

@@ -153,25 +153,25 @@ namespace DorviDor
         protected override void CommonInit()
         {
             base.CommonInit();
-            var obj = new CalculatedFormObservableInfo(ObservableState.CALCULATED,
+            var obj = new CalculatedFormObservableInfo(ObservableState.UserSelectable,
                                                          ObservableTag.CALC_E,
-                                                         ObservableType.VOLTAGE,
+                                                         ObservableType.Voltage,
                                                          VoltageUnits.V,
                                                          typeof (double),
                                                          AxisType.HORIZONTAL_AXIS,
-                                                         ObservableInfoType.STRING,
+                                                         ObservableInfoType.Calculated,
                                                          "Calculated Potential",
                                                          true,
                                                          true
                                                          );
             RegisterObservable(obj);
-            var obj1 = new CalculatedFormObservableInfo(ObservableState.CALCULATED,
+            var obj1 = new CalculatedFormObservableInfo(ObservableState.UserSelectable,
                                              ObservableTag.CALC_I,
-                                             ObservableType.CURRENT,
+                                             ObservableType.Current,
                                              CurrentUnits.A,
                                              typeof(double),
                                              AxisType.HORIZONTAL_AXIS,
-                                             ObservableInfoType.STRING,
+                                             ObservableInfoType.Calculated,
                                              "Calculated Current",
                                              true,
                                              true

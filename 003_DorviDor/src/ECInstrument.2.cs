@@ -1,6 +1,6 @@
 using System;
 using NORRELIXInstrumentPool;
-using UtilityLib;
+using ECUtilLib;
 using System.Windows.Forms;
 
 namespace DorviDor
@@ -34,7 +34,8 @@ namespace DorviDor
         eGalvanostatMode,
         eZRA,
         eCalibrate,
-        eUnknown
+        eUnknown,
+        eNoFeedback
     }
 
     /// <summary>

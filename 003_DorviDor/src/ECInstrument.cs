@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using System.IO;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 using System.Threading;
@@ -733,6 +733,11 @@ namespace DorviDor
 			return success;
 		}
 
+        private void MonitorEventHappened(object sender, EventArgs e)
+        {
+            MonitorEvent.Set();
+        }
+
         protected override void worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             ECInstrumentPanel p = (ECInstrumentPanel)_instrumentPanel;
@@ -1144,10 +1149,10 @@ namespace DorviDor
 			{
 				StateObservable state = new StateObservable(BitConverter.ToUInt32(bdbuff, i * FRAME_SIZE_IN_BYTE));
 				_frequencyToggleBit = state.GetFrequencyToggleBit();
-				// For chrono waves without the acquire option, frames are skipped until the pulse
+				// For pulse waves without the acquire option, frames are skipped until the pulse
 				// generator turns on. Its first off frame after that marks the experiment done.
 				// Ramp waves follow the same rule using the ramp generator.
-				if (!_bEnableAcquireDataOption && (waveType == WaveType.eChronoAmp || waveType == WaveType.eChronoCoul))
+				if (!_bEnableAcquireDataOption && (waveType == WaveType.ePulse))
 				{
 					if (!(state.GetPulseGeneratorStatus() || _startGenerating))
 					{

@@ -1,5 +1,5 @@
 using System.Windows.Forms;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 using System.Runtime.Serialization.Formatters.Binary;
 

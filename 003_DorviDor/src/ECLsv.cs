@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Windows.Forms;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 using ECUtilLib;
 
 
@@ -213,13 +213,13 @@ namespace DorviDor
 			
 			CalculatedFormObservableInfo o = new CalculatedFormObservableInfo
 				(
-					ObservableState.eEnabled,							// State
+					ObservableState.UserSelectable,							// State
 					ObservableTag.CALC_E,									// Tag
-					ObservableType.eVoltage,							// Type
+					ObservableType.Voltage,							// Type
 					VoltageUnits.mV,									// base unit
 					typeof(Double),										// data type
-					AxisType.eXAxis,									// Axis
-					ObservableInfoType.eCalculatedFormular,				// Infotype
+					AxisType.XAxis,									// Axis
+					ObservableInfoType.Calculated,				// Infotype
 					"Calculated Potential",								// custom header
 					true,												// visible
 					true												// exportable
@@ -231,13 +231,13 @@ namespace DorviDor
 			
 			CalculatedFormObservableInfo o2 = new CalculatedFormObservableInfo
 				(
-					ObservableState.eEnabled,							// State
+					ObservableState.UserSelectable,							// State
 					ObservableTag.CALC_I,									// Tag
-					ObservableType.eCurrent,							// Type
+					ObservableType.Current,							// Type
 					CurrentUnits.mA,									// base unit
 					typeof(Double),										// data type
-					AxisType.eXAxis,									// Axis
-					ObservableInfoType.eCalculatedFormular,				// Infotype
+					AxisType.XAxis,									// Axis
+					ObservableInfoType.Calculated,				// Infotype
 					"Calculated Current",								// custom header
 					true,												// visible
 					true												// exportable

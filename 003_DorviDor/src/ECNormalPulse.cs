@@ -233,7 +233,7 @@ namespace DorviDor
 
             CalculatedFormObservableInfo info1 =
                 new CalculatedFormObservableInfo(
-                    ObservableState.eNone,
+                    ObservableState.UserSelectable,
                     ObservableTag.CALC_E,
                     ObservableType.Voltage,
                     VoltageUnits.mV,
@@ -245,7 +245,7 @@ namespace DorviDor
 
             CalculatedFormObservableInfo info2 =
                 new CalculatedFormObservableInfo(
-                    ObservableState.eNone,
+                    ObservableState.UserSelectable,
                     ObservableTag.CALC_I,
                     ObservableType.Current,
                     CurrentUnits.mA,
@@ -257,7 +257,7 @@ namespace DorviDor
 
             SampledNormalPulseObservableInfo info3 =
                 new SampledNormalPulseObservableInfo(
-                    ObservableState.eNone,
+                    ObservableState.UserSelectable,
                     ObservableTag.E_SAMPLED,
                     ObservableTag.E,
                     ObservableType.Voltage,
@@ -273,7 +273,7 @@ namespace DorviDor
 
             SampledNormalPulseObservableInfo info4 =
                 new SampledNormalPulseObservableInfo(
-                    ObservableState.eNone,
+                    ObservableState.UserSelectable,
                     ObservableTag.I_SAMPLED,
                     ObservableTag.I,
                     ObservableType.Current,

@@ -9,7 +9,7 @@ namespace DorviDor {
     [Serializable()]
     public class ECObservableInfo : ObservableInfo {
         #region ObservableInfo Constructors
-        public ECObservableInfo(ObservableState activeState, string tag, ObservableType type , LabUnits units,  Type storageType, AxisType aType, ObservableInfoType obsInfoType,  string description = "" , bool bVisible = true , bool bExport = true)
+        public ECObservableInfo(ObservableState activeState, string tag, ObservableType type , LabUnits units,  Type storageType, AxisType aType = AxisType.None, ObservableInfoType obsInfoType = ObservableInfoType.Measured,  string description = "" , bool bVisible = true , bool bExport = true)
         : base(activeState, tag, type, units, storageType, aType, obsInfoType, description, bVisible, bExport)  {
         }
         protected ECObservableInfo(SerializationInfo info, StreamingContext context) : base(info, context) {

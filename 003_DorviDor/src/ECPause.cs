@@ -2,7 +2,7 @@ using System;
 
 using System.ComponentModel;
 
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 using System.Runtime.Serialization;
 using System.Security.Permissions;
 

@@ -1,5 +1,5 @@
 using System;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 [Serializable()]
 public class ECPhaseObservable : PhaseObservable, ICloneable
@@ -16,7 +16,7 @@ public class ECPhaseObservable : PhaseObservable, ICloneable
     public override void UpdateValue(double value, LabUnits units)
     {
         this._value = value;
-        base.Unit = (LabUnits)AngleUnits.degree;
+        base.Unit = (LabUnits)AngleUnits.Degrees;
     }
     #endregion
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.ComponentModel;
 
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 using System.Windows.Forms;
 
 using ECUtilLib;

@@ -337,29 +337,29 @@ namespace DorviDor
         {
             base.RegisterObservables(project);
             bool dataCollectChared = true;
-            base.RegisterObservable(new ECObservableInfo(ObservableState.NAME, ObservableTag.E, ObservableType.POTENTIAL, VoltageUnits.mV, typeof(double),
-            AxisType.Default, ObservableInfoType.NONE, string.Empty, true, dataCollectChared));
+            base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.E, ObservableType.Voltage, VoltageUnits.mV, typeof(double),
+            AxisType.Default, ObservableInfoType.Measured, string.Empty, true, dataCollectChared));
 
-            base.RegisterObservable(new ECObservableInfo(ObservableState.NAME, ObservableTag.I, ObservableType.CURRENT, CurrentUnits.mA, typeof(double),
-                AxisType.AXIS1, ObservableInfoType.NONE, string.Empty, true, dataCollectChared));
+            base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.I, ObservableType.Current, CurrentUnits.mA, typeof(double),
+                AxisType.AXIS1, ObservableInfoType.Measured, string.Empty, true, dataCollectChared));
 
-			base.RegisterObservable(new ECObservableInfo(ObservableState.NAME, ObservableTag.T, ObservableType.TIME, TimeUnits.usec, typeof(double),
-				AxisType.X_AXIS, ObservableInfoType.NONE, string.Empty, true, dataCollectChared));
+			base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.T, ObservableType.Time, TimeUnits.usec, typeof(double),
+				AxisType.XAxis, ObservableInfoType.Measured, string.Empty, true, dataCollectChared));
 
-			base.RegisterObservable(new ECObservableInfo(ObservableState.NAME, ObservableTag.TEMP, ObservableType.TEMPERATURE, TemperatureUnits.celcius, typeof(double),
-				AxisType.Secondary, ObservableInfoType.NONE, string.Empty, true, dataCollectChared));
+			base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.TEMP, ObservableType.Temperature, TemperatureUnits.celcius, typeof(double),
+				AxisType.Secondary, ObservableInfoType.Measured, string.Empty, true, dataCollectChared));
 
-			base.RegisterObservable(new ECObservableInfo(ObservableState.STATE, ObservableTag.S_AUX, ObservableType.POTENTIAL, VoltageUnits.mV, typeof(double),
-                AxisType.Secondary, ObservableInfoType.NONE, string.Empty, true, dataCollectChared));
+			base.RegisterObservable(new ECObservableInfo(ObservableState.Hidden, ObservableTag.S_AUX, ObservableType.Voltage, VoltageUnits.mV, typeof(double),
+                AxisType.Secondary, ObservableInfoType.Measured, string.Empty, true, dataCollectChared));
 
-			base.RegisterObservable(new ECObservableInfo(ObservableState.STATE, ObservableTag.AUX1, ObservableType.POTENTIAL, VoltageUnits.mV, typeof(double),
-				AxisType.Secondary, ObservableInfoType.NONE, string.Empty, true, dataCollectChared));
+			base.RegisterObservable(new ECObservableInfo(ObservableState.Hidden, ObservableTag.AUX1, ObservableType.Voltage, VoltageUnits.mV, typeof(double),
+				AxisType.Secondary, ObservableInfoType.Measured, string.Empty, true, dataCollectChared));
 
-			base.RegisterObservable(new ECObservableInfo(ObservableState.STATE, ObservableTag.AUX2, ObservableType.POTENTIAL, VoltageUnits.mV, typeof(double),
-				AxisType.Secondary, ObservableInfoType.NONE, string.Empty, true, dataCollectChared));
+			base.RegisterObservable(new ECObservableInfo(ObservableState.Hidden, ObservableTag.AUX2, ObservableType.Voltage, VoltageUnits.mV, typeof(double),
+				AxisType.Secondary, ObservableInfoType.Measured, string.Empty, true, dataCollectChared));
 
-			base.RegisterObservable(new ECObservableInfo(ObservableState.STATE, ObservableTag.AUX3, ObservableType.POTENTIAL, VoltageUnits.mV, typeof(double),
-                AxisType.Secondary, ObservableInfoType.NONE, string.Empty, true, dataCollectChared));
+			base.RegisterObservable(new ECObservableInfo(ObservableState.Hidden, ObservableTag.AUX3, ObservableType.Voltage, VoltageUnits.mV, typeof(double),
+                AxisType.Secondary, ObservableInfoType.Measured, string.Empty, true, dataCollectChared));
             RegisterStateObservables();
         }
 

@@ -249,15 +249,15 @@ namespace DorviDor
        protected override void CommonInit ()
        {
  	         base.CommonInit ();
-             CalculatedFormObservableInfo info = new CalculatedFormObservableInfo(ObservableState.eEnabled,
-                 ObservableTag.CALC_E, ObservableType.eWE, VoltageUnits.V, typeof(double), AxisType.eY1Axis,
-                 ObservableInfoType.eTime, "Calculated Potential", true, true);
+             CalculatedFormObservableInfo info = new CalculatedFormObservableInfo(ObservableState.UserSelectable,
+                 ObservableTag.CALC_E, ObservableType.Voltage, VoltageUnits.V, typeof(double), AxisType.Y1Axis,
+                 ObservableInfoType.Calculated, "Calculated Potential", true, true);
 
              RegisterObservable(info);
 
-             CalculatedFormObservableInfo info1 = new CalculatedFormObservableInfo(ObservableState.eEnabled,
-                 ObservableTag.CALC_I, ObservableType.eCE, CurrentUnits.A, typeof(double), AxisType.eY1Axis,
-                 ObservableInfoType.eTime, "Calculated Current", true, true);
+             CalculatedFormObservableInfo info1 = new CalculatedFormObservableInfo(ObservableState.UserSelectable,
+                 ObservableTag.CALC_I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.Y1Axis,
+                 ObservableInfoType.Calculated, "Calculated Current", true, true);
 
              RegisterObservable(info1);
 
@@ -265,23 +265,23 @@ namespace DorviDor
              // All three sampled observables use the E signal as their edge reference, in line
              // with the rising-edge type returned by GetEdgeType.
              SquareWavePulseObservableInfo sampledPotential = new SquareWavePulseObservableInfo (
-                 ObservableState.eEnabled, ObservableTag.E_SAMPLED,ObservableTag.E,ObservableType.eWE, VoltageUnits.V, typeof(double),
-                                   AxisType.eY1Axis, ObservableInfoType.ePulse, "", true, true);
+                 ObservableState.UserSelectable, ObservableTag.E_SAMPLED,ObservableTag.E,ObservableType.Voltage, VoltageUnits.V, typeof(double),
+                                   AxisType.Y1Axis, ObservableInfoType.Sampled, "", true, true);
 
              sampledPotential.EdgeObservableTag = ObservableTag.E;
              RegisterObservable(sampledPotential);
 
              SquareWavePulseObservableInfo sampledCurrent = new SquareWavePulseObservableInfo ( 
-                 ObservableState.eEnabled, ObservableTag.I_SAMPLED , ObservableTag.I,ObservableType.eCE, CurrentUnits.A, typeof(double),
-                                     AxisType.eY1Axis, ObservableInfoType.ePulse, "", true, true);
+                 ObservableState.UserSelectable, ObservableTag.I_SAMPLED , ObservableTag.I,ObservableType.Current, CurrentUnits.A, typeof(double),
+                                     AxisType.Y1Axis, ObservableInfoType.Sampled, "", true, true);
 
              sampledCurrent.EdgeObservableTag = ObservableTag.E;
              RegisterObservable(sampledCurrent);
 
 
              SquareWavePulseObservableInfo sampledCurrentDiff = new SquareWavePulseObservableInfo ( 
-                 ObservableState.eEnabled, ObservableTag.I_SAMPLED_DIFF , ObservableTag.I,ObservableType.eCE, CurrentUnits.A, typeof(double),
-                                     AxisType.eY1Axis, ObservableInfoType.ePulse, "", true, true);
+                 ObservableState.UserSelectable, ObservableTag.I_SAMPLED_DIFF , ObservableTag.I,ObservableType.Current, CurrentUnits.A, typeof(double),
+                                     AxisType.Y1Axis, ObservableInfoType.Sampled, "", true, true);
 
              sampledCurrentDiff.EdgeObservableTag = ObservableTag.E;
              RegisterObservable(sampledCurrentDiff);

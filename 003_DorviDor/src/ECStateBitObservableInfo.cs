@@ -26,7 +26,7 @@ namespace DorviDor {
         #region Construction
         public ECStateBitObservableInfo(ObservableState activeState, string bitTag, uint mask, ECStateObservableInfo parentInfo, string description = "" , bool bVisible = true , bool bExport = true )
         {
-            Type = ObservableType.UInt;
+            Type = ObservableType.StateBit;
             _bitTag = bitTag;
             _mask = mask;
             _parentInfo = parentInfo;

@@ -177,25 +177,25 @@ namespace DorviDor
         protected override void CommonInit()
         {
             base.CommonInit();
-            CalculatedFormObservableInfo eObsInfo = new CalculatedFormObservableInfo(ObservableState.NotActive,
+            CalculatedFormObservableInfo eObsInfo = new CalculatedFormObservableInfo(ObservableState.UserSelectable,
                 ObservableTag.CALC_E,
-                ObservableType.VOLTAGE,
+                ObservableType.Voltage,
                 VoltageUnits.V,
                 typeof(double),
-                AxisType.NotAnAsix,
-                ObservableInfoType.CALCULATEDFORM,
+                AxisType.None,
+                ObservableInfoType.Calculated,
                 "Calculated Potential",
                 true,//multiple channel
                 true);//shareaxis
             base.RegisterObservable(eObsInfo);
 
-            CalculatedFormObservableInfo iObsInfo = new CalculatedFormObservableInfo(ObservableState.NotActive,
+            CalculatedFormObservableInfo iObsInfo = new CalculatedFormObservableInfo(ObservableState.UserSelectable,
                 ObservableTag.CALC_I,
-                ObservableType.CURRENT,
+                ObservableType.Current,
                 CurrentUnits.A,
                 typeof(double),
-                AxisType.NotAnAsix,
-                ObservableInfoType.CALCULATEDFORM,
+                AxisType.None,
+                ObservableInfoType.Calculated,
                 "Calculated Current",
                 true,//multiple channel
                 true);//shareaxis

@@ -16,6 +16,7 @@ namespace DorviDor
     {
         private bool _notToCal;
         protected bool bApplyCalibration;
+        protected bool _bRunSuccesfully;
 
         #region Constructors
 
@@ -215,12 +216,12 @@ namespace DorviDor
         public override void RegisterObservables(LabProject project)
         {
             base.RegisterObservables(project);
-            base.RegisterObservable(new ECObservableInfo(ObservableState.eNormal, ObservableTag.F, ObservableType.Frequency, FrequencyUnits.Hz, typeof(Double), AxisType.eXAxis1, ObservableInfoType.eProcessed, "", true, true));
-            base.RegisterObservable(new ECObservableInfo(ObservableState.eNormal, ObservableTag.Z, ObservableType.Z, ResistanceUnits.Ohm, typeof(Double), AxisType.eYAxis1, ObservableInfoType.eProcessed, "", true, true));
-            base.RegisterObservable(new ECObservableInfo(ObservableState.eNormal, ObservableTag.ZR, ObservableType.Z, ResistanceUnits.Ohm, typeof(Double), AxisType.eYAxis1, ObservableInfoType.eProcessed, "", true, true));
-            base.RegisterObservable(new ECObservableInfo(ObservableState.eNormal, ObservableTag.ZI, ObservableType.Z, ResistanceUnits.Ohm, typeof(Double), AxisType.eYAxis1, ObservableInfoType.eProcessed, "", true, true));
-            base.RegisterObservable(new ECObservableInfo(ObservableState.eNormal, ObservableTag.PHASE, ObservableType.Phase, AngleUnits.Degrees, typeof(Double), AxisType.eYAxis, ObservableInfoType.eProcessed, "", true, true));
-            base.RegisterObservable(new ECObservableInfo(ObservableState.eNormal, ObservableTag.T, ObservableType.Time, TimeUnits.usec, typeof(Double), AxisType.eXAxis, ObservableInfoType.eProcessed, "", true, true));
+            base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.F, ObservableType.Frequency, FrequencyUnits.Hz, typeof(Double), AxisType.eXAxis1, ObservableInfoType.Measured, "", true, true));
+            base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.Z, ObservableType.Resistance, ResistanceUnits.Ohm, typeof(Double), AxisType.eYAxis1, ObservableInfoType.Measured, "", true, true));
+            base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.ZR, ObservableType.Resistance, ResistanceUnits.Ohm, typeof(Double), AxisType.eYAxis1, ObservableInfoType.Measured, "", true, true));
+            base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.ZI, ObservableType.Resistance, ResistanceUnits.Ohm, typeof(Double), AxisType.eYAxis1, ObservableInfoType.Measured, "", true, true));
+            base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.PHASE, ObservableType.Phase, AngleUnits.Degrees, typeof(Double), AxisType.YAxis, ObservableInfoType.Measured, "", true, true));
+            base.RegisterObservable(new ECObservableInfo(ObservableState.UserSelectable, ObservableTag.T, ObservableType.Time, TimeUnits.usec, typeof(Double), AxisType.XAxis, ObservableInfoType.Measured, "", true, true));
         }
 
         private int _nCycles = 18;
@@ -856,9 +857,9 @@ namespace DorviDor
             LabObservable observable;
             foreach (ObservableInfo info in _list)
             {
-                if (info.ObsState == ObservableState.eDisabled)
+                if (info.ActiveState == ObservableState.Calculated)
                     continue;
-                if (info.BVisible || info.ObservableInfoType == ObservableInfoType.eProcessed)
+                if (info.BVisible || info.ObservableInfoType == ObservableInfoType.Measured)
                 {
                     if (info.ObservableInfoType == ObservableInfoType.eExtraProcessed)
                     {

@@ -231,10 +231,10 @@ namespace DorviDor
     protected void CommonInit()
     {
       // register class call backs;
-      CalcObservableInfo ciMag = new CalcObservableInfo(ObservableState.CannotConfigure, ObservableTag.FIT_MAG, ObservableType.Z, ResistanceUnits.Ohm, typeof(System.Double), AxisType.None, ObservableInfoType.CalcData, FitMag, "Fitted Amplitude",true,true);
+      CalcObservableInfo ciMag = new CalcObservableInfo(ObservableState.CannotConfigure, ObservableTag.FIT_MAG, ObservableType.Resistance, ResistanceUnits.Ohm, typeof(System.Double), AxisType.None, ObservableInfoType.CalcData, FitMag, "Fitted Amplitude",true,true);
       RegisterObservable(ciMag);
 
-      CalcObservableInfo ciPhase = new CalcObservableInfo(ObservableState.CannotConfigure, ObservableTag.FIT_PHASE, ObservableType.PHASE, AngleUnits.Degrees, typeof(System.Double), AxisType.None, ObservableInfoType.CalcData, FitPhase, "Fitted Phase",true,true);
+      CalcObservableInfo ciPhase = new CalcObservableInfo(ObservableState.CannotConfigure, ObservableTag.FIT_PHASE, ObservableType.Phase, AngleUnits.Degrees, typeof(System.Double), AxisType.None, ObservableInfoType.CalcData, FitPhase, "Fitted Phase",true,true);
       RegisterObservable(ciPhase);
     }
     public List<  DumpData> dumpList=new List<DumpData>();
@@ -416,15 +416,15 @@ namespace DorviDor
     {
       string text = "";
       string sep;
-      if (delType == DelType.TabDel)
+      if (delType == DelType.Tab)
       {
         sep = "\t";
       }
-      else if (delType == DelType.SpaceDel)
+      else if (delType == DelType.Space)
       {
         sep = " ";
       }
-      else if (delType == DelType.CommaDel)
+      else if (delType == DelType.Comma)
       {
         sep = ",";
       }
@@ -433,7 +433,7 @@ namespace DorviDor
         sep = " ";
       }
       string sFormatDouble = "";
-      if (eType == eFormatType.Fix)
+      if (eType == eFormatType.Fixed)
       {
         sFormatDouble = String.Format("F{0}", nPrec);
       }

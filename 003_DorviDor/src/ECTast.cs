@@ -250,13 +250,13 @@ namespace DorviDor
 
 			CalculatedFormObservableInfo OI_CALC_E = new
 				CalculatedFormObservableInfo(
-					ObservableState.eNormal,
+					ObservableState.UserSelectable,
 					ObservableTag.CALC_E,
-					ObservableType.eVoltage,
+					ObservableType.Voltage,
 					VoltageUnits.V,
 					typeof(double),
 					AxisType.eLinear,
-					ObservableInfoType.eCalculatedValue,
+					ObservableInfoType.Calculated,
 					"Calculated Potential",
 					true,
 					true
@@ -265,13 +265,13 @@ namespace DorviDor
 
 			CalculatedFormObservableInfo OI_CALC_I = new
 				CalculatedFormObservableInfo(
-					ObservableState.eNormal,
+					ObservableState.UserSelectable,
 					ObservableTag.CALC_I,
-					ObservableType.eCurrent,
+					ObservableType.Current,
 					CurrentUnits.A,
 					typeof(double),
 					AxisType.eLinear,
-					ObservableInfoType.eCalculatedValue,
+					ObservableInfoType.Calculated,
 					"Calculated Current",
 					true,
 					true
@@ -280,14 +280,14 @@ namespace DorviDor
 
 			SampledTastObservableInfo OI_E_SAMPLED = new
 				SampledTastObservableInfo(
-					ObservableState.eNormal,
+					ObservableState.UserSelectable,
 					ObservableTag.E_SAMPLED,
 					ObservableTag.E,
-					ObservableType.eVoltage,
+					ObservableType.Voltage,
 					VoltageUnits.V,
 					typeof(double),
 					AxisType.eLinear,
-					ObservableInfoType.eSampledValue,
+					ObservableInfoType.Sampled,
 					"",
 					true,
 					true
@@ -299,14 +299,14 @@ namespace DorviDor
 
 			SampledTastObservableInfo OI_I_SAMPLED = new
 				SampledTastObservableInfo(
-					ObservableState.eNormal,
+					ObservableState.UserSelectable,
 					ObservableTag.I_SAMPLED,
 					ObservableTag.I,
-					ObservableType.eCurrent,
+					ObservableType.Current,
 					CurrentUnits.A,
 					typeof(double),
 					AxisType.eLinear,
-					ObservableInfoType.eSampledValue,
+					ObservableInfoType.Sampled,
 					"",
 					true,
 					true

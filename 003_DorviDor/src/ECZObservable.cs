@@ -1,5 +1,5 @@
 using System;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 [Serializable()]
 public class ECZObservable : ResistanceObservable, ICloneable
@@ -16,7 +16,7 @@ public class ECZObservable : ResistanceObservable, ICloneable
     public override void UpdateValue(double value, LabUnits units)
     {
         this._value = value;
-        base.Unit = (LabUnits)ResistanceUnits.ohms;
+        base.Unit = (LabUnits)ResistanceUnits.Ohm;
     }
 
     #endregion

@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Globalization;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 namespace DorviDor
 {
@@ -74,7 +74,7 @@ namespace DorviDor
                 {
                     // The enabled flag and the type are sent only for feedback control. The CI and
                     // positive-feedback sub-settings are sent in every case.
-                    if (_parent.ControlLoopSettings.feedbacktype == ControlLoopSettings.FeedbackControlType.eFeedback)
+                    if (_parent.ControlLoopSettings.feedbacktype == eFeedbackType.ePotentiostatMode)
                     {
                         _parent.Instrument.SetIRCompensation(this._EnabledIR);
                         _parent.Instrument.SetIRType(_irType

@@ -1,5 +1,5 @@
 using System;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 namespace DorviDor
 {
@@ -278,6 +278,10 @@ namespace DorviDor
         public static int TIMEDHOLD = 3;
         public static int ARMCV = 4;
         public static int ARMLSV = 5;
+        public static int PROTOCOL_2 = 2;
+        public static int TIMEOUT = 3000;
+        public static int FIRMWARE_TIMEOUT = 3000;
+        public static int EXPERIMENT_TIMEOUT = 3000;
 
         /// <summary>
         /// Turns a set command into its query by keeping the part before the first space. For

@@ -1,5 +1,5 @@
 using System;
-using SRSInstrumentPool;
+using NORRELIXInstrumentPool;
 
 namespace DorviDor
 {
