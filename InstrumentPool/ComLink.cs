@@ -8,6 +8,11 @@ using System.Threading;
 namespace NORRELIXInstrumentPool
 {
     /// <summary>
+    /// Told when a link's monitoring saw the device change.
+    /// </summary>
+    public delegate void MonitorEventHandler(object sender, EventArgs e);
+
+    /// <summary>
     /// The TCP link to a device. A reader thread puts every received byte into one buffer, from
     /// which ReadLine and ReadBytes both take, so a text line and the binary bytes that follow it
     /// stay in order. Bytes and characters map one to one (Latin-1), both ways.
@@ -37,6 +42,28 @@ namespace NORRELIXInstrumentPool
         /// Its Terminator sets the line end of ReadLine.
         /// </summary>
         public CDebugManager DebugManager { get; set; }
+
+        /// <summary>
+        /// The instrument the link serves.
+        /// </summary>
+        public LabInstrument Instrument { get; set; }
+
+        /// <summary>
+        /// Raised by links that monitor their device when it changes; a TCP link has no monitor.
+        /// </summary>
+        public event MonitorEventHandler FuncAfterMonitor;
+
+        /// <summary>
+        /// The reader thread keeps everything that arrives until it is read, so a stream is never
+        /// throttled: caching is always on, and these two only mark where a caller needs it.
+        /// </summary>
+        public virtual void StartCaching()
+        {
+        }
+
+        public virtual void StopCaching()
+        {
+        }
 
         public virtual bool Connect()
         {
@@ -207,23 +234,28 @@ namespace NORRELIXInstrumentPool
     }
 
     /// <summary>
-    /// The offline link: steps on it replay the data they hold instead of measuring. It is always
-    /// connected, takes every write and never has anything to read.
+    /// The offline link: steps on it replay the data they hold instead of measuring. It opens and
+    /// closes like a link, takes every write and never has anything to read, so an instrument that
+    /// tries to identify the device on it gets no answer.
     /// </summary>
     public class ECVirtualLink : ComLink
     {
+        private bool _open;
+
         public override bool Connect()
         {
-            return true;
-        }
-
-        public override bool IsConnected()
-        {
+            _open = true;
             return true;
         }
 
         public override void Close()
         {
+            _open = false;
+        }
+
+        public override bool IsConnected()
+        {
+            return _open;
         }
 
         public override void Write(string command, bool bRaw = false)

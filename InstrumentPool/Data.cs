@@ -21,6 +21,14 @@ namespace NORRELIXInstrumentPool
     }
 
     /// <summary>
+    /// A data point that carries only its time.
+    /// </summary>
+    [Serializable]
+    public class TimeDataPoint : LabDataPoint
+    {
+    }
+
+    /// <summary>
     /// The observables of one time point, in order; index 0 holds the time (or null).
     /// </summary>
     public class LabDataBlob
@@ -119,6 +127,14 @@ namespace NORRELIXInstrumentPool
             return index >= 0 && index < _values.Count ? _values[index] : null;
         }
 
+        /// <summary>
+        /// Makes the observable of a stored raw value.
+        /// </summary>
+        public virtual LabObservable MakeObservable(string tag, LabUnits units, Type obType, object value)
+        {
+            return new StandardObservable(tag, Convert.ToDouble(value), units);
+        }
+
         public virtual List<LabObservable> MakeObservableList()
         {
             return new List<LabObservable>(_values);
@@ -128,6 +144,65 @@ namespace NORRELIXInstrumentPool
         {
             _values.Clear();
             _timeStamps.Clear();
+        }
+    }
+
+    /// <summary>
+    /// A series kept as raw values of type T, made into observables when read.
+    /// </summary>
+    [Serializable]
+    public class LabGenericDataSet<T> : LabDataSet
+    {
+        protected List<T> data = new List<T>();
+        protected Type _obType = typeof(T);
+
+        public LabGenericDataSet(string tag, LabUnits units, ObservableType type) : base(tag, units, type)
+        {
+        }
+
+        protected LabGenericDataSet(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+            data = (List<T>)info.GetValue("LabGenericDataSet.data", typeof(List<T>));
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("LabGenericDataSet.data", data);
+        }
+
+        public void AddDataPoint(T value)
+        {
+            data.Add(value);
+        }
+
+        public override int Count
+        {
+            get { return data.Count; }
+        }
+
+        public override void StoreObservable(LabObservable ob, object param = null)
+        {
+            AddDataPoint((T)Convert.ChangeType(ob.getValue(Units), typeof(T)));
+        }
+
+        public override LabObservable getObservable(int index)
+        {
+            return index >= 0 && index < data.Count ? MakeObservable(_tag, _units, _obType, data[index]) : null;
+        }
+
+        public override List<LabObservable> MakeObservableList()
+        {
+            List<LabObservable> list = new List<LabObservable>();
+            foreach (T value in data)
+                list.Add(MakeObservable(_tag, _units, _obType, value));
+            return list;
+        }
+
+        public override void Clear()
+        {
+            base.Clear();
+            data.Clear();
         }
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.Serialization;
+using System.Threading;
 
 namespace NORRELIXInstrumentPool
 {
@@ -23,6 +24,13 @@ namespace NORRELIXInstrumentPool
         double GetObservableValue(ObservableInfo info);
         LabObservable GetObservable(ObservableInfo abcissaInfo, ObservableInfo ordinateInfo, LabObservable timeObservable, int index);
         List<ObservableInfo> getObservableInfoList();
+    }
+
+    /// <summary>
+    /// Marks a step that sets the instrument up.
+    /// </summary>
+    public interface ISetup
+    {
     }
 
     /// <summary>
@@ -120,9 +128,40 @@ namespace NORRELIXInstrumentPool
         {
         }
 
+        public virtual void UnregisterObservables(LabProject project)
+        {
+        }
+
         public virtual List<ObservableInfo> getObservableInfoList()
         {
             return _list;
+        }
+
+        /// <summary>
+        /// The first info with the tag (infos registered under a tag come before filters sharing
+        /// it); null when there is none.
+        /// </summary>
+        public ObservableInfo GetObservableInfo(string tag)
+        {
+            return _list.Find(i => i.Tag == tag);
+        }
+
+        /// <summary>
+        /// Stores a value under its tag with the time stamp it belongs to.
+        /// </summary>
+        public virtual void StoreObservable(LabObservable ob, LabObservable timeStamp)
+        {
+            if (_dataNew != null)
+                _dataNew.StoreObservable(ob, timeStamp);
+        }
+
+        /// <summary>
+        /// Tells the project that an action changed, so views of it refresh.
+        /// </summary>
+        protected void UpdateParentControl(LabAction action)
+        {
+            if (_parentProject != null)
+                _parentProject.Redisplay(action, false);
         }
     }
 
@@ -136,6 +175,8 @@ namespace NORRELIXInstrumentPool
         protected TimeObservable _duration = new TimeObservable(0, TimeUnits.sec);
         protected TimeObservable _samplingRate = new TimeObservable(1024, TimeUnits.usec);
         protected string _shortName;
+        private readonly CLogger _dataLogger = new CLogger { bLogging = false };
+        private int _repeat = 1;
 
         protected LabAtomicStep()
         {
@@ -164,9 +205,78 @@ namespace NORRELIXInstrumentPool
             set { _samplingRate = value; }
         }
 
+        /// <summary>
+        /// How many times the project runs the step in a row when it is at the top level.
+        /// </summary>
+        public virtual int Repeat
+        {
+            get { return _repeat; }
+            set { _repeat = value; }
+        }
+
+        /// <summary>
+        /// The logger of the run's data; it logs once its bLogging is set.
+        /// </summary>
+        public CLogger DataLogger
+        {
+            get { return _dataLogger; }
+        }
+
+        /// <summary>
+        /// The short name of the step, used in log file names.
+        /// </summary>
+        public string ShortName
+        {
+            get { return _shortName ?? Title ?? GetType().Name; }
+        }
+
         public override TimeObservable GetTotalStepTime()
         {
             return Duration;
+        }
+
+        /// <summary>
+        /// Called after Run, on the same thread.
+        /// </summary>
+        public virtual void AfterRun(List<LabInstrument> instrumentList, LabControl parentCtl, BackgroundWorker worker)
+        {
+        }
+
+        /// <summary>
+        /// The step's settings as "name value" lines, for log headers.
+        /// </summary>
+        public virtual string getSettingsString()
+        {
+            return "title " + Title + "\r\n";
+        }
+
+        public virtual CSettings GetInstrumentSettings()
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// The property-grid categories shown collapsed.
+        /// </summary>
+        public virtual List<string> GetCollapsedCategoryList()
+        {
+            return new List<string>();
+        }
+
+        /// <summary>
+        /// A shallow copy of the step.
+        /// </summary>
+        public virtual object Clone()
+        {
+            return MemberwiseClone();
+        }
+
+        /// <summary>
+        /// Stores a value under its tag.
+        /// </summary>
+        public void StoreObservable(LabObservable ob)
+        {
+            StoreObservable(ob, null);
         }
 
         /// <summary>
@@ -208,6 +318,41 @@ namespace NORRELIXInstrumentPool
                 _list.Add(info);
             if (_dataNew != null)
                 _dataNew.CreateObservableStorage(info, info.StorageType);
+        }
+
+        /// <summary>
+        /// Adds a filter info that shares a registered tag (such as a bit of a state word); it gets
+        /// no storage of its own, and one equal to an info already there is not added again.
+        /// </summary>
+        protected void AddObservable(ObservableInfo info)
+        {
+            if (_list.Exists(i => info.Equals(i)))
+                return;
+            info.ParentAction = this;
+            _list.Add(info);
+        }
+
+        /// <summary>
+        /// Removes the registered info of a tag: the first with it. Its stored data stays.
+        /// </summary>
+        protected void UnRegisterObservable(string tag)
+        {
+            RemoveObservable(tag);
+        }
+
+        /// <summary>
+        /// Removes the first info with the tag.
+        /// </summary>
+        protected void RemoveObservable(string tag)
+        {
+            int i = _list.FindIndex(o => o.Tag == tag);
+            if (i >= 0)
+                _list.RemoveAt(i);
+        }
+
+        protected void ClearObservables()
+        {
+            _list.Clear();
         }
 
         /// <summary>
@@ -294,9 +439,32 @@ namespace NORRELIXInstrumentPool
             info.AddValue("LabControl._labactions", _labactions);
         }
 
+        private bool _bSync;
+        private readonly ManualResetEvent _syncEvent = new ManualResetEvent(false);
+
         internal void AddChild(LabAction action)
         {
             _labactions.Add(action);
+        }
+
+        internal List<LabAction> Children
+        {
+            get { return _labactions; }
+        }
+
+        /// <summary>
+        /// Set while a child step waits for a synchronised start; the step sets the sync event
+        /// when its data comes.
+        /// </summary>
+        public bool BSync
+        {
+            get { return _bSync; }
+            set { _bSync = value; }
+        }
+
+        public ManualResetEvent getSyncEvent()
+        {
+            return _syncEvent;
         }
 
         /// <summary>

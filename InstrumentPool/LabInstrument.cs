@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.Serialization;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -42,6 +44,7 @@ namespace NORRELIXInstrumentPool
         protected string _operatorName;
         protected DateTime _date;
         protected string _id;
+        protected string _firmwareVersion;
         protected string _instrumentType;
         protected ComSettings _comSettings = new ComSettings();
         protected CDebugManager m_DebugManager;
@@ -50,6 +53,7 @@ namespace NORRELIXInstrumentPool
         protected ManualResetEvent MonitorEvent;
         private ComLink _activeLink;
         private readonly object _communicationLock = new object();
+        private readonly Dictionary<string, LabObservable> _displayObservables = new Dictionary<string, LabObservable>();
 
         protected LabInstrument()
         {
@@ -57,6 +61,15 @@ namespace NORRELIXInstrumentPool
 
         protected LabInstrument(SerializationInfo info, StreamingContext context) : base(info, context)
         {
+        }
+
+        /// <summary>
+        /// Gives a loaded instrument, whose parent control is not saved, its project.
+        /// </summary>
+        internal void AttachParentControl(LabControl parent)
+        {
+            if (_parentControl == null)
+                _parentControl = parent;
         }
 
         /// <summary>
@@ -78,9 +91,61 @@ namespace NORRELIXInstrumentPool
         /// </summary>
         public string ErrorMessage { get; set; }
 
+        /// <summary>
+        /// Set while the device streams binary data.
+        /// </summary>
+        public bool DataStreaming { get; set; }
+
+        /// <summary>
+        /// The property grid showing the instrument, when a view has one.
+        /// </summary>
+        public PropertyGrid Grid { get; set; }
+
+        public virtual string ID
+        {
+            get { return _id; }
+        }
+
         public virtual object GetFactoryKey()
         {
             return GetType().Name;
+        }
+
+        /// <summary>
+        /// The tool that calibrates the device; null when it has none.
+        /// </summary>
+        public virtual LabCalibrationTool GetCalibrationTool()
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// True while the idle loop runs.
+        /// </summary>
+        public virtual bool IsBusy()
+        {
+            return _worker != null && _worker.IsBusy;
+        }
+
+        public virtual void StopJob()
+        {
+            ShutDownWorker();
+        }
+
+        public virtual void Start()
+        {
+        }
+
+        public virtual void ReloadData()
+        {
+        }
+
+        /// <summary>
+        /// Readies the device for a firmware file; false when it cannot take one.
+        /// </summary>
+        public virtual bool PrepareUpdateFirmware(string strFileName)
+        {
+            return false;
         }
 
         protected virtual void CommonInit()
@@ -128,6 +193,53 @@ namespace NORRELIXInstrumentPool
             {
                 CommunicationUnlock();
             }
+        }
+
+        /// <summary>
+        /// Sends a query and reads its one-line reply; false when none came within timeout ms.
+        /// </summary>
+        public virtual bool QueryCommand(string input, ref string output, int timeout = 3000)
+        {
+            CommunicationLock();
+            try
+            {
+                if (!IsConnected())
+                    return false;
+                ActiveLink.Write(input);
+                StringBuilder reply = new StringBuilder();
+                if (ActiveLink.ReadLine(ref reply, timeout) == 0)
+                    return false;
+                output = reply.ToString();
+                return true;
+            }
+            finally
+            {
+                CommunicationUnlock();
+            }
+        }
+
+        /// <summary>
+        /// The values an instrument shows on its panel, by name; the idle loop and the runs share
+        /// them.
+        /// </summary>
+        protected void RegisterDisplayObservable(string name, LabObservable obs)
+        {
+            setDisplayObservable(name, obs);
+        }
+
+        protected LabObservable getDisplayObservable(string name)
+        {
+            lock (_displayObservables)
+            {
+                LabObservable obs;
+                return _displayObservables.TryGetValue(name, out obs) ? obs : null;
+            }
+        }
+
+        public void setDisplayObservable(string name, LabObservable obs)
+        {
+            lock (_displayObservables)
+                _displayObservables[name] = obs;
         }
 
         protected virtual void worker_DoWork(object sender, DoWorkEventArgs e)

@@ -25,8 +25,8 @@ namespace NORRELIXInstrumentPool
 
     /// <summary>
     /// The project: the instruments and the tree of actions. Run() runs the top-level actions in
-    /// order on a BackgroundWorker (Prerun, then GeneralRun); each ReportProgress of a step raises
-    /// Progress; Completed follows the run. A host calls:
+    /// order on a BackgroundWorker (Prerun, then GeneralRun; a step Repeat times); each
+    /// ReportProgress of a step raises Progress; Completed follows the run. A host calls:
     ///   project.AddInstrument(instrument); project.AddAction(step);
     ///   project.Progress += ...; project.Run(); project.Wait();
     /// The events are raised on the worker thread, in the order reported, while the host waits in
@@ -44,6 +44,11 @@ namespace NORRELIXInstrumentPool
         public event EventHandler<LabProgressEventArgs> Progress;
         public event RunWorkerCompletedEventHandler Completed;
 
+        /// <summary>
+        /// Raised by Redisplay with the action whose view needs refreshing.
+        /// </summary>
+        public event EventHandler ActionChanged;
+
         public LabProject()
         {
         }
@@ -57,6 +62,27 @@ namespace NORRELIXInstrumentPool
         {
             base.GetObjectData(info, context);
             info.AddValue("LabProject._instruments", _instruments);
+        }
+
+        /// <summary>
+        /// The links to parents are not saved: a loaded project sets them again.
+        /// </summary>
+        [OnDeserialized]
+        private void RelinkLoaded(StreamingContext context)
+        {
+            Relink(this);
+            foreach (LabInstrument instrument in _instruments)
+                instrument.AttachParentControl(this);
+        }
+
+        private void Relink(LabControl control)
+        {
+            foreach (LabAction action in control.Children)
+            {
+                action.Attach(control, this);
+                if (action is LabControl)
+                    Relink((LabControl)action);
+            }
         }
 
         public List<LabInstrument> Instruments
@@ -141,6 +167,15 @@ namespace NORRELIXInstrumentPool
             return _running;
         }
 
+        /// <summary>
+        /// Asks the views of an action to refresh.
+        /// </summary>
+        public void Redisplay(LabAction action, bool bRefresh)
+        {
+            if (ActionChanged != null)
+                ActionChanged(action, EventArgs.Empty);
+        }
+
         private void DoWork(object sender, DoWorkEventArgs e)
         {
             BackgroundWorker worker = (BackgroundWorker)sender;
@@ -148,11 +183,13 @@ namespace NORRELIXInstrumentPool
             {
                 foreach (LabAction action in _labactions.ToArray())
                 {
-                    if (worker.CancellationPending)
-                        break;
-                    _currentAction = action;
-                    action.Prerun();
-                    action.GeneralRun(_instruments, this, worker);
+                    LabAtomicStep step = action as LabAtomicStep;
+                    for (int i = 0; i < (step == null ? 1 : step.Repeat) && !worker.CancellationPending; i++)
+                    {
+                        _currentAction = action;
+                        action.Prerun();
+                        action.GeneralRun(_instruments, this, worker);
+                    }
                 }
                 e.Cancel = worker.CancellationPending;
             }

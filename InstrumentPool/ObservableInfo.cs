@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.Serialization;
 
 namespace NORRELIXInstrumentPool
@@ -23,6 +24,13 @@ namespace NORRELIXInstrumentPool
 
         public ObservableInfo()
         {
+        }
+
+        public ObservableInfo(string tag, ObservableType type, LabUnits units)
+        {
+            _tag = tag;
+            _type = type;
+            _units = units;
         }
 
         public ObservableInfo(ObservableState activeState, string tag, ObservableType type, LabUnits units, System.Type storageType,
@@ -140,11 +148,73 @@ namespace NORRELIXInstrumentPool
         public int Index { get; set; }
 
         /// <summary>
+        /// The name shown for the channel: its tag.
+        /// </summary>
+        public virtual string ShortName
+        {
+            get { return Tag; }
+        }
+
+        /// <summary>
+        /// Equal when it is the same kind of info with the same tag.
+        /// </summary>
+        public virtual bool Equals(ObservableInfo info)
+        {
+            return info != null && info.GetType() == GetType() && info.Tag == Tag;
+        }
+
+        /// <summary>
         /// Builds the observable of this channel for one data point; null when it has none.
         /// </summary>
         public virtual LabObservable Processing(LabAction action, LabDataPoint point)
         {
             return null;
+        }
+
+        /// <summary>
+        /// Called once before a run's data comes.
+        /// </summary>
+        public virtual void Preprocessing(LabAction action)
+        {
+        }
+
+        /// <summary>
+        /// Builds values from a run's stored data once the run is over; null when it has none.
+        /// </summary>
+        public virtual List<LabDataBlob> PostProcessing(LabAction action)
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// The stored values of the channel as [time, value] blobs.
+        /// </summary>
+        public virtual List<LabDataBlob> MakeBlobList()
+        {
+            IStep step = ParentAction as IStep;
+            if (step == null)
+                return null;
+            List<LabObservable> values = step.getObservableList(this);
+            List<LabObservable> times = step.getTimeStampList(this);
+            List<LabDataBlob> blobs = new List<LabDataBlob>();
+            for (int i = 0; i < values.Count && i < times.Count; i++)
+            {
+                LabDataBlob blob = new LabDataBlob();
+                blob.AddObservable(times[i]);
+                blob.AddObservable(values[i]);
+                blobs.Add(blob);
+            }
+            return blobs;
+        }
+
+        /// <summary>
+        /// Updates the last built observable from a point.
+        /// </summary>
+        public virtual LabObservable UpdateObservable(LabDataPoint point)
+        {
+            if (Observable != null)
+                Observable.UpdateValue(point);
+            return Observable;
         }
 
         /// <summary>

@@ -32,11 +32,27 @@ namespace NORRELIXInstrumentPool
         public abstract double Value { get; set; }
 
         /// <summary>
+        /// The kind of value, given by its unit.
+        /// </summary>
+        public virtual ObservableType Type
+        {
+            get { return _unit.ObservableType; }
+        }
+
+        /// <summary>
         /// The value converted into the given unit.
         /// </summary>
         public virtual double getValue(LabUnits units)
         {
             return LabUnits.Convert(Value, _unit, units);
+        }
+
+        /// <summary>
+        /// The value as the info describes it: in the info's units.
+        /// </summary>
+        public virtual double getValue(ObservableInfo info)
+        {
+            return getValue(info.Units);
         }
 
         /// <summary>
@@ -55,6 +71,12 @@ namespace NORRELIXInstrumentPool
         {
         }
 
+        public virtual void UpdateValue(double value, LabUnits units)
+        {
+            Value = value;
+            Unit = units;
+        }
+
         /// <summary>
         /// A copy of the same runtime type.
         /// </summary>
@@ -66,6 +88,31 @@ namespace NORRELIXInstrumentPool
         public override string ToString()
         {
             return (Value.ToString() + " " + Unit).TrimEnd();
+        }
+
+        /// <summary>
+        /// The operators give a new observable with the left operand's tag and unit.
+        /// </summary>
+        public static LabObservable operator +(LabObservable a, LabObservable b)
+        {
+            return a.WithValue(a.Value + b.getValue(a.Unit));
+        }
+
+        public static LabObservable operator -(LabObservable a, LabObservable b)
+        {
+            return a.WithValue(a.Value - b.getValue(a.Unit));
+        }
+
+        public static LabObservable operator *(LabObservable a, double b)
+        {
+            return a.WithValue(a.Value * b);
+        }
+
+        private LabObservable WithValue(double value)
+        {
+            LabObservable result = (LabObservable)Clone();
+            result.Value = value;
+            return result;
         }
     }
 
@@ -110,6 +157,14 @@ namespace NORRELIXInstrumentPool
             _value = value;
             Unit = unit;
         }
+
+        /// <summary>
+        /// Adds another time to this one.
+        /// </summary>
+        public void Add(TimeObservable other)
+        {
+            _value += other.getValue(Unit);
+        }
     }
 
     [Serializable]
@@ -147,5 +202,58 @@ namespace NORRELIXInstrumentPool
     {
         public PhaseObservable(double value, AngleUnits unit) : base(string.Empty, value, unit) { }
         public PhaseObservable(string tag, double value, AngleUnits unit) : base(tag, value, unit) { }
+    }
+
+    [Serializable]
+    public class TemperatureObservable : StandardObservable
+    {
+        public TemperatureObservable(double value, TemperatureUnits unit) : base(string.Empty, value, unit) { }
+        public TemperatureObservable(string tag, double value, TemperatureUnits unit) : base(tag, value, unit) { }
+    }
+
+    [Serializable]
+    public class AreaObservable : StandardObservable
+    {
+        public AreaObservable(double value, AreaUnits unit) : base(string.Empty, value, unit) { }
+    }
+
+    /// <summary>
+    /// A voltage scan rate.
+    /// </summary>
+    [Serializable]
+    public class VRateObservable : StandardObservable
+    {
+        public VRateObservable(double value, VRateUnits unit) : base(string.Empty, value, unit) { }
+    }
+
+    /// <summary>
+    /// A current scan rate.
+    /// </summary>
+    [Serializable]
+    public class ARateObservable : StandardObservable
+    {
+        public ARateObservable(double value, ARateUnits unit) : base(string.Empty, value, unit) { }
+    }
+
+    /// <summary>
+    /// An observable holding a 32-bit word, such as a state word.
+    /// </summary>
+    [Serializable]
+    public class GenericUInt32Observable : LabObservable
+    {
+        protected uint _value;
+
+        public GenericUInt32Observable(string tag, uint value, NumericalUnits unit)
+        {
+            Tag = tag;
+            _value = value;
+            Unit = unit;
+        }
+
+        public override double Value
+        {
+            get { return _value; }
+            set { _value = (uint)value; }
+        }
     }
 }

@@ -9,6 +9,10 @@ namespace NORRELIXInstrumentPool
     public enum FrequencyUnits { uHz, Hz, kHz }
     public enum ResistanceUnits { Ohm, kOhm }
     public enum AngleUnits { Degrees }
+    public enum TemperatureUnits { celcius }
+    public enum AreaUnits { sqcm }
+    public enum VRateUnits { uVps, mVps }
+    public enum ARateUnits { mAps }
 
     /// <summary>
     /// A unit: a member of one of the unit-kind enums, or no unit at all (None). Each kind converts
@@ -19,7 +23,8 @@ namespace NORRELIXInstrumentPool
     public class LabUnits
     {
         /// <summary>
-        /// The factor of each member to the kind's base unit (s, V, A, Hz, Ohm, degree), by member.
+        /// The factor of each member to the kind's base unit (s, V, A, Hz, Ohm, degree, °C, cm²,
+        /// V/s, A/s), by member.
         /// </summary>
         private static readonly Dictionary<Type, double[]> _factors = new Dictionary<Type, double[]>
         {
@@ -29,6 +34,24 @@ namespace NORRELIXInstrumentPool
             { typeof(FrequencyUnits), new double[] { 1e-6, 1, 1e3 } },
             { typeof(ResistanceUnits), new double[] { 1, 1e3 } },
             { typeof(AngleUnits), new double[] { 1 } },
+            { typeof(TemperatureUnits), new double[] { 1 } },
+            { typeof(AreaUnits), new double[] { 1 } },
+            { typeof(VRateUnits), new double[] { 1e-6, 1e-3 } },
+            { typeof(ARateUnits), new double[] { 1e-3 } },
+        };
+
+        /// <summary>
+        /// The observable type of each unit kind that has one.
+        /// </summary>
+        private static readonly Dictionary<Type, ObservableType> _types = new Dictionary<Type, ObservableType>
+        {
+            { typeof(TimeUnits), ObservableType.Time },
+            { typeof(VoltageUnits), ObservableType.Voltage },
+            { typeof(CurrentUnits), ObservableType.Current },
+            { typeof(FrequencyUnits), ObservableType.Frequency },
+            { typeof(ResistanceUnits), ObservableType.Resistance },
+            { typeof(AngleUnits), ObservableType.Phase },
+            { typeof(TemperatureUnits), ObservableType.Temperature },
         };
 
         private static readonly LabUnits _none = new LabUnits(null, 0);
@@ -63,6 +86,19 @@ namespace NORRELIXInstrumentPool
             return value * _factors[from._kind][from._member] / _factors[to._kind][to._member];
         }
 
+        /// <summary>
+        /// The observable type that values in this unit have; a plain number (GenericUInt32) for
+        /// units of no such kind.
+        /// </summary>
+        internal ObservableType ObservableType
+        {
+            get
+            {
+                ObservableType type;
+                return _kind != null && _types.TryGetValue(_kind, out type) ? type : ObservableType.GenericUInt32;
+            }
+        }
+
         private static T Member<T>(LabUnits u)
         {
             if (u == null || u._kind != typeof(T))
@@ -76,6 +112,10 @@ namespace NORRELIXInstrumentPool
         public static implicit operator LabUnits(FrequencyUnits u) { return new LabUnits(typeof(FrequencyUnits), (int)u); }
         public static implicit operator LabUnits(ResistanceUnits u) { return new LabUnits(typeof(ResistanceUnits), (int)u); }
         public static implicit operator LabUnits(AngleUnits u) { return new LabUnits(typeof(AngleUnits), (int)u); }
+        public static implicit operator LabUnits(TemperatureUnits u) { return new LabUnits(typeof(TemperatureUnits), (int)u); }
+        public static implicit operator LabUnits(AreaUnits u) { return new LabUnits(typeof(AreaUnits), (int)u); }
+        public static implicit operator LabUnits(VRateUnits u) { return new LabUnits(typeof(VRateUnits), (int)u); }
+        public static implicit operator LabUnits(ARateUnits u) { return new LabUnits(typeof(ARateUnits), (int)u); }
 
         public static explicit operator TimeUnits(LabUnits u) { return Member<TimeUnits>(u); }
         public static implicit operator VoltageUnits(LabUnits u) { return Member<VoltageUnits>(u); }
@@ -83,6 +123,7 @@ namespace NORRELIXInstrumentPool
         public static explicit operator FrequencyUnits(LabUnits u) { return Member<FrequencyUnits>(u); }
         public static explicit operator ResistanceUnits(LabUnits u) { return Member<ResistanceUnits>(u); }
         public static explicit operator AngleUnits(LabUnits u) { return Member<AngleUnits>(u); }
+        public static explicit operator TemperatureUnits(LabUnits u) { return Member<TemperatureUnits>(u); }
 
         public override bool Equals(object obj)
         {
@@ -101,6 +142,29 @@ namespace NORRELIXInstrumentPool
         public override string ToString()
         {
             return _kind == null ? string.Empty : Enum.GetName(_kind, _member);
+        }
+    }
+
+    /// <summary>
+    /// Counts and state words: numbers without a physical unit.
+    /// </summary>
+    [Serializable]
+    public class NumericalUnits : LabUnits
+    {
+        private static readonly NumericalUnits _n = new NumericalUnits();
+
+        private NumericalUnits() : base(null, 0)
+        {
+        }
+
+        public static NumericalUnits N
+        {
+            get { return _n; }
+        }
+
+        public override string ToString()
+        {
+            return "N";
         }
     }
 }

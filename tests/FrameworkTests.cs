@@ -1,12 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using DorviDor;
 using NORRELIXInstrumentPool;
+using SRS780Instrument;
 using Xunit;
 
 // Mono's WinForms is not safe for controls made on several threads at once; the tests run one by one.
@@ -102,7 +106,7 @@ public class FrameworkTests
         using (new UserControl())
         {
             LabProject project = new LabProject();
-            Step step = new Step();
+            Step step = new Step { Repeat = 2 };
             project.AddAction(step);
             List<int> percents = new List<int>();
             bool completed = false;
@@ -110,9 +114,53 @@ public class FrameworkTests
             project.Completed += (s, e) => completed = e.Error == null;
             project.Run();
             Assert.True(project.Wait(5000));
-            Assert.Equal(new[] { 0, 1, 2 }, percents);
+            Assert.Equal(new[] { 0, 1, 2, 0, 1, 2 }, percents);
             Assert.True(completed);
             Assert.False(project.IsRunning());
         }
+    }
+
+    [Fact]
+    public void RegisteringAgainKeepsOneInfoPerTagAndOneFilterPerBit()
+    {
+        LabProject project = new LabProject();
+        ECSine sine = new ECSine();
+        project.AddAction(sine);
+        sine.RegisterObservables(project);
+
+        List<ObservableInfo> infos = sine.getObservableInfoList();
+        Assert.Single(infos, i => i.Tag == ObservableTag.E);
+        Assert.Equal(11, infos.Count(i => i.Tag == ObservableTag.State));
+        Assert.IsType<ECStateObservableInfo>(sine.GetObservableInfo(ObservableTag.State));
+        Assert.All(infos, i => Assert.Same(sine, i.ParentAction));
+    }
+
+    [Fact]
+    public void LoggerWritesNothingWhileLoggingIsOff()
+    {
+        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+        CLogger logger = new CLogger { FileName = file, bLogging = false };
+        logger.WriteAppend("x");
+        logger.AppendBuffer("x");
+        logger.FlushData();
+        Assert.False(logger.Open());
+        Assert.False(File.Exists(file));
+
+        logger.bLogging = true;
+        logger.WriteAppend("a");
+        logger.AppendBuffer("b");
+        logger.FlushData();
+        Assert.Equal("ab", File.ReadAllText(file));
+        File.Delete(file);
+    }
+
+    [Fact]
+    public void RangeConverterMapsPositionsToTheirTexts()
+    {
+        PropertyDescriptor property = TypeDescriptor.GetProperties(new SR780InstrumentSettings((SR780Action)null))["UserConstant"];
+        TypeConverter converter = property.Converter;
+        Assert.Equal("1 mA/V", converter.ConvertToString(3));
+        Assert.Equal(5, converter.ConvertFromString("10 uA/V"));
+        Assert.Equal(Enumerable.Range(0, 10).Cast<object>(), converter.GetStandardValues().Cast<object>());
     }
 }
