@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using DorviDor;
+using ECSim;
+using NORRELIXInstrumentPool;
+
+/// <summary>
+/// The potentiostat as the host joins it, against the stand-in on a free loopback port: a project,
+/// an ECInstrument with a TCP link, connected and initialised. Run() runs the project's steps and
+/// returns the blobs they reported. Message boxes are answered (and recorded) as a user would.
+/// </summary>
+public sealed class ECBench : IDisposable
+{
+    public readonly ECSimulator Device;
+    public readonly LabProject Project = new LabProject();
+    public readonly ECInstrument Instrument;
+    public readonly MessageBoxAnswerer Boxes = new MessageBoxAnswerer();
+
+    public ECBench(double resistance = 1000, bool connect = true)
+    {
+        Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+        Device = new ECSimulator(0, resistance);
+        Device.Start();
+        Instrument = new ECInstrument(Project);
+        Instrument.ActiveLink = new ComLink("127.0.0.1", Device.Port);
+        Project.AddInstrument(Instrument);
+        if (connect)
+        {
+            if (!Instrument.Connect())
+                throw new InvalidOperationException("connect failed: " + string.Join(" / ", Boxes.Texts));
+            Instrument.InitInstrument();
+        }
+    }
+
+    public T Add<T>(LabControl parent = null) where T : LabAction, new()
+    {
+        T step = new T();
+        Project.AddAction(step, parent);
+        return step;
+    }
+
+    /// <summary>
+    /// Runs the project and returns every blob reported, in order; throws what the run threw.
+    /// </summary>
+    public List<LabDataBlob> Run(int timeoutMs = 60000)
+    {
+        List<LabDataBlob> blobs = new List<LabDataBlob>();
+        Exception error = null;
+        EventHandler<LabProgressEventArgs> progress = (s, e) => { if (e.Blobs != null) blobs.AddRange(e.Blobs); };
+        System.ComponentModel.RunWorkerCompletedEventHandler completed = (s, e) => error = e.Error;
+        Project.Progress += progress;
+        Project.Completed += completed;
+        try
+        {
+            Project.Run();
+            if (!Project.Wait(timeoutMs))
+            {
+                Project.Stop();
+                Project.Wait(10000);
+                throw new TimeoutException("the run did not end");
+            }
+        }
+        finally
+        {
+            Project.Progress -= progress;
+            Project.Completed -= completed;
+        }
+        if (error != null)
+            throw new Exception("run failed", error);
+        return blobs;
+    }
+
+    /// <summary>
+    /// The values of one tag in the blobs, in the unit given.
+    /// </summary>
+    public static List<double> Values(IEnumerable<LabDataBlob> blobs, string tag, LabUnits unit)
+    {
+        List<double> values = new List<double>();
+        foreach (LabDataBlob blob in blobs)
+            for (int i = 0; i < blob.Size; i++)
+                if (blob[i] != null && blob[i].Tag == tag)
+                    values.Add(blob[i].getValue(unit));
+        return values;
+    }
+
+    public void Dispose()
+    {
+        try { Instrument.Disconnect(); } catch (Exception) { }
+        Device.Dispose();
+        Boxes.Dispose();
+    }
+}
+
+/// <summary>
+/// Answers every message box the code shows, with the button given (OK, or Yes), as the user at the
+/// screen would, and keeps their texts.
+/// </summary>
+public sealed class MessageBoxAnswerer : IDisposable
+{
+    public readonly List<string> Texts = new List<string>();
+    public DialogResult Answer = DialogResult.OK;
+    private readonly System.Threading.Timer _timer;
+
+    public MessageBoxAnswerer()
+    {
+        _timer = new System.Threading.Timer(_ => Scan(), null, 50, 50);
+    }
+
+    private void Scan()
+    {
+        Form[] forms;
+        try { forms = Application.OpenForms.Cast<Form>().ToArray(); }
+        catch (InvalidOperationException) { return; }
+        foreach (Form form in forms)
+        {
+            if (form.GetType().Name != "MessageBoxForm" || form.Tag as string == "answered")
+                continue;
+            form.Tag = "answered";
+            FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+            lock (Texts)
+                Texts.Add(text != null ? (string)text.GetValue(form) : form.Text);
+            DialogResult answer = Answer;
+            form.BeginInvoke((Action)(() => { form.DialogResult = answer; form.Close(); }));
+        }
+    }
+
+    public void Dispose()
+    {
+        _timer.Dispose();
+    }
+}
