@@ -928,7 +928,7 @@ namespace DorviDor
 
             // The settle wait is nSettleCycles periods in microseconds, computed with integer math
             // on microhertz. It is raised to SettleFrequencyTime if that is longer.
-            long micro_n_cycles = _nSettleCycles * 1000000 / nFreq;
+            long micro_n_cycles = _nSettleCycles * 1000000000000L / nFreq;
 
             if (micro_n_cycles < (long)_settleFrequencyTime.getValue(TimeUnits.usec))
                 micro_n_cycles = (long)_settleFrequencyTime.getValue(TimeUnits.usec);
@@ -1262,7 +1262,7 @@ namespace DorviDor
                 // The galvanostat amplitude is sent as a count scaled so that GetMaxCurrent (in
                 // mA) maps to 2000. Example: 0.5 mA at a 1 mA maximum gives 1000.
                 amplitude = Utils.getRoundValue(I0.getValue(CurrentUnits.mA) * 2000.0 / maxCurrent);
-                offset = (int)_VOffset.getValue(VoltageUnits.mV);
+                offset = Utils.getRoundValue(_IOffset.getValue(CurrentUnits.mA) * 2000.0 / maxCurrent);
             }
 
             binary_file.Append("EISAMP " + amplitude);
