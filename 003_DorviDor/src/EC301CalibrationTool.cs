@@ -265,10 +265,10 @@ namespace DorviDor
 
                 bool bOk = eCInstrument.HelperQueryState(RemoteCommands.MakeQuery(FieldCalCommands.FCCLO), out nRespCode);
 
-                if (bOk == true && nRespCode == 0)
-                {
-                    bOk = true;
-                }
+                // The close succeeds only when the instrument replies 0; the session is over
+                // either way, so a later OpenCalSession opens a new one.
+                bOk = bOk == true && nRespCode == 0;
+                bSessionOpen = false;
 
                 // Diag mode is switched off even when the FCCLO query fails. If that switch fails,
                 // the result is false.
