@@ -74,6 +74,14 @@ namespace NORRELIXInstrumentPool
         public bool BVerbose { get; set; }
 
         /// <summary>
+        /// The identification the device gave on Connect.
+        /// </summary>
+        public virtual string ID
+        {
+            get { return _id; }
+        }
+
+        /// <summary>
         /// The device's last error.
         /// </summary>
         public string ErrorMessage { get; set; }
