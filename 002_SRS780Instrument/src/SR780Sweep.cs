@@ -405,6 +405,7 @@ namespace SRS780Instrument
             if (_worker.CancellationPending)
             {
                 m_boolStop = true;
+                StopEvent.Set();
                 return null;
             }
             
@@ -434,6 +435,7 @@ namespace SRS780Instrument
                     if (!retB)
                     {
                         m_boolStop = true;
+                        StopEvent.Set();
                         return null;
                     }
 
