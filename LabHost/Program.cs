@@ -9,6 +9,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Windows.Forms;
 using System.Windows.Forms.Design;
+using DorviDor;
 using NORRELIXInstrumentPool;
 using SRS780Instrument;
 
@@ -21,6 +22,7 @@ namespace LabHost
     ///   instrument SR780|EC host:port, instrument EC virtual     connect, disconnect
     ///   set path=value, get path (on the instrument)             add Class [in n], step path=value
     ///   run, edit path, firmware file, calibrate, save file, load file
+    ///   answer OK|Cancel|Yes|No|off (the button pressed on the code's message boxes; OK at start)
     /// </summary>
     public class Program
     {
@@ -39,10 +41,12 @@ namespace LabHost
         private readonly TextWriter _out;
         private ComLink _link;
         private List<LabControl> _controls = new List<LabControl>();
+        private readonly MessageBoxAnswerer _boxes;
 
         public Program(TextWriter output)
         {
             _out = TextWriter.Synchronized(output);
+            _boxes = new MessageBoxAnswerer(_out);
         }
 
         public LabProject Project { get; private set; }
@@ -66,7 +70,7 @@ namespace LabHost
             string arg = words.Length > 1 ? words[1].Trim() : string.Empty;
             try
             {
-                if (Instrument == null && words[0] != "instrument" && words[0] != "load")
+                if (Instrument == null && words[0] != "instrument" && words[0] != "load" && words[0] != "answer")
                     _out.WriteLine("no instrument: start with `instrument SR780|EC <host>:<port>`");
                 else
                     RunCommand(words[0], arg);
@@ -120,11 +124,14 @@ namespace LabHost
                     Edit(arg);
                     break;
                 case "firmware":
+                    _out.WriteLine("firmware: " + (Instrument.PrepareUpdateFirmware(arg) ? "loader armed" : "not armed"));
+                    break;
                 case "calibrate":
-                    // EC: not available until 003 is in the build. Then:
-                    //   firmware:  _out.WriteLine("firmware: " + ((ECInstrument)Instrument).PrepareUpdateFirmware(arg));
-                    //   calibrate: run Instrument's calibration tool through its steps and loops.
-                    _out.WriteLine(command + ": not available until 003 is in the build");
+                    Calibrate((EC301CalibrationTool)Instrument.GetCalibrationTool());
+                    break;
+                case "answer":
+                    _boxes.Answer = arg == "off" ? DialogResult.None : (DialogResult)Enum.Parse(typeof(DialogResult), arg, true);
+                    _out.WriteLine("message boxes: " + (arg == "off" ? "left to the user" : "answered " + _boxes.Answer));
                     break;
                 case "save":
                     using (Stream stream = File.Create(arg))
@@ -157,11 +164,10 @@ namespace LabHost
             LabInstrument instrument;
             if (words[0] == "SR780")
                 instrument = new SR780Instrument(project);
-            // EC: not available until 003 is in the build. Then add:
-            //   else if (words[0] == "EC")
-            //       instrument = new ECInstrument(project);
+            else if (words[0] == "EC")
+                instrument = new ECInstrument(project);
             else
-                throw new ArgumentException(words[0] == "EC" ? "EC: not available until 003 is in the build" : "unknown instrument " + words[0]);
+                throw new ArgumentException("unknown instrument " + words[0]);
             int colon = words[1].LastIndexOf(':');
             _link = words[1] == "virtual" ? new ECVirtualLink() : new ComLink(words[1].Substring(0, colon), int.Parse(words[1].Substring(colon + 1)));
             instrument.ActiveLink = _link;
@@ -257,6 +263,32 @@ namespace LabHost
             if (!property.IsReadOnly && !ReferenceEquals(edited, value))
                 property.SetValue(owner, edited);
             _out.WriteLine(path + " = " + Get(Instrument, path));
+        }
+
+        /// <summary>
+        /// calibrate: runs the instrument's field calibration: opens a session, runs each step's
+        /// outer and inner loops between BeginLoop and EndLoop, and closes the session.
+        /// </summary>
+        private void Calibrate(EC301CalibrationTool tool)
+        {
+            if (!tool.OpenCalSession())
+            {
+                _out.WriteLine("calibration: the session did not open");
+                return;
+            }
+            bool ok = true;
+            int steps = tool.GetCalibrationStepsCount();
+            for (int step = 0; step < steps && ok; step++)
+            {
+                int outer = tool.GetNumberOfOuterLoops(step), inner = tool.GetNumberOfInnerLoops(step);
+                ok = tool.BeginLoop(step);
+                for (int o = 0; o < outer && ok; o++)
+                    for (int i = 0; i < inner && ok; i++)
+                        ok = tool.RunStep(step, o, i);
+                ok = ok && tool.EndLoop(step);
+                _out.WriteLine("calibration step " + (step + 1) + " of " + steps + ": " + outer + " x " + inner + " loops " + (ok ? "done" : "failed"));
+            }
+            _out.WriteLine("calibration " + (tool.CloseCalSession() && ok ? "done" : "failed"));
         }
 
         /// <summary>
