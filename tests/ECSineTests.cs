@@ -123,6 +123,9 @@ public class ECSineTests
             Assert.Equal(calibration.A0_mag, stored, 5);
             Assert.True(bench.Instrument.QueryCalValue(ECInstrument.eCalType.Phase, 1, 1, out stored));
             Assert.Equal(calibration.A1_phase, stored, 5);
+            // Each write was acknowledged (errlst? 0), so the instrument's own table holds it too.
+            Assert.Equal(calibration.A0_mag, bench.Instrument.GetCalValueFromTable(ECInstrument.eCalType.Magnitude, 1, 0));
+            Assert.Equal(calibration.A2_phase, bench.Instrument.GetCalValueFromTable(ECInstrument.eCalType.Phase, 1, 2));
         }
     }
 

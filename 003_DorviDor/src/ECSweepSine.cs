@@ -1237,8 +1237,9 @@ namespace DorviDor
         protected override void SendStopExptCommand(LabInstrument instrument)
         {
             instrument.RunCommand("EISRST " + RemoteCommands.TERMINATOR, false, 0, 3000);
-            instrument.RunCommand(RemoteCommands.STOPBINARYDATA, false, 0, 3000);
-            instrument.DataStreaming = false;
+            // Stops the stream and drains what is left of it, as between frequencies, so that the
+            // replies of the commands that follow (the calibration writes) are not stream bytes.
+            FlushBuffer(instrument, 500, true, false);
         }
         private void SendStartExperiment(LabInstrument instrument, long nFreq)
         {
