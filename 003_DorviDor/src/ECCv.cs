@@ -677,7 +677,7 @@ namespace DorviDor
 
                 base.Run(instrumentList, parentCtl, worker);
 
-                TimeObservable totalTime = timeToAcquire;
+                TimeObservable totalTime = GetTotalStepTime();
                 TimeObservable elapsedTime = _elapsedTime.Clone() as TimeObservable;
 
                 // In burst mode the progress total is the full duration instead of the acquisition

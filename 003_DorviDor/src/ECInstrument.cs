@@ -1271,12 +1271,12 @@ namespace DorviDor
 				p.RTD = (float)dTemp;
 			}
 			// Moves startTime forward so the next chunk carries on from here. One more sample
-			// period is added unless the run is done.
+			// period is added unless the run is done or no frame of the chunk was counted.
 			if (time != null)
 			{
 				startTime.Value = time.getValue(startTime.Unit);
 			}
-            if (!_experimentDone)
+            if (!_experimentDone && time != null)
 			    startTime.Add(SampleRate);
 			return points.ToArray();
 		}
