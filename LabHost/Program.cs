@@ -24,7 +24,7 @@ namespace LabHost
     ///   run, edit path, firmware file, calibrate, save file, load file
     ///   answer OK|Cancel|Yes|No|off (the button pressed on the code's message boxes; OK at start)
     /// </summary>
-    public class Program
+    public class Program : IDisposable
     {
         [STAThread]
         public static void Main(string[] args)
@@ -47,6 +47,14 @@ namespace LabHost
         {
             _out = TextWriter.Synchronized(output);
             _boxes = new MessageBoxAnswerer(_out);
+        }
+
+        /// <summary>
+        /// Stops answering message boxes.
+        /// </summary>
+        public void Dispose()
+        {
+            _boxes.Dispose();
         }
 
         public LabProject Project { get; private set; }

@@ -16,7 +16,7 @@ using Xunit;
 /// <summary>
 /// The signal-analyser jobs S1-S4, run through LabHost's commands against the stand-in.
 /// </summary>
-public class SR780Tests
+public class SR780Tests : IDisposable
 {
     private readonly StringWriter _output = new StringWriter();
     private readonly LabHost.Program _host;
@@ -26,6 +26,12 @@ public class SR780Tests
         CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
         Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
         _host = new LabHost.Program(_output);
+    }
+
+    // The host's message-box answerer stops with the test, so that it answers no other test's boxes.
+    public void Dispose()
+    {
+        _host.Dispose();
     }
 
     /// <summary>
