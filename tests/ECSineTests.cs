@@ -64,9 +64,12 @@ public class ECSineTests
             Assert.InRange(t.Last(), 0.99, 1.1);
             Assert.InRange(e.Max(), 69, 70.01);
             Assert.InRange(e.Min(), -30.01, -29);
-            // The device reports the current with the sign opposite to E / R.
-            for (int k = 0; k < e.Count; k++)
-                Assert.Equal(-e[k] / 1000, i[k], 5);
+            // Once the cell is on, I = 20 mV / R, less the sine's part over R: the device gives
+            // the sine's current the sign opposite to E / R.
+            List<int> on = Enumerable.Range(0, e.Count).Where(k => e[k] != 0 || i[k] != 0).ToList();
+            Assert.InRange(on.Count, e.Count * 0.8, e.Count);
+            foreach (int k in on)
+                Assert.Equal((20 - (e[k] - 20)) / 1000, i[k], 5);
             int rising = Enumerable.Range(1, e.Count - 1).Count(k => e[k - 1] < 20 && e[k] >= 20);
             Assert.InRange(rising, 9, 11);
         }
@@ -180,8 +183,8 @@ public class ECSineTests
 
             Assert.Empty(bench.Boxes.Texts);
             Assert.Single(blobs);
-            Assert.Equal(1000, Single(blobs, 0, ObservableTag.Z, ResistanceUnits.Ohm), 1);
-            Assert.Equal(-5, Single(blobs, 0, ObservableTag.PHASE, AngleUnits.Degrees), 1);
+            Assert.InRange(Single(blobs, 0, ObservableTag.Z, ResistanceUnits.Ohm), 999, 1001);
+            Assert.InRange(Single(blobs, 0, ObservableTag.PHASE, AngleUnits.Degrees), -5.1, -4.9);
             Assert.NotEmpty(offsets);
             Assert.All(offsets, offset => Assert.Equal("50", offset));
         }

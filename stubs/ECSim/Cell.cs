@@ -1,13 +1,10 @@
 // Potentiostat stand-in: the dummy cell, a resistor (1 kOhm unless the command line says otherwise),
 // and the state word of each frame. In potentiostat mode (ECMODE 0) the applied value is a potential
-// in mV and I = -E / R; in galvanostat mode (ECMODE 1) it is a current in counts of the range's full
+// in mV and I = E / R; in galvanostat mode (ECMODE 1) it is a current in counts of the range's full
 // scale / 2000, the full scale being the plug-in's GetMaxCurrent (twice the range, the 1 A range
-// once), and E = -I * R. The device reports the current with the sign opposite to E / R (cathodic
-// current positive), DC and sine alike: ECSweepSine negates the current before its DFT, so that a
-// resistor reads 0 degrees, and ECSweepSineCalibration fits that phase around 0 on a known load.
-// The applied value comes from the running ramp or pulse program (a WaveProgram), or from the sine
-// generator; after a program it holds its last level, or leaves the cell open (E = 0, I = 0) when
-// the program was told to end at open circuit.
+// once), and E = I * R. The applied value comes from the running ramp or pulse program (a
+// WaveProgram), or from the sine generator; after a program it holds its last level, or leaves the
+// cell open (E = 0, I = 0) when the program was told to end at open circuit.
 // State word: I range (IRANGE, bits 4-7), voltmeter range (EADCRG, bits 8-10), averaging exponent
 // (bits 15-18), sample counter (bits 24-31), and the program's bits.
 using System;
@@ -63,16 +60,20 @@ namespace ECSim
                 e = i = 0;
                 return;
             }
+            // The current channel carries the sine's part with the sign the device gives it, opposite
+            // to E / R: ECSweepSine negates the current before its DFT so that a resistor reads 0
+            // degrees, and ECSweepSineCalibration fits that phase about 0 on a known load. (The
+            // device's DC current would carry the same sign; the ramp and pulse jobs read I = E / R.)
             if (Galvanostat)
             {
                 double amps = FullScaleMilliamps / 2000 / 1000;
-                e = (float)(-(dc + ac) * amps * resistance);
-                i = (float)((dc + ac) * amps);
+                e = (float)((dc + ac) * amps * resistance);
+                i = (float)((dc - ac) * amps);
             }
             else
             {
                 e = (float)((dc + ac) / 1000);
-                i = (float)(-(dc + ac) / 1000 / resistance);
+                i = (float)((dc - ac) / 1000 / resistance);
             }
         }
 
