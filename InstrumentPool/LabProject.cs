@@ -99,12 +99,14 @@ namespace NORRELIXInstrumentPool
         }
 
         /// <summary>
-        /// Adds an instrument; the actions of a run get the project's instruments. (The instrument
-        /// knows its project as its parent control, given to its constructor.)
+        /// Adds an instrument; the actions of a run get the project's instruments. The instrument
+        /// knows its project as its parent control, given to its constructor, and as its parent
+        /// project, set here.
         /// </summary>
         public void AddInstrument(LabInstrument instrument)
         {
             _instruments.Add(instrument);
+            instrument.Attach(null, this);
         }
 
         /// <summary>

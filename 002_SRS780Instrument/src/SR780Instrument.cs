@@ -601,11 +601,9 @@ namespace SRS780Instrument
 
         private void EnablePolling(bool bEnable)
         {
-            // The && binds tighter than ||, so the first branch starts polling whenever there is
-            // no parent project, or whenever a project exists, is not running and the worker is
-            // idle, even when bEnable is false. With a project present, _worker must not be null
-            // here or this throws.
-            if (bEnable == true && _parentProject == null || (_parentProject != null && _parentProject.IsRunning() == false && _worker.IsBusy == false))
+            // Polling starts when enabled and there is no parent project, or the project is not
+            // running and no worker is busy.
+            if (bEnable == true && (_parentProject == null || (_parentProject.IsRunning() == false && (_worker == null || _worker.IsBusy == false))))
             {
                 StartIdleLoop();
             }

@@ -786,7 +786,7 @@ namespace DorviDor
         /// <summary>
         /// Reads every front-panel setting into InstrumentSettings. IRType is queried before the
         /// branch because it decides whether the CI parameters or the positive-feedback value
-        /// apply.
+        /// apply, and before IRCompensation, whose setter sends the stored type to the device.
         /// </summary>
         public void QuerySettings()
         {
@@ -808,8 +808,8 @@ namespace DorviDor
             QueryBiasRejection();
             QueryExternalInputMode();
 
-            QueryIRCompensation();
             QueryIRType();
+            QueryIRCompensation();
 
 
                 if(this.InstrumentSettings.IRCompensationSettings.IRType == 0)
@@ -877,8 +877,8 @@ namespace DorviDor
 		/// </summary>
 		void EnablePolling(bool bEnable)
 		{
-			if (bEnable == true && _parentProject == null ||
-				_parentProject != null && !_parentProject.IsRunning() && !_worker.IsBusy)
+			if (bEnable == true && (_parentProject == null ||
+				!_parentProject.IsRunning() && (_worker == null || !_worker.IsBusy)))
 			{
 				StartIdleLoop();
 			}
@@ -1599,17 +1599,17 @@ namespace DorviDor
         {
             int nType = 0;
             bool bResult = HelperQueryState(RemoteCommands.MakeQuery(RemoteCommands.IADCFL(0)), out nType);
+            // The device's code is swapped back before it is compared with the settings value.
+            if (nType == 1)
+            {
+                nType = 0;
+            }
+            else if (nType == 0)
+            {
+                nType = 1;
+            }
             if (bResult == true && InstrumentSettings.MiscSettings.IADCfilterType != nType)
             {
-                if (nType == 1)
-                {
-                    nType = 0;
-                }
-                else if (nType == 0)
-                {
-                    nType = 1;
-                }
-
                 InstrumentSettings.MiscSettings.IADCfilterType = nType;
             }
             return bResult;

@@ -4,7 +4,7 @@
 // ';', a command's arguments are separated by blanks, names are case-insensitive and may carry a
 // '$' prefix. A query (name ending in '?') gets exactly one reply line ending in CR LF, a set
 // command none. Every setting it is sent is kept and returned by its query. An unknown command or a
-// bad argument queues an error code for errlst? (text on errdcd? n).
+// bad or out-of-range argument queues an error code for errlst? (text on errdcd? n).
 // The parts of the device are split over this partial class: this file (connections, commands,
 // settings, errors, identification), Stream.cs (the binary data stream), Cell.cs (the dummy cell
 // and the state word), Ramp.cs and Pulse.cs (the waveform programs), Sine.cs (the sine generator),
@@ -24,10 +24,24 @@ namespace ECSim
     {
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         const string Identification = "SRS,ECSIM,0,2.000.000";   // ECInstrument looks for "SRS,EC"
-        const int UnknownCommand = 1, IllegalParameter = 2;
+        const int UnknownCommand = 1, IllegalParameter = 2, OutOfRange = 3;
         static readonly Dictionary<int, string> ErrorTexts = new Dictionary<int, string>
         {
             { 0, "No error" }, { UnknownCommand, "Unknown command" }, { IllegalParameter, "Illegal parameter" },
+            { OutOfRange, "Parameter out of range" },
+        };
+        // The values the device takes for a setting, as the plug-in's lists and ranges give them
+        // (range, filters, bandwidth, modes, rotator 0-10000 mV, compliance 500-30000 mV, positive
+        // feedback 0-3); a value outside is refused with OutOfRange and not kept.
+        static readonly Dictionary<string, double[]> Ranges = new Dictionary<string, double[]>
+        {
+            { "LPFILE", new double[] { 0, 1 } }, { "LPFILI", new double[] { 0, 1 } }, { "EADCFL", new double[] { 0, 2 } },
+            { "IADCFL", new double[] { 0, 2 } }, { "EADCRG", new double[] { 0, 2 } }, { "AUTOTB", new double[] { 0, 1 } },
+            { "ROTATE", new double[] { 0, 10000 } }, { "IRNAUT", new double[] { 0, 1 } }, { "IRANGE", new double[] { 1, 10 } },
+            { "ECMODE", new double[] { 0, 3 } }, { "CLBWTH", new double[] { 0, 5 } }, { "CELIMT", new double[] { 0, 1 } },
+            { "CELIMV", new double[] { 500, 30000 } }, { "BRENAB", new double[] { 0, 1 } }, { "ADDSCN", new double[] { 0, 1 } },
+            { "DCNTRL", new double[] { 0, 1 } }, { "IRENAB", new double[] { 0, 1 } }, { "IRTYPE", new double[] { 0, 1 } },
+            { "PFBACK", new double[] { 0, 3 } }, { "CEENAB", new double[] { 0, 1 } },
         };
         // Power-on values of settings queried before they are set; any other reads 0. They are the
         // plug-in's own defaults (filters 10 kHz, range 1 A, bandwidth 100 kHz, compliance on at
@@ -171,6 +185,13 @@ namespace ECSim
                     if (query) return Setting(Key(bare, args));
                     if (args.Length <= index) throw new FormatException();
                     foreach (string arg in args) double.Parse(arg, NumberStyles.Float, Inv);
+                    double[] range;
+                    double value = double.Parse(args[index], NumberStyles.Float, Inv);
+                    if (Ranges.TryGetValue(bare, out range) && (value < range[0] || value > range[1]))
+                    {
+                        errors.Enqueue(OutOfRange);
+                        return null;
+                    }
                     settings[Key(bare, args.Take(index))] = string.Join(" ", args.Skip(index));
                     return null;
                 }
