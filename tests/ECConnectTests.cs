@@ -223,6 +223,23 @@ public class ECConnectTests
         }
     }
 
+    [Fact]
+    public void LiveUpdateLeavesTheLinkToARun()
+    {
+        using (ECBench bench = new ECBench())
+        {
+            bench.Instrument.UpdateTimeInterval = 1;
+            bench.Instrument.LiveUpdate = true;
+            bench.Add<ECCv>();
+            var e = ECBench.Values(bench.Run(), ObservableTag.E, VoltageUnits.mV);
+            // A query on the link while the data stream runs would cost packets: E would jump.
+            Assert.Equal(1000, e.Max(), 0);
+            Assert.True(e.Zip(e.Skip(1), (a, b) => Math.Abs(b - a)).Max() < 1);
+            Assert.True(bench.Instrument.IsBusy());
+            Assert.Empty(bench.Boxes.Texts);
+        }
+    }
+
     /// <summary>
     /// Sends commands to the device as a second client (its front panel), and returns the reply
     /// to the last one when it is a query.
