@@ -92,6 +92,15 @@ namespace NORRELIXInstrumentPool
         public string ErrorMessage { get; set; }
 
         /// <summary>
+        /// The panel the host shows the instrument's state on.
+        /// </summary>
+        [Browsable(false)]
+        public LabInstrumentPanel InstrumentPanel
+        {
+            get { return _instrumentPanel; }
+        }
+
+        /// <summary>
         /// Set while the device streams binary data.
         /// </summary>
         public bool DataStreaming { get; set; }

@@ -20,7 +20,7 @@ namespace LabHost
     /// from the file named on its command line or from standard input (# starts a comment), and
     /// prints what comes back:
     ///   instrument SR780|EC host:port, instrument EC virtual     connect, disconnect
-    ///   set path=value, get path (on the instrument)             add Class [in n], step path=value
+    ///   set path=value, get path (on the instrument), panel      add Class [in n], step path=value
     ///   run, edit path, firmware file, calibrate, save file, load file
     ///   answer OK|Cancel|Yes|No|off (the button pressed on the code's message boxes; OK at start)
     /// </summary>
@@ -107,6 +107,10 @@ namespace LabHost
                     break;
                 case "get":
                     _out.WriteLine(arg + " = " + Get(Instrument, arg));
+                    break;
+                case "panel":
+                    _out.WriteLine("panel: " + (Instrument.InstrumentPanel == null ? "none" : string.Join(" | ",
+                        Instrument.InstrumentPanel.Controls.Cast<Control>().OrderBy(c => c.Top).Select(c => c.Text))));
                     break;
                 case "add":
                     Add(arg.Split(' '));
@@ -221,8 +225,9 @@ namespace LabHost
         }
 
         /// <summary>
-        /// set path=value: the text converted with the property's TypeConverter, as a property
-        /// grid does; prints the value the property then holds.
+        /// set path=value: the text after '=', as written (a list entry may begin with a blank),
+        /// converted with the property's TypeConverter, as a property grid does; a read-only
+        /// property is refused, as the grid does. Prints the value the property then holds.
         /// </summary>
         private void Set(object target, string assignment)
         {
@@ -232,7 +237,9 @@ namespace LabHost
             string path = assignment.Substring(0, eq).Trim();
             object owner;
             PropertyDescriptor property = Find(target, path, out owner);
-            property.SetValue(owner, property.Converter.ConvertFromString(new Context(owner, property), assignment.Substring(eq + 1).Trim()));
+            if (property.IsReadOnly)
+                throw new ArgumentException(path + " is read-only");
+            property.SetValue(owner, property.Converter.ConvertFromString(new Context(owner, property), assignment.Substring(eq + 1)));
             _out.WriteLine(path + " = " + Get(target, path));
         }
 

@@ -148,7 +148,7 @@ public class ECConnectTests
                 Assert.True(setting[3] == Device(bench, setting[2]), setting[0]);
             }
             Assert.Equal("0", Device(bench, "ADDSCN?"));
-            Assert.Equal("", DeviceError(bench.Instrument));
+            Assert.Equal("", bench.Instrument.ErrorMessage);
 
             Set(bench.Instrument, "ActiveRE", "SCE");
             Assert.Equal(0.241, bench.Instrument.REPotential.getValue(VoltageUnits.V), 9);
@@ -176,7 +176,7 @@ public class ECConnectTests
             instrument.InitInstrument();
             Assert.Equal(new[] { "5", "1", "0", "1", "250", "300", "20", "60" },
                          new[] { "IRANGE?", "IADCFL?", "IRTYPE?", "IRENAB?", "CIPERD?", "CIOPEN?", "CIDLAY? 0", "CIDLAY? 1" }.Select(q => Device(bench, q)));
-            Assert.Equal("", DeviceError(instrument));
+            Assert.Equal("", instrument.ErrorMessage);
         }
     }
 
@@ -208,8 +208,7 @@ public class ECConnectTests
             Set(instrument, "LiveUpdate", "True");
             Device(bench, "CELIMV 7000");
             Assert.True(WaitFor(() => instrument.InstrumentSettings.ControlLoopSettings.ComplianceSetting == 7000, 10000));
-            Control panel = (Control)typeof(LabInstrument).GetField("_instrumentPanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(instrument);
-            string[] labels = panel.Controls.Cast<Control>().Select(c => c.Text).ToArray();
+            string[] labels = instrument.InstrumentPanel.Controls.Cast<Control>().Select(c => c.Text).ToArray();
             Assert.Contains("Connected", labels);
             Assert.Contains("Current: 0 A", labels);
             Assert.Contains("Voltage: 0 V", labels);
@@ -254,15 +253,6 @@ public class ECConnectTests
             stream.Write(bytes, 0, bytes.Length);
             return new StreamReader(stream, Encoding.ASCII).ReadLine();
         }
-    }
-
-    /// <summary>
-    /// The device's error text in ErrorMessage, without the command it refers to (which is
-    /// there after every command).
-    /// </summary>
-    private static string DeviceError(ECInstrument instrument)
-    {
-        return instrument.ErrorMessage.Split(new[] { " ( reference command:" }, StringSplitOptions.None)[0];
     }
 
     private static bool WaitFor(Func<bool> condition, int milliseconds)

@@ -1625,7 +1625,7 @@ namespace DorviDor
         {
             int nRet = m_ErrorHandler.QueryError();
             this.ErrorMessage = m_ErrorHandler.ErrorMessage;
-            if (mess != "")
+            if (mess != "" && nRet != 0)
                 this.ErrorMessage = this.ErrorMessage + " ( reference command:" + mess + ")";
             return nRet;
 
