@@ -207,11 +207,11 @@ public class ECConnectTests
             instrument.UpdateTimeInterval = 1;
             Set(instrument, "LiveUpdate", "True");
             Device(bench, "CELIMV 7000");
-            Assert.True(WaitFor(() => instrument.InstrumentSettings.ControlLoopSettings.ComplianceSetting == 7000, 10000));
-            string[] labels = instrument.InstrumentPanel.Controls.Cast<Control>().Select(c => c.Text).ToArray();
-            Assert.Contains("Connected", labels);
-            Assert.Contains("Current: 0 A", labels);
-            Assert.Contains("Voltage: 0 V", labels);
+            Func<string[]> labels = () => instrument.InstrumentPanel.Controls.Cast<Control>().Select(c => c.Text).ToArray();
+            Assert.True(WaitFor(() => instrument.InstrumentSettings.ControlLoopSettings.ComplianceSetting == 7000
+                                      && labels().Contains("Connected"), 10000));
+            Assert.Contains("Current: 0 A", labels());
+            Assert.Contains("Voltage: 0 V", labels());
 
             Set(instrument, "LiveUpdate", "False");
             Assert.True(WaitFor(() => !instrument.IsBusy(), 10000));
