@@ -39,7 +39,7 @@ namespace DorviDor
 
         /// <summary>
         /// This starts true so that closing without pressing OK is never stopped. It is recomputed
-        /// only in button1_Click.
+        /// only on OK (button1_Click and FormClosing).
         /// </summary>
         bool bValid = true;
         public CISettingsEditor(CISettings settings)
@@ -196,9 +196,10 @@ namespace DorviDor
 
         private void CiClosedDelayNum_Validating(object sender, CancelEventArgs e)
         {
-            if ((ciClosedDelayNum.Value < 0) || (ciClosedDelayNum.Value > 250000))
+            // The closed delay is in counts of 4 µsec each, like the open delay; the limit is in µsec.
+            if ((ciClosedDelayNum.Value * 4 < 0) || ((ciClosedDelayNum.Value * 4) > 250000))
             {
-                errorProvider1.SetError(this.ciClosedDelayNum, " minimum closed delay time is " + ciClosedDelayNum.ToString() + " µsec, maximum closed delay  time is " + 250000.ToString() +" µsec");
+                errorProvider1.SetError(this.ciClosedDelayNum, " minimum closed delay time is " + ciClosedDelayMin.ToString() + " µsec, maximum closed delay  time is " + 250000.ToString() +" µsec");
                 bError4 = true;
             }
             else
@@ -310,7 +311,10 @@ namespace DorviDor
         {
             // button1 has DialogResult.OK, so the form still tries to close after its Click
             // returns early on a conflict. Cancelling here keeps the dialog open. Cancel or the
-            // close box is never blocked.
+            // close box is never blocked. Mono raises FormClosing as soon as button1 sets
+            // DialogResult, before button1_Click runs, so OK reads the flags here as well.
+            if (DialogResult == DialogResult.OK)
+                bValid = !bError1 && !bError2 && !bError3 && !bError4 && !bError5;
             if (!bValid && DialogResult == DialogResult.OK)
             {
                 e.Cancel = true;

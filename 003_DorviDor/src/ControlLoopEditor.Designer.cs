@@ -64,6 +64,7 @@ namespace DorviDor
             this.btOK.TabIndex = 12;
             this.btOK.Text = "OK";
             this.btOK.UseVisualStyleBackColor = true;
+            this.btOK.Click += new System.EventHandler(this.btOK_Click);
             // 
             // checkBoxExternalInputMode
             // 

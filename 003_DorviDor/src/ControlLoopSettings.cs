@@ -13,6 +13,7 @@ namespace DorviDor
     /// instrument at once when one is attached.
     /// </summary>
     [TypeConverter(typeof(ControlLoopSettings.ControlLoopConverter))]
+    [Editor(typeof(ControlLoopSettings.ControlLoopTypeEditor), typeof(System.Drawing.Design.UITypeEditor))]
     [Serializable]
     public class ControlLoopSettings : CSettings
     {
