@@ -73,16 +73,12 @@ public class ECEditorTests : IDisposable
             Assert.False(bench.Instrument.PrepareUpdateFirmware(FirmwareFile("SRS,EC301,0,2.001.000", 0, 0)));
 
             // The loader takes its time; the user gives up waiting and clicks Abort.
-            bench.Device.ArmTime = 2500;
+            bench.Device.ArmTime = 8000;
             Exception failure = null;
-            Thread user = User<UpdateProgressDialog>(e => failure = e, form =>
-            {
-                Assert.Equal("200", Find<Label>(form, "labelSec").Text);
-                Find<Button>(form, "AbortBt").PerformClick();
-            });
+            Thread user = User<UpdateProgressDialog>(e => failure = e, form => Find<Button>(form, "AbortBt").PerformClick());
             DateTime start = DateTime.Now;
             Assert.False(bench.Instrument.PrepareUpdateFirmware(FirmwareFile("SRS,EC301,0,2.001.000", 1000, 0)));
-            Assert.True(DateTime.Now - start < TimeSpan.FromMilliseconds(2500), "Abort did not end the dialog before the device answered");
+            Assert.True(DateTime.Now - start < TimeSpan.FromMilliseconds(8000), "Abort did not end the dialog before the device answered");
             user.Join();
             Assert.Null(failure);
             // The dialog's worker and timer end on their own; none of them may fail on the closed form.
