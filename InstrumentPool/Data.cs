@@ -221,16 +221,24 @@ namespace NORRELIXInstrumentPool
         {
         }
 
+        private string[] _savedTags;
+        private LabDataSet[] _savedSets;
+
         /// <summary>
-        /// The series are saved as two arrays, so the map is whole as soon as this constructor
-        /// has run (a saved Dictionary only fills itself after the whole graph is read).
+        /// The series are saved as two arrays. The sets in the array may be read after this
+        /// constructor, so the map takes them once the whole graph is read.
         /// </summary>
         protected LabData(SerializationInfo info, StreamingContext context)
         {
-            string[] tags = (string[])info.GetValue("LabData.tags", typeof(string[]));
-            LabDataSet[] sets = (LabDataSet[])info.GetValue("LabData.sets", typeof(LabDataSet[]));
-            for (int i = 0; i < tags.Length; i++)
-                _map.Add(tags[i], sets[i]);
+            _savedTags = (string[])info.GetValue("LabData.tags", typeof(string[]));
+            _savedSets = (LabDataSet[])info.GetValue("LabData.sets", typeof(LabDataSet[]));
+        }
+
+        [OnDeserialized]
+        private void TakeSavedSets(StreamingContext context)
+        {
+            for (int i = 0; i < _savedTags.Length; i++)
+                _map[_savedTags[i]] = _savedSets[i];
         }
 
         public virtual void GetObjectData(SerializationInfo info, StreamingContext context)

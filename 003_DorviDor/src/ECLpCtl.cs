@@ -60,5 +60,11 @@ namespace DorviDor
                 _nLoops = value;                
             }
         }
+
+        protected override void Run(System.Collections.Generic.List<LabInstrument> instrumentList, LabControl parent, BackgroundWorker worker)
+        {
+            for (uint i = 0; i < _nLoops; i++)
+                base.Run(instrumentList, parent, worker);
+        }
     }
 }

@@ -1,11 +1,21 @@
 using NORRELIXInstrumentPool;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Runtime.Serialization;
 
 namespace DorviDor
 {
+    [System.Serializable]
     class EdgeVoltageSubtractionFilter : ECDtDrvCtl
     {
+        public EdgeVoltageSubtractionFilter()
+        {
+        }
+
+        protected EdgeVoltageSubtractionFilter(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+        }
+
         /// <summary>
         /// Does nothing when run, so this step leaves the data unchanged.
         /// </summary>
