@@ -211,7 +211,7 @@ namespace NORRELIXInstrumentPool
     /// re-entrant, so LockData/UnlockData can bracket several calls.
     /// </summary>
     [Serializable]
-    public class LabData : ISerializable
+    public class LabData : ISerializable, IDeserializationCallback
     {
         protected Dictionary<string, LabDataSet> _map = new Dictionary<string, LabDataSet>();
         private readonly object _lock = new object();
@@ -226,7 +226,7 @@ namespace NORRELIXInstrumentPool
 
         /// <summary>
         /// The series are saved as two arrays. The sets in the array may be read after this
-        /// constructor, so the map takes them once the whole graph is read.
+        /// constructor, so the map takes them once the whole graph is read (OnDeserialization).
         /// </summary>
         protected LabData(SerializationInfo info, StreamingContext context)
         {
@@ -234,8 +234,7 @@ namespace NORRELIXInstrumentPool
             _savedSets = (LabDataSet[])info.GetValue("LabData.sets", typeof(LabDataSet[]));
         }
 
-        [OnDeserialized]
-        private void TakeSavedSets(StreamingContext context)
+        void IDeserializationCallback.OnDeserialization(object sender)
         {
             for (int i = 0; i < _savedTags.Length; i++)
                 _map[_savedTags[i]] = _savedSets[i];

@@ -185,12 +185,14 @@ namespace NORRELIXInstrumentPool
         protected LabAtomicStep(SerializationInfo info, StreamingContext context) : base(info, context)
         {
             _samplingRate = (TimeObservable)info.GetValue("LabAtomicStep._samplingRate", typeof(TimeObservable));
+            _repeat = info.GetInt32("LabAtomicStep._repeat");
         }
 
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             base.GetObjectData(info, context);
             info.AddValue("LabAtomicStep._samplingRate", _samplingRate);
+            info.AddValue("LabAtomicStep._repeat", _repeat);
         }
 
         public virtual TimeObservable Duration

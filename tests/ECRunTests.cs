@@ -239,7 +239,10 @@ public class ECRunTests
             ECLpCtl loop = bench.Add<ECLpCtl>();
             loop.NumberLoops = 1;
             bench.Add<ECCv>(loop).E2 = new VoltageObservable(30, VoltageUnits.mV);
-            bench.Project.AddAction((LabAction)Activator.CreateInstance(typeof(ECDtDrvCtl).Assembly.GetType("DorviDor.EdgeVoltageSubtractionFilter")));
+            LabControl filter = (LabControl)Activator.CreateInstance(typeof(ECDtDrvCtl).Assembly.GetType("DorviDor.EdgeVoltageSubtractionFilter"));
+            bench.Project.AddAction(filter);
+            bench.Add<ECPause>(filter);
+            bench.Add<ECPause>().Repeat = 2;
 
             LabProject loaded = SaveAndLoad(bench.Project);
             ECInstrument instrument = (ECInstrument)loaded.Instruments.Single();
@@ -247,6 +250,7 @@ public class ECRunTests
             Assert.Equal(241, instrument.REPotential.getValue(VoltageUnits.mV), 6);
             Assert.Equal(1u, ((ECLpCtl)loaded.Actions[0]).NumberLoops);
             Assert.Equal("EdgeVoltageSubtractionFilter", loaded.Actions[1].GetType().Name);
+            Assert.Equal(2, ((ECPause)loaded.Actions[2]).Repeat);
 
             // The loaded CV runs, in its loop, to its own E2.
             instrument.ActiveLink = new ComLink("127.0.0.1", bench.Device.Port);
