@@ -147,6 +147,7 @@ public class ECRunTests
             ECLpCtl loop = bench.Add<ECLpCtl>(derivation);
             loop.NumberLoops = 2;
             bench.Add<ECFreeRun>(loop).SettleTime = new TimeObservable(300, TimeUnits.msec);
+            // A new loop control counts 0 loops: its step does not run.
             bench.Add<ECFreeRun>(bench.Add<ECLpCtl>()).SettleTime = new TimeObservable(50, TimeUnits.msec);
             ECFreeRun repeated = bench.Add<ECFreeRun>();
             repeated.SettleTime = new TimeObservable(100, TimeUnits.msec);
@@ -196,7 +197,7 @@ public class ECRunTests
     {
         // The log path is built with a backslash: Mono takes it as a separator only when
         // MONO_IOMAP=all is in its environment from the start (.ci/run exports it).
-        Assert.Equal("all", Environment.GetEnvironmentVariable("MONO_IOMAP"));
+        Assert.True(Environment.GetEnvironmentVariable("MONO_IOMAP") == "all", "run the tests with MONO_IOMAP=all in the environment");
         string dir = TempDir();
         using (ECBench bench = new ECBench())
         {
