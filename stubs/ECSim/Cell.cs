@@ -60,8 +60,10 @@ namespace ECSim
                 e = i = 0;
                 return;
             }
-            // The current channel carries the sine's part with the sign ECSweepSine expects: it
-            // inverts the current before comparing it with E (ECSweepSine.cs, RunFrequency).
+            // The current channel carries the sine's part with the sign the device gives it, opposite
+            // to E / R: ECSweepSine negates the current before its DFT so that a resistor reads 0
+            // degrees, and ECSweepSineCalibration fits that phase about 0 on a known load. (The
+            // device's DC current would carry the same sign; the ramp and pulse jobs read I = E / R.)
             if (Galvanostat)
             {
                 double amps = FullScaleMilliamps / 2000 / 1000;
