@@ -698,14 +698,14 @@ namespace DorviDor
             cmd.Clear();
             cmd.Append(RemoteCommands.PSTART + " 0");
             cmd.Append(RemoteCommands.TERMINATOR);
-            instrument.RunCommand(cmd.ToString());
+            instrument.RunCommand(cmd.ToString(), false, 0, 3000);
         }
 
       
         protected override void SendStopExptCommand(LabInstrument instrument)
         {
 
-            instrument.RunCommand(RemoteCommands.PLINIT); //PLINIT
+            instrument.RunCommand(RemoteCommands.PLINIT, false, 0, 3000); //PLINIT
 
             base.SendStopExptCommand(instrument);
         }

@@ -795,9 +795,9 @@ namespace DorviDor
 						totalCalTime = _duration;
 
 					//for startexptcommand:
+					instr.BurstMode = BurstMode;
 					if (_bClippedTime == false)
 						instr.BurstMode = false;
-					instr.BurstMode = BurstMode;
 
 					SendStartExptCommand(instr);
 
