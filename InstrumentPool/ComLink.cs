@@ -71,6 +71,7 @@ namespace NORRELIXInstrumentPool
             try
             {
                 TcpClient client = new TcpClient();
+                client.NoDelay = true;   // a command goes out at once, not held until the last is acknowledged
                 client.Connect(_host, _port);
                 lock (_received)
                 {
