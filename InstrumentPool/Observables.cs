@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 
 namespace NORRELIXInstrumentPool
 {
@@ -6,6 +7,7 @@ namespace NORRELIXInstrumentPool
     /// A value with its unit and the tag that names it.
     /// </summary>
     [Serializable]
+    [TypeConverter(typeof(LabObservableConverter))]
     public abstract class LabObservable : ICloneable
     {
         private string _tag = string.Empty;

@@ -103,6 +103,33 @@ namespace NORRELIXInstrumentPool
     }
 
     /// <summary>
+    /// Lets a property grid edit an observable as the text it shows: "<number> <unit>", the unit
+    /// one of its kind ("100 mV", "2 sec"), or the number alone in the unit it has. The new value
+    /// is a copy of the property's present one with that number and unit.
+    /// </summary>
+    public class LabObservableConverter : TypeConverter
+    {
+        public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+        {
+            return sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+        }
+
+        public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+        {
+            string[] words = value is string ? ((string)value).Split((char[])null, StringSplitOptions.RemoveEmptyEntries) : new string[0];
+            LabObservable present = context == null || context.Instance == null || context.PropertyDescriptor == null ? null
+                : context.PropertyDescriptor.GetValue(context.Instance) as LabObservable;
+            if (present == null || words.Length < 1 || words.Length > 2)
+                return base.ConvertFrom(context, culture, value);
+            LabObservable result = (LabObservable)present.Clone();
+            result.Value = double.Parse(words[0], culture);
+            if (words.Length == 2)
+                result.Unit = present.Unit.Named(words[1]);
+            return result;
+        }
+    }
+
+    /// <summary>
     /// The range a setting's value must lie in.
     /// </summary>
     [AttributeUsage(AttributeTargets.Property)]

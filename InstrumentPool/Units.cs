@@ -99,6 +99,14 @@ namespace NORRELIXInstrumentPool
             }
         }
 
+        /// <summary>
+        /// The unit of the same kind with this name ("msec" for a time unit).
+        /// </summary>
+        internal LabUnits Named(string name)
+        {
+            return new LabUnits(_kind, (int)Enum.Parse(_kind, name));
+        }
+
         private static T Member<T>(LabUnits u)
         {
             if (u == null || u._kind != typeof(T))
