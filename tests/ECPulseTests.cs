@@ -145,9 +145,9 @@ public class ECPulseTests
             Equal(new double[] { 0, 50, 100 }, ECBench.Values(blobs, ObservableTag.E_SAMPLED, VoltageUnits.mV));
             Equal(new double[] { 0, 0.1, 0.05, 0.15, 0.1, 0.2 }, ECBench.Values(blobs, ObservableTag.I_SAMPLED, CurrentUnits.mA), 1e-5);
             Equal(new double[] { 0.1, 0.1, 0.1 }, ECBench.Values(blobs, ObservableTag.I_SAMPLED_DIFF, CurrentUnits.mA), 1e-5);
-            // PSTART and PLINIT go without an error query while the stream runs (S7): no reply was
-            // taken from the stream.
-            Assert.StartsWith(" ( reference command:", bench.Instrument.ErrorMessage);
+            // PSTART and PLINIT go without an error query while the stream runs (S7): no stream
+            // bytes were read as the reply to one.
+            Assert.Equal("", bench.Instrument.ErrorMessage.Split(new[] { " ( reference command:" }, StringSplitOptions.None)[0]);
         }
     }
 
