@@ -241,16 +241,11 @@ public class ECPulseTests
             ECStep step = bench.Add<ECStep>();   // 100 mA on the 1 mA range
             step.InstrumentSettings.currentRangeIndex = 3;
             step.InstrumentSettings.ControlLoopSettings.feedbacktype = eFeedbackType.eGalvanostatMode;
-            ECNormalPulse np = bench.Add<ECNormalPulse>();
-            np.E2 = MilliVolts(-100);   // E3 - E1 = 800 mV
-            ECDifferentialPulse dp = bench.Add<ECDifferentialPulse>();
-            dp.E2 = MilliVolts(-20);   // E3 - E1 = 400 mV
-            ECDifferentialNormalPulse dnp = bench.Add<ECDifferentialNormalPulse>();
-            dnp.E3 = MilliVolts(-100);   // E4 - E2 = 300 mV
-            ECSquareWave sw = bench.Add<ECSquareWave>();
-            sw.E2 = MilliVolts(-100);   // E4 - E1 = 500 mV
-            ECTast tast = bench.Add<ECTast>();
-            tast.E2 = MilliVolts(-100);   // E3 - E1 = 1000 mV
+            bench.Add<ECNormalPulse>().E2 = MilliVolts(-100);   // E3 - E1 = 800 mV
+            bench.Add<ECDifferentialPulse>().E2 = MilliVolts(-20);   // E3 - E1 = 400 mV
+            bench.Add<ECDifferentialNormalPulse>().E3 = MilliVolts(-100);   // E4 - E2 = 300 mV
+            bench.Add<ECSquareWave>().E2 = MilliVolts(-100);   // E4 - E1 = 500 mV
+            bench.Add<ECTast>().E2 = MilliVolts(-100);   // E3 - E1 = 1000 mV
             string[] expected =
             {
                 "I1 is not in the current range\nI2 is not in the current range\n",
@@ -260,23 +255,10 @@ public class ECPulseTests
                 "mutually exclusive parameters: E1,E2,E4\n",
                 "mutually exclusive parameters: E1,E2,E3\n",
             };
-            Assert.Equal(expected, new ECBuiltinExpt[] { step, np, dp, dnp, sw, tast }.Select(x =>
-            {
-                string message;
-                Assert.False(x.CheckParametersValidity(out message));
-                return message;
-            }));
             lock (bench.Boxes.Texts)
                 bench.Boxes.Texts.Clear();
             Assert.Empty(bench.Run(30000));
-            // The run shows these messages in the steps' order (a message box answerer that an
-            // earlier test left running in this process may answer some of them first).
-            int next = 0;
-            foreach (string text in bench.Boxes.Texts)
-            {
-                next = Array.IndexOf(expected, text, next) + 1;
-                Assert.True(next > 0, "unexpected message " + text);
-            }
+            Assert.Equal(expected, bench.Boxes.Texts);
         }
     }
 }
