@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -7,8 +8,8 @@ using System.Windows.Forms;
 namespace LabHost
 {
     /// <summary>
-    /// The user at the screen, for the plug-ins' message boxes: each one that opens is printed and
-    /// answered with the button Answer names (none while Answer is None: the user answers).
+    /// The user at the screen, for the plug-ins' message boxes: each one that opens is printed, kept
+    /// in Texts and answered with the button Answer names (none while Answer is None: the user answers).
     /// </summary>
     public class MessageBoxAnswerer : IDisposable
     {
@@ -23,6 +24,8 @@ namespace LabHost
 
         public DialogResult Answer { get; set; } = DialogResult.OK;
 
+        public readonly List<string> Texts = new List<string>();
+
         private void Scan()
         {
             Form[] forms;
@@ -36,7 +39,10 @@ namespace LabHost
                 form.Tag = "answered";
                 // Mono's message box draws its text itself; it keeps it in this field.
                 FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-                _out.WriteLine("message: " + (text != null ? text.GetValue(form) : form.Text) + " [" + answer + "]");
+                string message = text != null ? (string)text.GetValue(form) : form.Text;
+                lock (Texts)
+                    Texts.Add(message);
+                _out.WriteLine("message: " + message + " [" + answer + "]");
                 form.BeginInvoke((Action)(() => { form.DialogResult = answer; form.Close(); }));
             }
         }

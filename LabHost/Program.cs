@@ -251,7 +251,7 @@ namespace LabHost
             _out.WriteLine(path + " = " + Get(target, path));
         }
 
-        private static string Get(object target, string path)
+        public static string Get(object target, string path)
         {
             object owner;
             PropertyDescriptor property = Find(target, path, out owner);
@@ -309,7 +309,7 @@ namespace LabHost
         /// <summary>
         /// The property at a dotted path (through nested settings), and the object that holds it.
         /// </summary>
-        private static PropertyDescriptor Find(object target, string path, out object owner)
+        public static PropertyDescriptor Find(object target, string path, out object owner)
         {
             owner = target;
             PropertyDescriptor property = null;
@@ -328,7 +328,7 @@ namespace LabHost
         /// What a property grid hands converters and editors: the object, the property, and the
         /// service that shows an editor's dialog modally.
         /// </summary>
-        private class Context : ITypeDescriptorContext, IWindowsFormsEditorService
+        public class Context : ITypeDescriptorContext, IWindowsFormsEditorService
         {
             public Context(object instance, PropertyDescriptor property)
             {

@@ -1,24 +1,26 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using DorviDor;
+using LabHost;
 using ECSim;
 using NORRELIXInstrumentPool;
 
 /// <summary>
 /// The potentiostat as the host joins it, against the stand-in on a free loopback port: a project,
 /// an ECInstrument with a TCP link, connected and initialised. Run() runs the project's steps and
-/// returns the blobs they reported. Message boxes are answered (and recorded) as a user would.
+/// returns the blobs they reported. Message boxes are answered (and recorded) as LabHost answers them.
 /// </summary>
 public sealed class ECBench : IDisposable
 {
     public readonly ECSimulator Device;
     public readonly LabProject Project = new LabProject();
     public readonly ECInstrument Instrument;
-    public readonly MessageBoxAnswerer Boxes = new MessageBoxAnswerer();
+    public readonly MessageBoxAnswerer Boxes = new MessageBoxAnswerer(TextWriter.Null);
 
     public ECBench(double resistance = 1000, bool connect = true)
     {
@@ -92,44 +94,5 @@ public sealed class ECBench : IDisposable
         try { Instrument.Disconnect(); } catch (Exception) { }
         Device.Dispose();
         Boxes.Dispose();
-    }
-}
-
-/// <summary>
-/// Answers every message box the code shows, with the button given (OK, or Yes), as the user at the
-/// screen would, and keeps their texts.
-/// </summary>
-public sealed class MessageBoxAnswerer : IDisposable
-{
-    public readonly List<string> Texts = new List<string>();
-    public DialogResult Answer = DialogResult.OK;
-    private readonly System.Threading.Timer _timer;
-
-    public MessageBoxAnswerer()
-    {
-        _timer = new System.Threading.Timer(_ => Scan(), null, 50, 50);
-    }
-
-    private void Scan()
-    {
-        Form[] forms;
-        try { forms = Application.OpenForms.Cast<Form>().ToArray(); }
-        catch (InvalidOperationException) { return; }
-        foreach (Form form in forms)
-        {
-            if (form.GetType().Name != "MessageBoxForm" || form.Tag as string == "answered")
-                continue;
-            form.Tag = "answered";
-            FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-            lock (Texts)
-                Texts.Add(text != null ? (string)text.GetValue(form) : form.Text);
-            DialogResult answer = Answer;
-            form.BeginInvoke((Action)(() => { form.DialogResult = answer; form.Close(); }));
-        }
-    }
-
-    public void Dispose()
-    {
-        _timer.Dispose();
     }
 }

@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using DorviDor;
+using LabHost;
 using NORRELIXInstrumentPool;
 using Xunit;
 
@@ -144,7 +145,7 @@ public class ECConnectTests
             {
                 string path = "InstrumentSettings." + setting[0];
                 Set(bench.Instrument, path, setting[1]);
-                Assert.Equal(setting[1], Get(bench.Instrument, path));
+                Assert.Equal(setting[1], Program.Get(bench.Instrument, path));
                 Assert.True(setting[3] == Device(bench, setting[2]), setting[0]);
             }
             Assert.Equal("0", Device(bench, "ADDSCN?"));
@@ -270,51 +271,15 @@ public class ECConnectTests
     private static void Set(object target, string path, string text)
     {
         object owner;
-        PropertyDescriptor property = Find(target, path, out owner);
-        property.SetValue(owner, property.Converter.ConvertFromString(new GridContext(owner, property), text));
-    }
-
-    private static string Get(object target, string path)
-    {
-        object owner;
-        PropertyDescriptor property = Find(target, path, out owner);
-        return property.Converter.ConvertToString(new GridContext(owner, property), property.GetValue(owner));
+        PropertyDescriptor property = Program.Find(target, path, out owner);
+        property.SetValue(owner, property.Converter.ConvertFromString(new Program.Context(owner, property), text));
     }
 
     private static string[] Offered(object owner, string name)
     {
         PropertyDescriptor property = TypeDescriptor.GetProperties(owner)[name];
-        GridContext context = new GridContext(owner, property);
+        Program.Context context = new Program.Context(owner, property);
         return property.Converter.GetStandardValues(context).Cast<object>()
             .Select(v => property.Converter.ConvertToString(context, v)).ToArray();
-    }
-
-    private static PropertyDescriptor Find(object target, string path, out object owner)
-    {
-        owner = target;
-        PropertyDescriptor property = null;
-        foreach (string name in path.Split('.'))
-        {
-            if (property != null)
-                owner = property.GetValue(owner);
-            property = TypeDescriptor.GetProperties(owner)[name];
-        }
-        return property;
-    }
-
-    private class GridContext : ITypeDescriptorContext
-    {
-        public GridContext(object instance, PropertyDescriptor property)
-        {
-            Instance = instance;
-            PropertyDescriptor = property;
-        }
-
-        public object Instance { get; private set; }
-        public PropertyDescriptor PropertyDescriptor { get; private set; }
-        public IContainer Container { get { return null; } }
-        public object GetService(Type serviceType) { return null; }
-        public bool OnComponentChanging() { return true; }
-        public void OnComponentChanged() { }
     }
 }

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Windows.Forms.Design;
 using DorviDor;
+using LabHost;
 using NORRELIXInstrumentPool;
 using Xunit;
 
@@ -383,43 +384,14 @@ public class ECEditorTests : IDisposable
     /// </summary>
     private static void Edit(object target, string path)
     {
-        object owner = target;
-        PropertyDescriptor property = null;
-        foreach (string name in path.Split('.'))
-        {
-            if (property != null)
-                owner = property.GetValue(owner);
-            property = TypeDescriptor.GetProperties(owner)[name];
-        }
+        object owner;
+        PropertyDescriptor property = Program.Find(target, path, out owner);
         UITypeEditor editor = (UITypeEditor)property.GetEditor(typeof(UITypeEditor));
-        EditorContext context = new EditorContext(owner, property);
+        Program.Context context = new Program.Context(owner, property);
         Assert.Equal(UITypeEditorEditStyle.Modal, editor.GetEditStyle(context));
         object value = property.GetValue(owner);
         object edited = editor.EditValue(context, context, value);
         if (!property.IsReadOnly && !ReferenceEquals(edited, value))
             property.SetValue(owner, edited);
-    }
-
-    /// <summary>
-    /// What a property grid hands an editor: the object, the property, and the service that shows
-    /// the editor's dialog modally.
-    /// </summary>
-    private class EditorContext : ITypeDescriptorContext, IWindowsFormsEditorService
-    {
-        public EditorContext(object instance, PropertyDescriptor property)
-        {
-            Instance = instance;
-            PropertyDescriptor = property;
-        }
-
-        public object Instance { get; private set; }
-        public PropertyDescriptor PropertyDescriptor { get; private set; }
-        public IContainer Container { get { return null; } }
-        public bool OnComponentChanging() { return true; }
-        public void OnComponentChanged() { }
-        public object GetService(Type serviceType) { return serviceType == typeof(IWindowsFormsEditorService) ? this : null; }
-        public DialogResult ShowDialog(Form dialog) { return dialog.ShowDialog(); }
-        public void DropDownControl(Control control) { throw new NotSupportedException(); }
-        public void CloseDropDown() { }
     }
 }

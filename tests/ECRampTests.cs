@@ -1,9 +1,11 @@
 using System;
+using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using DorviDor;
+using LabHost;
 using NORRELIXInstrumentPool;
 using Xunit;
 
@@ -227,7 +229,7 @@ public class ECRampTests
     sealed class Feed : IDisposable
     {
         public readonly ECInstrument Instrument = new ECInstrument(new LabProject());
-        public readonly MessageBoxAnswerer Boxes = new MessageBoxAnswerer();
+        public readonly MessageBoxAnswerer Boxes = new MessageBoxAnswerer(TextWriter.Null);
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         readonly TcpClient device;
         TimeObservable start = new TimeObservable(0, TimeUnits.usec);
