@@ -72,7 +72,10 @@ namespace NORRELIXInstrumentPool
         {
             Relink(this);
             foreach (LabInstrument instrument in _instruments)
+            {
                 instrument.AttachParentControl(this);
+                instrument.Attach(null, this);
+            }
         }
 
         private void Relink(LabControl control)
