@@ -50,26 +50,34 @@ public sealed class ECBench : IDisposable
     /// </summary>
     public List<LabDataBlob> Run(int timeoutMs = 60000)
     {
+        return Run(Project, timeoutMs);
+    }
+
+    /// <summary>
+    /// Runs a project (a loaded one, say) as Run does the bench's own.
+    /// </summary>
+    public static List<LabDataBlob> Run(LabProject project, int timeoutMs = 60000)
+    {
         List<LabDataBlob> blobs = new List<LabDataBlob>();
         Exception error = null;
         EventHandler<LabProgressEventArgs> progress = (s, e) => { if (e.Blobs != null) blobs.AddRange(e.Blobs); };
         System.ComponentModel.RunWorkerCompletedEventHandler completed = (s, e) => error = e.Error;
-        Project.Progress += progress;
-        Project.Completed += completed;
+        project.Progress += progress;
+        project.Completed += completed;
         try
         {
-            Project.Run();
-            if (!Project.Wait(timeoutMs))
+            project.Run();
+            if (!project.Wait(timeoutMs))
             {
-                Project.Stop();
-                Project.Wait(10000);
+                project.Stop();
+                project.Wait(10000);
                 throw new TimeoutException("the run did not end");
             }
         }
         finally
         {
-            Project.Progress -= progress;
-            Project.Completed -= completed;
+            project.Progress -= progress;
+            project.Completed -= completed;
         }
         if (error != null)
             throw new Exception("run failed", error);

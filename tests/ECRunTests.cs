@@ -45,18 +45,6 @@ public class ECRunTests
         return (LabProject)new BinaryFormatter().Deserialize(file);
     }
 
-    /// <summary>
-    /// Runs a project (as ECBench.Run does its own) and returns the blobs reported.
-    /// </summary>
-    static List<LabDataBlob> Run(LabProject project)
-    {
-        List<LabDataBlob> blobs = new List<LabDataBlob>();
-        project.Progress += (s, e) => { if (e.Blobs != null) blobs.AddRange(e.Blobs); };
-        project.Run();
-        Assert.True(project.Wait(60000));
-        return blobs;
-    }
-
     [Fact]
     public void FreeRunRecordsForItsTimeAndEnds()
     {
@@ -175,7 +163,7 @@ public class ECRunTests
             LabProject loaded = SaveAndLoad(bench.Project);
             ((ECInstrument)loaded.Instruments[0]).ActiveLink = new ECVirtualLink();
             DateTime start = DateTime.Now;
-            List<LabDataBlob> replayed = Run(loaded);
+            List<LabDataBlob> replayed = ECBench.Run(loaded);
             double seconds = (DateTime.Now - start).TotalSeconds;
             Assert.Empty(bench.Boxes.Texts);
             // The stored points at their times (the last may be left out), E as stored, and CALC_E
@@ -257,7 +245,7 @@ public class ECRunTests
             instrument.ActiveLink = new ComLink("127.0.0.1", bench.Device.Port);
             Assert.True(instrument.Connect());
             instrument.InitInstrument();
-            List<LabDataBlob> blobs = Run(loaded);
+            List<LabDataBlob> blobs = ECBench.Run(loaded);
             instrument.Disconnect();
             Assert.Empty(bench.Boxes.Texts);
             Assert.Single(RunEnds(blobs));
