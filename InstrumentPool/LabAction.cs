@@ -177,6 +177,8 @@ namespace NORRELIXInstrumentPool
         protected string _shortName;
         private readonly CLogger _dataLogger = new CLogger { bLogging = false };
         private int _repeat = 1;
+        [NonSerialized]
+        private List<ObservableInfo> _registeredWhileLoading;
 
         protected LabAtomicStep()
         {
@@ -186,6 +188,15 @@ namespace NORRELIXInstrumentPool
         {
             _samplingRate = (TimeObservable)info.GetValue("LabAtomicStep._samplingRate", typeof(TimeObservable));
             _repeat = info.GetInt32("LabAtomicStep._repeat");
+        }
+
+        [OnDeserialized]
+        private void RegisterObservablesOfTheLoad(StreamingContext context)
+        {
+            List<ObservableInfo> infos = _registeredWhileLoading;
+            _registeredWhileLoading = null;
+            if (infos != null)
+                infos.ForEach(RegisterObservable);
         }
 
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
@@ -312,6 +323,13 @@ namespace NORRELIXInstrumentPool
         /// </summary>
         protected void RegisterObservable(ObservableInfo info)
         {
+            // While a project loads, the stored infos can still be unset when a step's constructor
+            // registers its own; those are registered once the load is complete.
+            if (_list.Contains(null))
+            {
+                (_registeredWhileLoading ?? (_registeredWhileLoading = new List<ObservableInfo>())).Add(info);
+                return;
+            }
             info.ParentAction = this;
             int i = _list.FindIndex(o => o.Tag == info.Tag);
             if (i >= 0)
