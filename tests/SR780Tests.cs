@@ -28,10 +28,13 @@ public class SR780Tests : IDisposable
         _host = new LabHost.Program(_output);
     }
 
-    // The host's message-box answerer stops with the test, so that it answers no other test's boxes.
+    // The host's message-box answerer stops with the test, so that it answers no other test's boxes;
+    // a culture a test set goes with it.
     public void Dispose()
     {
         _host.Dispose();
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
+        Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
     }
 
     /// <summary>
@@ -123,6 +126,7 @@ public class SR780Tests : IDisposable
             { "Ch2Range=-1", "0.1", "I2RG?", "-20" },
             { "AAFilter1=OFF", "OFF", "I1AF?", "0" },
             { "GroundingCh2=FLOAT", "FLOAT", "I2GD?", "0" },
+            { "GroundingCh1=GROUND", "GROUND", "I1GD?", "1" },
             { "UserConstant=1 nA/V", "1 nA/V", "USRC? 1", "1E+09,0" },
         };
         using (Start())
@@ -144,13 +148,17 @@ public class SR780Tests : IDisposable
     private static List<Dictionary<string, double>> Blobs(string text)
     {
         return text.Split('\n').Where(l => l.StartsWith("T=")).Select(l => Regex.Matches(l, @"(\w+)=(\S+)").Cast<Match>()
-            .ToDictionary(m => m.Groups[1].Value, m => double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture))).ToList();
+            .ToDictionary(m => m.Groups[1].Value, m => double.Parse(m.Groups[2].Value, CultureInfo.CurrentCulture))).ToList();
     }
 
-    [Fact]
-    public void S3_SweepGivesOneBlobPerPointAtTheSettingsFrequencies()
+    // Also on a system whose numbers have a decimal comma: the device's numbers keep their point.
+    [Theory]
+    [InlineData("")]
+    [InlineData("de-DE")]
+    public void S3_SweepGivesOneBlobPerPointAtTheSettingsFrequencies(string culture)
     {
         const double R = 1000, C = 1e-6;
+        CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
         using (Start(capacitance: C))
         {
             Assert.True(_host.Instrument.Connect());
@@ -161,7 +169,7 @@ public class SR780Tests : IDisposable
                 string text = Host("step InstrumentSettings.FreqType=" + type, "run");
                 Assert.Contains("run done", text);
                 List<Dictionary<string, double>> blobs = Blobs(text);
-                Assert.Equal(9, blobs.Count);   // the sweep ends one point early, as its code says
+                Assert.Equal(10, blobs.Count);
                 for (int i = 0; i < blobs.Count; i++)
                 {
                     double f = type == "Linear" ? 10 + i * 110 : 10 * Math.Pow(100, i / 9.0);
@@ -173,6 +181,8 @@ public class SR780Tests : IDisposable
                     Assert.True(blobs[i]["T"] > 0);
                 }
             }
+            Assert.Equal("0.020", Query("SSAM?"));
+            Assert.Equal("6.0206", Query("I1RG?"));   // 20 log10 of the 2-V range
             _host.Instrument.Disconnect();
         }
     }
@@ -188,7 +198,7 @@ public class SR780Tests : IDisposable
         _host.Project.Run();
         Assert.True(data.WaitOne(10000));
         simulator.Dispose();
-        Thread.Sleep(2500);   // the sweep's next poll finds no device and keeps asking
+        Thread.Sleep(2500);   // the sweep's polls find no device
         _host.Project.Stop();
         Assert.True(_host.Project.Wait(5000));
         Assert.EndsWith("run stopped", _output.ToString().Trim());
@@ -205,6 +215,9 @@ public class SR780Tests : IDisposable
             // The worker sets the device up again (its start frequency, 100 Hz) and polls.
             Assert.True(WaitFor(() => (double)Field(instrument, typeof(SR780Instrument), "Frequency") == 100, 10000));
             Assert.Equal(1000.0, Field(instrument, typeof(SR780Instrument), "Resistance"));
+            // A setting read while the worker polls gets its own reply.
+            for (DateTime end = DateTime.Now.AddSeconds(3); DateTime.Now < end; )
+                Assert.Equal("0.020", Query("SSAM?"));
             Host("set IdleAllowed=false");
             Assert.True(WaitFor(() => Field(instrument, typeof(LabInstrument), "_worker") == null, 5000));
 

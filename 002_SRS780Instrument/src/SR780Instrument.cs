@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
@@ -118,20 +119,20 @@ namespace SRS780Instrument
 
         public void SetSourceAmplitude(double _amplitude)
         {
-            string amp = _amplitude.ToString("F3");
+            string amp = _amplitude.ToString("F3", CultureInfo.InvariantCulture);
             RunCommand("SSAM " + amp + "\n");
         }
 
         public void SetStartFrequency(double start)
         {
-            string sfreq = start.ToString("F3");
+            string sfreq = start.ToString("F3", CultureInfo.InvariantCulture);
             // The leading 2 in the sweep commands addresses both displays at once.
             RunCommand("SSTR 2, " + sfreq + "\n");
         }
 
         public void SetStopFrequencyStop(double stop)
         {
-            string sfreq = stop.ToString("F3");
+            string sfreq = stop.ToString("F3", CultureInfo.InvariantCulture);
             RunCommand("SSTP 2, " + sfreq + "\n");
         }
 
@@ -165,7 +166,7 @@ namespace SRS780Instrument
             // 10.0 gives 20. Zero or negative values give -Infinity or NaN, and that text is sent
             // as it stands.
             float _val = (float)(20.0 * Math.Log10((double)val));
-            RunCommand("I" + nChannel.ToString() + "RG " + _val.ToString() + "\n");
+            RunCommand("I" + nChannel.ToString() + "RG " + _val.ToString(CultureInfo.InvariantCulture) + "\n");
         }
         /// <summary>
         /// Sends ten to the power val as the first user constant, e.g. val 3 gives 1000. A val of
@@ -188,7 +189,7 @@ namespace SRS780Instrument
         public void SetChannelGrounding(int nChannel, GroundingMode val)
         {
             int _val = (int)val;
-            RunCommand("I" + nChannel.ToString() + "GD" + _val.ToString() + "\n");       
+            RunCommand("I" + nChannel.ToString() + "GD " + _val.ToString() + "\n");       
         }
 
         public SR780Instrument(LabControl parentControl)
@@ -521,20 +522,21 @@ namespace SRS780Instrument
                 
         public void QueryObservables()
         {
+            // The lock keeps each poll and its reply together, so a command sent meanwhile from
+            // another thread cannot take the reply or mix into it.
+            CommunicationLock();
             try
             {
                 StringBuilder buffer = new StringBuilder();
 
-                // These writes skip the communication lock and go straight to ActiveLink, so they
-                // rely on running only while no other command is in progress.
                 ActiveLink.Write("F\r");
                 ActiveLink.ReadLine(ref buffer, 2000);
-                Frequency = Convert.ToDouble(buffer.ToString());
+                Frequency = Convert.ToDouble(buffer.ToString(), CultureInfo.InvariantCulture);
 
                 buffer.Clear();
                 ActiveLink.Write("R\r");
                 ActiveLink.ReadLine(ref buffer, 2000);
-                Resistance = Convert.ToDouble(buffer.ToString());
+                Resistance = Convert.ToDouble(buffer.ToString(), CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
@@ -543,6 +545,7 @@ namespace SRS780Instrument
                 Frequency = 0;
                 Resistance = 0;
             }
+            CommunicationUnlock();
         }
         public void QueryStatus()
         {

@@ -8,6 +8,7 @@ using ECUtilLib;
 using System.Timers;
 using System.Threading;
 using System.Diagnostics;
+using System.Globalization;
 
 namespace SRS780Instrument
 {
@@ -393,10 +394,9 @@ namespace SRS780Instrument
 
 
         /// <summary>
-        /// Reads every point from currentFrequencyIndex up to, but not including,
-        /// latestMeasuredIndex. Returns null on cancel, when nothing new has finished, or after a
-        /// read timeout (that case also sleeps 5 s). An exception returns only the points read
-        /// before it.
+        /// Reads every point from currentFrequencyIndex up to and including latestMeasuredIndex.
+        /// Returns null on cancel, when nothing new has finished, or after a read timeout (that
+        /// case also sleeps 5 s). An exception returns only the points read before it.
         /// </summary>
         private SR780DataPoint[] AcquireData(SR780Sweep.eStrategy strategy,
             double nElapsed, double SamplingTime, ComLink aLink, BackgroundWorker _worker)
@@ -428,7 +428,7 @@ namespace SRS780Instrument
                 }
 
                 // The instrument is queried again only when no unread finished point is left.
-                if (latestMeasuredIndex <= currentFrequencyIndex)
+                if (latestMeasuredIndex < currentFrequencyIndex)
                 {
                     bool retB = QueryRecentMeasuredIndex(_worker);
 
@@ -440,7 +440,7 @@ namespace SRS780Instrument
                     }
 
 
-                    if (latestMeasuredIndex <= currentFrequencyIndex)
+                    if (latestMeasuredIndex < currentFrequencyIndex)
                     {
                         return null;
                     }
@@ -450,7 +450,7 @@ namespace SRS780Instrument
 
                 StringBuilder result = new StringBuilder();
 
-                while ((!bFinished) && currentFrequencyIndex < latestMeasuredIndex)
+                while ((!bFinished) && currentFrequencyIndex <= latestMeasuredIndex)
                 {
                     using (CDummyDisposable dd = new CDummyDisposable())
                     {
@@ -470,10 +470,10 @@ namespace SRS780Instrument
                             // A reply with no comma gives ZI = 0. A reply that does not parse
                             // throws, and the catch ends this batch.
                             string[] sepString = result.ToString().Split(new char[] { ',' });
-                            ZR = Convert.ToDouble(sepString[0]);
+                            ZR = Convert.ToDouble(sepString[0], CultureInfo.InvariantCulture);
                             if (sepString.Length == 2)
                             {
-                                ZI = Convert.ToDouble(sepString[1]);
+                                ZI = Convert.ToDouble(sepString[1], CultureInfo.InvariantCulture);
                             }
                             else
                             {
@@ -521,8 +521,8 @@ namespace SRS780Instrument
                             {
                                 // This expects the whole display as alternating real,imaginary
                                 // pairs, so point i sits at fields 2i and 2i+1.
-                                ZR = Convert.ToDouble(sepString[i + i]);
-                                ZI = Convert.ToDouble(sepString[i + i + 1]);
+                                ZR = Convert.ToDouble(sepString[i + i], CultureInfo.InvariantCulture);
+                                ZI = Convert.ToDouble(sepString[i + i + 1], CultureInfo.InvariantCulture);
 
                                 SR780DataPoint aPoint = new SR780DataPoint();
                                 aPoint.Frequency = freqTable[currentFrequencyIndex];
@@ -604,7 +604,7 @@ namespace SRS780Instrument
         /// <summary>
         /// Returns false only on cancellation. On the first sweep it keeps polling every 100 ms
         /// until the instrument reports index 0 or the computed measurement time runs out; after
-        /// that, one query is enough.
+        /// that, one query is enough. A reply that does not parse ends the polling too.
         /// </summary>
         private bool QueryRecentMeasuredIndex(BackgroundWorker _worker)
         {
@@ -663,8 +663,10 @@ namespace SRS780Instrument
                     }
                     catch (Exception)
                     {
-                        // A reply that does not parse is treated as nothing measured yet.
+                        // A reply that does not parse is treated as nothing measured yet, and the
+                        // next tick asks again.
                         latestMeasuredIndex = -1;
+                        bContinue = false;
                     }
                 }
 
@@ -724,9 +726,8 @@ namespace SRS780Instrument
 
 
 
-            // Stops one index early: once the index reaches nTotalNumber - 1, the sweep ends and
-            // StopEvent releases Run.
-            if (currentFrequencyIndex + 1 >= nTotalNumber)
+            // Once the last point has been read, the sweep ends and StopEvent releases Run.
+            if (currentFrequencyIndex >= nTotalNumber)
             {
                 m_boolStop = true;
 

@@ -3,10 +3,11 @@
 // plug-in sends (SR780Instrument, SR780InstrumentSettings, SR780Sweep): identification, *RST, the
 // set-up and settings commands (kept, and returned when queried with "?"), *ESR?, *OPC?, the idle
 // polls F, R and B, and a swept-sine measurement: STRT starts a sweep over the frequencies the
-// settings give, SSFR? reports the point being measured and DSPY? returns the measured re,im.
+// settings give, SSFR? reports the newest point measured and DSPY? returns the measured re,im.
 // The measured object is a dummy cell: a resistor, optionally with a capacitor in parallel.
 // Commands end with CR, LF or ';'; each query gets one reply line ending in CR LF, a set command
-// none. An unknown command sets the command-error bit of *ESR?, a bad argument the execution-error bit.
+// none. An unknown command, or a header not followed by a space, '?' or the end, sets the
+// command-error bit of *ESR?, a bad argument the execution-error bit.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -117,12 +118,19 @@ namespace SR780Sim
         }
 
         // Runs one command and returns its reply line, or null when it has none. The header is
-        // the first four characters ("I1GD1" is I1GD with 1), or the whole of a shorter command.
+        // the first four characters, or the whole of a shorter command; a space separates it from
+        // the arguments ("I1GD1" is no command).
         string Execute(string command)
         {
             if (command.Length == 0) return null;
             string header = command.Substring(0, Math.Min(4, command.Length)).ToUpperInvariant();
-            string rest = command.Substring(header.Length).Trim();
+            string rest = command.Substring(header.Length);
+            if (rest.Length > 0 && rest[0] != ' ' && rest[0] != '?')
+            {
+                esr |= CommandError;
+                return null;
+            }
+            rest = rest.Trim();
             bool query = rest.StartsWith("?");
             rest = rest.TrimStart('?').Trim();
             string[] args = rest.Length == 0 ? new string[0] : rest.Split(',').Select(a => a.Trim()).ToArray();
@@ -141,7 +149,7 @@ namespace SR780Sim
                         sweep = Frequencies();
                         sweepClock.Restart();
                         return null;
-                    case "SSFR?": return MeasuringIndex().ToString(Inv);
+                    case "SSFR?": return MeasuredIndex().ToString(Inv);
                     case "DSPY?":   // display, point
                         int index = int.Parse(args[1], Inv);
                         if (index < 0 || index >= sweep.Length) throw new ArgumentOutOfRangeException();
@@ -225,8 +233,16 @@ namespace SR780Sim
             return Number("SRPT 0") == 1;
         }
 
-        // SSFR?: the point being measured; a single sweep then stays on its last point, a
-        // repeated one starts over.
+        // SSFR?: the newest point measured, -1 before the first; a single sweep then stays on its
+        // last point, a repeated one starts over.
+        int MeasuredIndex()
+        {
+            long finished = Finished();
+            return (int)(Repeating() ? (finished - 1) % sweep.Length : Math.Min(finished, sweep.Length) - 1);
+        }
+
+        // The point being measured; a single sweep then stays on its last point, a repeated one
+        // starts over.
         int MeasuringIndex()
         {
             long finished = Finished();
