@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using System.Threading;
 using NORRELIXInstrumentPool;
@@ -180,6 +181,11 @@ public class SR780Tests : IDisposable
                         Assert.Equal(expected[k], blobs[i][tags[k]], 1e-5 * Math.Max(1, Math.Abs(expected[k])));
                     Assert.True(blobs[i]["T"] > 0);
                 }
+                // A plot asking the Z channel for the first point, twice, gets its value each time.
+                LabAtomicStep step = (LabAtomicStep)_host.Step;
+                SR780DataPoint first = new SR780DataPoint { Time = step.getTimeStampList()[0].getValue(TimeUnits.usec) };
+                for (int k = 0; k < 2; k++)
+                    Assert.Equal(blobs[0]["Z"], step.GetObservableInfo(ObservableTag.Z).Value(first), 1e-2);
             }
             Assert.Equal("0.020", Query("SSAM?"));
             Assert.Equal("6.0206", Query("I1RG?"));   // 20 log10 of the 2-V range
@@ -224,5 +230,17 @@ public class SR780Tests : IDisposable
             Host("set IdleAllowed=true", "disconnect");
             Assert.True(WaitFor(() => Field(instrument, typeof(LabInstrument), "_worker") == null, 1000));
         }
+    }
+
+    [Fact]
+    public void TheSweepsSettleTimeIsSavedAndLoaded()
+    {
+        SR780Sweep sweep = new SR780Sweep();
+        sweep.SettleTime = new TimeObservable(2.5, TimeUnits.sec);
+        SerializationInfo info = new SerializationInfo(typeof(SR780Sweep), new FormatterConverter());
+        sweep.GetObjectData(info, new StreamingContext());
+        SR780Sweep loaded = (SR780Sweep)Activator.CreateInstance(typeof(SR780Sweep), BindingFlags.NonPublic | BindingFlags.Instance,
+            null, new object[] { info, new StreamingContext() }, null);
+        Assert.Equal(2.5, loaded.SettleTime.getValue(TimeUnits.sec));
     }
 }

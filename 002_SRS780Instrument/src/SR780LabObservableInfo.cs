@@ -82,8 +82,10 @@ namespace SRS780Instrument
         /// </summary>
         public override LabObservable Processing(LabAction action, LabDataPoint point)
         {
-            // A null return here (a type with no case) makes the next call throw.
+            // A type with no case has no observable, and null is returned for it.
             LabObservable obs = MakeSR780Observable(Tag, Type, Units);
+            if (obs == null)
+                return null;
             obs.UpdateValue(point);
             TimeObservable tm = new TimeObservable(point.Time, TimeUnits.usec);
             Observable = obs;
@@ -105,10 +107,13 @@ namespace SRS780Instrument
                 {
                     if (ParentAction is IStep)
                     {
-                        // The stamp is moved before the step is asked for the value, so a repeat
-                        // request for the same time hits the cache.
+                        // The stamp is moved before the step is asked for the value, and the value
+                        // is kept in a copy of the observable (the old one may sit in a reported
+                        // blob), so a repeat request for the same time hits the cache.
                         TimeStamp.Value = point.Time;
-                        return ((IStep)ParentAction).GetObservableValue(this);
+                        Observable = (LabObservable)Observable.Clone();
+                        Observable.UpdateValue(((IStep)ParentAction).GetObservableValue(this), Units);
+                        return Observable.getValue(this.Units);
                     }
                     else
                     {

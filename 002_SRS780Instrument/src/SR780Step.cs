@@ -89,13 +89,21 @@ namespace SRS780Instrument
             // Init runs.
             _instrumentSettings.Experiment = this;
             _instrumentSettings.Init();
+            // Files saved without the settle time keep the default.
+            try
+            {
+                _settle = (TimeObservable)info.GetValue("settle", typeof(TimeObservable));
+            }
+            catch (SerializationException)
+            {
+            }
         }
         #endregion
 
         #region other functions
         /// <summary>
-        /// Only the duration, data and settings are written here. The sampling rate, settle time
-        /// and registered readings are left to the base class.
+        /// The duration, data, settings and settle time are written here. The sampling rate and
+        /// registered readings are left to the base class.
         /// </summary>
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
@@ -103,6 +111,7 @@ namespace SRS780Instrument
             info.AddValue("duration", _duration);
             info.AddValue("data", _dataNew);
             info.AddValue("InstrumentSettings", _instrumentSettings);
+            info.AddValue("settle", _settle);
         }
 
         /// <summary>
