@@ -146,6 +146,13 @@ namespace LibBlinkingTreeView
         {
             t.Enabled = false;
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                t.Dispose();
+            base.Dispose(disposing);
+        }
     
         public class BlinkingTreeNode
         {
