@@ -218,6 +218,24 @@ public class ECRunTests
         Directory.Delete(dir, true);
     }
 
+    // E28: the controlled potential step's offset and rest potential, and the free-run sine
+    // analysis's file name, range and frequency.
+    [Fact]
+    public void SavedStepsKeepTheirOwnParameters()
+    {
+        LabProject project = new LabProject();
+        project.AddAction(new ECCtlPot { OffsetPot = true, RestPot = new VoltageObservable(150, VoltageUnits.mV) });
+        project.AddAction(new ECFreeRunSweepSine { FileName = "cell", UseWholeRange = false, StartRange = 10, StopRange = 500,
+                                                   Freq = new FrequencyObservable(50, FrequencyUnits.Hz) });
+        LabProject loaded = SaveAndLoad(project);
+        ECCtlPot pot = (ECCtlPot)loaded.Actions[0];
+        Assert.True(pot.OffsetPot);
+        Assert.Equal(150, pot.RestPot.getValue(VoltageUnits.mV), 6);
+        ECFreeRunSweepSine sine = (ECFreeRunSweepSine)loaded.Actions[1];
+        Assert.Equal(new object[] { "cell", false, 10u, 500u }, new object[] { sine.FileName, sine.UseWholeRange, sine.StartRange, sine.StopRange });
+        Assert.Equal(50, sine.Freq.getValue(FrequencyUnits.Hz), 6);
+    }
+
     [Fact]
     public void SavedProjectLoadsWithItsSettingsAndStepsAndRuns()
     {

@@ -25,14 +25,27 @@ namespace DorviDor
         }
 
         /// <summary>
-        /// Only the base state is restored here, and GetObjectData adds nothing beyond the base.
+        /// The offset flag and rest potential are restored after the base state; files saved
+        /// without them keep no offset and 0 V.
         /// </summary>
         protected ECCtlPot(SerializationInfo info, StreamingContext context)
-            : base(info, context) { }
+            : base(info, context)
+        {
+            try
+            {
+                _offsetPot = info.GetBoolean("offsetPot");
+                _restPot = (VoltageObservable)info.GetValue("restPot", typeof(VoltageObservable));
+            }
+            catch (SerializationException)
+            {
+            }
+        }
 
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             base.GetObjectData(info, context);
+            info.AddValue("offsetPot", _offsetPot);
+            info.AddValue("restPot", _restPot);
         }
 
         public override string ToString()

@@ -48,17 +48,32 @@ namespace DorviDor
         }
 
         /// <summary>
-        /// Only base state is restored, so file name, range and frequency settings fall back to
-        /// their field defaults after deserialization.
+        /// File name, range and frequency settings are restored after the base state; files saved
+        /// without them keep their field defaults.
         /// </summary>
         protected ECFreeRunSweepSine(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
-
+            try
+            {
+                _fileName = info.GetString("fileName");
+                _useWholeRange = info.GetBoolean("useWholeRange");
+                _startRange = info.GetUInt32("startRange");
+                _stopRange = info.GetUInt32("stopRange");
+                _freq = (FrequencyObservable)info.GetValue("freq", typeof(FrequencyObservable));
+            }
+            catch (SerializationException)
+            {
+            }
         }
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             base.GetObjectData(info, context);
+            info.AddValue("fileName", _fileName);
+            info.AddValue("useWholeRange", _useWholeRange);
+            info.AddValue("startRange", _startRange);
+            info.AddValue("stopRange", _stopRange);
+            info.AddValue("freq", _freq);
         }
 
         public override string ToString()
