@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using DorviDor;
 using LabHost;
 using NORRELIXInstrumentPool;
@@ -129,6 +130,25 @@ public class ECRampTests
             string reply = string.Empty;
             Assert.True(bench.Instrument.QueryCommand("RAMPPG? 3\r\n", ref reply));
             Assert.Equal("1", reply);   // no ramp point was ever sent
+        }
+    }
+
+    // E6, E7: when processing throws (here the host's progress handler), the error is shown and
+    // the stop commands still reach the device: its stream ends.
+    [Theory, InlineData(typeof(ECLsv)), InlineData(typeof(ECHoldTime))]
+    public void AFailedRunStillStopsTheDevice(Type type)
+    {
+        using (ECBench bench = new ECBench())
+        {
+            bench.Project.AddAction((LabAction)Activator.CreateInstance(type));
+            bench.Project.Progress += (s, e) => { throw new InvalidOperationException("plot failed"); };
+            bench.Run();
+            Assert.Equal(new[] { "plot failed" }, bench.Boxes.Texts);
+            Assert.False(bench.Instrument.DataStreaming);
+            Thread.Sleep(100);
+            bench.Instrument.ActiveLink.ClearBuffer();
+            Thread.Sleep(200);
+            Assert.Equal(0, bench.Instrument.ActiveLink.ReadBytes(1, new byte[1], 0));
         }
     }
 

@@ -694,12 +694,18 @@ namespace DorviDor
                     ldaInstrument.BurstMode = false;
                 }
 
-                SendStartExptCommand(ldaInstrument);
+                try
+                {
+                    SendStartExptCommand(ldaInstrument);
 
-                // Data collection blocks until the run finishes, so the stop command is sent only
-                // after acquisition ends.
-                CommonDataProcessing(ldaInstrument, elapsedTime, totalTime, worker, WaveType.eRamp);
-                SendStopExptCommand(ldaInstrument);
+                    // Data collection blocks until the run finishes, so the stop command is sent
+                    // after acquisition ends, or when it throws.
+                    CommonDataProcessing(ldaInstrument, elapsedTime, totalTime, worker, WaveType.eRamp);
+                }
+                finally
+                {
+                    SendStopExptCommand(ldaInstrument);
+                }
 
             }
             catch (Exception ex)

@@ -226,12 +226,17 @@ namespace DorviDor
                     totalTime = _duration;
                 }
                 instrument.BurstMode = BurstMode;
-                SendStartExptCommand(instrument);
-                // Start streaming incoming data from the embedded instrument
+                try
+                {
+                    SendStartExptCommand(instrument);
+                    // Start streaming incoming data from the embedded instrument
                 
-                CommonDataProcessing(instrument,elapsedTime,totalTime,worker,WaveType.eFreeRun);
-                
-                SendStopExptCommand(instrument);
+                    CommonDataProcessing(instrument,elapsedTime,totalTime,worker,WaveType.eFreeRun);
+                }
+                finally
+                {
+                    SendStopExptCommand(instrument);
+                }
             }
             catch (Exception e)
             {

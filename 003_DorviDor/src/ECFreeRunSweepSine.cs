@@ -352,12 +352,17 @@ namespace DorviDor
                 }
                 
                 ecinst.BurstMode = this.BurstMode;
-                SendStartExptCommand(ecinst);
-                // Blocks until the total step time has elapsed. The stop command follows
-                // afterwards.
-                CommonDataProcessing(ecinst,t0, totalSteptime, worker,WaveType.eFreeRun);
-              
-                SendStopExptCommand(ecinst);
+                try
+                {
+                    SendStartExptCommand(ecinst);
+                    // Blocks until the total step time has elapsed. The stop command follows
+                    // afterwards, also when processing throws.
+                    CommonDataProcessing(ecinst,t0, totalSteptime, worker,WaveType.eFreeRun);
+                }
+                finally
+                {
+                    SendStopExptCommand(ecinst);
+                }
                   
                 
 

@@ -382,9 +382,15 @@ namespace DorviDor
                 // The elapsed-time snapshot is taken before the start command, so processing
                 // counts on from this value.
                 var elapsedTime = _elapsedTime.Clone() as TimeObservable;
-                SendStartExptCommand(instrument);
-                CommonDataProcessing(instrument, elapsedTime,totalTime, worker, WaveType.eRamp);
-                SendStopExptCommand(instrument);
+                try
+                {
+                    SendStartExptCommand(instrument);
+                    CommonDataProcessing(instrument, elapsedTime,totalTime, worker, WaveType.eRamp);
+                }
+                finally
+                {
+                    SendStopExptCommand(instrument);
+                }
             }
             catch(Exception exc)
             {

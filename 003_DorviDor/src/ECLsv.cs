@@ -763,13 +763,18 @@ namespace DorviDor
 					//
 					//	<EC Technique> <Parameters>
 					//
-					SendStartExptCommand(ecInst);
+					try
+					{
+						SendStartExptCommand(ecInst);
 
-					// SendStopExptCommand is reached only if processing returns normally. An
-					// exception skips it and jumps to the error message.
-					CommonDataProcessing(ecInst, timeElapsed, duration, worker, WaveType.eRamp);
-
-					SendStopExptCommand(ecInst);
+						// SendStopExptCommand runs in the finally, so an exception still stops the
+						// ramp before the error message.
+						CommonDataProcessing(ecInst, timeElapsed, duration, worker, WaveType.eRamp);
+					}
+					finally
+					{
+						SendStopExptCommand(ecInst);
+					}
 				}
 				catch(Exception ex)
 				{
