@@ -127,6 +127,14 @@ public class ECRunTests
     }
 
     [Fact]
+    public void CustomExperimentWithoutAnECInstrumentRunsNothing()
+    {
+        LabProject project = new LabProject();
+        project.AddAction(new ECCustomExpt());
+        Assert.Empty(ECBench.Run(project));
+    }
+
+    [Fact]
     public void LoopDerivationControlAndRepeatRunTheirSteps()
     {
         using (ECBench bench = new ECBench())

@@ -89,6 +89,7 @@ namespace DorviDor
                     break;
                 }
             }
+            if (instrument == null) return;
 
             // get active port
             ComLink link = instrument.ActiveLink;
