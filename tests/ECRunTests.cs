@@ -80,7 +80,7 @@ public class ECRunTests
             Dictionary<string, double> v = text.Split(new[] { ' ', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(f => f.Split('=')).ToDictionary(f => f[0], f => double.Parse(f[1], CultureInfo.InvariantCulture));
             Assert.Equal(new[] { "Ex", "Ey", "|E|", "Ix", "Iy", "|I|", "VarE", "VarI", "Z", "phaseE", "phaseI", "phase" }, v.Keys);
-            // RMS of a 50 mV sine over 10 whole periods (the code divides by N + 1) and 1 kOhm.
+            // RMS of a 50 mV sine over 10 whole periods and 1 kOhm.
             Assert.InRange(v["|E|"], 34.5, 35.4);
             Assert.InRange(v["VarE"], 34.5, 35.9);
             Assert.InRange(v["Z"], 999, 1001);
@@ -174,8 +174,7 @@ public class ECRunTests
             List<LabDataBlob> replayed = ECBench.Run(loaded);
             double seconds = (DateTime.Now - start).TotalSeconds;
             Assert.Empty(bench.Boxes.Texts);
-            // The stored points at their times (the last may be left out), E as stored, and CALC_E
-            // from the CV's form.
+            // The stored points at their times, E as stored, and CALC_E from the CV's form.
             List<double> times = replayed.Select(b => b[0].getValue(TimeUnits.msec)).ToList();
             Assert.InRange(times.Count, t.Count - 1, t.Count);
             Assert.Equal(t.Take(times.Count), times);

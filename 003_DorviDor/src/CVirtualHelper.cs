@@ -178,13 +178,13 @@ namespace DorviDor
         {
 
             // Any one of these conditions ends playback: the timer is disabled, the points are
-            // exhausted, or the next stamp has reached the expected end time. Comparison is in
+            // exhausted, or the next stamp lies past the expected end time. Comparison is in
             // microseconds.
             LockTimer();
             LabAtomicStep step = action as LabAtomicStep;
             if (!_timer.Enabled 
                 || _pointIndex >= timeStampList.Count() 
-                || timeStampList[_pointIndex].getValue(TimeUnits.usec) >= expTime.getValue(TimeUnits.usec))
+                || timeStampList[_pointIndex].getValue(TimeUnits.usec) > expTime.getValue(TimeUnits.usec))
             {
                 Stop = true;
                 StopEvent.Set();

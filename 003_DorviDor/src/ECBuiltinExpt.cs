@@ -305,9 +305,9 @@ namespace DorviDor
             if (instrument != null)
             {
                 instrument.Prerun();
+                instrument.RunCommand(RemoteCommands.GETBINARYDATA, false, 0, 3000);
+                instrument.ActiveLink.StartCaching();
             }
-            instrument.RunCommand(RemoteCommands.GETBINARYDATA, false, 0, 3000);
-            instrument.ActiveLink.StartCaching();
         }
 
         /// <summary>

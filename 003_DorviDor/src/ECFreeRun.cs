@@ -128,11 +128,11 @@ namespace DorviDor
             if (instrument != null)
             {
                 instrument.Prerun();                
-            }
-            instrument.RunCommand(RemoteCommands.GETBINARYDATA, false, 0, 3000); // Send the GETBINARYDATA command
+                instrument.RunCommand(RemoteCommands.GETBINARYDATA, false, 0, 3000); // Send the GETBINARYDATA command
      
-            // Caching on the link is turned on only after GETBINARYDATA has been sent.
-            instrument.ActiveLink.StartCaching();
+                // Caching on the link is turned on only after GETBINARYDATA has been sent.
+                instrument.ActiveLink.StartCaching();
+            }
         }
 
         protected override void SendStopExptCommand(LabInstrument instrument)

@@ -255,13 +255,11 @@ namespace DorviDor
             if (instrument != null)
             {
                 instrument.Prerun();
+                instrument.RunCommand(RemoteCommands.GETBINARYDATA, false);
+                // Caching starts after the streaming command, so the cache holds the data for this
+                // step.
+                instrument.ActiveLink.StartCaching();
             }
-            // This line runs even when instrument is null, so a null argument throws here rather
-            // than being skipped.
-            instrument.RunCommand(RemoteCommands.GETBINARYDATA, false);
-            // Caching starts after the streaming command, so the cache holds the data for this
-            // step.
-            instrument.ActiveLink.StartCaching();
         }
 
         protected override void SendStopExptCommand(LabInstrument instrument)
@@ -445,9 +443,9 @@ namespace DorviDor
 
             }
 
-            // N is stop-start+1, one more than the number of samples summed, e.g. 0..1000 sums
-            // 1000 samples but divides by 1001.
-            int length = stopIndex - startIndex+1;
+            // N is stop-start, the number of samples summed, e.g. 0..1000 sums and divides by
+            // 1000.
+            int length = stopIndex - startIndex;
             Ecos = Ecos / (double)length;
             // Multiplying by sqrt(2) scales each quadrature mean by the same factor, so |Z| and
             // the phases do not depend on it.
@@ -470,12 +468,14 @@ namespace DorviDor
             // infinity or NaN and is still written to the file.
             double absImpedance = absVoltage / absCurrent;
 
-            // Phase in degrees within (-180, 180]. The difference in the next step can fall
-            // outside this range.
+            // Phase in degrees within (-180, 180]. The difference in the next step is folded back
+            // into [-180, 180].
             double phaseV = Math.Atan2(Esin, Ecos) / Math.PI * 180;
             double phaseI = Math.Atan2(Isin, Icos) / Math.PI * 180;
 
             double phase = phaseV - phaseI;
+            if (phase > 180) phase -= 360;
+            else if (phase < -180) phase += 360;
 
             double aveV = 0;
             double aveI = 0;

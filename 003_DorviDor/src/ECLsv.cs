@@ -483,6 +483,7 @@ namespace DorviDor
 				if (InstrumentSettings.CheckCurrentRange(value) == true)
 				{
 					_I2 = value;
+					UpdateParameters();
 				}
 				else
 				{
