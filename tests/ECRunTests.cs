@@ -80,7 +80,7 @@ public class ECRunTests
             Dictionary<string, double> v = text.Split(new[] { ' ', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(f => f.Split('=')).ToDictionary(f => f[0], f => double.Parse(f[1], CultureInfo.InvariantCulture));
             Assert.Equal(new[] { "Ex", "Ey", "|E|", "Ix", "Iy", "|I|", "VarE", "VarI", "Z", "phaseE", "phaseI", "phase" }, v.Keys);
-            // RMS of a 50 mV sine over 10 whole periods (the code divides by N + 1) and 1 kOhm.
+            // RMS of a 50 mV sine over 10 whole periods and 1 kOhm.
             Assert.InRange(v["|E|"], 34.5, 35.4);
             Assert.InRange(v["VarE"], 34.5, 35.9);
             Assert.InRange(v["Z"], 999, 1001);
@@ -127,6 +127,14 @@ public class ECRunTests
     }
 
     [Fact]
+    public void CustomExperimentWithoutAnECInstrumentRunsNothing()
+    {
+        LabProject project = new LabProject();
+        project.AddAction(new ECCustomExpt());
+        Assert.Empty(ECBench.Run(project));
+    }
+
+    [Fact]
     public void LoopDerivationControlAndRepeatRunTheirSteps()
     {
         using (ECBench bench = new ECBench())
@@ -166,8 +174,7 @@ public class ECRunTests
             List<LabDataBlob> replayed = ECBench.Run(loaded);
             double seconds = (DateTime.Now - start).TotalSeconds;
             Assert.Empty(bench.Boxes.Texts);
-            // The stored points at their times (the last may be left out), E as stored, and CALC_E
-            // from the CV's form.
+            // The stored points at their times, E as stored, and CALC_E from the CV's form.
             List<double> times = replayed.Select(b => b[0].getValue(TimeUnits.msec)).ToList();
             Assert.InRange(times.Count, t.Count - 1, t.Count);
             Assert.Equal(t.Take(times.Count), times);
@@ -216,6 +223,24 @@ public class ECRunTests
             }
         }
         Directory.Delete(dir, true);
+    }
+
+    // E28: the controlled potential step's offset and rest potential, and the free-run sine
+    // analysis's file name, range and frequency.
+    [Fact]
+    public void SavedStepsKeepTheirOwnParameters()
+    {
+        LabProject project = new LabProject();
+        project.AddAction(new ECCtlPot { OffsetPot = true, RestPot = new VoltageObservable(150, VoltageUnits.mV) });
+        project.AddAction(new ECFreeRunSweepSine { FileName = "cell", UseWholeRange = false, StartRange = 10, StopRange = 500,
+                                                   Freq = new FrequencyObservable(50, FrequencyUnits.Hz) });
+        LabProject loaded = SaveAndLoad(project);
+        ECCtlPot pot = (ECCtlPot)loaded.Actions[0];
+        Assert.True(pot.OffsetPot);
+        Assert.Equal(150, pot.RestPot.getValue(VoltageUnits.mV), 6);
+        ECFreeRunSweepSine sine = (ECFreeRunSweepSine)loaded.Actions[1];
+        Assert.Equal(new object[] { "cell", false, 10u, 500u }, new object[] { sine.FileName, sine.UseWholeRange, sine.StartRange, sine.StopRange });
+        Assert.Equal(50, sine.Freq.getValue(FrequencyUnits.Hz), 6);
     }
 
     [Fact]

@@ -128,11 +128,11 @@ namespace DorviDor
             if (instrument != null)
             {
                 instrument.Prerun();                
-            }
-            instrument.RunCommand(RemoteCommands.GETBINARYDATA, false, 0, 3000); // Send the GETBINARYDATA command
+                instrument.RunCommand(RemoteCommands.GETBINARYDATA, false, 0, 3000); // Send the GETBINARYDATA command
      
-            // Caching on the link is turned on only after GETBINARYDATA has been sent.
-            instrument.ActiveLink.StartCaching();
+                // Caching on the link is turned on only after GETBINARYDATA has been sent.
+                instrument.ActiveLink.StartCaching();
+            }
         }
 
         protected override void SendStopExptCommand(LabInstrument instrument)
@@ -226,12 +226,17 @@ namespace DorviDor
                     totalTime = _duration;
                 }
                 instrument.BurstMode = BurstMode;
-                SendStartExptCommand(instrument);
-                // Start streaming incoming data from the embedded instrument
+                try
+                {
+                    SendStartExptCommand(instrument);
+                    // Start streaming incoming data from the embedded instrument
                 
-                CommonDataProcessing(instrument,elapsedTime,totalTime,worker,WaveType.eFreeRun);
-                
-                SendStopExptCommand(instrument);
+                    CommonDataProcessing(instrument,elapsedTime,totalTime,worker,WaveType.eFreeRun);
+                }
+                finally
+                {
+                    SendStopExptCommand(instrument);
+                }
             }
             catch (Exception e)
             {

@@ -48,17 +48,32 @@ namespace DorviDor
         }
 
         /// <summary>
-        /// Only base state is restored, so file name, range and frequency settings fall back to
-        /// their field defaults after deserialization.
+        /// File name, range and frequency settings are restored after the base state; files saved
+        /// without them keep their field defaults.
         /// </summary>
         protected ECFreeRunSweepSine(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
-
+            try
+            {
+                _fileName = info.GetString("fileName");
+                _useWholeRange = info.GetBoolean("useWholeRange");
+                _startRange = info.GetUInt32("startRange");
+                _stopRange = info.GetUInt32("stopRange");
+                _freq = (FrequencyObservable)info.GetValue("freq", typeof(FrequencyObservable));
+            }
+            catch (SerializationException)
+            {
+            }
         }
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             base.GetObjectData(info, context);
+            info.AddValue("fileName", _fileName);
+            info.AddValue("useWholeRange", _useWholeRange);
+            info.AddValue("startRange", _startRange);
+            info.AddValue("stopRange", _stopRange);
+            info.AddValue("freq", _freq);
         }
 
         public override string ToString()
@@ -240,13 +255,11 @@ namespace DorviDor
             if (instrument != null)
             {
                 instrument.Prerun();
+                instrument.RunCommand(RemoteCommands.GETBINARYDATA, false);
+                // Caching starts after the streaming command, so the cache holds the data for this
+                // step.
+                instrument.ActiveLink.StartCaching();
             }
-            // This line runs even when instrument is null, so a null argument throws here rather
-            // than being skipped.
-            instrument.RunCommand(RemoteCommands.GETBINARYDATA, false);
-            // Caching starts after the streaming command, so the cache holds the data for this
-            // step.
-            instrument.ActiveLink.StartCaching();
         }
 
         protected override void SendStopExptCommand(LabInstrument instrument)
@@ -337,12 +350,17 @@ namespace DorviDor
                 }
                 
                 ecinst.BurstMode = this.BurstMode;
-                SendStartExptCommand(ecinst);
-                // Blocks until the total step time has elapsed. The stop command follows
-                // afterwards.
-                CommonDataProcessing(ecinst,t0, totalSteptime, worker,WaveType.eFreeRun);
-              
-                SendStopExptCommand(ecinst);
+                try
+                {
+                    SendStartExptCommand(ecinst);
+                    // Blocks until the total step time has elapsed. The stop command follows
+                    // afterwards, also when processing throws.
+                    CommonDataProcessing(ecinst,t0, totalSteptime, worker,WaveType.eFreeRun);
+                }
+                finally
+                {
+                    SendStopExptCommand(ecinst);
+                }
                   
                 
 
@@ -425,9 +443,9 @@ namespace DorviDor
 
             }
 
-            // N is stop-start+1, one more than the number of samples summed, e.g. 0..1000 sums
-            // 1000 samples but divides by 1001.
-            int length = stopIndex - startIndex+1;
+            // N is stop-start, the number of samples summed, e.g. 0..1000 sums and divides by
+            // 1000.
+            int length = stopIndex - startIndex;
             Ecos = Ecos / (double)length;
             // Multiplying by sqrt(2) scales each quadrature mean by the same factor, so |Z| and
             // the phases do not depend on it.
@@ -450,12 +468,14 @@ namespace DorviDor
             // infinity or NaN and is still written to the file.
             double absImpedance = absVoltage / absCurrent;
 
-            // Phase in degrees within (-180, 180]. The difference in the next step can fall
-            // outside this range.
+            // Phase in degrees within (-180, 180]. The difference in the next step is folded back
+            // into [-180, 180].
             double phaseV = Math.Atan2(Esin, Ecos) / Math.PI * 180;
             double phaseI = Math.Atan2(Isin, Icos) / Math.PI * 180;
 
             double phase = phaseV - phaseI;
+            if (phase > 180) phase -= 360;
+            else if (phase < -180) phase += 360;
 
             double aveV = 0;
             double aveI = 0;
