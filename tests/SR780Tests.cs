@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using System.Threading;
 using NORRELIXInstrumentPool;
@@ -233,14 +232,13 @@ public class SR780Tests : IDisposable
     }
 
     [Fact]
-    public void TheSweepsSettleTimeIsSavedAndLoaded()
+    public void ASavedSweepLoadsWithItsSettleTime()
     {
-        SR780Sweep sweep = new SR780Sweep();
-        sweep.SettleTime = new TimeObservable(2.5, TimeUnits.sec);
-        SerializationInfo info = new SerializationInfo(typeof(SR780Sweep), new FormatterConverter());
-        sweep.GetObjectData(info, new StreamingContext());
-        SR780Sweep loaded = (SR780Sweep)Activator.CreateInstance(typeof(SR780Sweep), BindingFlags.NonPublic | BindingFlags.Instance,
-            null, new object[] { info, new StreamingContext() }, null);
-        Assert.Equal(2.5, loaded.SettleTime.getValue(TimeUnits.sec));
+        string file = Path.GetTempFileName();
+        Host("instrument SR780 127.0.0.1:1", "add SR780Sweep");
+        ((SR780Sweep)_host.Step).SettleTime = new TimeObservable(2.5, TimeUnits.sec);
+        Assert.Contains("loaded", Host("save " + file, "load " + file));
+        File.Delete(file);
+        Assert.Equal(2.5, ((SR780Sweep)_host.Step).SettleTime.getValue(TimeUnits.sec));
     }
 }
