@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using DorviDor;
 using NORRELIXInstrumentPool;
 using Xunit;
@@ -230,6 +232,29 @@ public class ECPulseTests
             Equal(new double[] { 0, 0.1, 0, 0.2, 0, 0.3, 0 }, Levels(i));
             Equal(new double[] { 0.1, 0.2, 0.3 }, ECBench.Values(blobs, ObservableTag.I_SAMPLED, CurrentUnits.mA), 1e-5);
             Equal(new double[] { 100, 200, 300 }, ECBench.Values(blobs, ObservableTag.E_SAMPLED, VoltageUnits.mV));
+        }
+    }
+
+    // E28: the step count and each pulse's Ts come back from a saved project.
+    [Fact]
+    public void StepCountAndTsAreSavedAndLoaded()
+    {
+        using (ECBench bench = new ECBench(connect: false))
+        {
+            bench.Add<ECStep>().Steps = 3;
+            bench.Add<ECNormalPulse>().Ts = Millis(5);
+            bench.Add<ECDifferentialPulse>().Ts = Millis(5);
+            bench.Add<ECDifferentialNormalPulse>().Ts = Millis(5);
+            bench.Add<ECSquareWave>().Ts = Millis(5);
+            bench.Add<ECTast>().Ts = Millis(5);
+            MemoryStream file = new MemoryStream();
+            new BinaryFormatter().Serialize(file, bench.Project);
+            file.Position = 0;
+            LabProject loaded = (LabProject)new BinaryFormatter().Deserialize(file);
+            ECStep step = (ECStep)loaded.Actions[0];
+            Assert.Equal(3u, step.Steps);
+            Assert.Equal(15000, step.GetTotalStepTime().getValue(TimeUnits.msec), 6);
+            Assert.All(loaded.Actions.Skip(1), a => Assert.Equal(5, ((IPulse)a).GetTs().getValue(TimeUnits.msec), 6));
         }
     }
 

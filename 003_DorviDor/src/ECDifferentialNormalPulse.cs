@@ -80,6 +80,15 @@ namespace DorviDor
             _I2 = (CurrentObservable)info.GetValue("I2", typeof(CurrentObservable));
             _I3 = (CurrentObservable)info.GetValue("I3", typeof(CurrentObservable));
             _I4 = (CurrentObservable)info.GetValue("I4", typeof(CurrentObservable));
+            // A file saved without Ts loads with its 10 ms default.
+            try
+            {
+                _Ts = (TimeObservable)info.GetValue("Ts", typeof(TimeObservable));
+            }
+            catch (SerializationException)
+            {
+                _Ts = new TimeObservable(10, TimeUnits.msec);
+            }
 
             // CommonInit runs after the fields are restored, because it applies the feedback mode
             // and recomputes the step count and duration from them.
@@ -102,6 +111,7 @@ namespace DorviDor
             info.AddValue("I2", _I2);
             info.AddValue("I3", _I3);
             info.AddValue("I4", _I4);
+            info.AddValue("Ts", _Ts);
         }
 
 

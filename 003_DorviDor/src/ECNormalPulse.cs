@@ -87,9 +87,9 @@ namespace DorviDor
         protected ECNormalPulse(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
-            // The fields are restored by the same keys written in GetObjectData. Ts and the step
-            // count are not among them, so Ts keeps its default and the step count is recomputed
-            // by CommonInit through UpdateParameters.
+            // The fields are restored by the same keys written in GetObjectData. The step count
+            // is not among them: CommonInit recomputes it through UpdateParameters. A file saved
+            // without Ts loads with its 10 ms default.
             this._T2 = (TimeObservable)info.GetValue("T2", typeof(TimeObservable));
             this._T3 = (TimeObservable)info.GetValue("T3", typeof(TimeObservable));
 
@@ -100,6 +100,14 @@ namespace DorviDor
             this._I1 = (CurrentObservable)info.GetValue("I1", typeof(CurrentObservable));
             this._I2 = (CurrentObservable)info.GetValue("I2", typeof(CurrentObservable));
             this._I3 = (CurrentObservable)info.GetValue("I3", typeof(CurrentObservable));
+            try
+            {
+                this._Ts = (TimeObservable)info.GetValue("Ts", typeof(TimeObservable));
+            }
+            catch (SerializationException)
+            {
+                this._Ts = new TimeObservable(10, TimeUnits.msec);
+            }
 
             // CommonInit must run after the fields are restored, because it recomputes the steps
             // from them.
@@ -303,6 +311,7 @@ namespace DorviDor
             info.AddValue("I1", _I1);
             info.AddValue("I2", _I2);
             info.AddValue("I3", _I3);
+            info.AddValue("Ts", _Ts);
         }
 
         public override string ToString()

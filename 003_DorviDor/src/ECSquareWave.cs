@@ -107,8 +107,8 @@ namespace DorviDor
 
 
         /// <summary>
-        /// Ts is not part of the serialized data, so after loading it keeps its field default of 10
-        /// ms. CommonInit re-registers the observables and recomputes the step count and duration.
+        /// A file saved without Ts loads with its field default of 10 ms. CommonInit re-registers
+        /// the observables and recomputes the step count and duration.
         /// </summary>
         protected ECSquareWave(SerializationInfo info, StreamingContext context)
             : base(info, context)
@@ -122,6 +122,14 @@ namespace DorviDor
             _I2 = (CurrentObservable)info.GetValue("I2", typeof(CurrentObservable));
             _I3 = (CurrentObservable)info.GetValue("I3", typeof(CurrentObservable));
             _I4 = (CurrentObservable)info.GetValue("I4", typeof(CurrentObservable));
+            try
+            {
+                _Ts = (TimeObservable)info.GetValue("Ts", typeof(TimeObservable));
+            }
+            catch (SerializationException)
+            {
+                _Ts = new TimeObservable(10, TimeUnits.msec);
+            }
             CommonInit();
         }
 
@@ -307,6 +315,7 @@ namespace DorviDor
             info.AddValue("I2", _I2);
             info.AddValue("I3", _I3);
             info.AddValue("I4", _I4);
+            info.AddValue("Ts", _Ts);
         }
 
         public override string ToString()

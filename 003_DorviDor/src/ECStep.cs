@@ -62,7 +62,7 @@ namespace DorviDor
         }
 
         /// <summary>
-        /// _nsteps is not read back here, so a deserialized experiment keeps the default of 1.
+        /// A file saved without the step count loads with the default of 1.
         /// </summary>
         protected ECStep(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
             : base(info, context)
@@ -73,6 +73,14 @@ namespace DorviDor
             this._E2 = (VoltageObservable)info.GetValue("E2", typeof(VoltageObservable));
             this._I1 = (CurrentObservable)info.GetValue("I1", typeof(CurrentObservable));
             this._I2 = (CurrentObservable)info.GetValue("I2", typeof(CurrentObservable));
+            try
+            {
+                this._nsteps = info.GetUInt32("Steps");
+            }
+            catch (System.Runtime.Serialization.SerializationException)
+            {
+                this._nsteps = 1;
+            }
             // CommonInit runs after the fields are restored because it registers the calculated
             // observables and refreshes browsability from the current feedback mode.
             this.CommonInit();
@@ -87,6 +95,7 @@ namespace DorviDor
             info.AddValue("E2", this._E2);
             info.AddValue("I1", this._I1);
             info.AddValue("I2", this._I2);
+            info.AddValue("Steps", this._nsteps);
         }
         #endregion
 

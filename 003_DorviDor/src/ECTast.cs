@@ -116,7 +116,7 @@ namespace DorviDor
 		protected ECTast(SerializationInfo info, StreamingContext context)
 			: base(info, context)
 		{
-			// Ts is not read back, so a deserialised experiment keeps the 10 ms field default.
+			// A file saved without Ts loads with the 10 ms field default.
 			_T2 = (TimeObservable)info.GetValue("T2", typeof(TimeObservable));
 			_E1 = (VoltageObservable)info.GetValue("E1", typeof(VoltageObservable));
 			_E2 = (VoltageObservable)info.GetValue("E2", typeof(VoltageObservable));
@@ -124,6 +124,14 @@ namespace DorviDor
 			_I1 = (CurrentObservable)info.GetValue("I1", typeof(CurrentObservable));
 			_I2 = (CurrentObservable)info.GetValue("I2", typeof(CurrentObservable));
 			_I3 = (CurrentObservable)info.GetValue("I3", typeof(CurrentObservable));
+			try
+			{
+				_Ts = (TimeObservable)info.GetValue("Ts", typeof(TimeObservable));
+			}
+			catch (SerializationException)
+			{
+				_Ts = new TimeObservable(10, TimeUnits.msec);
+			}
 			CommonInit();
 		}
 
@@ -333,6 +341,7 @@ namespace DorviDor
 			info.AddValue("I1", _I1);
 			info.AddValue("I2", _I2);
 			info.AddValue("I3", _I3);
+			info.AddValue("Ts", _Ts);
 		}
 		#endregion
 
