@@ -258,6 +258,32 @@ public class ECPulseTests
         }
     }
 
+    // A step whose data processing fails, as a link error makes it fail.
+    public class FailingStep : ECStep
+    {
+        protected override void Processing(LabDataBlob blob, LabDataPoint point) { throw new IOException("link error"); }
+    }
+
+    public class FailingSquareWave : ECSquareWave
+    {
+        protected override void Processing(LabDataBlob blob, LabDataPoint point) { throw new IOException("link error"); }
+    }
+
+    // A run whose processing fails still stops the pulse generator (PLINIT clears its program).
+    [Theory, InlineData(typeof(FailingStep)), InlineData(typeof(FailingSquareWave))]
+    public void AFailedRunStillStopsThePulseGenerator(Type type)
+    {
+        using (ECBench bench = new ECBench())
+        {
+            bench.Project.AddAction((LabAction)Activator.CreateInstance(type));
+            Assert.Empty(bench.Run(30000));
+            Assert.Equal(new[] { "link error" }, bench.Boxes.Texts);
+            string reply = "";
+            Assert.True(bench.Instrument.QueryCommand("PPROGM?\r\n", ref reply));
+            Assert.Equal("1", reply);
+        }
+    }
+
     [Fact]
     public void ParametersOutOfRangeAreReportedAndNothingRuns()
     {

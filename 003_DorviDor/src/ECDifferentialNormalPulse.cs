@@ -862,11 +862,16 @@ namespace DorviDor
                 {
                     ecsrs.BurstMode = false;
                 }
-                SendStartExptCommand(ecsrs);
+                try
+                {
+                    SendStartExptCommand(ecsrs);
 
-                CommonDataProcessing(ecsrs, savedDataPointStart, totalTime, worker, WaveType.ePulse);
-
-                SendStopExptCommand(ecsrs);
+                    CommonDataProcessing(ecsrs, savedDataPointStart, totalTime, worker, WaveType.ePulse);
+                }
+                finally
+                {
+                    SendStopExptCommand(ecsrs);
+                }
             }
             catch (Exception ex)
             {

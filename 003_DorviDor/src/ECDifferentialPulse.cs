@@ -798,10 +798,16 @@ namespace DorviDor
             // Burst mode is only passed to the instrument when the time was clipped.
             if (!_bClippedTime)
                 Instrument.BurstMode = false;
-            SendStartExptCommand(Instrument);
+            try
+            {
+                SendStartExptCommand(Instrument);
 			
-            CommonDataProcessing(Instrument, localStartTime, estab, worker, WaveType.ePulse);
-            SendStopExptCommand(Instrument);
+                CommonDataProcessing(Instrument, localStartTime, estab, worker, WaveType.ePulse);
+            }
+            finally
+            {
+                SendStopExptCommand(Instrument);
+            }
 			}catch(Exception ex){Utils.Message(ex.Message,MessageBoxButtons.OK,MessageBoxIcon.Error);}
       }
 

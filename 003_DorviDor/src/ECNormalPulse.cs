@@ -805,14 +805,19 @@ namespace DorviDor
                 if (_bClippedTime == false)
                     inst.BurstMode = false;
 
-                //Execute Start Command.
-                SendStartExptCommand(inst);
+                try
+                {
+                    //Execute Start Command.
+                    SendStartExptCommand(inst);
 
 
-                CommonDataProcessing(inst, metaTime, dTotalTime, worker, WaveType.ePulse);
-
-                //Execute StopCommand
-                SendStopExptCommand(inst);
+                    CommonDataProcessing(inst, metaTime, dTotalTime, worker, WaveType.ePulse);
+                }
+                finally
+                {
+                    //Execute StopCommand
+                    SendStopExptCommand(inst);
+                }
 
             }
             catch(Exception ex)

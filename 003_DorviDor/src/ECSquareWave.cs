@@ -893,10 +893,16 @@ namespace DorviDor
                 // Burst mode on the instrument is only kept when the time has been clipped.
                 if (!_bClippedTime)
                     instrument.BurstMode = false;
-                SendStartExptCommand(instrument);
+                try
+                {
+                    SendStartExptCommand(instrument);
 
-                CommonDataProcessing(instrument, elapsedTime, acqTime, worker, WaveType.ePulse);
-                SendStopExptCommand(instrument);
+                    CommonDataProcessing(instrument, elapsedTime, acqTime, worker, WaveType.ePulse);
+                }
+                finally
+                {
+                    SendStopExptCommand(instrument);
+                }
          
             }
             catch (Exception ex)

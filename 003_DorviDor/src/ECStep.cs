@@ -527,10 +527,16 @@ namespace DorviDor
                     // Burst mode on the instrument is turned off unless _bClippedTime is set.
                     eci.BurstMode = false;
                 }
-                this.SendStartExptCommand(eci);
+                try
+                {
+                    this.SendStartExptCommand(eci);
 
-                this.CommonDataProcessing(eci, interval, totaltime, worker, WaveType.ePulse);
-                this.SendStopExptCommand(eci);
+                    this.CommonDataProcessing(eci, interval, totaltime, worker, WaveType.ePulse);
+                }
+                finally
+                {
+                    this.SendStopExptCommand(eci);
+                }
 
             }
             catch (Exception ex)

@@ -808,11 +808,16 @@ namespace DorviDor
 					if (_bClippedTime == false)
 						instr.BurstMode = false;
 
-					SendStartExptCommand(instr);
+					try
+					{
+						SendStartExptCommand(instr);
 
-					CommonDataProcessing(instr, startTime, totalCalTime, worker, WaveType.ePulse);
-
-					SendStopExptCommand(instr);
+						CommonDataProcessing(instr, startTime, totalCalTime, worker, WaveType.ePulse);
+					}
+					finally
+					{
+						SendStopExptCommand(instr);
+					}
 
 				}
 			}
