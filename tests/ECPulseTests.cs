@@ -64,6 +64,33 @@ public class ECPulseTests
         return level;
     }
 
+    /// <summary>
+    /// Stores a pulse run's data in the step (in a project), a frame each 10 ms: segment k holds
+    /// levels[k] mV (I = E / 1 kOhm) for frames[k] frames (4 past the array), the edge marker
+    /// toggling at each new segment; the cell follows segment `lagged` one frame late, so its edge
+    /// shows no direction.
+    /// </summary>
+    static void Store(ECAtomicStep step, double[] levels, int lagged, params int[] frames)
+    {
+        new LabProject().AddAction(step);   // which registers its observables
+        step.BinningRate = Millis(10);   // 10240 us
+        for (int k = 0, n = 0; k < levels.Length; k++)
+            for (int f = 0; f < (k < frames.Length ? frames[k] : 4); f++, n++)
+            {
+                double e = k == lagged && f < 2 ? levels[k - 1] : levels[k];
+                step.StoreObservable(new TimeObservable(ObservableTag.T, 10 * n, TimeUnits.msec));
+                step.StoreObservable(new StateObservable(PulseActive | (k % 2 == 1 ? StateObservable.stepMarkerMask : 0)) { Tag = ObservableTag.State });
+                step.StoreObservable(new VoltageObservable(ObservableTag.E, e, VoltageUnits.mV));
+                step.StoreObservable(new CurrentObservable(ObservableTag.I, e / 1000, CurrentUnits.mA));
+            }
+    }
+
+    /// <summary>The blobs a sampled observable makes from the stored data.</summary>
+    static List<LabDataBlob> Sampled(ECAtomicStep step, string tag)
+    {
+        return step.GetObservableInfo(tag).PostProcessing(step);
+    }
+
     /// <summary>The distinct levels in the order they were applied.</summary>
     static List<double> Levels(List<double> values)
     {
@@ -233,6 +260,34 @@ public class ECPulseTests
             Equal(new double[] { 0.1, 0.2, 0.3 }, ECBench.Values(blobs, ObservableTag.I_SAMPLED, CurrentUnits.mA), 1e-5);
             Equal(new double[] { 100, 200, 300 }, ECBench.Values(blobs, ObservableTag.E_SAMPLED, VoltageUnits.mV));
         }
+    }
+
+    // One skipped edge (the cell follows it a frame late, or the first pulse is shorter than Ts)
+    // loses that pulse's pair, and the samples after it stay paired with their own pulse and time.
+    [Fact]
+    public void SampledPulsesStayPairedWhenAnEdgeIsSkipped()
+    {
+        ECSquareWave sw = new ECSquareWave();   // on before each falling edge, off before the next
+        Store(sw, new double[] { 0, 100, 50, 150, 100, 200, 150, 250, 200 }, 5);
+        List<LabDataBlob> blobs = Sampled(sw, ObservableTag.I_SAMPLED);
+        Equal(new double[] { 0.1, 0.05, 0.2, 0.15 }, ECBench.Values(blobs, ObservableTag.I_SAMPLED, CurrentUnits.mA), 1e-5);
+        Equal(new double[] { 70, 110, 230, 270 }, ECBench.Values(blobs, ObservableTag.T, TimeUnits.msec));
+        Equal(new double[] { 0.05, 0.05 }, ECBench.Values(Sampled(sw, ObservableTag.I_SAMPLED_DIFF), ObservableTag.I_SAMPLED_DIFF, CurrentUnits.mA), 1e-5);
+
+        ECDifferentialPulse dp = new ECDifferentialPulse();   // base before each rising edge, pulse before the next
+        Store(dp, new double[] { 0, 100, 50, 150, 100, 200, 150, 250, 200 }, 4);
+        blobs = Sampled(dp, ObservableTag.I_SAMPLED);
+        Equal(new double[] { 0, 0.1, 0.1, 0.2, 0.15, 0.25 }, ECBench.Values(blobs, ObservableTag.I_SAMPLED, CurrentUnits.mA), 1e-5);
+        Equal(new double[] { 30, 70, 190, 230, 270, 310 }, ECBench.Values(blobs, ObservableTag.T, TimeUnits.msec));
+        Equal(new double[] { 0.1, 0.1, 0.1 }, ECBench.Values(Sampled(dp, ObservableTag.I_SAMPLED_DIFF), ObservableTag.I_SAMPLED_DIFF, CurrentUnits.mA), 1e-5);
+
+        ECDifferentialNormalPulse dnp = new ECDifferentialNormalPulse();
+        dnp.Ts = Millis(30);   // 3 frames: the first pulse's base (1 frame after 1 of settle) has no sample
+        Store(dnp, new double[] { 0, 100, 150, 0, 100, 50, 0, 150, 200, 0, 150, 100, 0 }, -1, 1, 1);
+        Equal(new double[] { 0.15 }, ECBench.Values(Sampled(dnp, ObservableTag.I_SAMPLED_NORMAL), ObservableTag.I_SAMPLED_NORMAL, CurrentUnits.mA), 1e-5);
+        Equal(new double[] { 0.05 }, ECBench.Values(Sampled(dnp, ObservableTag.I_SAMPLED_FORWARD), ObservableTag.I_SAMPLED_FORWARD, CurrentUnits.mA), 1e-5);
+        Equal(new double[] { -0.05 }, ECBench.Values(Sampled(dnp, ObservableTag.I_SAMPLED_REVERSED), ObservableTag.I_SAMPLED_REVERSED, CurrentUnits.mA), 1e-5);
+        Equal(new double[] { 0.1 }, ECBench.Values(Sampled(dnp, ObservableTag.I_SAMPLED_NORMAL_DIFF), ObservableTag.I_SAMPLED_NORMAL_DIFF, CurrentUnits.mA), 1e-5);
     }
 
     // E28: the step count and each pulse's Ts come back from a saved project.

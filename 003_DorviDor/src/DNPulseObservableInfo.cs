@@ -105,9 +105,16 @@ namespace DorviDor
 
                     // Transitions are counted in cycles of six; remainder 1 opens each cycle and
                     // is skipped, 2 and 3 bound the forward base, 5 and 0 the reverse base, and 4
-                    // is never sampled.
+                    // is never sampled. A cycle that lost a sample to the range check below is
+                    // dropped from the four base lists when the next one opens, so that their
+                    // entries stay matched by cycle.
                     if (pre_cnt % 6 == 1)
+                    {
+                        int cycles = Math.Min(Math.Min(on_b_base_cnts.Count, on_e_base_cnts.Count), Math.Min(off_b_base_cnts.Count, off_e_base_cnts.Count));
+                        foreach (List<LabObservable> l in new[] { on_b_base_cnts, on_e_base_cnts, off_b_base_cnts, off_e_base_cnts, on_b_base_cnts_tstamp, on_e_base_cnts_tstamp, off_b_base_cnts_tstamp, off_e_base_cnts_tstamp })
+                            l.RemoveRange(cycles, l.Count - cycles);
                         continue;
+                    }
 
                     // The compensated look-back and the look-ahead sample must both be in range,
                     // otherwise the edge is ignored.
@@ -214,8 +221,7 @@ namespace DorviDor
 
             if (Tag == ObservableTag.I_SAMPLED_NORMAL)
             {
-                // The count comes from the on_e lists but on_b lists are indexed.
-                int adjustedSize = Math.Min(on_e_base_cnts_tstamp.Count, on_e_base_cnts.Count);
+                int adjustedSize = Math.Min(on_b_base_cnts_tstamp.Count, on_b_base_cnts.Count);
                 for (int i = 0; i < adjustedSize; i++)
                 {
                     LabDataBlob block = new LabDataBlob();

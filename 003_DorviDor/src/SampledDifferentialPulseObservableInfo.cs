@@ -89,6 +89,13 @@ namespace DorviDor {
                         // Every marker change is counted, even one skipped by the range check
                         // below, so the odd and even parity follows the raw edge sequence.
                         sampleCount++;
+                        // A first sample whose second edge was dropped has no pair: it goes before
+                        // the next first edge, so that the lists stay paired by pulse.
+                        if (sampleCount % 2 == 1 && sampledValueList1.Count > sampledValueList2.Count) {
+                            sampledValueList1.RemoveAt(sampledValueList1.Count - 1);
+                            itList1.RemoveAt(itList1.Count - 1);
+                            itList2.RemoveAt(itList2.Count - 1);
+                        }
                         // An edge needs a full period of points before it and one point after it
                         // to be sampled.
                         if (series - pulsePeriodCount >= 0 && series + 1 < observableList.Count) {
@@ -111,8 +118,8 @@ namespace DorviDor {
                                 itList1.Add((LabObservable)observableList[series - pulsePeriodCount].Clone());
                                 itList2.Add((LabObservable)observableList[series - pulsePeriodCount].Clone());
                             }
-                            // For the second sample
-                            if (sampleCount % 2 == 0 && localEdge == oppEdgeType) {
+                            // For the second sample, of the first sample just taken
+                            if (sampleCount % 2 == 0 && localEdge == oppEdgeType && sampledValueList1.Count > sampledValueList2.Count) {
                                 LabObservable vObs = step.GetObservable(tInfo, vInfo, observableList[series - pulsePeriodCount], series - pulsePeriodCount);
                                 vObs.Tag = this.Tag;
                                 itList2.Add((LabObservable)observableList[series - pulsePeriodCount].Clone());

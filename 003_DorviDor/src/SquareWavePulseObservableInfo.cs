@@ -108,6 +108,15 @@ namespace DorviDor
                     if (pre_cnt == 1)
                         continue;
 
+                    // An on sample whose off edge was dropped has no pair: it goes before the next
+                    // on edge, so that the lists stay paired by pulse.
+                    if ((pre_cnt % 2 == 0) && (on_cnts.Count > off_cnts.Count))
+                    {
+                        on_cnts.RemoveAt(on_cnts.Count - 1);
+                        diffTS_on_cnts.RemoveAt(diffTS_on_cnts.Count - 1);
+                        on_cnts_tstamp.RemoveAt(on_cnts_tstamp.Count - 1);
+                    }
+
                     // Both the compensated look-back index and the look-ahead sample must lie
                     // inside the series; edges too near either end are dropped.
                     if (i - compensationCnt >= 0 && i + 1 < ts_list.Count)
@@ -135,9 +144,9 @@ namespace DorviDor
                             diffTS_on_cnts.Add(ts_list[i - compensationCnt]);
                             on_cnts_tstamp.Add(ts_list[i - compensationCnt]);
                         }
-                        // Odd transitions in the starting direction give the "off" sample; only
-                        // the combined timestamp list grows.
-                        if ((pre_cnt % 2 == 1) && (etype == etype_starting))
+                        // Odd transitions in the starting direction give the "off" sample of the
+                        // on sample just taken; only the combined timestamp list grows.
+                        if ((pre_cnt % 2 == 1) && (etype == etype_starting) && (on_cnts.Count > off_cnts.Count))
                         {
                             LabObservable off_cnt = step.GetObservable(info, info_superSet, ts_list[i - compensationCnt], i - compensationCnt);
                             off_cnt.Tag = Tag;
@@ -159,9 +168,8 @@ namespace DorviDor
                 for (int i = 0; i < adjustedSize; i++)
                 {
                     LabDataBlob block = new LabDataBlob();
-                    // The combined timestamp list assumes strict on/off alternation, so entry 2i
-                    // is the on time and 2i+1 the off time of pair i. A dropped edge breaks that
-                    // alignment.
+                    // The combined timestamp list holds strict on/off alternation, so entry 2i
+                    // is the on time and 2i+1 the off time of pair i.
                     block.AddObservable(on_cnts_tstamp[2 * i]);
                     block.AddObservable(on_cnts[i]);
                     action.StoreObservable(on_cnts[i], on_cnts_tstamp[2 * i]);
