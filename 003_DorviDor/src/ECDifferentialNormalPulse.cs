@@ -352,7 +352,7 @@ namespace DorviDor
                 // T2.
                 if (value.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    _Ts = T2;
+                    _Ts = (TimeObservable)T2.Clone();
                 }
                 else if (value.Value < 0)
                 {
@@ -380,7 +380,7 @@ namespace DorviDor
                 // holds.
                 if (_Ts.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    Ts = T2;
+                    Ts = (TimeObservable)T2.Clone();
                 }
                 UpdateParameters();
             }

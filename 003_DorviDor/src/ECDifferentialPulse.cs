@@ -266,7 +266,7 @@ namespace DorviDor
                 // sampling takes place inside each pulse interval.
                 if (value.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    _Ts = T2;
+                    _Ts = (TimeObservable)T2.Clone();
                 }
                 else
                 {
@@ -274,7 +274,7 @@ namespace DorviDor
                 }
 				if(_Ts.getValue(TimeUnits.usec) > _T3.getValue(TimeUnits.usec))
 				{
-					_Ts = T3;
+					_Ts = (TimeObservable)T3.Clone();
 				}
 				
                 if (Ts.Value < 0.0)
@@ -299,7 +299,7 @@ namespace DorviDor
                 // Shortening T2 pulls Ts down through its setter, which also applies the T3 limit.
                 if (_Ts.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    Ts = T2;
+                    Ts = (TimeObservable)T2.Clone();
                 }
                 UpdateParameters();
             }
@@ -318,7 +318,7 @@ namespace DorviDor
                 // Shortening T3 pulls Ts down the same way as T2 does.
                 if (_Ts.getValue(TimeUnits.usec) > _T3.getValue(TimeUnits.usec))
                 {
-                    Ts = T3;
+                    Ts = (TimeObservable)T3.Clone();
                 }
                 UpdateParameters();
             }

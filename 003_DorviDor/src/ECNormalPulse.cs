@@ -362,11 +362,11 @@ namespace DorviDor
             get { return _Ts; }
             set
             {
-                // Ts is kept at or below T2. A larger value takes T2 itself, so both properties
-                // share one object.
+                // Ts is kept at or below T2. A larger value takes a copy of T2, so the two
+                // properties never share one object.
                 if (value.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    _Ts = T2;
+                    _Ts = (TimeObservable)T2.Clone();
                 }
                 else if (value.Value < 0)
                 {
@@ -393,7 +393,7 @@ namespace DorviDor
                 //if Ts > T2, then set Ts = T2
                 if (_Ts.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    Ts = T2;
+                    Ts = (TimeObservable)T2.Clone();
                 }
                 UpdateParameters();
             }

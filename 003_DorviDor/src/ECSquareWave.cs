@@ -339,7 +339,7 @@ namespace DorviDor
                 // value is set to 0.
                 if (value.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    _Ts = T2;
+                    _Ts = (TimeObservable)T2.Clone();
                 }
                 else if (value.Value < 0)
                 {
@@ -404,7 +404,7 @@ namespace DorviDor
                 // in one place.
                 if (_Ts.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    Ts = T2;
+                    Ts = (TimeObservable)T2.Clone();
                 }
                 UpdateParameters();
             }

@@ -380,10 +380,10 @@ namespace DorviDor
 			}
 			set
 			{
-				// Ts is capped at T2. When Ts is too large, it is set to the same object as T2, so
-				// later in-place edits to one change the other.
+				// Ts is capped at T2. When Ts is too large, it is set to a copy of T2, so later
+				// in-place edits to one do not change the other.
 				if (value.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
-					_Ts = T2;
+					_Ts = (TimeObservable)T2.Clone();
 				else if (value.Value < 0)
 					_Ts.Value = 0;
 				else
