@@ -952,9 +952,10 @@ namespace DorviDor
             // Index of the pulse period holding dTime. Times before the settle end give a negative
             // index, and the level stays at v1.
             int idx = (int)((dTime - ts) / totalt);
-            // The stepped level applies from the start of each period until t2 (the T3 length) has
-            // passed. Past the last step, the level returns to v1.
-            if (idx < (long)this._nsteps && dTime >= ts + idx * (totalt) && dTime <= ts + idx * (totalt) + t2)
+            // The stepped level applies from the start of each period until t1 (the T2 length, for
+            // which the instrument holds the pulse) has passed. Past the last step, the level
+            // returns to v1.
+            if (idx < (long)this._nsteps && dTime >= ts + idx * (totalt) && dTime <= ts + idx * (totalt) + t1)
             {
 
                 // Step k, counting from 0, sits at v1 + (k+1)*v2. With E1=0 and E2=100 mV, the
