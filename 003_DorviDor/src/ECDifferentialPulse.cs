@@ -80,6 +80,15 @@ namespace DorviDor
             _I2 = (CurrentObservable)info.GetValue("I2", typeof(CurrentObservable));
             _I3 = (CurrentObservable)info.GetValue("I3", typeof(CurrentObservable));
             _I4 = (CurrentObservable)info.GetValue("I4", typeof(CurrentObservable));
+            // A file saved without Ts loads with its 10 ms default.
+            try
+            {
+                _Ts = (TimeObservable)info.GetValue("Ts", typeof(TimeObservable));
+            }
+            catch (SerializationException)
+            {
+                _Ts = new TimeObservable(10.0, TimeUnits.msec);
+            }
             CommonInit();
         }
 
@@ -222,6 +231,7 @@ namespace DorviDor
             info.AddValue("I2", _I2);
             info.AddValue("I3", _I3);
             info.AddValue("I4", _I4);
+            info.AddValue("Ts", _Ts);
         }
 
         public override string ToString()
@@ -256,7 +266,7 @@ namespace DorviDor
                 // sampling takes place inside each pulse interval.
                 if (value.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    _Ts = T2;
+                    _Ts = (TimeObservable)T2.Clone();
                 }
                 else
                 {
@@ -264,7 +274,7 @@ namespace DorviDor
                 }
 				if(_Ts.getValue(TimeUnits.usec) > _T3.getValue(TimeUnits.usec))
 				{
-					_Ts = T3;
+					_Ts = (TimeObservable)T3.Clone();
 				}
 				
                 if (Ts.Value < 0.0)
@@ -289,7 +299,7 @@ namespace DorviDor
                 // Shortening T2 pulls Ts down through its setter, which also applies the T3 limit.
                 if (_Ts.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    Ts = T2;
+                    Ts = (TimeObservable)T2.Clone();
                 }
                 UpdateParameters();
             }
@@ -308,7 +318,7 @@ namespace DorviDor
                 // Shortening T3 pulls Ts down the same way as T2 does.
                 if (_Ts.getValue(TimeUnits.usec) > _T3.getValue(TimeUnits.usec))
                 {
-                    Ts = T3;
+                    Ts = (TimeObservable)T3.Clone();
                 }
                 UpdateParameters();
             }
@@ -788,10 +798,16 @@ namespace DorviDor
             // Burst mode is only passed to the instrument when the time was clipped.
             if (!_bClippedTime)
                 Instrument.BurstMode = false;
-            SendStartExptCommand(Instrument);
+            try
+            {
+                SendStartExptCommand(Instrument);
 			
-            CommonDataProcessing(Instrument, localStartTime, estab, worker, WaveType.ePulse);
-            SendStopExptCommand(Instrument);
+                CommonDataProcessing(Instrument, localStartTime, estab, worker, WaveType.ePulse);
+            }
+            finally
+            {
+                SendStopExptCommand(Instrument);
+            }
 			}catch(Exception ex){Utils.Message(ex.Message,MessageBoxButtons.OK,MessageBoxIcon.Error);}
       }
 

@@ -87,9 +87,9 @@ namespace DorviDor
         protected ECNormalPulse(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
-            // The fields are restored by the same keys written in GetObjectData. Ts and the step
-            // count are not among them, so Ts keeps its default and the step count is recomputed
-            // by CommonInit through UpdateParameters.
+            // The fields are restored by the same keys written in GetObjectData. The step count
+            // is not among them: CommonInit recomputes it through UpdateParameters. A file saved
+            // without Ts loads with its 10 ms default.
             this._T2 = (TimeObservable)info.GetValue("T2", typeof(TimeObservable));
             this._T3 = (TimeObservable)info.GetValue("T3", typeof(TimeObservable));
 
@@ -100,6 +100,14 @@ namespace DorviDor
             this._I1 = (CurrentObservable)info.GetValue("I1", typeof(CurrentObservable));
             this._I2 = (CurrentObservable)info.GetValue("I2", typeof(CurrentObservable));
             this._I3 = (CurrentObservable)info.GetValue("I3", typeof(CurrentObservable));
+            try
+            {
+                this._Ts = (TimeObservable)info.GetValue("Ts", typeof(TimeObservable));
+            }
+            catch (SerializationException)
+            {
+                this._Ts = new TimeObservable(10, TimeUnits.msec);
+            }
 
             // CommonInit must run after the fields are restored, because it recomputes the steps
             // from them.
@@ -303,6 +311,7 @@ namespace DorviDor
             info.AddValue("I1", _I1);
             info.AddValue("I2", _I2);
             info.AddValue("I3", _I3);
+            info.AddValue("Ts", _Ts);
         }
 
         public override string ToString()
@@ -353,11 +362,11 @@ namespace DorviDor
             get { return _Ts; }
             set
             {
-                // Ts is kept at or below T2. A larger value takes T2 itself, so both properties
-                // share one object.
+                // Ts is kept at or below T2. A larger value takes a copy of T2, so the two
+                // properties never share one object.
                 if (value.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    _Ts = T2;
+                    _Ts = (TimeObservable)T2.Clone();
                 }
                 else if (value.Value < 0)
                 {
@@ -384,7 +393,7 @@ namespace DorviDor
                 //if Ts > T2, then set Ts = T2
                 if (_Ts.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    Ts = T2;
+                    Ts = (TimeObservable)T2.Clone();
                 }
                 UpdateParameters();
             }
@@ -796,14 +805,19 @@ namespace DorviDor
                 if (_bClippedTime == false)
                     inst.BurstMode = false;
 
-                //Execute Start Command.
-                SendStartExptCommand(inst);
+                try
+                {
+                    //Execute Start Command.
+                    SendStartExptCommand(inst);
 
 
-                CommonDataProcessing(inst, metaTime, dTotalTime, worker, WaveType.ePulse);
-
-                //Execute StopCommand
-                SendStopExptCommand(inst);
+                    CommonDataProcessing(inst, metaTime, dTotalTime, worker, WaveType.ePulse);
+                }
+                finally
+                {
+                    //Execute StopCommand
+                    SendStopExptCommand(inst);
+                }
 
             }
             catch(Exception ex)
@@ -938,9 +952,10 @@ namespace DorviDor
             // Index of the pulse period holding dTime. Times before the settle end give a negative
             // index, and the level stays at v1.
             int idx = (int)((dTime - ts) / totalt);
-            // The stepped level applies from the start of each period until t2 (the T3 length) has
-            // passed. Past the last step, the level returns to v1.
-            if (idx < (long)this._nsteps && dTime >= ts + idx * (totalt) && dTime <= ts + idx * (totalt) + t2)
+            // The stepped level applies from the start of each period until t1 (the T2 length, for
+            // which the instrument holds the pulse) has passed. Past the last step, the level
+            // returns to v1.
+            if (idx < (long)this._nsteps && dTime >= ts + idx * (totalt) && dTime <= ts + idx * (totalt) + t1)
             {
 
                 // Step k, counting from 0, sits at v1 + (k+1)*v2. With E1=0 and E2=100 mV, the

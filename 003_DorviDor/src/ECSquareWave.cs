@@ -107,8 +107,8 @@ namespace DorviDor
 
 
         /// <summary>
-        /// Ts is not part of the serialized data, so after loading it keeps its field default of 10
-        /// ms. CommonInit re-registers the observables and recomputes the step count and duration.
+        /// A file saved without Ts loads with its field default of 10 ms. CommonInit re-registers
+        /// the observables and recomputes the step count and duration.
         /// </summary>
         protected ECSquareWave(SerializationInfo info, StreamingContext context)
             : base(info, context)
@@ -122,6 +122,14 @@ namespace DorviDor
             _I2 = (CurrentObservable)info.GetValue("I2", typeof(CurrentObservable));
             _I3 = (CurrentObservable)info.GetValue("I3", typeof(CurrentObservable));
             _I4 = (CurrentObservable)info.GetValue("I4", typeof(CurrentObservable));
+            try
+            {
+                _Ts = (TimeObservable)info.GetValue("Ts", typeof(TimeObservable));
+            }
+            catch (SerializationException)
+            {
+                _Ts = new TimeObservable(10, TimeUnits.msec);
+            }
             CommonInit();
         }
 
@@ -307,6 +315,7 @@ namespace DorviDor
             info.AddValue("I2", _I2);
             info.AddValue("I3", _I3);
             info.AddValue("I4", _I4);
+            info.AddValue("Ts", _Ts);
         }
 
         public override string ToString()
@@ -330,7 +339,7 @@ namespace DorviDor
                 // value is set to 0.
                 if (value.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    _Ts = T2;
+                    _Ts = (TimeObservable)T2.Clone();
                 }
                 else if (value.Value < 0)
                 {
@@ -395,7 +404,7 @@ namespace DorviDor
                 // in one place.
                 if (_Ts.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    Ts = T2;
+                    Ts = (TimeObservable)T2.Clone();
                 }
                 UpdateParameters();
             }
@@ -884,10 +893,16 @@ namespace DorviDor
                 // Burst mode on the instrument is only kept when the time has been clipped.
                 if (!_bClippedTime)
                     instrument.BurstMode = false;
-                SendStartExptCommand(instrument);
+                try
+                {
+                    SendStartExptCommand(instrument);
 
-                CommonDataProcessing(instrument, elapsedTime, acqTime, worker, WaveType.ePulse);
-                SendStopExptCommand(instrument);
+                    CommonDataProcessing(instrument, elapsedTime, acqTime, worker, WaveType.ePulse);
+                }
+                finally
+                {
+                    SendStopExptCommand(instrument);
+                }
          
             }
             catch (Exception ex)
