@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using DorviDor;
 using ECUtilLib;
@@ -274,6 +275,27 @@ public class ECSineTests
             Assert.True(tool.BeginLoop(0));
             Assert.True(tool.EndLoop(0));
             Assert.True(tool.CloseCalSession());
+        }
+    }
+
+    [Fact]
+    public void CalibrationSessionOpenedFromTwoThreadsAtOnceIsOpenedOnce()
+    {
+        using (ECBench bench = new ECBench())
+        {
+            EC301CalibrationTool tool = (EC301CalibrationTool)bench.Instrument.GetCalibrationTool();
+            for (int round = 0; round < 3; round++)
+            {
+                bool[] opened = new bool[2];
+                Barrier start = new Barrier(2);
+                Thread[] threads = Enumerable.Range(0, 2).Select(k => new Thread(() => { start.SignalAndWait(); opened[k] = tool.OpenCalSession(); })).ToArray();
+                foreach (Thread thread in threads) thread.Start();
+                foreach (Thread thread in threads) thread.Join();
+
+                Assert.Equal(new[] { true, true }, opened);
+                Assert.True(tool.CloseCalSession());
+                Assert.Equal("0", Ask(bench, "ECMODE?"));
+            }
         }
     }
 }

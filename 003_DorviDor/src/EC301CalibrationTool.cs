@@ -35,17 +35,18 @@ namespace DorviDor
         }
 
         /// <summary>
-        /// Waits without timeout. Every path that calls Lock must call Unlock, which is why each
-        /// return in Open/CloseCalSession releases first.
+        /// Waits without timeout; one thread at a time opens or closes the session. Every path that
+        /// calls Lock must call Unlock, which is why each return in Open/CloseCalSession releases
+        /// first.
         /// </summary>
         private void Lock()
         {
-            rwLock.AcquireReaderLock(-1);
+            rwLock.AcquireWriterLock(-1);
         }
 
         private void Unlock()
         {
-            rwLock.ReleaseReaderLock();
+            rwLock.ReleaseWriterLock();
         }
 
         public override bool RunStep(int i)
@@ -188,8 +189,10 @@ namespace DorviDor
         /// </summary>
         public override bool OpenCalSession()
         {
+            Lock();
             if (bSessionOpen == true)
             {
+                Unlock();
                 return true;
             }
 
@@ -197,9 +200,9 @@ namespace DorviDor
             ECInstrument eCInstrument = (ECInstrument)_instrument;
             if (eCInstrument == null || eCInstrument.IsConnected() == false)
             {
+                Unlock();
                 return false;
             }
-            Lock();
             try
             {
                 string sLastEvent = string.Empty;
@@ -248,16 +251,18 @@ namespace DorviDor
         /// </summary>
         public override bool CloseCalSession()
         {
+            Lock();
             if (bSessionOpen == false)
             {
+                Unlock();
                 return true;
             }
             ECInstrument eCInstrument = (ECInstrument)_instrument;
             if (eCInstrument == null || eCInstrument.IsConnected() == false)
             {
+                Unlock();
                 return false;
             }
-            Lock();
             try
             {
                 string sLastEvent = string.Empty;
