@@ -279,6 +279,40 @@ public class ECSineTests
     }
 
     [Fact]
+    public void SineAndSweepKeepTheirSettingsThroughSaveAndLoad()
+    {
+        using (ECBench bench = new ECBench(connect: false))
+        {
+            ECSine sine = bench.Add<ECSine>();
+            sine.E0 = new VoltageObservable(30, VoltageUnits.mV);
+            sine.Freq = new FrequencyObservable(5, FrequencyUnits.Hz);
+            sine.DCOffset = new VoltageObservable(10, VoltageUnits.mV);
+            ECSweepSine sweep = bench.Add<ECSweepSine>();
+            sweep.AverageNumber = 3;
+            sweep.I0 = new CurrentObservable(0.2, CurrentUnits.mA);
+            sweep.IOffset = new CurrentObservable(0.05, CurrentUnits.mA);
+            sweep.FrequencyRangeSettings.SamplingRateRange2 = new TimeObservable(64, TimeUnits.usec);
+
+            MemoryStream file = new MemoryStream();
+            new BinaryFormatter().Serialize(file, bench.Project);
+            file.Position = 0;
+            LabProject loaded = (LabProject)new BinaryFormatter().Deserialize(file);
+
+            sine = (ECSine)loaded.Actions[0];
+            Assert.Equal(30, sine.E0.getValue(VoltageUnits.mV), 6);
+            Assert.Equal(5, sine.Freq.getValue(FrequencyUnits.Hz), 6);
+            Assert.Equal(10, sine.DCOffset.getValue(VoltageUnits.mV), 6);
+            sweep = (ECSweepSine)loaded.Actions[1];
+            Assert.Equal(3, sweep.AverageNumber);
+            Assert.Equal(0.2, sweep.I0.getValue(CurrentUnits.mA), 6);
+            Assert.Equal(0.05, sweep.IOffset.getValue(CurrentUnits.mA), 6);
+            Assert.Equal(64, sweep.FrequencyRangeSettings.GetSamplingRateForFrequency(100));
+            sweep.FrequencyRangeSettings.SamplingRateRange1 = new TimeObservable(2048, TimeUnits.usec);
+            Assert.Equal(2048, sweep.FrequencyRangeSettings.GetSamplingRateForFrequency(0.5));
+        }
+    }
+
+    [Fact]
     public void CalibrationSessionOpenedFromTwoThreadsAtOnceIsOpenedOnce()
     {
         using (ECBench bench = new ECBench())

@@ -51,11 +51,24 @@ namespace DorviDor
             // per-experiment settings are not restored here.
             _instrumentSettings = new ECInstrumentSettings(this);
             _instrumentSettings.BLocal = true;
+            //make it backward compatible: files saved without them keep the defaults
+            try
+            {
+                _DCOffset = (NORRELIXInstrumentPool.VoltageObservable)info.GetValue("DCOffset", typeof(NORRELIXInstrumentPool.VoltageObservable));
+                _E0 = (NORRELIXInstrumentPool.VoltageObservable)info.GetValue("E0", typeof(NORRELIXInstrumentPool.VoltageObservable));
+                _freq = (NORRELIXInstrumentPool.FrequencyObservable)info.GetValue("Freq", typeof(NORRELIXInstrumentPool.FrequencyObservable));
+            }
+            catch (SerializationException)
+            {
+            }
         }
 
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             base.GetObjectData(info, context);
+            info.AddValue("DCOffset", _DCOffset);
+            info.AddValue("E0", _E0);
+            info.AddValue("Freq", _freq);
         }
 
         #endregion

@@ -57,6 +57,16 @@ namespace DorviDor
                 _useMagicFrequencies = (bool)info.GetValue("UseMagicFrequency", typeof(bool));
                 _instrumentSettings = (ECInstrumentSettings)info.GetValue("InstrumentSettings1", typeof(ECInstrumentSettings));
                 _frequencyRangeSettings = (CFrequencyRangeSettings)info.GetValue("FrequencyRangeSettings", typeof(CFrequencyRangeSettings));
+                //make it backward compatible: files saved without them keep the defaults
+                try
+                {
+                    _averageNumber = (int)info.GetValue("averageNumber", typeof(int));
+                    _I0 = (CurrentObservable)info.GetValue("I0", typeof(CurrentObservable));
+                    _IOffset = (CurrentObservable)info.GetValue("IOffset", typeof(CurrentObservable));
+                }
+                catch (SerializationException)
+                {
+                }
                 UpdateFreqTable();
                 UpdateParameters();
             }
@@ -83,6 +93,9 @@ namespace DorviDor
             info.AddValue("UseMagicFrequency", _useMagicFrequencies);
             info.AddValue("InstrumentSettings1", _instrumentSettings);
             info.AddValue("FrequencyRangeSettings", _frequencyRangeSettings);
+            info.AddValue("averageNumber", _averageNumber);
+            info.AddValue("I0", _I0);
+            info.AddValue("IOffset", _IOffset);
         }
 
         void IDeserializationCallback.OnDeserialization(Object sender)
