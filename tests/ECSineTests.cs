@@ -312,6 +312,44 @@ public class ECSineTests
         }
     }
 
+    // The host's display fails on the first data it is given: the run reports it, and the device
+    // was told to stop streaming all the same.
+    [Theory, InlineData(false), InlineData(true)]
+    public void ARunWhoseProcessingThrowsStillStopsTheStream(bool sweep)
+    {
+        using (ECBench bench = new ECBench())
+        {
+            if (sweep)
+                Sweep(bench, 200, 400, 2);
+            else
+                bench.Add<ECSine>();
+            bench.Project.Progress += (s, e) => { throw new InvalidOperationException("display failed"); };
+
+            bench.Run(20000);   // the run drains the stream when it ends
+
+            Assert.Equal(new[] { "display failed" }, bench.Boxes.Texts);
+            FieldInfo clock = typeof(ECSim.ECSimulator).GetField("clock", BindingFlags.NonPublic | BindingFlags.Instance);
+            double stopped = (double)clock.GetValue(bench.Device);
+            Thread.Sleep(300);
+            Assert.Equal(stopped, (double)clock.GetValue(bench.Device));
+        }
+    }
+
+    [Fact]
+    public void SweepSineRunsDownFromAStartAboveItsStop()
+    {
+        using (ECBench bench = new ECBench())
+        {
+            Sweep(bench, 400, 200, 2);
+
+            List<LabDataBlob> blobs = bench.Run();
+
+            Assert.Empty(bench.Boxes.Texts);
+            Assert.Equal(new[] { 400.0, 200 }, ECBench.Values(blobs, ObservableTag.F, FrequencyUnits.Hz).Select(f => Math.Round(f, 3)));
+            Assert.All(ECBench.Values(blobs, ObservableTag.Z, ResistanceUnits.Ohm), z => Assert.Equal(1000, z, 1));
+        }
+    }
+
     [Fact]
     public void CalibrationSessionOpenedFromTwoThreadsAtOnceIsOpenedOnce()
     {

@@ -328,12 +328,17 @@ namespace DorviDor
                 }
 
                 i.BurstMode = BurstMode;
-                SendStartExptCommand(i);
-                // Blocks until processing finishes or the worker stops; the stop command always
-                // follows on the normal path, but an exception skips it and only shows a message.
-                CommonDataProcessing(i, _previousTime, _TotalTimeInWhole, worker, WaveType.eFreeRun);
-
-                SendStopExptCommand(i);
+                try
+                {
+                    SendStartExptCommand(i);
+                    // Blocks until processing finishes or the worker stops; the stop command
+                    // follows it even when processing throws.
+                    CommonDataProcessing(i, _previousTime, _TotalTimeInWhole, worker, WaveType.eFreeRun);
+                }
+                finally
+                {
+                    SendStopExptCommand(i);
+                }
             }
             catch (Exception exc)
             {

@@ -794,70 +794,74 @@ namespace DorviDor
                 double zzz = 0;
                 double ph = 0;
 
-                SendStartExperiment(instrument, nFreq);
-
-                List<LabDataBlob> blobList = new List<LabDataBlob>();
-                long maxWatingTime = 0;
-                for (int i = 0; i < PointNumber; i++)
+                try
                 {
-                    blobList.Clear();
+                    SendStartExperiment(instrument, nFreq);
 
-                    nFreq = PrepareFrequency(freqTable[i], out nScanTime, out nSamplingRate);
-
-                    // Frequencies that come out the same or lower than the last one run are
-                    // skipped. This covers duplicates after rounding or matching, and it means
-                    // only ascending sweeps take effect. A sweep with start above stop runs only
-                    // its first point.
-                    if (maxWatingTime >= nFreq)
-                        continue;
-                    maxWatingTime = nFreq;
-
-                    if (!RunFrequency(instrument, nFreq, nScanTime, nSamplingRate, worker, out tt, out zzr, out zzi, out zzz, out ph))
+                    List<LabDataBlob> blobList = new List<LabDataBlob>();
+                    long maxWatingTime = 0;
+                    for (int i = 0; i < PointNumber; i++)
                     {
-                        _bRunSuccesfully = false;
-                        break;
-                    }
+                        blobList.Clear();
 
-                    time += tt;
+                        nFreq = PrepareFrequency(freqTable[i], out nScanTime, out nSamplingRate);
 
-                    TimeObservable T = new TimeObservable(ObservableTag.T, time, TimeUnits.usec);
-                    ResistanceObservable ZR = new ResistanceObservable(ObservableTag.ZR, zzr, ResistanceUnits.Ohm);
-                    ResistanceObservable ZI = new ResistanceObservable(ObservableTag.ZI, zzi, ResistanceUnits.Ohm);
-                    ResistanceObservable Z = new ResistanceObservable(ObservableTag.Z, zzz, ResistanceUnits.Ohm);
-                    PhaseObservable PHASE = new PhaseObservable(ObservableTag.PHASE, ph, AngleUnits.Degrees);
+                        // A frequency that comes out the same as the last one run is skipped. This
+                        // covers duplicates after rounding or matching, in either sweep direction.
+                        if (maxWatingTime == nFreq)
+                            continue;
+                        maxWatingTime = nFreq;
 
-                    // The frequency is recorded as it was actually sent, in uHz. With matched
-                    // frequencies this can differ from freqTable[i].
-                    FrequencyObservable frequency = new FrequencyObservable(ObservableTag.F, nFreq, FrequencyUnits.uHz);
-                    LabDataBlob blob = new LabDataBlob();
+                        if (!RunFrequency(instrument, nFreq, nScanTime, nSamplingRate, worker, out tt, out zzr, out zzi, out zzz, out ph))
+                        {
+                            _bRunSuccesfully = false;
+                            break;
+                        }
 
-                    TimeDataPoint point = new TimeDataPoint();
-                    point.Time = (T.getValue(TimeUnits.usec));
+                        time += tt;
 
-                    blob.AddObservable(T);
-                    blob.AddObservable(ZR);
-                    blob.AddObservable(ZI);
-                    blob.AddObservable(Z);
-                    blob.AddObservable(PHASE);
-                    blob.AddObservable(frequency);
-                    this.StoreObservable(T);
-                    this.StoreObservable(ZR);
-                    this.StoreObservable(ZI);
-                    this.StoreObservable(Z);
-                    this.StoreObservable(PHASE);
-                    this.StoreObservable(frequency);
+                        TimeObservable T = new TimeObservable(ObservableTag.T, time, TimeUnits.usec);
+                        ResistanceObservable ZR = new ResistanceObservable(ObservableTag.ZR, zzr, ResistanceUnits.Ohm);
+                        ResistanceObservable ZI = new ResistanceObservable(ObservableTag.ZI, zzi, ResistanceUnits.Ohm);
+                        ResistanceObservable Z = new ResistanceObservable(ObservableTag.Z, zzz, ResistanceUnits.Ohm);
+                        PhaseObservable PHASE = new PhaseObservable(ObservableTag.PHASE, ph, AngleUnits.Degrees);
 
-                    Processing(blob, point);
-                    blobList.Add(blob);
-                    if (blobList.Count > 0)
-                    {
-                        // Progress is i / PointNumber, so it stays below 100 during the loop. Each
-                        // report carries only this point's blob.
-                        worker.ReportProgress(i * 100 / PointNumber, blobList.ToArray());
-                        System.Windows.Forms.Application.DoEvents();
+                        // The frequency is recorded as it was actually sent, in uHz. With matched
+                        // frequencies this can differ from freqTable[i].
+                        FrequencyObservable frequency = new FrequencyObservable(ObservableTag.F, nFreq, FrequencyUnits.uHz);
+                        LabDataBlob blob = new LabDataBlob();
+
+                        TimeDataPoint point = new TimeDataPoint();
+                        point.Time = (T.getValue(TimeUnits.usec));
+
+                        blob.AddObservable(T);
+                        blob.AddObservable(ZR);
+                        blob.AddObservable(ZI);
+                        blob.AddObservable(Z);
+                        blob.AddObservable(PHASE);
+                        blob.AddObservable(frequency);
+                        this.StoreObservable(T);
+                        this.StoreObservable(ZR);
+                        this.StoreObservable(ZI);
+                        this.StoreObservable(Z);
+                        this.StoreObservable(PHASE);
+                        this.StoreObservable(frequency);
+
+                        Processing(blob, point);
+                        blobList.Add(blob);
+                        if (blobList.Count > 0)
+                        {
+                            // Progress is i / PointNumber, so it stays below 100 during the loop. Each
+                            // report carries only this point's blob.
+                            worker.ReportProgress(i * 100 / PointNumber, blobList.ToArray());
+                            System.Windows.Forms.Application.DoEvents();
+                        }
                     }
                 }
-                SendStopExptCommand(instrument);
+                finally
+                {
+                    SendStopExptCommand(instrument);
+                }
             }
             catch (Exception e)
             {
