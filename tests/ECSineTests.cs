@@ -351,6 +351,24 @@ public class ECSineTests
     }
 
     [Fact]
+    public void SweepSineTakesFrequenciesInItsRangeAndScansItsLowestInFull()
+    {
+        ECSweepSine sweep = new ECSweepSine();
+        sweep.FrequencyStart = new FrequencyObservable(200, FrequencyUnits.kHz);
+        sweep.FrequencyStop = new FrequencyObservable(200, FrequencyUnits.kHz);
+        Assert.Equal(0.001, sweep.FrequencyStart.getValue(FrequencyUnits.Hz));
+        Assert.Equal(0.001, sweep.FrequencyStop.getValue(FrequencyUnits.Hz));
+        sweep.FrequencyStart = new FrequencyObservable(100, FrequencyUnits.Hz);
+        Assert.Equal(100, sweep.FrequencyStart.getValue(FrequencyUnits.Hz));
+
+        // 18 cycles of 5 mHz take 3600 s.
+        MethodInfo prepare = typeof(ECSweepSine).GetMethod("PrepareFrequency", BindingFlags.NonPublic | BindingFlags.Instance);
+        object[] args = { 0.005, 0L, 0 };
+        Assert.Equal(5000L, prepare.Invoke(sweep, args));
+        Assert.Equal(3600000000L, args[1]);
+    }
+
+    [Fact]
     public void CalibrationSessionOpenedFromTwoThreadsAtOnceIsOpenedOnce()
     {
         using (ECBench bench = new ECBench())

@@ -454,9 +454,7 @@ namespace DorviDor
                     value.Value = 0.001;
                     value.Unit = FrequencyUnits.Hz;
                 }
-                // This checks the stored start value, not the new one. The same check is made in
-                // FrequencyStop.
-                if (_frequencyStart.getValue(FrequencyUnits.Hz) > 102400.0)
+                if (value.getValue(FrequencyUnits.Hz) > 102400.0)
                 {
                     value.Value = 0.001;
                     value.Unit = FrequencyUnits.Hz;
@@ -481,7 +479,7 @@ namespace DorviDor
                     value.Value = 0.001;
                     value.Unit = FrequencyUnits.Hz;
                 }
-                if (_frequencyStart.getValue(FrequencyUnits.Hz) > 102400.0)
+                if (value.getValue(FrequencyUnits.Hz) > 102400.0)
                 {
                     value.Value = 0.001;
                     value.Unit = FrequencyUnits.Hz;
@@ -1453,10 +1451,10 @@ namespace DorviDor
             nSamplingRate = FrequencyRangeSettings.GetSamplingRateForFrequency(freq);
             // The scan time is nCycles periods in microseconds, rounded to the nearest value.
             // Example: 18 cycles at 10 Hz gives 1,800,000 us. SettleTime sets a lower bound on it.
-            nScanTime = (int)((_nCycles * 1e+6 / freq) + 0.5);
+            nScanTime = (long)((_nCycles * 1e+6 / freq) + 0.5);
 
             if (SettleTime.getValue(TimeUnits.usec) > nScanTime)
-                nScanTime = (int)SettleTime.getValue(TimeUnits.usec);
+                nScanTime = (long)SettleTime.getValue(TimeUnits.usec);
 
             int nCorrectedIntegrationCycles = _nCycles;
             int nAdditionalCycle = 1;
