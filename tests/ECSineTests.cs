@@ -350,6 +350,25 @@ public class ECSineTests
         }
     }
 
+    // A load that grows with time reads differently in each pass: every part of the point is the
+    // mean of the passes, so ZR and |Z| still agree for a resistor.
+    [Fact]
+    public void AveragedSweepPointIsTheMeanOfItsPassesInEveryPart()
+    {
+        using (ECBench bench = new ECBench())
+        {
+            ECSweepSine sweep = Sweep(bench, 200, 200, 2);
+            sweep.AverageNumber = 2;
+            bench.Device.DriftOhmsPerSecond = 1000;
+
+            List<LabDataBlob> blobs = bench.Run();
+
+            double z = Single(blobs, 0, ObservableTag.Z, ResistanceUnits.Ohm);
+            Assert.InRange(z, 1050, 5000);
+            Assert.Equal(z, Single(blobs, 0, ObservableTag.ZR, ResistanceUnits.Ohm), 0);
+        }
+    }
+
     [Fact]
     public void SweepSineTakesFrequenciesInItsRangeAndScansItsLowestInFull()
     {

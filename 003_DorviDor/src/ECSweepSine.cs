@@ -949,6 +949,7 @@ namespace DorviDor
                 micro_n_cycles = (long)_settleFrequencyTime.getValue(TimeUnits.usec);
 
 
+            int nPasses = 0;
             for (int i = 0; i < _averageNumber && !bDone; i++)
             {
                 // Below 16 us the stream is drained and restarted before each pass, except the
@@ -1113,18 +1114,20 @@ namespace DorviDor
                 tempZr += zr;
                 tempZi += zi;
                 tempPhase += phase;
+                nPasses++;
             }
 
-            // Every pass that reaches this point adds to the sum, so dividing by _averageNumber is
-            // the mean. An early return false skips this averaging.
-            tempZ /= _averageNumber;
-            tempZr /= _averageNumber;
-            tempZi /= _averageNumber;
-            tempPhase /= _averageNumber;
+            // Every pass that reaches this point adds to the sum, so dividing by the passes summed
+            // is the mean, also when a timeout ended the passes early. An early return false skips
+            // this averaging.
+            tempZ /= nPasses;
+            tempZr /= nPasses;
+            tempZi /= nPasses;
+            tempPhase /= nPasses;
 
-            // Only z and phase are replaced by the averages. zr and zi keep the values from the
-            // last pass.
             z = tempZ;
+            zr = tempZr;
+            zi = tempZi;
             phase = tempPhase;
             return true;
         }

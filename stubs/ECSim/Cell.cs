@@ -19,6 +19,7 @@ namespace ECSim
         WaveProgram program;   // the running or last ramp or pulse program
         double level;          // the applied value: mV, or current counts
         bool open;             // the cell is disconnected
+        public double DriftOhmsPerSecond;   // the resistor's growth with the clock (0: steady)
 
         bool Galvanostat { get { return Number("ECMODE") == 1; } }
 
@@ -64,16 +65,17 @@ namespace ECSim
             // to E / R: ECSweepSine negates the current before its DFT so that a resistor reads 0
             // degrees, and ECSweepSineCalibration fits that phase about 0 on a known load. (The
             // device's DC current would carry the same sign; the ramp and pulse jobs read I = E / R.)
+            double ohms = resistance + DriftOhmsPerSecond * clock / 1e6;
             if (Galvanostat)
             {
                 double amps = FullScaleMilliamps / 2000 / 1000;
-                e = (float)((dc + ac) * amps * resistance);
+                e = (float)((dc + ac) * amps * ohms);
                 i = (float)((dc - ac) * amps);
             }
             else
             {
                 e = (float)((dc + ac) / 1000);
-                i = (float)((dc - ac) / 1000 / resistance);
+                i = (float)((dc - ac) / 1000 / ohms);
             }
         }
 
