@@ -342,16 +342,16 @@ namespace DorviDor
         bSuccessfulCal = CheckCalibration();;
         // The instrument addresses ranges from 1, so range index 0 is written as range 1.
         int index = InstrumentSettings.currentRangeIndex;  // this is a 0 based index
-        // Any exception from SetCalValue marks the calibration as failed, and then nothing is
+        // A write that fails or throws marks the calibration as failed, and then nothing is
         // saved.
         try
         {
-          instrument.SetCalValue(ECInstrument.eCalType.Magnitude, index + 1, 0, _a0_mag);
-          instrument.SetCalValue(ECInstrument.eCalType.Magnitude, index + 1, 1, _a1_mag);
-          instrument.SetCalValue(ECInstrument.eCalType.Magnitude, index + 1, 2, _a2_mag);
-          instrument.SetCalValue(ECInstrument.eCalType.Phase, index + 1, 0, _a0_phase);
-          instrument.SetCalValue(ECInstrument.eCalType.Phase, index + 1, 1, _a1_phase);
-          instrument.SetCalValue(ECInstrument.eCalType.Phase, index + 1, 2, _a2_phase);
+          bSuccessfulCal &= instrument.SetCalValue(ECInstrument.eCalType.Magnitude, index + 1, 0, _a0_mag);
+          bSuccessfulCal &= instrument.SetCalValue(ECInstrument.eCalType.Magnitude, index + 1, 1, _a1_mag);
+          bSuccessfulCal &= instrument.SetCalValue(ECInstrument.eCalType.Magnitude, index + 1, 2, _a2_mag);
+          bSuccessfulCal &= instrument.SetCalValue(ECInstrument.eCalType.Phase, index + 1, 0, _a0_phase);
+          bSuccessfulCal &= instrument.SetCalValue(ECInstrument.eCalType.Phase, index + 1, 1, _a1_phase);
+          bSuccessfulCal &= instrument.SetCalValue(ECInstrument.eCalType.Phase, index + 1, 2, _a2_phase);
         }
         catch (System.Exception)
         {
@@ -360,6 +360,10 @@ namespace DorviDor
         if (bSuccessfulCal)
         {
           SaveCalibration(instrument);
+        }
+        else
+        {
+          MessageBox.Show("Failed to write calibration values", "info", MessageBoxButtons.OK);
         }
     
     }
