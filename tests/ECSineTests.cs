@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using DorviDor;
 using ECUtilLib;
@@ -274,6 +275,136 @@ public class ECSineTests
             Assert.True(tool.BeginLoop(0));
             Assert.True(tool.EndLoop(0));
             Assert.True(tool.CloseCalSession());
+        }
+    }
+
+    [Fact]
+    public void SineAndSweepKeepTheirSettingsThroughSaveAndLoad()
+    {
+        using (ECBench bench = new ECBench(connect: false))
+        {
+            ECSine sine = bench.Add<ECSine>();
+            sine.E0 = new VoltageObservable(30, VoltageUnits.mV);
+            sine.Freq = new FrequencyObservable(5, FrequencyUnits.Hz);
+            sine.DCOffset = new VoltageObservable(10, VoltageUnits.mV);
+            ECSweepSine sweep = bench.Add<ECSweepSine>();
+            sweep.AverageNumber = 3;
+            sweep.I0 = new CurrentObservable(0.2, CurrentUnits.mA);
+            sweep.IOffset = new CurrentObservable(0.05, CurrentUnits.mA);
+            sweep.FrequencyRangeSettings.SamplingRateRange2 = new TimeObservable(64, TimeUnits.usec);
+
+            MemoryStream file = new MemoryStream();
+            new BinaryFormatter().Serialize(file, bench.Project);
+            file.Position = 0;
+            LabProject loaded = (LabProject)new BinaryFormatter().Deserialize(file);
+
+            sine = (ECSine)loaded.Actions[0];
+            Assert.Equal(30, sine.E0.getValue(VoltageUnits.mV), 6);
+            Assert.Equal(5, sine.Freq.getValue(FrequencyUnits.Hz), 6);
+            Assert.Equal(10, sine.DCOffset.getValue(VoltageUnits.mV), 6);
+            sweep = (ECSweepSine)loaded.Actions[1];
+            Assert.Equal(3, sweep.AverageNumber);
+            Assert.Equal(0.2, sweep.I0.getValue(CurrentUnits.mA), 6);
+            Assert.Equal(0.05, sweep.IOffset.getValue(CurrentUnits.mA), 6);
+            Assert.Equal(64, sweep.FrequencyRangeSettings.GetSamplingRateForFrequency(100));
+            sweep.FrequencyRangeSettings.SamplingRateRange1 = new TimeObservable(2048, TimeUnits.usec);
+            Assert.Equal(2048, sweep.FrequencyRangeSettings.GetSamplingRateForFrequency(0.5));
+        }
+    }
+
+    // The host's display fails on the first data it is given: the run reports it, and the device
+    // was told to stop streaming all the same.
+    [Theory, InlineData(false), InlineData(true)]
+    public void ARunWhoseProcessingThrowsStillStopsTheStream(bool sweep)
+    {
+        using (ECBench bench = new ECBench())
+        {
+            if (sweep)
+                Sweep(bench, 200, 400, 2);
+            else
+                bench.Add<ECSine>();
+            bench.Project.Progress += (s, e) => { throw new InvalidOperationException("display failed"); };
+
+            bench.Run(20000);   // the run drains the stream when it ends
+
+            Assert.Equal(new[] { "display failed" }, bench.Boxes.Texts);
+            FieldInfo clock = typeof(ECSim.ECSimulator).GetField("clock", BindingFlags.NonPublic | BindingFlags.Instance);
+            double stopped = (double)clock.GetValue(bench.Device);
+            Thread.Sleep(300);
+            Assert.Equal(stopped, (double)clock.GetValue(bench.Device));
+        }
+    }
+
+    [Fact]
+    public void SweepSineRunsDownFromAStartAboveItsStop()
+    {
+        using (ECBench bench = new ECBench())
+        {
+            Sweep(bench, 400, 200, 2);
+
+            List<LabDataBlob> blobs = bench.Run();
+
+            Assert.Empty(bench.Boxes.Texts);
+            Assert.Equal(new[] { 400.0, 200 }, ECBench.Values(blobs, ObservableTag.F, FrequencyUnits.Hz).Select(f => Math.Round(f, 3)));
+            Assert.All(ECBench.Values(blobs, ObservableTag.Z, ResistanceUnits.Ohm), z => Assert.Equal(1000, z, 1));
+        }
+    }
+
+    // A load that grows with time reads differently in each pass: every part of the point is the
+    // mean of the passes, so ZR and |Z| still agree for a resistor.
+    [Fact]
+    public void AveragedSweepPointIsTheMeanOfItsPassesInEveryPart()
+    {
+        using (ECBench bench = new ECBench())
+        {
+            ECSweepSine sweep = Sweep(bench, 200, 200, 2);
+            sweep.AverageNumber = 2;
+            bench.Device.DriftOhmsPerSecond = 1000;
+
+            List<LabDataBlob> blobs = bench.Run();
+
+            double z = Single(blobs, 0, ObservableTag.Z, ResistanceUnits.Ohm);
+            Assert.InRange(z, 1050, 5000);
+            Assert.Equal(z, Single(blobs, 0, ObservableTag.ZR, ResistanceUnits.Ohm), 0);
+        }
+    }
+
+    [Fact]
+    public void SweepSineTakesFrequenciesInItsRangeAndScansItsLowestInFull()
+    {
+        ECSweepSine sweep = new ECSweepSine();
+        sweep.FrequencyStart = new FrequencyObservable(200, FrequencyUnits.kHz);
+        sweep.FrequencyStop = new FrequencyObservable(200, FrequencyUnits.kHz);
+        Assert.Equal(0.001, sweep.FrequencyStart.getValue(FrequencyUnits.Hz));
+        Assert.Equal(0.001, sweep.FrequencyStop.getValue(FrequencyUnits.Hz));
+        sweep.FrequencyStart = new FrequencyObservable(100, FrequencyUnits.Hz);
+        Assert.Equal(100, sweep.FrequencyStart.getValue(FrequencyUnits.Hz));
+
+        // 18 cycles of 5 mHz take 3600 s.
+        MethodInfo prepare = typeof(ECSweepSine).GetMethod("PrepareFrequency", BindingFlags.NonPublic | BindingFlags.Instance);
+        object[] args = { 0.005, 0L, 0 };
+        Assert.Equal(5000L, prepare.Invoke(sweep, args));
+        Assert.Equal(3600000000L, args[1]);
+    }
+
+    [Fact]
+    public void CalibrationSessionOpenedFromTwoThreadsAtOnceIsOpenedOnce()
+    {
+        using (ECBench bench = new ECBench())
+        {
+            EC301CalibrationTool tool = (EC301CalibrationTool)bench.Instrument.GetCalibrationTool();
+            for (int round = 0; round < 3; round++)
+            {
+                bool[] opened = new bool[2];
+                Barrier start = new Barrier(2);
+                Thread[] threads = Enumerable.Range(0, 2).Select(k => new Thread(() => { start.SignalAndWait(); opened[k] = tool.OpenCalSession(); })).ToArray();
+                foreach (Thread thread in threads) thread.Start();
+                foreach (Thread thread in threads) thread.Join();
+
+                Assert.Equal(new[] { true, true }, opened);
+                Assert.True(tool.CloseCalSession());
+                Assert.Equal("0", Ask(bench, "ECMODE?"));
+            }
         }
     }
 }

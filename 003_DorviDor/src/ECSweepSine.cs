@@ -57,6 +57,16 @@ namespace DorviDor
                 _useMagicFrequencies = (bool)info.GetValue("UseMagicFrequency", typeof(bool));
                 _instrumentSettings = (ECInstrumentSettings)info.GetValue("InstrumentSettings1", typeof(ECInstrumentSettings));
                 _frequencyRangeSettings = (CFrequencyRangeSettings)info.GetValue("FrequencyRangeSettings", typeof(CFrequencyRangeSettings));
+                //make it backward compatible: files saved without them keep the defaults
+                try
+                {
+                    _averageNumber = (int)info.GetValue("averageNumber", typeof(int));
+                    _I0 = (CurrentObservable)info.GetValue("I0", typeof(CurrentObservable));
+                    _IOffset = (CurrentObservable)info.GetValue("IOffset", typeof(CurrentObservable));
+                }
+                catch (SerializationException)
+                {
+                }
                 UpdateFreqTable();
                 UpdateParameters();
             }
@@ -83,6 +93,9 @@ namespace DorviDor
             info.AddValue("UseMagicFrequency", _useMagicFrequencies);
             info.AddValue("InstrumentSettings1", _instrumentSettings);
             info.AddValue("FrequencyRangeSettings", _frequencyRangeSettings);
+            info.AddValue("averageNumber", _averageNumber);
+            info.AddValue("I0", _I0);
+            info.AddValue("IOffset", _IOffset);
         }
 
         void IDeserializationCallback.OnDeserialization(Object sender)
@@ -441,9 +454,7 @@ namespace DorviDor
                     value.Value = 0.001;
                     value.Unit = FrequencyUnits.Hz;
                 }
-                // This checks the stored start value, not the new one. The same check is made in
-                // FrequencyStop.
-                if (_frequencyStart.getValue(FrequencyUnits.Hz) > 102400.0)
+                if (value.getValue(FrequencyUnits.Hz) > 102400.0)
                 {
                     value.Value = 0.001;
                     value.Unit = FrequencyUnits.Hz;
@@ -468,7 +479,7 @@ namespace DorviDor
                     value.Value = 0.001;
                     value.Unit = FrequencyUnits.Hz;
                 }
-                if (_frequencyStart.getValue(FrequencyUnits.Hz) > 102400.0)
+                if (value.getValue(FrequencyUnits.Hz) > 102400.0)
                 {
                     value.Value = 0.001;
                     value.Unit = FrequencyUnits.Hz;
@@ -781,70 +792,74 @@ namespace DorviDor
                 double zzz = 0;
                 double ph = 0;
 
-                SendStartExperiment(instrument, nFreq);
-
-                List<LabDataBlob> blobList = new List<LabDataBlob>();
-                long maxWatingTime = 0;
-                for (int i = 0; i < PointNumber; i++)
+                try
                 {
-                    blobList.Clear();
+                    SendStartExperiment(instrument, nFreq);
 
-                    nFreq = PrepareFrequency(freqTable[i], out nScanTime, out nSamplingRate);
-
-                    // Frequencies that come out the same or lower than the last one run are
-                    // skipped. This covers duplicates after rounding or matching, and it means
-                    // only ascending sweeps take effect. A sweep with start above stop runs only
-                    // its first point.
-                    if (maxWatingTime >= nFreq)
-                        continue;
-                    maxWatingTime = nFreq;
-
-                    if (!RunFrequency(instrument, nFreq, nScanTime, nSamplingRate, worker, out tt, out zzr, out zzi, out zzz, out ph))
+                    List<LabDataBlob> blobList = new List<LabDataBlob>();
+                    long maxWatingTime = 0;
+                    for (int i = 0; i < PointNumber; i++)
                     {
-                        _bRunSuccesfully = false;
-                        break;
-                    }
+                        blobList.Clear();
 
-                    time += tt;
+                        nFreq = PrepareFrequency(freqTable[i], out nScanTime, out nSamplingRate);
 
-                    TimeObservable T = new TimeObservable(ObservableTag.T, time, TimeUnits.usec);
-                    ResistanceObservable ZR = new ResistanceObservable(ObservableTag.ZR, zzr, ResistanceUnits.Ohm);
-                    ResistanceObservable ZI = new ResistanceObservable(ObservableTag.ZI, zzi, ResistanceUnits.Ohm);
-                    ResistanceObservable Z = new ResistanceObservable(ObservableTag.Z, zzz, ResistanceUnits.Ohm);
-                    PhaseObservable PHASE = new PhaseObservable(ObservableTag.PHASE, ph, AngleUnits.Degrees);
+                        // A frequency that comes out the same as the last one run is skipped. This
+                        // covers duplicates after rounding or matching, in either sweep direction.
+                        if (maxWatingTime == nFreq)
+                            continue;
+                        maxWatingTime = nFreq;
 
-                    // The frequency is recorded as it was actually sent, in uHz. With matched
-                    // frequencies this can differ from freqTable[i].
-                    FrequencyObservable frequency = new FrequencyObservable(ObservableTag.F, nFreq, FrequencyUnits.uHz);
-                    LabDataBlob blob = new LabDataBlob();
+                        if (!RunFrequency(instrument, nFreq, nScanTime, nSamplingRate, worker, out tt, out zzr, out zzi, out zzz, out ph))
+                        {
+                            _bRunSuccesfully = false;
+                            break;
+                        }
 
-                    TimeDataPoint point = new TimeDataPoint();
-                    point.Time = (T.getValue(TimeUnits.usec));
+                        time += tt;
 
-                    blob.AddObservable(T);
-                    blob.AddObservable(ZR);
-                    blob.AddObservable(ZI);
-                    blob.AddObservable(Z);
-                    blob.AddObservable(PHASE);
-                    blob.AddObservable(frequency);
-                    this.StoreObservable(T);
-                    this.StoreObservable(ZR);
-                    this.StoreObservable(ZI);
-                    this.StoreObservable(Z);
-                    this.StoreObservable(PHASE);
-                    this.StoreObservable(frequency);
+                        TimeObservable T = new TimeObservable(ObservableTag.T, time, TimeUnits.usec);
+                        ResistanceObservable ZR = new ResistanceObservable(ObservableTag.ZR, zzr, ResistanceUnits.Ohm);
+                        ResistanceObservable ZI = new ResistanceObservable(ObservableTag.ZI, zzi, ResistanceUnits.Ohm);
+                        ResistanceObservable Z = new ResistanceObservable(ObservableTag.Z, zzz, ResistanceUnits.Ohm);
+                        PhaseObservable PHASE = new PhaseObservable(ObservableTag.PHASE, ph, AngleUnits.Degrees);
 
-                    Processing(blob, point);
-                    blobList.Add(blob);
-                    if (blobList.Count > 0)
-                    {
-                        // Progress is i / PointNumber, so it stays below 100 during the loop. Each
-                        // report carries only this point's blob.
-                        worker.ReportProgress(i * 100 / PointNumber, blobList.ToArray());
-                        System.Windows.Forms.Application.DoEvents();
+                        // The frequency is recorded as it was actually sent, in uHz. With matched
+                        // frequencies this can differ from freqTable[i].
+                        FrequencyObservable frequency = new FrequencyObservable(ObservableTag.F, nFreq, FrequencyUnits.uHz);
+                        LabDataBlob blob = new LabDataBlob();
+
+                        TimeDataPoint point = new TimeDataPoint();
+                        point.Time = (T.getValue(TimeUnits.usec));
+
+                        blob.AddObservable(T);
+                        blob.AddObservable(ZR);
+                        blob.AddObservable(ZI);
+                        blob.AddObservable(Z);
+                        blob.AddObservable(PHASE);
+                        blob.AddObservable(frequency);
+                        this.StoreObservable(T);
+                        this.StoreObservable(ZR);
+                        this.StoreObservable(ZI);
+                        this.StoreObservable(Z);
+                        this.StoreObservable(PHASE);
+                        this.StoreObservable(frequency);
+
+                        Processing(blob, point);
+                        blobList.Add(blob);
+                        if (blobList.Count > 0)
+                        {
+                            // Progress is i / PointNumber, so it stays below 100 during the loop. Each
+                            // report carries only this point's blob.
+                            worker.ReportProgress(i * 100 / PointNumber, blobList.ToArray());
+                            System.Windows.Forms.Application.DoEvents();
+                        }
                     }
                 }
-                SendStopExptCommand(instrument);
+                finally
+                {
+                    SendStopExptCommand(instrument);
+                }
             }
             catch (Exception e)
             {
@@ -934,6 +949,7 @@ namespace DorviDor
                 micro_n_cycles = (long)_settleFrequencyTime.getValue(TimeUnits.usec);
 
 
+            int nPasses = 0;
             for (int i = 0; i < _averageNumber && !bDone; i++)
             {
                 // Below 16 us the stream is drained and restarted before each pass, except the
@@ -1098,18 +1114,20 @@ namespace DorviDor
                 tempZr += zr;
                 tempZi += zi;
                 tempPhase += phase;
+                nPasses++;
             }
 
-            // Every pass that reaches this point adds to the sum, so dividing by _averageNumber is
-            // the mean. An early return false skips this averaging.
-            tempZ /= _averageNumber;
-            tempZr /= _averageNumber;
-            tempZi /= _averageNumber;
-            tempPhase /= _averageNumber;
+            // Every pass that reaches this point adds to the sum, so dividing by the passes summed
+            // is the mean, also when a timeout ended the passes early. An early return false skips
+            // this averaging.
+            tempZ /= nPasses;
+            tempZr /= nPasses;
+            tempZi /= nPasses;
+            tempPhase /= nPasses;
 
-            // Only z and phase are replaced by the averages. zr and zi keep the values from the
-            // last pass.
             z = tempZ;
+            zr = tempZr;
+            zi = tempZi;
             phase = tempPhase;
             return true;
         }
@@ -1436,10 +1454,10 @@ namespace DorviDor
             nSamplingRate = FrequencyRangeSettings.GetSamplingRateForFrequency(freq);
             // The scan time is nCycles periods in microseconds, rounded to the nearest value.
             // Example: 18 cycles at 10 Hz gives 1,800,000 us. SettleTime sets a lower bound on it.
-            nScanTime = (int)((_nCycles * 1e+6 / freq) + 0.5);
+            nScanTime = (long)((_nCycles * 1e+6 / freq) + 0.5);
 
             if (SettleTime.getValue(TimeUnits.usec) > nScanTime)
-                nScanTime = (int)SettleTime.getValue(TimeUnits.usec);
+                nScanTime = (long)SettleTime.getValue(TimeUnits.usec);
 
             int nCorrectedIntegrationCycles = _nCycles;
             int nAdditionalCycle = 1;
