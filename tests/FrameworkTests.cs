@@ -136,6 +136,61 @@ public class FrameworkTests
     }
 
     [Fact]
+    public void DataSetLockAdmitsOneThreadAtATimeFromTheFirstLock()
+    {
+        int inside = 0, most = 0;
+        for (int round = 0; round < 200 && most < 2; round++)
+        {
+            ECDataSet set = new ECDataSet("E");
+            using (Barrier start = new Barrier(2))
+            {
+                ThreadStart locker = () =>
+                {
+                    start.SignalAndWait();
+                    set.LockData();
+                    int now = Interlocked.Increment(ref inside);
+                    InterlockedMax(ref most, now);
+                    Thread.Sleep(2);
+                    Interlocked.Decrement(ref inside);
+                    set.UnlockData();
+                };
+                Thread other = new Thread(locker);
+                other.Start();
+                locker();
+                other.Join();
+            }
+        }
+        Assert.Equal(1, most);
+    }
+
+    private static void InterlockedMax(ref int most, int value)
+    {
+        int seen;
+        while (value > (seen = most) && Interlocked.CompareExchange(ref most, value, seen) != seen)
+        {
+        }
+    }
+
+    [Fact]
+    public void EcInfoOfAnotherTypeGivesNoObservableForAPoint()
+    {
+        ECObservableInfo info = new ECObservableInfo(ObservableState.UserSelectable, "T2", ObservableType.Time, TimeUnits.usec, typeof(double));
+        Assert.Null(info.Processing(null, new ECDataPoint { Time = 5 }));
+    }
+
+    [Fact]
+    public void StateObservableCloneKeepsTheKindThatReadsThePoint()
+    {
+        ECStateObservable state = new ECStateObservable(ObservableTag.State) { State = 5 };
+        LabObservable copy = (LabObservable)state.Clone();
+        Assert.IsType<ECStateObservable>(copy);
+        Assert.Equal(ObservableTag.State, copy.Tag);
+        copy.UpdateValue(new ECDataPoint { State = new StateObservable(9u) });
+        Assert.Equal(9, copy.Value);
+        Assert.Equal(5, state.Value);
+    }
+
+    [Fact]
     public void LoggerWritesNothingWhileLoggingIsOff()
     {
         string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");

@@ -225,10 +225,11 @@ namespace DorviDor
         {
             
             // The mutex is created lazily because it is not serialized, so a deserialized set
-            // starts without one.
+            // starts without one. Only the first thread's mutex is kept, so threads racing here
+            // all wait on the same one.
             if(_mutex == null)
             {
-                _mutex = new Mutex(false);
+                Interlocked.CompareExchange(ref _mutex, new Mutex(false), null);
             }
 
 	        /*In order to provide a mutex between data receive threads and GUI thread,
@@ -257,7 +258,7 @@ namespace DorviDor
             {
                 if (_mutex == null)
                 {
-                    _mutex = new Mutex(false);
+                    Interlocked.CompareExchange(ref _mutex, new Mutex(false), null);
                 }
 
                 // nCount tracks outstanding locks and is only changed while the mutex is held.

@@ -96,15 +96,18 @@ namespace DorviDor {
                 return new PhaseObservable(tag, 0.0, (AngleUnits)units);
             }
             // Returned when the tag matches none of the named tags and the type is not Voltage,
-            // Current, Frequency, Resistance or Phase.
+            // Current, Frequency, Resistance or Phase; Processing then gives no observable.
             return null;
         }
         /// <summary>
         /// Creates a fresh observable for this point and stores it with its time, in microseconds.
-        /// Value then serves the cached result for the same time.
+        /// Value then serves the cached result for the same time. An info the factory makes no
+        /// observable for gives null, as the infos that produce nothing per point do.
         /// </summary>
         public override LabObservable Processing(LabAction action, LabDataPoint point) {
             LabObservable lecObs = MakeECObservable(Tag, Type, Units);
+            if (lecObs == null)
+                return null;
             lecObs.UpdateValue(point);
             LabObservable timeObs = new TimeObservable(point.Time, TimeUnits.usec);
             Observable = lecObs;

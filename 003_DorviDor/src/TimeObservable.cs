@@ -207,8 +207,9 @@ namespace DorviDor
 
         public override Object Clone()
         {
-            // The clone copies the state word, Unit and Tag.
-            StateObservable clone = new StateObservable(_value);
+            // The clone is of this object's own type (an ECStateObservable stays one) and copies
+            // the state word, Unit and Tag.
+            StateObservable clone = (StateObservable)MemberwiseClone();
         
                 clone.Unit = this.Unit;
                 clone.Tag = this.Tag;
