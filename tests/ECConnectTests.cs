@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -238,6 +240,89 @@ public class ECConnectTests
             Assert.True(bench.Instrument.IsBusy());
             Assert.Empty(bench.Boxes.Texts);
         }
+    }
+
+    [Fact]
+    public void CurrentLimitsTakeACurrentInRangeAndClampOneOutside()
+    {
+        ECInstrumentSettings s = new ECInstrument(new LabProject()).InstrumentSettings;
+        CurrentObservable i = new CurrentObservable(0, CurrentUnits.mA);
+        s.SetCurrentLimits(new CurrentObservable(50, CurrentUnits.uA), i);
+        Assert.Equal(0.05, i.getValue(CurrentUnits.mA), 9);
+        s.SetCurrentLimits(new CurrentObservable(-1, CurrentUnits.A), i);
+        Assert.Equal(s.GetMinCurrent(), i.getValue(CurrentUnits.mA), 9);
+    }
+
+    [Fact]
+    public void DataChunksComeWholeThroughALinkThatReturnsFewerBytesThanAsked()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        ECInstrument instrument = new ECInstrument(new LabProject());
+        instrument.ActiveLink = new ShortLink(((IPEndPoint)listener.LocalEndpoint).Port);
+        Assert.True(instrument.ActiveLink.Connect());
+        using (MessageBoxAnswerer boxes = new MessageBoxAnswerer(TextWriter.Null))
+        using (TcpClient device = listener.AcceptTcpClient())
+        {
+            // 600 frames: read as a chunk of 512 frames, then the rest with the footer.
+            byte[] packet = Packet(600);
+            device.GetStream().Write(packet, 0, packet.Length);
+            TimeObservable start = new TimeObservable(0, TimeUnits.usec), rate = new TimeObservable(1024, TimeUnits.usec);
+            List<double> e = new List<double>();
+            for (int chunk = 0; chunk < 2; chunk++)
+            {
+                bool skip = false;
+                e.AddRange(instrument.getDataPoints(ref start, rate, rate, new TimeObservable(10, TimeUnits.sec), new TimeObservable(0, TimeUnits.sec),
+                                                    true, ref skip, WaveType.eRamp).Select(p => Math.Round(p.Voltage, 6)));
+            }
+            Assert.Equal(Enumerable.Range(0, 600).Select(k => Math.Round(k * 1e-3, 6)), e);
+            Assert.Empty(boxes.Texts);
+        }
+        instrument.ActiveLink.Close();
+        listener.Stop();
+    }
+
+    /// <summary>
+    /// A link that hands out at most 1000 bytes a read, as a network stream's Read may.
+    /// </summary>
+    private class ShortLink : ComLink
+    {
+        public ShortLink(int port) : base("127.0.0.1", port)
+        {
+        }
+
+        public override int ReadBytes(int count, byte[] buffer, int timeout = 3000)
+        {
+            return base.ReadBytes(Math.Min(count, 1000), buffer, timeout);
+        }
+    }
+
+    /// <summary>
+    /// A data packet as the device streams it (as ECRampTests' Feed makes it): the header line,
+    /// n frames with the ramp bit and E = k mV, the footer and the checksum byte.
+    /// </summary>
+    private static byte[] Packet(int n)
+    {
+        byte[] p = new byte[16 + 16 * n + 24];
+        int sum;
+        p[0] = 0x1F;
+        BitConverter.GetBytes(16 * n).CopyTo(p, 4);
+        do
+        {
+            p[1]++;
+            sum = 0x13 + p.Take(13).Sum(b => b);
+        } while ((byte)sum == '\r' || (byte)sum == '\n');
+        p[13] = (byte)sum;
+        p[14] = (byte)'\r';
+        p[15] = (byte)'\n';
+        for (int k = 0; k < n; k++)
+        {
+            BitConverter.GetBytes(0x800u).CopyTo(p, 16 + 16 * k);
+            BitConverter.GetBytes(k * 1e-3f).CopyTo(p, 16 + 16 * k + 12);
+        }
+        BitConverter.GetBytes(25f).CopyTo(p, 16 + 16 * n);
+        p[p.Length - 1] = (byte)(0x13 + 0x1F + 2 + p.Take(14).Sum(b => b) + p.Skip(16).Take(p.Length - 17).Sum(b => b));
+        return p;
     }
 
     /// <summary>

@@ -1028,6 +1028,16 @@ namespace DorviDor
 							bdbuff = new byte[nActualRead];
 						}
 						nRead = m_ActiveLink.ReadBytes(nActualRead, bdbuff);
+						// The link may hand out fewer bytes than asked for; the rest of the chunk follows.
+						while (nRead > 0 && nRead < nActualRead)
+						{
+							byte[] rest = new byte[nActualRead - nRead];
+							int nMore = m_ActiveLink.ReadBytes(rest.Length, rest);
+							if (nMore == 0)
+								break;
+							Array.Copy(rest, 0, bdbuff, nRead, nMore);
+							nRead += nMore;
+						}
 						if (nRead == 0)
 						{
 							_bStillReadingData = false;
@@ -1081,6 +1091,16 @@ namespace DorviDor
 					bdbuff = new byte[nActualRead];
 				}
 				nRead = m_ActiveLink.ReadBytes(nActualRead, bdbuff);
+				// The link may hand out fewer bytes than asked for; the rest of the chunk follows.
+				while (nRead > 0 && nRead < nActualRead)
+				{
+					byte[] rest = new byte[nActualRead - nRead];
+					int nMore = m_ActiveLink.ReadBytes(rest.Length, rest);
+					if (nMore == 0)
+						break;
+					Array.Copy(rest, 0, bdbuff, nRead, nMore);
+					nRead += nMore;
+				}
 				if (nRead == 0)
 				{
 					// right now Ethernet implementation is different from RS232, the first uses the C# function which 

@@ -304,6 +304,11 @@ namespace DorviDor
                 I.Value = GetMinCurrent();
                 I.Unit = CurrentUnits.mA;
             }
+            else
+            {
+                I.Value = value.Value;
+                I.Unit = value.Unit;
+            }
         }
 
 		public bool CheckCurrentRange(CurrentObservable ob)

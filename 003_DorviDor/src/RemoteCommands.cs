@@ -245,9 +245,7 @@ namespace DorviDor
 
         public static string PLIMIT(uint steps)
         {
-            // The format has only {0}, so TERMINATOR is never included; the result is "PLIMIT n"
-            // with nothing after it.
-            return string.Format("PLIMIT {0}", steps, TERMINATOR);
+            return string.Format("PLIMIT {0} {1}", steps, TERMINATOR);
         }
 
         public static string PSTEPS(int value)
