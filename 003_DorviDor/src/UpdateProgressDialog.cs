@@ -88,8 +88,16 @@ namespace DorviDor
             // Setting bAbort before Close makes StopAlarmLoader, run from FormClosing, return at
             // once instead of waiting on AbortEvent.
             bAbort = true;
-            // This runs on the worker thread, so Close is posted to the UI thread.
-            this.BeginInvoke(new InvokeDelegate(this.Close));
+            // This runs on the worker thread, so Close is posted to the UI thread. When Abort or
+            // the timer closed the dialog first and its 1 s wait ran out, the form's handle is
+            // gone and there is nothing left to close.
+            try
+            {
+                this.BeginInvoke(new InvokeDelegate(this.Close));
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         private void StartTimer() {
