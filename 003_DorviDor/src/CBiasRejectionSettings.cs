@@ -31,8 +31,8 @@ namespace DorviDor
             {
             }
             /// <summary>
-            /// Cancelling returns the original object unchanged; OK returns the dialog's object,
-            /// which the grid then assigns.
+            /// The dialog's grid edits the object itself; the dialog has no OK or Cancel button, so
+            /// closing it keeps the edits, and the same object is returned either way.
             /// </summary>
             public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value)
             {
@@ -79,6 +79,8 @@ namespace DorviDor
                     output = output +" " + Auto;
                     return output;
                 }
+                if (destinationType == typeof(CBiasRejectionSettings) && value is CBiasRejectionSettings)
+                    return value;
                 
                 return base.ConvertTo(context, culture, value, destinationType);
             }

@@ -183,8 +183,8 @@ namespace DorviDor
             // must not exceed 250000 µsec or the open time.
             if ((ciOpenDelayNum.Value * 4 < 0) || ((ciOpenDelayNum.Value * 4) > 250000) || ((ciOpenDelayNum.Value*4) > ciOpenTimeNum.Value))
             {
-                int maxDelay = 1000000 < (int)ciOpenTimeNum.Value? 1000000: (int)ciOpenTimeNum.Value;
-                errorProvider1.SetError(this.ciOpenDelayNum, " minimum open time is " + 0.ToString() + "msec ,maximum open time is " + maxDelay.ToString() + " µsec");
+                int maxDelay = 250000 < (int)ciOpenTimeNum.Value? 250000: (int)ciOpenTimeNum.Value;
+                errorProvider1.SetError(this.ciOpenDelayNum, " minimum open delay time is " + 0.ToString() + "msec ,maximum open delay time is " + maxDelay.ToString() + " µsec");
                 bError3 = true;
             }
             else

@@ -167,6 +167,8 @@ namespace DorviDor
 
                     return output;
                 }
+                if (destinationType == typeof(ControlLoopSettings) && value is ControlLoopSettings)
+                    return value;
 
                 return base.ConvertTo(context, culture, value, destinationType);
             }

@@ -678,9 +678,9 @@ namespace DorviDor
 						if (success ==false)
 						{
 
-                            // The link is closed when identification fails, but the lines below
-                            // still run on it.
+                            // The link is closed when identification fails, and is left alone.
                             m_ActiveLink.Close();
+                            return false;
 						}
 						// setup the event handler for monitoring
 

@@ -36,6 +36,10 @@ namespace DorviDor
 					ECInstrumentSettings settings = (ECInstrumentSettings)value;
 					return string.Empty;
 				}
+				if (destinationType == typeof(ECInstrumentSettings) && value is ECInstrumentSettings)
+				{
+					return value;
+				}
 
 				return base.ConvertTo(context, culture, value, destinationType);
 			}

@@ -25,6 +25,7 @@ namespace DorviDor {
 
         #region Construction
         public ECStateBitObservableInfo(ObservableState activeState, string bitTag, uint mask, ECStateObservableInfo parentInfo, string description = "" , bool bVisible = true , bool bExport = true )
+            : base(activeState, String.Empty, ObservableType.StateBit, NumericalUnits.N, null, AxisType.None, ObservableInfoType.Measured, description, bVisible, bExport)
         {
             Type = ObservableType.StateBit;
             _bitTag = bitTag;
@@ -82,7 +83,7 @@ namespace DorviDor {
         #region ICloneable Members
 
         public object Clone() {
-            ECStateBitObservableInfo sInfo = new ECStateBitObservableInfo(ActiveState, BitTag, Mask, ParentInfo );
+            ECStateBitObservableInfo sInfo = new ECStateBitObservableInfo(ActiveState, BitTag, Mask, ParentInfo, Description, BVisible, BExport);
             return sInfo;
         }
 

@@ -11,8 +11,8 @@ namespace DorviDor
     public class PositiveFeedbackSettings : CSettings
     {
         /// <summary>
-        /// Step size of the feedback setting; PositiveFeedback is rounded to a whole number of
-        /// these steps.
+        /// Step size of the feedback setting; the Ru shown is computed from PositiveFeedback
+        /// rounded to a whole number of these steps.
         /// </summary>
         const double RU_Resolution = 0.0007326;
         private class PositiveFeedbackConverter : ExpandableObjectConverter
@@ -30,6 +30,10 @@ namespace DorviDor
                 if (destinationType == typeof(String) && value is PositiveFeedbackSettings)
                 {
                     return string.Empty;
+                }
+                if (destinationType == typeof(PositiveFeedbackSettings) && value is PositiveFeedbackSettings)
+                {
+                    return value;
                 }
                 return base.ConvertTo(context, culture, value, destinationType);
             }
@@ -153,9 +157,9 @@ namespace DorviDor
                     // gives 1365 steps.
                     double pf = (int)(this.PositiveFeedback / RU_Resolution + 0.5);// divide by resolution, add 0.5 to round off.
                     pf = pf * RU_Resolution*IVResistorTable.getTables()[_parent.currentRangeIndex].value;
-                    // Ru is the I/V resistor times the feedback fraction, for example 1 kOhm
-                    // (index 3) at 0.5 gives "500.00".
-                    this.STRRU = ((double)(IVResistorTable.getTables()[_parent.currentRangeIndex].value) * this.PositiveFeedback).ToString("F");
+                    // Ru is the I/V resistor times the feedback fraction rounded to whole steps, for
+                    // example 1 kOhm (index 3) at 0.5 gives "500.37" (683 steps).
+                    this.STRRU = pf.ToString("F");
                 }
 
 
