@@ -36,6 +36,10 @@ namespace DorviDor
 					ECInstrumentSettings settings = (ECInstrumentSettings)value;
 					return string.Empty;
 				}
+				if (destinationType == typeof(ECInstrumentSettings) && value is ECInstrumentSettings)
+				{
+					return value;
+				}
 
 				return base.ConvertTo(context, culture, value, destinationType);
 			}
@@ -303,6 +307,11 @@ namespace DorviDor
             {
                 I.Value = GetMinCurrent();
                 I.Unit = CurrentUnits.mA;
+            }
+            else
+            {
+                I.Value = value.Value;
+                I.Unit = value.Unit;
             }
         }
 
