@@ -18,7 +18,7 @@ namespace DorviDor
    /// </summary>
    [TypeConverter(typeof(CFrequencyRangeSettings.CFrequencyRangeSettingsConverter))]
   [Serializable]
-  public class CFrequencyRangeSettings
+  public class CFrequencyRangeSettings : ISerializable
   {
     private class CFrequencyRangeSettingsConverter :ExpandableObjectConverter
     {
@@ -38,6 +38,10 @@ namespace DorviDor
           CFrequencyRangeSettings gs = (CFrequencyRangeSettings)value;
           // The collapsed grid row shows no summary text, only the expandable children.
           return (String.Empty);
+        }
+        if (destinationType == typeof(CFrequencyRangeSettings) && value is CFrequencyRangeSettings)
+        {
+          return value;
         }
         return base.ConvertTo(context, culture, value, destinationType);
       }

@@ -224,6 +224,8 @@ namespace DorviDor
                 if (destinationType == typeof(string) && value is CISettings)
                     return string.Empty;
 
+                if (destinationType == typeof(CISettings) && value is CISettings)
+                    return value;
                 return base.ConvertTo(context, culture, value, destinationType);
             }
         }

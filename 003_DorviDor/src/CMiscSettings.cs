@@ -251,6 +251,9 @@ namespace DorviDor {
 					CMiscSettings v = (CMiscSettings)value;
 					return "";
 				}
+				if( destinationType == typeof( CMiscSettings ) && value is CMiscSettings ) {
+					return value;
+				}
 				return base.ConvertTo( context, culture, value, destinationType );
 			}
 		}

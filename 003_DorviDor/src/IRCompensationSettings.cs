@@ -207,6 +207,8 @@ namespace DorviDor
                     return "(...)";
                 }
 
+                if (destinationType == typeof(IRCompensationSettings) && value is IRCompensationSettings)
+                    return value;
                 return base.ConvertTo(context, culture, value, destinationType);
             }
         }
