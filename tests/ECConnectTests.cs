@@ -265,7 +265,7 @@ public class ECConnectTests
         using (TcpClient device = listener.AcceptTcpClient())
         {
             // 600 frames: read as a chunk of 512 frames, then the rest with the footer.
-            byte[] packet = Packet(600);
+            byte[] packet = ECRampTests.Feed.Packet(Enumerable.Repeat(0x800u, 600).ToArray(), 0);
             device.GetStream().Write(packet, 0, packet.Length);
             TimeObservable start = new TimeObservable(0, TimeUnits.usec), rate = new TimeObservable(1024, TimeUnits.usec);
             List<double> e = new List<double>();
@@ -295,34 +295,6 @@ public class ECConnectTests
         {
             return base.ReadBytes(Math.Min(count, 1000), buffer, timeout);
         }
-    }
-
-    /// <summary>
-    /// A data packet as the device streams it (as ECRampTests' Feed makes it): the header line,
-    /// n frames with the ramp bit and E = k mV, the footer and the checksum byte.
-    /// </summary>
-    private static byte[] Packet(int n)
-    {
-        byte[] p = new byte[16 + 16 * n + 24];
-        int sum;
-        p[0] = 0x1F;
-        BitConverter.GetBytes(16 * n).CopyTo(p, 4);
-        do
-        {
-            p[1]++;
-            sum = 0x13 + p.Take(13).Sum(b => b);
-        } while ((byte)sum == '\r' || (byte)sum == '\n');
-        p[13] = (byte)sum;
-        p[14] = (byte)'\r';
-        p[15] = (byte)'\n';
-        for (int k = 0; k < n; k++)
-        {
-            BitConverter.GetBytes(0x800u).CopyTo(p, 16 + 16 * k);
-            BitConverter.GetBytes(k * 1e-3f).CopyTo(p, 16 + 16 * k + 12);
-        }
-        BitConverter.GetBytes(25f).CopyTo(p, 16 + 16 * n);
-        p[p.Length - 1] = (byte)(0x13 + 0x1F + 2 + p.Take(14).Sum(b => b) + p.Skip(16).Take(p.Length - 17).Sum(b => b));
-        return p;
     }
 
     /// <summary>

@@ -246,7 +246,7 @@ public class ECRampTests
     /// Stream packets written by hand to an ECInstrument's link, as the device would send them,
     /// and read back by the instrument's own stream reader at 1024 us per frame.
     /// </summary>
-    sealed class Feed : IDisposable
+    internal sealed class Feed : IDisposable
     {
         public readonly ECInstrument Instrument = new ECInstrument(new LabProject());
         public readonly MessageBoxAnswerer Boxes = new MessageBoxAnswerer(TextWriter.Null);
