@@ -1,4 +1,4 @@
-// Stand-in for the potentiostat/galvanostat that the 003_DorviDor plug-in drives (ECInstrument and
+// Stand-in for the potentiostat/galvanostat that the DorviDor plug-in drives (ECInstrument and
 // its experiments); the device cannot be had here. A TCP server on 127.0.0.1 that speaks the
 // plug-in's text protocol: lines end in LF (a CR is dropped), a line holds commands separated by
 // ';', a command's arguments are separated by blanks, names are case-insensitive and may carry a
