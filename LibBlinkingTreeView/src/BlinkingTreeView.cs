@@ -33,13 +33,13 @@ namespace LibBlinkingTreeView
         Color _BlinkingNodeBackColor = Color.YellowGreen;
         public Color BlinkingNodeBackColor { get { return _BlinkingNodeBackColor; } set { _BlinkingNodeBackColor = value; } }
 
-        Timer t = new Timer();
+        Timer blinkTimer = new Timer();
         List<BlinkingTreeNode> blinkingNodes = new List<BlinkingTreeNode>();
 
         public BlinkingTreeView()
         {
-            t.Interval = 1000;
-            t.Tick += new EventHandler(t_Tick);
+            blinkTimer.Interval = 1000;
+            blinkTimer.Tick += new EventHandler(blinkTimer_Tick);
         }
 
         /// <summary>
@@ -47,11 +47,11 @@ namespace LibBlinkingTreeView
         /// Every tick shows one frame on all tracked nodes at once, and the colour is set again
         /// each tick.
         /// </summary>
-        private void t_Tick(object sender, EventArgs e)
+        private void blinkTimer_Tick(object sender, EventArgs e)
         {   
-            foreach (BlinkingTreeNode btn in blinkingNodes)
+            foreach (BlinkingTreeNode blinkingNode in blinkingNodes)
             {
-                TreeNode tn = btn.node;
+                TreeNode tn = blinkingNode.node;
 
                 tn.BackColor = BlinkingNodeBackColor;
 
@@ -85,36 +85,36 @@ namespace LibBlinkingTreeView
 
         public void AddBlinkNode(TreeNode n)
         {
-            BlinkingTreeNode btn = new BlinkingTreeNode();
-            btn.node = n;
-            btn.origBackColor = n.BackColor;
+            BlinkingTreeNode blinkingNode = new BlinkingTreeNode();
+            blinkingNode.node = n;
+            blinkingNode.origBackColor = n.BackColor;
             // Only ImageIndex is saved; on removal both ImageIndex and SelectedImageIndex are set
             // back to it.
-            btn.origImageIndex = n.ImageIndex;
+            blinkingNode.origImageIndex = n.ImageIndex;
 
-            blinkingNodes.Add(btn);
+            blinkingNodes.Add(blinkingNode);
         }
 
         public void RemoveBlinkNode(TreeNode tn)
         {
-            BlinkingTreeNode bt = null;
+            BlinkingTreeNode match = null;
             // The same node can be added more than once. This loop keeps the last match, so each
             // call removes only one entry.
-            foreach (BlinkingTreeNode btn in blinkingNodes)
+            foreach (BlinkingTreeNode blinkingNode in blinkingNodes)
             {
-                if (btn.node == tn)
+                if (blinkingNode.node == tn)
                 {
-                    bt = btn;
+                    match = blinkingNode;
                 }
             }
 
-            if (bt != null)
+            if (match != null)
             {
-                tn.SelectedImageIndex = bt.origImageIndex;
-                tn.ImageIndex = bt.origImageIndex;
-                tn.BackColor = bt.origBackColor;
+                tn.SelectedImageIndex = match.origImageIndex;
+                tn.ImageIndex = match.origImageIndex;
+                tn.BackColor = match.origBackColor;
 
-                blinkingNodes.Remove(bt);
+                blinkingNodes.Remove(match);
             }
         }
 
@@ -133,24 +133,24 @@ namespace LibBlinkingTreeView
         /// <summary>
         /// In milliseconds; the constructor sets 1000.
         /// </summary>
-        public int BlinkInterval { get { return t.Interval; } set { t.Interval = value; } }
+        public int BlinkInterval { get { return blinkTimer.Interval; } set { blinkTimer.Interval = value; } }
 
         public void StartBlinking()
         {
             // Restarting always begins again at Image1.
             _blinkIndex = 0;
-            t.Enabled = true;
+            blinkTimer.Enabled = true;
         }
 
         public void StopBlinking()
         {
-            t.Enabled = false;
+            blinkTimer.Enabled = false;
         }
 
         protected override void Dispose(bool disposing)
         {
             if (disposing)
-                t.Dispose();
+                blinkTimer.Dispose();
             base.Dispose(disposing);
         }
     
