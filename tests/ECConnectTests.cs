@@ -15,7 +15,7 @@ using NORRELIXInstrumentPool;
 using Xunit;
 
 /// <summary>
-/// E1-E4: connecting to the potentiostat, reading its front-panel settings, pushing and editing
+/// Connecting to the potentiostat, reading its front-panel settings, pushing and editing
 /// settings, live update; against the stand-in. The front panel's knobs are played by a second
 /// client of the stand-in.
 /// </summary>

@@ -15,7 +15,7 @@ using NORRELIXInstrumentPool;
 using Xunit;
 
 /// <summary>
-/// E25 (firmware update preparation) and E27 (the settings editors) against the stand-in. The
+/// Firmware update preparation and the settings editors against the stand-in. The
 /// dialogs are worked as a user works them: values put into their controls, focus moved on, and
 /// their buttons clicked; message boxes are answered by the bench.
 /// </summary>

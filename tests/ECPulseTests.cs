@@ -8,9 +8,10 @@ using NORRELIXInstrumentPool;
 using Xunit;
 
 /// <summary>
-/// The step and pulse experiments (E8-E13, with E22 and E29) run as the host joins them against the
-/// potentiostat stand-in (1 kOhm cell): the pulse program reaches the device, the run ends when the
-/// pulse generator stops, and the post-processing samples the stored data at the edges it finds.
+/// The step and pulse experiments, with their calculated waveforms and parameter checks, run as
+/// the host joins them against the potentiostat stand-in (1 kOhm cell): the pulse program reaches
+/// the device, the run ends when the pulse generator stops, and the post-processing samples the
+/// stored data at the edges it finds.
 /// </summary>
 public class ECPulseTests
 {
@@ -174,7 +175,7 @@ public class ECPulseTests
             Equal(new double[] { 0, 50, 100 }, ECBench.Values(blobs, ObservableTag.E_SAMPLED, VoltageUnits.mV));
             Equal(new double[] { 0, 0.1, 0.05, 0.15, 0.1, 0.2 }, ECBench.Values(blobs, ObservableTag.I_SAMPLED, CurrentUnits.mA), 1e-5);
             Equal(new double[] { 0.1, 0.1, 0.1 }, ECBench.Values(blobs, ObservableTag.I_SAMPLED_DIFF, CurrentUnits.mA), 1e-5);
-            // PSTART and PLINIT go without an error query while the stream runs (S7): no stream
+            // PSTART and PLINIT go without an error query while the stream runs: no stream
             // bytes were read as the reply to one.
             Assert.Equal("", bench.Instrument.ErrorMessage.Split(new[] { " ( reference command:" }, StringSplitOptions.None)[0]);
         }
@@ -290,7 +291,7 @@ public class ECPulseTests
         Equal(new double[] { 0.1 }, ECBench.Values(Sampled(dnp, ObservableTag.I_SAMPLED_NORMAL_DIFF), ObservableTag.I_SAMPLED_NORMAL_DIFF, CurrentUnits.mA), 1e-5);
     }
 
-    // E28: the step count and each pulse's Ts come back from a saved project.
+    // The step count and each pulse's Ts come back from a saved project.
     [Fact]
     public void StepCountAndTsAreSavedAndLoaded()
     {

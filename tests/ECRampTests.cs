@@ -11,16 +11,16 @@ using NORRELIXInstrumentPool;
 using Xunit;
 
 /// <summary>
-/// The ramp experiments (E5 cyclic voltammetry, E6 linear sweep, E7 hold) against the stand-in's
-/// 1 kOhm dummy cell, in potentiostat and galvanostat mode, with their calculated waveform (E22)
-/// and parameter checks (E29); and the stream rules they rest on: the end of the ramp, binning
+/// The ramp experiments (cyclic voltammetry, linear sweep, hold) against the stand-in's
+/// 1 kOhm dummy cell, in potentiostat and galvanostat mode, with their calculated waveform
+/// and parameter checks; and the stream rules they rest on: the end of the ramp, binning
 /// and the packet checksums.
 /// </summary>
 public class ECRampTests
 {
     const double Bin = 4096e-6;   // s: four frames of 1024 us
 
-    // E5, E22: two cycles from 0 to 100 mV and back at 200 mV/s after a 100 ms settle; in
+    // Two cycles from 0 to 100 mV and back at 200 mV/s after a 100 ms settle; in
     // galvanostat mode 0 to 0.1 mA at 0.2 mA/s on the 1 mA range, which the cell turns into the same E.
     [Theory, InlineData(false), InlineData(true)]
     public void CyclicVoltammetrySweepsToTheVertexAndBackForEachCycle(bool galvanostat)
@@ -50,11 +50,11 @@ public class ECRampTests
                 double u = Math.Max(0, t - 0.1), half = Math.Floor(u / 0.5), part = u - 0.5 * half;
                 return half >= 4 ? 0 : half % 2 == 0 ? 200 * part : 100 - 200 * part;
             });
-            Assert.InRange(percent, 95, 100);   // progress against the CV's own time (S8)
+            Assert.InRange(percent, 95, 100);   // progress against the CV's own time
         }
     }
 
-    // E6, E22: one sweep from 0 to 100 mV at 200 mV/s between a 100 ms settle and a 100 ms hold.
+    // One sweep from 0 to 100 mV at 200 mV/s between a 100 ms settle and a 100 ms hold.
     [Theory, InlineData(false), InlineData(true)]
     public void LinearSweepRampsOnceAndHoldsTheEndPotential(bool galvanostat)
     {
@@ -81,7 +81,7 @@ public class ECRampTests
         }
     }
 
-    // E7, E22: 200 mV (or 0.2 mA) held for 300 ms.
+    // 200 mV (or 0.2 mA) held for 300 ms.
     [Theory, InlineData(false), InlineData(true)]
     public void HoldKeepsItsLevelForT1(bool galvanostat)
     {
@@ -104,7 +104,7 @@ public class ECRampTests
         }
     }
 
-    // E29: a current scan rate above the range's maximum (1000 mA/s on the 1 A range) for CV and
+    // A current scan rate above the range's maximum (1000 mA/s on the 1 A range) for CV and
     // LSV, and a hold current outside a range chosen after it: the message the code builds, and
     // no program reaches the device.
     [Fact]
@@ -133,7 +133,7 @@ public class ECRampTests
         }
     }
 
-    // E6, E7: when processing throws (here the host's progress handler), the error is shown and
+    // When processing throws (here the host's progress handler), the error is shown and
     // the stop commands still reach the device: its stream ends.
     [Theory, InlineData(typeof(ECLsv)), InlineData(typeof(ECHoldTime))]
     public void AFailedRunStillStopsTheDevice(Type type)

@@ -9,7 +9,7 @@ using NORRELIXInstrumentPool;
 using Xunit;
 
 /// <summary>
-/// Free run, setup run, controls, virtual mode, data logging, save and load (E18-E21, E23, E24, E28).
+/// Free run, setup run, controls, virtual mode, data logging, save and load.
 /// </summary>
 public class ECRunTests
 {
@@ -225,7 +225,7 @@ public class ECRunTests
         Directory.Delete(dir, true);
     }
 
-    // E28: the controlled potential step's offset and rest potential, and the free-run sine
+    // The controlled potential step's offset and rest potential, and the free-run sine
     // analysis's file name, range and frequency.
     [Fact]
     public void SavedStepsKeepTheirOwnParameters()

@@ -14,7 +14,7 @@ using Xunit;
 
 /// <summary>
 /// The sine, the impedance sweep, the calibration sweep, the calibration table and the field
-/// calibration tool (E14-E17, E26), against the potentiostat stand-in.
+/// calibration tool, against the potentiostat stand-in.
 /// </summary>
 public class ECSineTests
 {

@@ -14,7 +14,7 @@ using SRS780Instrument;
 using Xunit;
 
 /// <summary>
-/// The signal-analyser jobs S1-S4, run through LabHost's commands against the stand-in.
+/// The signal-analyser jobs, run through LabHost's commands against the stand-in.
 /// </summary>
 public class SR780Tests : IDisposable
 {
@@ -80,7 +80,7 @@ public class SR780Tests : IDisposable
     }
 
     [Fact]
-    public void S1_ConnectIdentifiesAndSetsUpTheDeviceAndANoShowIsReported()
+    public void ConnectIdentifiesAndSetsUpTheDeviceAndANoShowIsReported()
     {
         using (Start())
         {
@@ -111,7 +111,7 @@ public class SR780Tests : IDisposable
     }
 
     [Fact]
-    public void S2_SetClampsEachSettingAndTheDeviceKeepsIt()
+    public void SetClampsEachSettingAndTheDeviceKeepsIt()
     {
         string[,] cases =
         {
@@ -155,7 +155,7 @@ public class SR780Tests : IDisposable
     [Theory]
     [InlineData("")]
     [InlineData("de-DE")]
-    public void S3_SweepGivesOneBlobPerPointAtTheSettingsFrequencies(string culture)
+    public void SweepGivesOneBlobPerPointAtTheSettingsFrequencies(string culture)
     {
         const double R = 1000, C = 1e-6;
         CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
@@ -210,7 +210,7 @@ public class SR780Tests : IDisposable
     }
 
     [Fact]
-    public void S4_IdlePollingReadsFAndRUntilDisabledOrDisconnected()
+    public void IdlePollingReadsFAndRUntilDisabledOrDisconnected()
     {
         using (Start())
         {
