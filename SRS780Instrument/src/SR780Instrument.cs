@@ -165,7 +165,7 @@ namespace SRS780Instrument
             // Converts the range to decibels before sending: 20*log10(val), so 1.0 gives 0 and
             // 10.0 gives 20. Zero or negative values give -Infinity or NaN, and that text is sent
             // as it stands.
-            float _val = (float)(20.0 * Math.Log10((double)val));
+            float _val = (float)(20.0 * Math.Log10(val));
             RunCommand("I" + nChannel.ToString() + "RG " + _val.ToString(CultureInfo.InvariantCulture) + "\n");
         }
         /// <summary>
@@ -223,9 +223,9 @@ namespace SRS780Instrument
             : base(info,context)
         {
             _nodeRoot = (TreeNode)info.GetValue("nodeRoot", typeof(TreeNode));
-            _remark = (String)info.GetString("remark");
-            _operatorName = (String)info.GetString("operatorName");
-            _date = (DateTime)info.GetDateTime("date");
+            _remark = info.GetString("remark");
+            _operatorName = info.GetString("operatorName");
+            _date = info.GetDateTime("date");
 
             _boardID = info.GetInt32("boardID");
             _ip = (System.Net.IPAddress)info.GetValue("ip", typeof(System.Net.IPAddress));
