@@ -428,8 +428,8 @@ namespace SRS780Instrument
       
         protected override void worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            SR780InstrumentPanel _panel = (SR780InstrumentPanel)_instrumentPanel;
-            _panel.UpdateValues();
+            SR780InstrumentPanel panel = (SR780InstrumentPanel)_instrumentPanel;
+            panel.UpdateValues();
         }
           
         public override void InitInstrument()
@@ -510,8 +510,8 @@ namespace SRS780Instrument
                     QueryObservables();
                 }
                     
-                SR780InstrumentPanel dlg = (SR780InstrumentPanel)_instrumentPanel;
-                dlg.UpdateValues();
+                SR780InstrumentPanel panel = (SR780InstrumentPanel)_instrumentPanel;
+                panel.UpdateValues();
                 // PollingTime is in seconds and is converted to milliseconds here, so 5 gives a
                 // 5000 ms wait.
                 MonitorEvent.WaitOne(_PollingTime * 1000);
