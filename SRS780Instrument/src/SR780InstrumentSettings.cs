@@ -489,47 +489,47 @@ namespace SRS780Instrument
         /// Copies this object's values onto the instrument's own settings, whose setters send each
         /// one to the device, so values are clamped again there.
         /// </summary>
-        public bool UpdateInstrument(SR780Instrument _instrument)
+        public bool UpdateInstrument(SR780Instrument instrument)
         {
             bool ret = true;
             // Any exception from a setter or a status query stops the push at that point and
             // yields false; the values already sent stay on the instrument.
             try
             {
-                if (_instrument != null)
+                if (instrument != null)
                 {
                     // A status query follows each setting, so each command is checked before the
                     // next one is sent.
-                    _instrument.InstrumentSettings.SourceAmplitude = _sourceAmplitude;
-                    _instrument.QueryEventStatus();
-                    _instrument.InstrumentSettings.FrequencyStart = _frequencyStart;
-                    _instrument.QueryEventStatus();
-                    _instrument.InstrumentSettings.FrequencyStop = _frequencyStop;
-                    _instrument.QueryEventStatus();
-                    _instrument.InstrumentSettings.RepeatMode1 = _repeatMode;
-                    _instrument.QueryEventStatus();
-                    _instrument.InstrumentSettings.PointNumber = _pointNumber;
-                    _instrument.QueryEventStatus();
-                    _instrument.InstrumentSettings.FreqType = _freqType;
-                    _instrument.QueryEventStatus();
-                    _instrument.InstrumentSettings.CH1Coupling = _ch1Coupling;
-                    _instrument.QueryEventStatus();
-                    _instrument.InstrumentSettings.CH2Coupling = _ch2Coupling;
-                    _instrument.QueryEventStatus();
-                    _instrument.InstrumentSettings.Ch1Range = _ch1Range;
-                    _instrument.QueryEventStatus();
-                    _instrument.InstrumentSettings.Ch2Range = _ch2Range;
-                    _instrument.QueryEventStatus();
-                    _instrument.InstrumentSettings.AAFilter1 = _AAFilter1;
-                    _instrument.QueryEventStatus();
-                    _instrument.InstrumentSettings.AAFilter2 = _AAFilter2;
-                    _instrument.QueryEventStatus();
-                    _instrument.InstrumentSettings.UserConstant = _userConstant;
-                    _instrument.QueryEventStatus();
-                    _instrument.InstrumentSettings.GroundingCh1 = _groundingCh1;
-                    _instrument.QueryEventStatus();
-                    _instrument.InstrumentSettings.GroundingCh2 = _groundingCh2;
-                    _instrument.QueryEventStatus();
+                    instrument.InstrumentSettings.SourceAmplitude = _sourceAmplitude;
+                    instrument.QueryEventStatus();
+                    instrument.InstrumentSettings.FrequencyStart = _frequencyStart;
+                    instrument.QueryEventStatus();
+                    instrument.InstrumentSettings.FrequencyStop = _frequencyStop;
+                    instrument.QueryEventStatus();
+                    instrument.InstrumentSettings.RepeatMode1 = _repeatMode;
+                    instrument.QueryEventStatus();
+                    instrument.InstrumentSettings.PointNumber = _pointNumber;
+                    instrument.QueryEventStatus();
+                    instrument.InstrumentSettings.FreqType = _freqType;
+                    instrument.QueryEventStatus();
+                    instrument.InstrumentSettings.CH1Coupling = _ch1Coupling;
+                    instrument.QueryEventStatus();
+                    instrument.InstrumentSettings.CH2Coupling = _ch2Coupling;
+                    instrument.QueryEventStatus();
+                    instrument.InstrumentSettings.Ch1Range = _ch1Range;
+                    instrument.QueryEventStatus();
+                    instrument.InstrumentSettings.Ch2Range = _ch2Range;
+                    instrument.QueryEventStatus();
+                    instrument.InstrumentSettings.AAFilter1 = _AAFilter1;
+                    instrument.QueryEventStatus();
+                    instrument.InstrumentSettings.AAFilter2 = _AAFilter2;
+                    instrument.QueryEventStatus();
+                    instrument.InstrumentSettings.UserConstant = _userConstant;
+                    instrument.QueryEventStatus();
+                    instrument.InstrumentSettings.GroundingCh1 = _groundingCh1;
+                    instrument.QueryEventStatus();
+                    instrument.InstrumentSettings.GroundingCh2 = _groundingCh2;
+                    instrument.QueryEventStatus();
                 }
             }
             catch (Exception)
