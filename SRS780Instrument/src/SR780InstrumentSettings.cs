@@ -156,7 +156,6 @@ namespace SRS780Instrument
                 {
                     if (value is SR780InstrumentSettings)
                     {
-                        SR780InstrumentSettings settings = (SR780InstrumentSettings)value;
                         return string.Empty;
                     }
                 }
