@@ -31,7 +31,7 @@ namespace SRS780Instrument
         int latestMeasuredIndex = -1;
         Mutex gm   = null;
         DateTime _startTime;
-        Stopwatch _stapWatch = new Stopwatch();
+        Stopwatch _stopWatch = new Stopwatch();
         double latestSamplingTime = 0;
         int currentFrequencyIndex = 0;
         List<double> freqTable = new List<double>();
@@ -616,7 +616,7 @@ namespace SRS780Instrument
             if (bSweepFirst)
             {
                 totalTime = GetTotalMeasurementTime();
-                _stapWatch.Restart();
+                _stopWatch.Restart();
             }
 
             while (bContinue)
@@ -645,7 +645,7 @@ namespace SRS780Instrument
                             bContinue = true;
                             //  it seems the SR780 returns data in the time they measure at the that frequency
                             //  in the GUI easily chcek the time remaining and if it is lower than +/ - watch dog time then break from loop
-                            if (_stapWatch.ElapsedMilliseconds > (long)totalTime)
+                            if (_stopWatch.ElapsedMilliseconds > (long)totalTime)
                             {
                                 bContinue = false;
                                 bSweepFirst = false;
