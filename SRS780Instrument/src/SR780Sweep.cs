@@ -307,9 +307,9 @@ namespace SRS780Instrument
             if (aLink == null) return;
 
             // The poll period is fixed at 2 s, whatever the sampling time setting is.
-            int msecSamplingTime = (int)2000;
+            int msecPollInterval = 2000;
 
-            _timer.Interval = (double)msecSamplingTime;
+            _timer.Interval = msecPollInterval;
 
             Frequency = 0;
             ZR = 0;
