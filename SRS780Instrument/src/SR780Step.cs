@@ -229,23 +229,23 @@ namespace SRS780Instrument
         {
             LabObservable timeObs = null;
             // Now process all observable we might want to show.
-            foreach (ObservableInfo i in _list)
+            foreach (ObservableInfo info in _list)
             {
                 // Only if it is visible or real (note - plot axes are visibile and real)          
-                if (i.ActiveState != ObservableState.Calculated)
+                if (info.ActiveState != ObservableState.Calculated)
                 {
-                    if (i.BVisible || i.ObservableInfoType == ObservableInfoType.Measured)
+                    if (info.BVisible || info.ObservableInfoType == ObservableInfoType.Measured)
                     {
-                        LabObservable obs = i.Processing(this, point);
+                        LabObservable obs = info.Processing(this, point);
                         if (obs != null)
                         {
                             // Time is kept out of the blob here so that it can be placed first
                             // below.
-                            if (i.Tag == ObservableTag.T)
+                            if (info.Tag == ObservableTag.T)
                             {
                                 timeObs = obs;
                                 // Only lock in time if it is REAL. Means it will be plotted or stored
-                                if (i.ObservableInfoType == ObservableInfoType.Measured)
+                                if (info.ObservableInfoType == ObservableInfoType.Measured)
                                 {
                                     // Each store is wrapped in a lock and unlock of its own, so
                                     // other readers see whole values.
@@ -257,7 +257,7 @@ namespace SRS780Instrument
                             else
                             {
                                 blob.AddObservable(obs);
-                                if (i.ObservableInfoType == ObservableInfoType.Measured)
+                                if (info.ObservableInfoType == ObservableInfoType.Measured)
                                 {
                                     _dataNew.LockData();
                                     _dataNew.StoreObservable(obs);
