@@ -218,7 +218,7 @@ namespace DorviDor
             {
                 if (!InstrumentSettings.SetVoltageLimits(value, E1))
                 {
-                    var str = ((object)value).ToString() + " is out of voltage ranges.  Automatically limited it to " + ((object)E1).ToString();
+                    var str = value.ToString() + " is out of voltage ranges.  Automatically limited it to " + E1.ToString();
                     Utils.Message(str);
                 }
                 UpdateParameters();
@@ -241,7 +241,7 @@ namespace DorviDor
                 else
                 {
                     InstrumentSettings.SetCurrentLimits(value, I1);
-                    var str = ((object)value).ToString() + " is not in the current range. Automatically limited it to " + ((object)I1).ToString();
+                    var str = value.ToString() + " is not in the current range. Automatically limited it to " + I1.ToString();
                     Utils.Message(str);
                 }
                 UpdateParameters();

@@ -426,7 +426,7 @@ namespace DorviDor
 				// the new value had to be limited.
 				if (!InstrumentSettings.SetVoltageLimits(value, E1))
 				{
-					string message = ((object)value).ToString() + " is out of voltage ranges.  Automatically limited it to " + ((object)E1).ToString();
+					string message = value.ToString() + " is out of voltage ranges.  Automatically limited it to " + E1.ToString();
 					Utils.Message(message);
 				}
 				UpdateParameters();
@@ -451,7 +451,7 @@ namespace DorviDor
 				if (value.Value != 0)
 					if (!InstrumentSettings.SetVoltageLimits(value, E2))
 					{
-						string message = ((object)value).ToString() + " is out of voltage ranges.  Automatically limited it to " + ((object)E2).ToString();
+						string message = value.ToString() + " is out of voltage ranges.  Automatically limited it to " + E2.ToString();
 						Utils.Message(message);
 					}
 				UpdateParameters();
@@ -473,7 +473,7 @@ namespace DorviDor
 			{
 				if (!InstrumentSettings.SetVoltageLimits(value, E3))
 				{
-					string message = ((object)value).ToString() + " is out of voltage ranges.  Automatically limited it to " + ((object)E3).ToString();
+					string message = value.ToString() + " is out of voltage ranges.  Automatically limited it to " + E3.ToString();
 					Utils.Message(message);
 				}
 				UpdateParameters();
