@@ -166,12 +166,12 @@ namespace DorviDor
                     // clamped to one sampling interval rather than to zero.
                     if (ret == 0)
                     {
-                        _binningRate.Assign((double)_samplingRate.Value, _samplingRate.Unit);
+                        _binningRate.Assign(_samplingRate.Value, _samplingRate.Unit);
 
                     }
                     else
                     {
-                        _binningRate.Assign((double)(ret * _samplingRate.Value), _samplingRate.Unit);
+                        _binningRate.Assign(ret * _samplingRate.Value, _samplingRate.Unit);
 
                     }
 
@@ -221,7 +221,7 @@ namespace DorviDor
                 if (_samplingRate.getValue(TimeUnits.usec) > _binningRate.getValue(TimeUnits.usec))
                 {
 
-                        _binningRate.Assign((double)_samplingRate.Value, _samplingRate.Unit);
+                        _binningRate.Assign(_samplingRate.Value, _samplingRate.Unit);
                     
                 }
 

@@ -196,7 +196,7 @@ namespace DorviDor
             // Average is a quarter of the sampling period in microseconds, e.g. a 400 usec
             // sampling rate gives 100. It is written to the field directly, so the Average
             // setter's clamping and rounding are not applied here.
-            _average = (int)(((LabObservable)_samplingRate).getValue(TimeUnits.usec) * 0.25);
+            _average = (int)(_samplingRate.getValue(TimeUnits.usec) * 0.25);
 
             // just in case the board didn't stop after an aborted experiment
             link.Write(RemoteCommands.STOPBINARYDATA, true);
@@ -230,10 +230,10 @@ namespace DorviDor
                 Thread.Sleep(2000);
             }
 
-            ((LabObservable)_elapsedTime).Value = 0;
+            _elapsedTime.Value = 0;
 
             // Update the hardwares in the front panel
-            _instrumentSettings.UpdateInstrument((LabInstrument)ecInstrument);          
+            _instrumentSettings.UpdateInstrument(ecInstrument);          
         }
 
         /// <summary>

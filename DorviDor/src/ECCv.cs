@@ -613,7 +613,7 @@ namespace DorviDor
             System.Threading.Thread.Sleep(100);
             RunRampInit(instrument, RemoteCommands.CVPARAM);
             if (instrument != null)
-                ((LabAction)instrument).Prerun();
+                instrument.Prerun();
 
             instrument.ActiveLink.StartCaching();
 

@@ -160,7 +160,7 @@ namespace DorviDor
                 }
                 if (instrument == null) return;
 
-                ComLink link = (ComLink)instrument.ActiveLink;
+                ComLink link = instrument.ActiveLink;
                 if (link == null) return;
 
 

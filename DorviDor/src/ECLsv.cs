@@ -57,7 +57,7 @@ namespace DorviDor
 			// those experiments load with one cycle.
 			try
 			{
-			this._ncycles = (uint)info.GetUInt32("Cycles");
+			this._ncycles = info.GetUInt32("Cycles");
 			}
 			catch (SerializationException)
 			{
@@ -319,7 +319,7 @@ namespace DorviDor
 			set
 			{
 
-				if (((LabObservable)value).getValue(TimeUnits.usec) < 100)
+				if (value.getValue(TimeUnits.usec) < 100)
 				{
 					_settle.Value = 100;
 					_settle.Unit = TimeUnits.usec;
@@ -329,7 +329,7 @@ namespace DorviDor
 					// Rounds to 0.1 ms, then restates the result in the caller's unit. Example:
 					// 12.34 ms becomes (int)(123.4 + 0.5) / 10.0 = 12.3 ms. Values under 100 usec
 					// are raised to 100 usec instead.
-					_settle.Value = (int)(10 * (((LabObservable)value).getValue(TimeUnits.msec)) + 0.5) / 10.0;
+					_settle.Value = (int)(10 * (value.getValue(TimeUnits.msec)) + 0.5) / 10.0;
 					_settle.Unit = TimeUnits.msec;
 
 					_settle.Value = _settle.getValue(value.Unit);
@@ -504,7 +504,7 @@ namespace DorviDor
 			
 			set
 			{
-				if (((LabObservable)value).getValue(TimeUnits.usec) < 100)
+				if (value.getValue(TimeUnits.usec) < 100)
 				{
 					_T2.Value = 100;
 					_T2.Unit = TimeUnits.usec;
@@ -513,7 +513,7 @@ namespace DorviDor
 				{
 				// Same rounding as SettleTime: snaps to 0.1 ms steps and then keeps the caller's
 				// unit. Example: 0.26 ms becomes (int)(2.6 + 0.5) / 10.0 = 0.3 ms.
-				_T2.Value = (int)(10 * ((LabObservable)value).getValue(TimeUnits.msec) + 0.5) / 10.0;
+				_T2.Value = (int)(10 * value.getValue(TimeUnits.msec) + 0.5) / 10.0;
 				_T2.Unit = TimeUnits.msec;
 
 				_T2.Value = _T2.getValue(value.Unit);

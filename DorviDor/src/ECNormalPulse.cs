@@ -579,7 +579,7 @@ namespace DorviDor
                 // Direction check: the sign of (E3 - E1) must equal the sign of E2. If they
                 // differ, or E2 is zero while E3 differs from E1, the duration is zeroed and the
                 // step count and E3 are left as they were.
-                double dvalue = Math.Sign(((LabObservable)this._E3).getValue(VoltageUnits.mV) - ((LabObservable)this._E1).getValue(VoltageUnits.mV));
+                double dvalue = Math.Sign(this._E3.getValue(VoltageUnits.mV) - this._E1.getValue(VoltageUnits.mV));
                 if (dvalue != Math.Sign(this._E2.getValue(VoltageUnits.mV)))
                 {
                     _duration.Value = 0;
@@ -955,7 +955,7 @@ namespace DorviDor
             // The stepped level applies from the start of each period until t1 (the T2 length, for
             // which the instrument holds the pulse) has passed. Past the last step, the level
             // returns to v1.
-            if (idx < (long)this._nsteps && dTime >= ts + idx * (totalt) && dTime <= ts + idx * (totalt) + t1)
+            if (idx < this._nsteps && dTime >= ts + idx * (totalt) && dTime <= ts + idx * (totalt) + t1)
             {
 
                 // Step k, counting from 0, sits at v1 + (k+1)*v2. With E1=0 and E2=100 mV, the

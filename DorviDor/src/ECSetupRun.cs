@@ -230,8 +230,8 @@ namespace DorviDor
 
 
                 #region Set Data Tag
-                ((LabObservable)_elapsedTime).Value = 0;
-                ((LabObservable)_elapsedTime).Value = 0;
+                _elapsedTime.Value = 0;
+                _elapsedTime.Value = 0;
                 GetTotalStepTime();
                 LabObservable ob = (LabObservable)_elapsedTime.Clone();
                 #endregion Set Data Tag

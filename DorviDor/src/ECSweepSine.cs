@@ -753,7 +753,7 @@ namespace DorviDor
 
                 base.Run(instrumentList, parentCtl, worker);
 
-                _instrumentSettings.UpdateInstrument((LabInstrument)instrument);
+                _instrumentSettings.UpdateInstrument(instrument);
                 UpdateFreqTable();
                 com.StartCaching();
                 FlushBuffer(instrument, 1000, true, false);
@@ -1026,7 +1026,7 @@ namespace DorviDor
 
                     for (int j = 0; j < dataList.Length; j++)
                     {
-                        delta = new TimeObservable((double)dataList[j].Time, TimeUnits.usec);
+                        delta = new TimeObservable(dataList[j].Time, TimeUnits.usec);
 
                         if (bAllDone)
                         {
