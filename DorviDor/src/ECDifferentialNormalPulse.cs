@@ -278,35 +278,35 @@ namespace DorviDor
         protected override void CommonInit()
         {
             base.CommonInit();
-            CalculatedFormObservableInfo e = new CalculatedFormObservableInfo(ObservableState.UserSelectable, ObservableTag.CALC_E, ObservableType.Voltage, VoltageUnits.V, typeof(double), AxisType.eLinear, ObservableInfoType.Calculated, "Calculated Potential", true, true);
-            this.RegisterObservable(e);
-            CalculatedFormObservableInfo i = new CalculatedFormObservableInfo(ObservableState.UserSelectable, ObservableTag.CALC_I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Calculated, "Calculated Current", true, true);
-            this.RegisterObservable(i);
+            CalculatedFormObservableInfo potential = new CalculatedFormObservableInfo(ObservableState.UserSelectable, ObservableTag.CALC_E, ObservableType.Voltage, VoltageUnits.V, typeof(double), AxisType.eLinear, ObservableInfoType.Calculated, "Calculated Potential", true, true);
+            this.RegisterObservable(potential);
+            CalculatedFormObservableInfo current = new CalculatedFormObservableInfo(ObservableState.UserSelectable, ObservableTag.CALC_I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Calculated, "Calculated Current", true, true);
+            this.RegisterObservable(current);
             // Each sampled trace uses E as its edge source, so edges are always detected on the
             // potential signal, even for current traces.
-            DNPulseObservableInfo p = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.E_SAMPLED, ObservableTag.E, ObservableType.Voltage, VoltageUnits.V, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
-            p.EdgeObservableTag = ObservableTag.E;
-            this.RegisterObservable(p);
+            DNPulseObservableInfo sampledPotential = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.E_SAMPLED, ObservableTag.E, ObservableType.Voltage, VoltageUnits.V, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
+            sampledPotential.EdgeObservableTag = ObservableTag.E;
+            this.RegisterObservable(sampledPotential);
 
-            DNPulseObservableInfo q = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
-            q.EdgeObservableTag = ObservableTag.E;
-            this.RegisterObservable(q);
+            DNPulseObservableInfo sampledCurrent = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
+            sampledCurrent.EdgeObservableTag = ObservableTag.E;
+            this.RegisterObservable(sampledCurrent);
 
-            DNPulseObservableInfo r = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED_FORWARD, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
-            r.EdgeObservableTag = ObservableTag.E;
-            this.RegisterObservable(r);
+            DNPulseObservableInfo sampledForwardCurrent = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED_FORWARD, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
+            sampledForwardCurrent.EdgeObservableTag = ObservableTag.E;
+            this.RegisterObservable(sampledForwardCurrent);
 
-            DNPulseObservableInfo s = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED_REVERSED, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
-            s.EdgeObservableTag = ObservableTag.E;
-            this.RegisterObservable(s);
+            DNPulseObservableInfo sampledReversedCurrent = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED_REVERSED, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
+            sampledReversedCurrent.EdgeObservableTag = ObservableTag.E;
+            this.RegisterObservable(sampledReversedCurrent);
 
-            DNPulseObservableInfo t = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED_NORMAL, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
-            t.EdgeObservableTag = ObservableTag.E;
-            this.RegisterObservable(t);
+            DNPulseObservableInfo sampledNormalCurrent = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED_NORMAL, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
+            sampledNormalCurrent.EdgeObservableTag = ObservableTag.E;
+            this.RegisterObservable(sampledNormalCurrent);
 
-            DNPulseObservableInfo u = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED_NORMAL_DIFF, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
-            u.EdgeObservableTag = ObservableTag.E;
-            this.RegisterObservable(u);
+            DNPulseObservableInfo sampledNormalDiffCurrent = new DNPulseObservableInfo(ObservableState.UserSelectable, ObservableTag.I_SAMPLED_NORMAL_DIFF, ObservableTag.I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.eLinear, ObservableInfoType.Sampled, "", true, true);
+            sampledNormalDiffCurrent.EdgeObservableTag = ObservableTag.E;
+            this.RegisterObservable(sampledNormalDiffCurrent);
 
             _shortName = "dnp";
             // This runs last, because it sets which properties are visible and recomputes the
@@ -682,26 +682,26 @@ namespace DorviDor
             sb.Append("PLSTOP" + RemoteCommands.DELIMITER);
             sb.Append("PPOINT 6" + RemoteCommands.DELIMITER);
 
-            int i, p, q;
+            int initial, start, delta;
             double Iref;
             if (InstrumentSettings.ControlLoopSettings.feedbacktype == eFeedbackType.ePotentiostatMode)
             {
                 // In potentiostat mode the potentials are sent as whole millivolts, and any
                 // fraction is truncated.
-                i = (int)E1.getValue(VoltageUnits.mV);
-                p = (int)E2.getValue(VoltageUnits.mV);
-                q = (int)E3.getValue(VoltageUnits.mV);
-                int r = (int)E4.getValue(VoltageUnits.mV);
+                initial = (int)E1.getValue(VoltageUnits.mV);
+                start = (int)E2.getValue(VoltageUnits.mV);
+                delta = (int)E3.getValue(VoltageUnits.mV);
+                int final = (int)E4.getValue(VoltageUnits.mV);
             }
             else
             {
                 Iref = InstrumentSettings.GetMaxCurrent();
                 // Currents are sent as counts relative to the value GetMaxCurrent returns, with
                 // the full value at 2000 counts. A current of half that maximum is sent as 1000.
-                i = Utils.getRoundValue(I1.getValue(CurrentUnits.mA) * 2000 / Iref);
-                p = Utils.getRoundValue(I2.getValue(CurrentUnits.mA) * 2000 / Iref);
-                q = Utils.getRoundValue(I3.getValue(CurrentUnits.mA) * 2000 / Iref);
-                int r = Utils.getRoundValue(I4.getValue(CurrentUnits.mA) * 2000 / Iref);
+                initial = Utils.getRoundValue(I1.getValue(CurrentUnits.mA) * 2000 / Iref);
+                start = Utils.getRoundValue(I2.getValue(CurrentUnits.mA) * 2000 / Iref);
+                delta = Utils.getRoundValue(I3.getValue(CurrentUnits.mA) * 2000 / Iref);
+                int final = Utils.getRoundValue(I4.getValue(CurrentUnits.mA) * 2000 / Iref);
             }
 
 
@@ -709,7 +709,7 @@ namespace DorviDor
             // back to the original potential without core dumping
             // the last step appears to need an extra step.  ramping back up does not require the extra steps.
 
-            sb.Append(RemoteCommands.PSTEPS(q) + RemoteCommands.DELIMITER);
+            sb.Append(RemoteCommands.PSTEPS(delta) + RemoteCommands.DELIMITER);
 
             // PLIMIT receives one less than the step count, and never less than 1. Both 1 and 2
             // steps therefore send 1 and take the special branch below.
@@ -719,17 +719,17 @@ namespace DorviDor
             sb.Append(RemoteCommands.PLIMIT(Convert.ToUInt32(steps)) + RemoteCommands.DELIMITER);
 
             // The increasing steps
-            sb.Append(RemoteCommands.PDATAP(0, i) + RemoteCommands.DELIMITER);
+            sb.Append(RemoteCommands.PDATAP(0, initial) + RemoteCommands.DELIMITER);
             // Points 1 and 2 hold the base plus E2, then one further increment E3. Point 3 returns
             // to the initial value.
-            sb.Append(RemoteCommands.PDATAP(1, i + p) + RemoteCommands.DELIMITER);
-            sb.Append(RemoteCommands.PDATAP(2, i + p + q) + RemoteCommands.DELIMITER);
+            sb.Append(RemoteCommands.PDATAP(1, initial + start) + RemoteCommands.DELIMITER);
+            sb.Append(RemoteCommands.PDATAP(2, initial + start + delta) + RemoteCommands.DELIMITER);
             // the decreasing steps
-            sb.Append(RemoteCommands.PDATAP(3, i) + RemoteCommands.DELIMITER);
-            sb.Append(RemoteCommands.PDATAP(4, i + p) + RemoteCommands.DELIMITER);
+            sb.Append(RemoteCommands.PDATAP(3, initial) + RemoteCommands.DELIMITER);
+            sb.Append(RemoteCommands.PDATAP(4, initial + start) + RemoteCommands.DELIMITER);
             // The reverse pulse steps one increment below the base plus E2, mirroring point 2.
-            sb.Append(RemoteCommands.PDATAP(5, i + p - q) + RemoteCommands.DELIMITER);
-            sb.Append(RemoteCommands.PDATAP(6, i) + RemoteCommands.DELIMITER);
+            sb.Append(RemoteCommands.PDATAP(5, initial + start - delta) + RemoteCommands.DELIMITER);
+            sb.Append(RemoteCommands.PDATAP(6, initial) + RemoteCommands.DELIMITER);
 
             // The two PINCRM tables differ only for segment 5, the reverse step, whose last field
             // is 1 here and 0 otherwise.

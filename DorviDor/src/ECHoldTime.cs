@@ -110,7 +110,7 @@ namespace DorviDor
         /// </summary>
         public override bool CheckParametersValidity(out String param)
         {
-            var e = true;
+            var isValid = true;
             
             bool ret;
             param = String.Empty;
@@ -123,11 +123,11 @@ namespace DorviDor
             {
                 if (!(ret = CheckParameterValidity(I1, "I1", out str)))
                 {
-                    e = false;
+                    isValid = false;
                     param += str + "\n";
                 }
             }
-            return e;
+            return isValid;
         }
 
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
@@ -153,7 +153,7 @@ namespace DorviDor
         protected override void CommonInit()
         {
             base.CommonInit();
-            var obj = new CalculatedFormObservableInfo(ObservableState.UserSelectable,
+            var calcPotentialInfo = new CalculatedFormObservableInfo(ObservableState.UserSelectable,
                                                          ObservableTag.CALC_E,
                                                          ObservableType.Voltage,
                                                          VoltageUnits.V,
@@ -164,8 +164,8 @@ namespace DorviDor
                                                          true,
                                                          true
                                                          );
-            RegisterObservable(obj);
-            var obj1 = new CalculatedFormObservableInfo(ObservableState.UserSelectable,
+            RegisterObservable(calcPotentialInfo);
+            var calcCurrentInfo = new CalculatedFormObservableInfo(ObservableState.UserSelectable,
                                              ObservableTag.CALC_I,
                                              ObservableType.Current,
                                              CurrentUnits.A,
@@ -176,7 +176,7 @@ namespace DorviDor
                                              true,
                                              true
                                              );
-            RegisterObservable(obj1);
+            RegisterObservable(calcCurrentInfo);
             _shortName = "timedhold";
             // E1/I1 visibility starts out following the instrument's present feedback type.
             UpdateFeedbackMode(_instrumentSettings.ControlLoopSettings.feedbacktype);

@@ -211,7 +211,7 @@ namespace DorviDor
 		{
 			base.CommonInit();
 			
-			CalculatedFormObservableInfo o = new CalculatedFormObservableInfo
+			CalculatedFormObservableInfo potentialInfo = new CalculatedFormObservableInfo
 				(
 					ObservableState.UserSelectable,							// State
 					ObservableTag.CALC_E,									// Tag
@@ -227,9 +227,9 @@ namespace DorviDor
 			
 			// The calculated potential and current observables are registered on both the
 			// construction path and the deserialization path, since both call CommonInit.
-			this.RegisterObservable(o);
+			this.RegisterObservable(potentialInfo);
 			
-			CalculatedFormObservableInfo o2 = new CalculatedFormObservableInfo
+			CalculatedFormObservableInfo currentInfo = new CalculatedFormObservableInfo
 				(
 					ObservableState.UserSelectable,							// State
 					ObservableTag.CALC_I,									// Tag
@@ -243,7 +243,7 @@ namespace DorviDor
 					true												// exportable
 				);
 			
-			this.RegisterObservable(o2);
+			this.RegisterObservable(currentInfo);
 
 
 			this._shortName = "lsv";
@@ -713,11 +713,11 @@ namespace DorviDor
 			ECInstrument ecInst = null;
 				try
 				{
-					foreach (ILabInstrument ecInst1 in instrumentList)
+					foreach (ILabInstrument inst in instrumentList)
 					{
-						if (ecInst1 is ECInstrument)
+						if (inst is ECInstrument)
 						{
-							ecInst = (ECInstrument)ecInst1;
+							ecInst = (ECInstrument)inst;
 							break;
 						}
 					}

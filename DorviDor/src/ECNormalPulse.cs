@@ -181,9 +181,9 @@ namespace DorviDor
             if (paramName == "E1" || paramName == "E2" || paramName == "E3")
             {
                 // The same sign rule applies to potentials, using the stored E values.
-                double i1 = Math.Sign(_E3.getValue(VoltageUnits.mV) - E1.getValue(VoltageUnits.mV));
-                double i2 = Math.Sign(_E2.getValue(VoltageUnits.mV));
-                if (i1 != i2)
+                double dvalue1 = Math.Sign(_E3.getValue(VoltageUnits.mV) - E1.getValue(VoltageUnits.mV));
+                double dvalue2 = Math.Sign(_E2.getValue(VoltageUnits.mV));
+                if (dvalue1 != dvalue2)
                 {
                     str = "mutually exclusive parameters: E1,E2,E3";
                     return false;
@@ -239,7 +239,7 @@ namespace DorviDor
             base.CommonInit();
 
 
-            CalculatedFormObservableInfo info1 =
+            CalculatedFormObservableInfo calculatedPotential =
                 new CalculatedFormObservableInfo(
                     ObservableState.UserSelectable,
                     ObservableTag.CALC_E,
@@ -249,9 +249,9 @@ namespace DorviDor
                     AxisType.P_AXIS,
                     ObservableInfoType.Calculated,
                     "Calculated Potential", true,true);
-            base.RegisterObservable(info1);
+            base.RegisterObservable(calculatedPotential);
 
-            CalculatedFormObservableInfo info2 =
+            CalculatedFormObservableInfo calculatedCurrent =
                 new CalculatedFormObservableInfo(
                     ObservableState.UserSelectable,
                     ObservableTag.CALC_I,
@@ -261,9 +261,9 @@ namespace DorviDor
                     AxisType.P_AXIS,
                     ObservableInfoType.Calculated,
                     "Calculated Current", true, true);
-            base.RegisterObservable(info2);
+            base.RegisterObservable(calculatedCurrent);
 
-            SampledNormalPulseObservableInfo info3 =
+            SampledNormalPulseObservableInfo sampledPotential =
                 new SampledNormalPulseObservableInfo(
                     ObservableState.UserSelectable,
                     ObservableTag.E_SAMPLED,
@@ -276,10 +276,10 @@ namespace DorviDor
                     "", true, true);
             // Both sampled forms take their edges from the potential observable, including the
             // current form.
-            info3.EdgeObservableTag = ObservableTag.E;
-            base.RegisterObservable(info3);
+            sampledPotential.EdgeObservableTag = ObservableTag.E;
+            base.RegisterObservable(sampledPotential);
 
-            SampledNormalPulseObservableInfo info4 =
+            SampledNormalPulseObservableInfo sampledCurrent =
                 new SampledNormalPulseObservableInfo(
                     ObservableState.UserSelectable,
                     ObservableTag.I_SAMPLED,
@@ -290,8 +290,8 @@ namespace DorviDor
                     AxisType.P_AXIS,
                     ObservableInfoType.Sampled,
                     "", true, true);
-            info4.EdgeObservableTag = ObservableTag.E;
-            base.RegisterObservable(info4);
+            sampledCurrent.EdgeObservableTag = ObservableTag.E;
+            base.RegisterObservable(sampledCurrent);
             
             _shortName = "np";
 
@@ -924,19 +924,19 @@ namespace DorviDor
         }
         public override StandardObservable CalculateVirtualForm(eFeedbackType etype, double dTime)
         {
-            StandardObservable info = null;
+            StandardObservable obs = null;
             double v1 = 0, v2 = 0;
             LabUnits unit = LabUnits.None;
             if (etype == eFeedbackType.ePotentiostatMode)
             {
-                info = new VoltageObservable();
+                obs = new VoltageObservable();
                 v1 = _E1.getValue(VoltageUnits.mV);
                 v2 = _E2.getValue(VoltageUnits.mV);
                 unit = VoltageUnits.mV;
             }
             else
             {
-                info = new CurrentObservable();
+                obs = new CurrentObservable();
                 v1 = _I1.getValue(CurrentUnits.mA);
                 v2 = _I2.getValue(CurrentUnits.mA);
                 unit = CurrentUnits.mA;
@@ -946,8 +946,8 @@ namespace DorviDor
             double t2 = _T3.getValue(TimeUnits.usec);
             double totalt = t1 + t2;
 
-            info.Value = v1;
-            info.Unit = unit;
+            obs.Value = v1;
+            obs.Unit = unit;
 
             // Index of the pulse period holding dTime. Times before the settle end give a negative
             // index, and the level stays at v1.
@@ -960,10 +960,10 @@ namespace DorviDor
 
                 // Step k, counting from 0, sits at v1 + (k+1)*v2. With E1=0 and E2=100 mV, the
                 // third pulse is at 300 mV.
-                info.Value = v1 + (idx+1) * v2;
+                obs.Value = v1 + (idx+1) * v2;
             }
 
-            return info;
+            return obs;
         }
         #endregion
     }

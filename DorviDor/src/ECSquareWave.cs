@@ -214,7 +214,7 @@ namespace DorviDor
         /// </summary>
         public override bool CheckParametersValidity(out string param) 
        {
-           bool bInvalid = true;
+           bool bValid = true;
            param = string.Empty;
            string str = string.Empty;
 
@@ -222,7 +222,7 @@ namespace DorviDor
            {
                if (!CheckParameterValidity(_E1, "E1", out str))
                {
-                   bInvalid = false;
+                   bValid = false;
                    param = param + str + "\n";
                }
            }
@@ -230,44 +230,44 @@ namespace DorviDor
            {
                if (!CheckParameterValidity(_I1, "I1", out str))
                {
-                   bInvalid = false;
+                   bValid = false;
                    param = param + str + "\n";
                }
                if (!CheckParameterValidity(_I2, "I2", out str))
                {
-                   bInvalid = false;
+                   bValid = false;
                    param = param + str + "\n";
                }
                if (!CheckParameterValidity(_I3, "I3", out str))
                {
-                   bInvalid = false;
+                   bValid = false;
                    param = param + str + "\n";
                }
                if (!CheckParameterValidity(_I4, "I4", out str))
                {
-                   bInvalid = false;
+                   bValid = false;
                    param = param + str + "\n";
                }
            }
 
-           return bInvalid;
+           return bValid;
        
        }
 
        protected override void CommonInit ()
        {
  	         base.CommonInit ();
-             CalculatedFormObservableInfo info = new CalculatedFormObservableInfo(ObservableState.UserSelectable,
+             CalculatedFormObservableInfo calculatedPotential = new CalculatedFormObservableInfo(ObservableState.UserSelectable,
                  ObservableTag.CALC_E, ObservableType.Voltage, VoltageUnits.V, typeof(double), AxisType.Y1Axis,
                  ObservableInfoType.Calculated, "Calculated Potential", true, true);
 
-             RegisterObservable(info);
+             RegisterObservable(calculatedPotential);
 
-             CalculatedFormObservableInfo info1 = new CalculatedFormObservableInfo(ObservableState.UserSelectable,
+             CalculatedFormObservableInfo calculatedCurrent = new CalculatedFormObservableInfo(ObservableState.UserSelectable,
                  ObservableTag.CALC_I, ObservableType.Current, CurrentUnits.A, typeof(double), AxisType.Y1Axis,
                  ObservableInfoType.Calculated, "Calculated Current", true, true);
 
-             RegisterObservable(info1);
+             RegisterObservable(calculatedCurrent);
 
             
              // All three sampled observables use the E signal as their edge reference, in line
