@@ -748,11 +748,11 @@ namespace DorviDor
                     // sampling 4us gives 256, so up to 512 consecutive empty frames are tolerated;
                     // at 10 or fewer samples per bin the limit stays at 10.
                     tempDuration = (long)(this.BinningRate.getValue(TimeUnits.usec) + 0.5) / (long)this.SamplingRate.getValue(TimeUnits.usec);
-                    long junk = tempDuration > 10 ? tempDuration * 2 : 10;
+                    long emptyFrameLimit = tempDuration > 10 ? tempDuration * 2 : 10;
                     // The counter is shared with the null-frame path and is reset only when a
                     // frame yields points, so mixed empty and null frames add up toward either
                     // limit.
-                    if (nullPointersIndex < junk) { continue; }    // allow for 'empty' data acquisition frames.
+                    if (nullPointersIndex < emptyFrameLimit) { continue; }    // allow for 'empty' data acquisition frames.
                     else { break; }  // terminate if got too many 'empty' data acquisition frames
                 }
 

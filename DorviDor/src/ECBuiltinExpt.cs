@@ -212,16 +212,16 @@ namespace DorviDor
             link.ClearBuffer();
 
             int averageFromInstrument = 0;
-            bool bForceUpdate = false;
+            bool bAverageMatches = false;
 
             // If the instrument's averaging exponent already equals this average, e.g. exponent 6
             // with an average of 64, the avgexp command and its 2 second wait are skipped.
             if (ecInstrument.GetAveraging(out averageFromInstrument) && Math.Pow(2, averageFromInstrument) == _average)
             {
-                bForceUpdate = true;
+                bAverageMatches = true;
             }
 
-            if (!bForceUpdate)
+            if (!bAverageMatches)
             {
                 // The instrument takes averaging as a power-of-two exponent, so the count is
                 // converted before sending. The following wait gives the instrument time to apply
@@ -484,16 +484,16 @@ namespace DorviDor
                 return (null);
             }
 
-            List<LabObservable> listError = new List<LabObservable>();
+            List<LabObservable> calculatedList = new List<LabObservable>();
 
             // Gives one calculated value per time point, using times in microseconds. Entries can
             // be null when CalculateVirtualForm is not overridden.
             for (int i = 0; i < t_List.Count; i++)
             {
-                listError.Add(this.CalculateVirtualForm(eType, t_List[i].getValue(TimeUnits.usec)));
+                calculatedList.Add(this.CalculateVirtualForm(eType, t_List[i].getValue(TimeUnits.usec)));
             }
 
-            return (listError);
+            return (calculatedList);
         }
 
         /// <summary>

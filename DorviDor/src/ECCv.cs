@@ -509,16 +509,16 @@ namespace DorviDor
         /// </summary>
         public override TimeObservable GetTotalStepTime()
         {
-            double x;
+            double cycleTime;
             if (InstrumentSettings.ControlLoopSettings.feedbacktype == eFeedbackType.eGalvanostatMode)
             {
-                x = 2.0 * System.Math.Abs((_I2.getValue(CurrentUnits.mA) - _I1.getValue(CurrentUnits.mA)) / _irate.getValue(ARateUnits.mAps));
+                cycleTime = 2.0 * System.Math.Abs((_I2.getValue(CurrentUnits.mA) - _I1.getValue(CurrentUnits.mA)) / _irate.getValue(ARateUnits.mAps));
             }
             else
             {
-                x = 2.0 * System.Math.Abs((_E2.getValue(VoltageUnits.mV) - _E1.getValue(VoltageUnits.mV)) / _vrate.getValue(VRateUnits.mVps));
+                cycleTime = 2.0 * System.Math.Abs((_E2.getValue(VoltageUnits.mV) - _E1.getValue(VoltageUnits.mV)) / _vrate.getValue(VRateUnits.mVps));
             }
-            return new TimeObservable((x * _ncycles + _settle.getValue(TimeUnits.sec)), TimeUnits.sec);
+            return new TimeObservable((cycleTime * _ncycles + _settle.getValue(TimeUnits.sec)), TimeUnits.sec);
         }
 
         /// <summary>

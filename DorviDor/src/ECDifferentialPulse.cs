@@ -754,11 +754,11 @@ namespace DorviDor
             try
             {
             ECInstrument Instrument = null;
-            foreach (var rki in instrumentList)
+            foreach (var inst in instrumentList)
             {
-                if (rki is ECInstrument)
+                if (inst is ECInstrument)
                 {
-                    Instrument = (ECInstrument)rki;
+                    Instrument = (ECInstrument)inst;
                     break;
                 }
             }
@@ -785,14 +785,14 @@ namespace DorviDor
             base.Run(instrumentList, parentCtl, worker);
             ClearData();
 
-            TimeObservable estab = GetTotalStepTime();
+            TimeObservable totalTime = GetTotalStepTime();
             TimeObservable localStartTime = this._elapsedTime.Clone() as TimeObservable;
 
             // In burst mode the expected run time is the full stored duration rather than a
             // freshly computed step time.
             if (this.BurstMode)
             {
-                estab = _duration; // Total burst time
+                totalTime = _duration; // Total burst time
             }
             Instrument.BurstMode = this.BurstMode;
             // Burst mode is only passed to the instrument when the time was clipped.
@@ -802,7 +802,7 @@ namespace DorviDor
             {
                 SendStartExptCommand(Instrument);
 			
-                CommonDataProcessing(Instrument, localStartTime, estab, worker, WaveType.ePulse);
+                CommonDataProcessing(Instrument, localStartTime, totalTime, worker, WaveType.ePulse);
             }
             finally
             {

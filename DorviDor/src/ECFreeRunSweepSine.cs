@@ -382,19 +382,19 @@ namespace DorviDor
             //I need to pull out the data from here and do my processing:
             List<ObservableInfo> infolist = getObservableInfoList();
 
-            ObservableInfo Ieobj = null;
-            ObservableInfo Isobj = null;
-            ObservableInfo Timeobj = null;
+            ObservableInfo currentInfo = null;
+            ObservableInfo voltageInfo = null;
+            ObservableInfo timeInfo = null;
 
             foreach(ObservableInfo oi in infolist) {
-                // Isobj holds the E (voltage) observable and Ieobj holds the I (current)
+                // voltageInfo holds the E (voltage) observable and currentInfo holds the I (current)
                 // observable. The loops below depend on this pairing.
                 if(oi.ShortName == ObservableTag.E) {
-                    Isobj = oi;
+                    voltageInfo = oi;
                 }else if(oi.ShortName == ObservableTag.I) {
-                    Ieobj = oi;
+                    currentInfo = oi;
                 }else if(oi.ShortName == ObservableTag.T) {
-                    Timeobj = oi;
+                    timeInfo = oi;
                 }
             }
 
@@ -402,7 +402,7 @@ namespace DorviDor
             List<double> Is = new List<double>();
             List<double> time = new List<double>();
 
-            List<LabObservable> timeobs = getObservableList(Timeobj);
+            List<LabObservable> timeobs = getObservableList(timeInfo);
             // At least two samples are needed. The standard deviation below divides by Count-1.
             if(timeobs.Count <= 1) {
                 return datacubes;
@@ -427,8 +427,8 @@ namespace DorviDor
             // kHz = 0.01 MHz, and 0.01 × 250 us = 2.5 cycles.
             double freq = Freq.getValue(FrequencyUnits.Hz) / 1e6;  //remember to convert to Hz to Mhz and the time back to microseconds to cancel each other out
             for(int i = startIndex; i < stopIndex; i++) {
-                LabObservable E = GetObservable(Timeobj, Isobj, timeobs[i], i);
-                LabObservable I = GetObservable(Timeobj, Ieobj, timeobs[i], i);
+                LabObservable E = GetObservable(timeInfo, voltageInfo, timeobs[i], i);
+                LabObservable I = GetObservable(timeInfo, currentInfo, timeobs[i], i);
 
                 double e1 = E.getValue(VoltageUnits.mV) * Math.Cos(2 * Math.PI * timeobs[i].getValue(TimeUnits.usec) * freq);
                 double e2 = E.getValue(VoltageUnits.mV) * Math.Sin(2 * Math.PI * timeobs[i].getValue(TimeUnits.usec) * freq);
@@ -482,8 +482,8 @@ namespace DorviDor
             // Mean and spread use all samples, whatever range was chosen above.
             for (int i = 0; i < timeobs.Count; i++)
             {
-                LabObservable V = GetObservable(Timeobj, Isobj, timeobs[i], i);
-                LabObservable I = GetObservable(Timeobj, Ieobj, timeobs[i], i);
+                LabObservable V = GetObservable(timeInfo, voltageInfo, timeobs[i], i);
+                LabObservable I = GetObservable(timeInfo, currentInfo, timeobs[i], i);
 
                 aveV += V.getValue(VoltageUnits.mV);
                 aveI += I.getValue(CurrentUnits.mA);
@@ -497,8 +497,8 @@ namespace DorviDor
 
             for (int i = 0; i < timeobs.Count; i++)
             {
-                LabObservable V = GetObservable(Timeobj, Isobj, timeobs[i], i);
-                LabObservable I = GetObservable(Timeobj, Ieobj, timeobs[i], i);
+                LabObservable V = GetObservable(timeInfo, voltageInfo, timeobs[i], i);
+                LabObservable I = GetObservable(timeInfo, currentInfo, timeobs[i], i);
                 varV += (V.getValue(VoltageUnits.mV) - aveV) * (V.getValue(VoltageUnits.mV) - aveV);
                 varI += (I.getValue(CurrentUnits.mA) - aveI) * (I.getValue(CurrentUnits.mA) - aveI);
             }

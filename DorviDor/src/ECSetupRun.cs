@@ -212,15 +212,15 @@ namespace DorviDor
                 comLink.ClearBuffer(); // clear any data remaining data
 
                 int currentAverage = 0;
-                bool settingAverage = false;
+                bool averageMatches = false;
                 // The instrument reports the average as a power-of-two exponent; the command is
                 // sent only when 2^exponent differs from the target or the query fails.
                 if (ecInst.GetAveraging(out currentAverage))
                 {
                     if (Math.Pow(2, currentAverage) == _average)
-                        settingAverage = true;
+                        averageMatches = true;
                 }
-                if (!settingAverage)
+                if (!averageMatches)
                 {
                     comLink.Write("avgexp " + DataAverageInExponent(_average).ToString() + RemoteCommands.TERMINATOR, true);
                     // Gives the instrument time to apply the new averaging before further

@@ -258,21 +258,21 @@ namespace DorviDor
                     return;
                 }
 
-                ECInstrument i = null;
+                ECInstrument instrument = null;
                 foreach (ILabInstrument li in instrumentList)
                 {
                     if (li is ECInstrument)
                     {
-                        i = (ECInstrument)li;
+                        instrument = (ECInstrument)li;
                         break;
                     }
                 }
-                if (i == null)
+                if (instrument == null)
                 {
                     return;
                 }
 
-                ComLink link = i.ActiveLink;
+                ComLink link = instrument.ActiveLink;
                 if (link == null)
                 {
                     return;
@@ -302,15 +302,15 @@ namespace DorviDor
                 link.ClearBuffer();
 
                 int ave = 0;
-                bool averBool = false;
+                bool averageMatches = false;
                 // The averaging command and its 2 s wait are skipped when the instrument already
                 // reports 2^ave equal to the wanted count; e.g. ave 4 matches 16.
-                if (i.GetAveraging(out ave) && Math.Pow(2, ave) == _average)
+                if (instrument.GetAveraging(out ave) && Math.Pow(2, ave) == _average)
                 {
-                    averBool = true;
+                    averageMatches = true;
                 }
 
-                if (!averBool)
+                if (!averageMatches)
                 {
                     link.Write("avgexp " + DataAverageInExponent(_average).ToString() + RemoteCommands.TERMINATOR, true);
                     Thread.Sleep(2000);
@@ -327,17 +327,17 @@ namespace DorviDor
                     _TotalTimeInWhole = _duration;
                 }
 
-                i.BurstMode = BurstMode;
+                instrument.BurstMode = BurstMode;
                 try
                 {
-                    SendStartExptCommand(i);
+                    SendStartExptCommand(instrument);
                     // Blocks until processing finishes or the worker stops; the stop command
                     // follows it even when processing throws.
-                    CommonDataProcessing(i, _previousTime, _TotalTimeInWhole, worker, WaveType.eFreeRun);
+                    CommonDataProcessing(instrument, _previousTime, _TotalTimeInWhole, worker, WaveType.eFreeRun);
                 }
                 finally
                 {
-                    SendStopExptCommand(i);
+                    SendStopExptCommand(instrument);
                 }
             }
             catch (Exception exc)

@@ -734,11 +734,11 @@ namespace DorviDor
                     return;
 
                 ECInstrument instrument = null;
-                foreach (var a in instrumentList)
+                foreach (var inst in instrumentList)
                 {
-                    if (a is ECInstrument)
+                    if (inst is ECInstrument)
                     {
-                        instrument = (ECInstrument)a;
+                        instrument = (ECInstrument)inst;
                         break;
                     }
                 }
@@ -797,7 +797,7 @@ namespace DorviDor
                     SendStartExperiment(instrument, nFreq);
 
                     List<LabDataBlob> blobList = new List<LabDataBlob>();
-                    long maxWatingTime = 0;
+                    long lastFreq = 0;
                     for (int i = 0; i < PointNumber; i++)
                     {
                         blobList.Clear();
@@ -806,9 +806,9 @@ namespace DorviDor
 
                         // A frequency that comes out the same as the last one run is skipped. This
                         // covers duplicates after rounding or matching, in either sweep direction.
-                        if (maxWatingTime == nFreq)
+                        if (lastFreq == nFreq)
                             continue;
-                        maxWatingTime = nFreq;
+                        lastFreq = nFreq;
 
                         if (!RunFrequency(instrument, nFreq, nScanTime, nSamplingRate, worker, out tt, out zzr, out zzi, out zzz, out ph))
                         {
@@ -1265,10 +1265,10 @@ namespace DorviDor
                 return;
             int amplitude = 0;
             int offset = 0;
-            StringBuilder binary_file = new StringBuilder();
+            StringBuilder sb = new StringBuilder();
 
-            binary_file.Append(RemoteCommands.EISRST);
-            binary_file.Append(RemoteCommands.DELIMITER);
+            sb.Append(RemoteCommands.EISRST);
+            sb.Append(RemoteCommands.DELIMITER);
 
             if (InstrumentSettings.ControlLoopSettings.feedbacktype == eFeedbackType.ePotentiostatMode)
             {
@@ -1284,27 +1284,27 @@ namespace DorviDor
                 offset = Utils.getRoundValue(_IOffset.getValue(CurrentUnits.mA) * 2000.0 / maxCurrent);
             }
 
-            binary_file.Append("EISAMP " + amplitude);
-            binary_file.Append(RemoteCommands.DELIMITER);
+            sb.Append("EISAMP " + amplitude);
+            sb.Append(RemoteCommands.DELIMITER);
 
-            binary_file.Append("EISFRQ " + nFreq.ToString());
-            binary_file.Append(RemoteCommands.DELIMITER);
+            sb.Append("EISFRQ " + nFreq.ToString());
+            sb.Append(RemoteCommands.DELIMITER);
 
-            binary_file.Append("EISOFS " + offset);
-            binary_file.Append(RemoteCommands.DELIMITER);
+            sb.Append("EISOFS " + offset);
+            sb.Append(RemoteCommands.DELIMITER);
 
             // The setup block is split on the delimiter and sent one command at a time before the
             // base start command. Exceptions are swallowed, and the call returns false.
-            SendAll(instrument, binary_file.ToString(), true, false);
+            SendAll(instrument, sb.ToString(), true, false);
 
             base.SendStartExptCommand(instrument);
 
-            binary_file.Clear();
-            binary_file.Append(RemoteCommands.EISOUT);
-            binary_file.Append(RemoteCommands.DELIMITER);
-            binary_file.Append("CEENAB 1");
-            binary_file.Append(RemoteCommands.DELIMITER);
-            instrument.RunCommand(binary_file.ToString(), false, 0, 3000);
+            sb.Clear();
+            sb.Append(RemoteCommands.EISOUT);
+            sb.Append(RemoteCommands.DELIMITER);
+            sb.Append("CEENAB 1");
+            sb.Append(RemoteCommands.DELIMITER);
+            instrument.RunCommand(sb.ToString(), false, 0, 3000);
 
             if (instrument != null)
                 instrument.Prerun();

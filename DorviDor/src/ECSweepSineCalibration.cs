@@ -456,32 +456,32 @@ namespace DorviDor
 
         sFormatDouble += "e+00";
       }
-      string m = "+";
-      string s = string.Empty;
+      string strSign = "+";
+      string strObs = string.Empty;
       for (int j = 0; j < list.Count; j++)
       {
   
-        double i=0;
+        double val=0;
          if (list[j] != null)
        {
-         i = list[j].Value;
+         val = list[j].Value;
         }
 
 
         // Non-negative values get an explicit "+" so they line up with negative values.
-        if (i >= 0)
+        if (val >= 0)
         {
-          m = "+";
+          strSign = "+";
         }
         else
         {
-          m = "";
+          strSign = "";
         }
 
-        s = m + i.ToString(sFormatDouble);
+        strObs = strSign + val.ToString(sFormatDouble);
         // fixed width 
-        s = string.Format("{0,-18}", s);
-        text += s;
+        strObs = string.Format("{0,-18}", strObs);
+        text += strObs;
         if (j <= list.Count - 1)
         {
           text += sep;

@@ -743,7 +743,7 @@ namespace DorviDor
 			bCurrentEdgeMarker = false;
 			bFirstEdge = true;
 
-			if ((_E2).Value > 0)
+			if (_E2.Value > 0)
 				eNeededEdge = EdgesType.eRising;
 			else
 				eNeededEdge = EdgesType.eFalling;
