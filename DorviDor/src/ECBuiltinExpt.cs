@@ -196,7 +196,7 @@ namespace DorviDor
             // Average is a quarter of the sampling period in microseconds, e.g. a 400 usec
             // sampling rate gives 100. It is written to the field directly, so the Average
             // setter's clamping and rounding are not applied here.
-            _average = (int)(((LabObservable)_samplingRate).getValue(TimeUnits.usec) * 0.25);
+            _average = (int)(_samplingRate.getValue(TimeUnits.usec) * 0.25);
 
             // just in case the board didn't stop after an aborted experiment
             link.Write(RemoteCommands.STOPBINARYDATA, true);
@@ -212,16 +212,16 @@ namespace DorviDor
             link.ClearBuffer();
 
             int averageFromInstrument = 0;
-            bool bForceUpdate = false;
+            bool bAverageMatches = false;
 
             // If the instrument's averaging exponent already equals this average, e.g. exponent 6
             // with an average of 64, the avgexp command and its 2 second wait are skipped.
             if (ecInstrument.GetAveraging(out averageFromInstrument) && Math.Pow(2, averageFromInstrument) == _average)
             {
-                bForceUpdate = true;
+                bAverageMatches = true;
             }
 
-            if (!bForceUpdate)
+            if (!bAverageMatches)
             {
                 // The instrument takes averaging as a power-of-two exponent, so the count is
                 // converted before sending. The following wait gives the instrument time to apply
@@ -230,10 +230,10 @@ namespace DorviDor
                 Thread.Sleep(2000);
             }
 
-            ((LabObservable)_elapsedTime).Value = 0;
+            _elapsedTime.Value = 0;
 
             // Update the hardwares in the front panel
-            _instrumentSettings.UpdateInstrument((LabInstrument)ecInstrument);          
+            _instrumentSettings.UpdateInstrument(ecInstrument);          
         }
 
         /// <summary>
@@ -484,16 +484,16 @@ namespace DorviDor
                 return (null);
             }
 
-            List<LabObservable> listError = new List<LabObservable>();
+            List<LabObservable> calculatedList = new List<LabObservable>();
 
             // Gives one calculated value per time point, using times in microseconds. Entries can
             // be null when CalculateVirtualForm is not overridden.
             for (int i = 0; i < t_List.Count; i++)
             {
-                listError.Add(this.CalculateVirtualForm(eType, t_List[i].getValue(TimeUnits.usec)));
+                calculatedList.Add(this.CalculateVirtualForm(eType, t_List[i].getValue(TimeUnits.usec)));
             }
 
-            return (listError);
+            return (calculatedList);
         }
 
         /// <summary>
