@@ -23,11 +23,11 @@ namespace DorviDor
         /// set only by the Validating handlers, so a field that never lost focus keeps its initial
         /// false.
         /// </summary>
-        private bool bError1 = false;
-        private bool bError2 = false;
-        private bool bError3 = false;
-        private bool bError4 = false;
-        private bool bError5 = false;
+        private bool bPeriodError = false;
+        private bool bOpenTimeError = false;
+        private bool bOpenDelayError = false;
+        private bool bClosedDelayError = false;
+        private bool bCorrectionError = false;
         private CISettings _settings;
         public CISettings Settings
         {
@@ -142,16 +142,16 @@ namespace DorviDor
             if ((ciPeriodNum.Value < ciPeriodMin) || ((ciPeriodNum.Value*1000)< ciOpenTimeNum.Value))
             {
                 errorProvider1.SetError(this.ciPeriodNum, " cannot be smaller than " + ciPeriodMin.ToString() +" msec, or smaller than " + ciOpenTimeNum.Value.ToString() + "µsec");
-                bError1 = true;
+                bPeriodError = true;
             }
             else if (ciPeriodNum.Value > ciPeriodMax)
             {
                 errorProvider1.SetError(this.ciPeriodNum, " cannot be large than " + ciPeriodMax.ToString());
-                bError1 = true;
+                bPeriodError = true;
             }
             else
             {
-                bError1 = false;
+                bPeriodError = false;
                 this.errorProvider1.SetError(this.ciPeriodNum, "");
             }
         }
@@ -161,7 +161,7 @@ namespace DorviDor
             if ((ciOpenTimeNum.Value < ciOpenTimeMin) || (ciOpenTimeNum.Value > ciOpenTimeMax))
             {
                 errorProvider1.SetError(this.ciOpenTimeNum, " minimum open time is " + ciOpenTimeMin.ToString() + " ,maximum open time is " + ciOpenTimeMax.ToString());
-                bError2 = true;
+                bOpenTimeError = true;
             }
             else
             {
@@ -172,7 +172,7 @@ namespace DorviDor
                 // the same sender and event args, but only reads the control values.
                 ciOpenDelayNum_Validating(sender, e);
                 this.errorProvider1.SetError(this.ciOpenTimeNum, "");
-                bError2 = false;
+                bOpenTimeError = false;
             }
 
         }
@@ -185,11 +185,11 @@ namespace DorviDor
             {
                 int maxDelay = 250000 < (int)ciOpenTimeNum.Value? 250000: (int)ciOpenTimeNum.Value;
                 errorProvider1.SetError(this.ciOpenDelayNum, " minimum open delay time is " + 0.ToString() + "msec ,maximum open delay time is " + maxDelay.ToString() + " µsec");
-                bError3 = true;
+                bOpenDelayError = true;
             }
             else
             {
-                bError3 = false;
+                bOpenDelayError = false;
                 this.errorProvider1.SetError(this.ciOpenDelayNum, "");
             }
         }
@@ -200,11 +200,11 @@ namespace DorviDor
             if ((ciClosedDelayNum.Value * 4 < 0) || ((ciClosedDelayNum.Value * 4) > 250000))
             {
                 errorProvider1.SetError(this.ciClosedDelayNum, " minimum closed delay time is " + ciClosedDelayMin.ToString() + " µsec, maximum closed delay  time is " + 250000.ToString() +" µsec");
-                bError4 = true;
+                bClosedDelayError = true;
             }
             else
             {
-                bError4 = false;
+                bClosedDelayError = false;
                 this.errorProvider1.SetError(this.ciClosedDelayNum, "");
             }
         }
@@ -214,11 +214,11 @@ namespace DorviDor
             if ((ciCorrNum.Value < 0) || (ciCorrNum.Value > ciCorrMax))
             {
                 errorProvider1.SetError(this.ciCorrNum, " minimum correction factor is " + 0.ToString() + "% ,maximum correction factor is " + ciCorrMax.ToString());
-                bError5 = true;
+                bCorrectionError = true;
             }
             else
             {
-                bError5 = false;
+                bCorrectionError = false;
                 this.errorProvider1.SetError(this.ciCorrNum, "");
             }
         }
@@ -227,7 +227,7 @@ namespace DorviDor
         {
             // OK is allowed only when every flag is clear. The flags show the last validation of
             // each field, not a fresh check of the current values.
-            bValid = !bError1 && !bError2 && !bError3 && !bError4 && !bError5;
+            bValid = !bPeriodError && !bOpenTimeError && !bOpenDelayError && !bClosedDelayError && !bCorrectionError;
 
             if (!bValid)
             {
@@ -314,7 +314,7 @@ namespace DorviDor
             // close box is never blocked. Mono raises FormClosing as soon as button1 sets
             // DialogResult, before button1_Click runs, so OK reads the flags here as well.
             if (DialogResult == DialogResult.OK)
-                bValid = !bError1 && !bError2 && !bError3 && !bError4 && !bError5;
+                bValid = !bPeriodError && !bOpenTimeError && !bOpenDelayError && !bClosedDelayError && !bCorrectionError;
             if (!bValid && DialogResult == DialogResult.OK)
             {
                 e.Cancel = true;
