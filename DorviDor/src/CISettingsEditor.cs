@@ -181,10 +181,10 @@ namespace DorviDor
         {
             // The open delay is entered in counts of 4 µsec each. 500 counts is 2000 µsec, which
             // must not exceed 250000 µsec or the open time.
-            if ((ciOpenDelayNum.Value * 4 < 0) || ((ciOpenDelayNum.Value * 4) > 250000) || ((ciOpenDelayNum.Value*4) > ciOpenTimeNum.Value))
+            if ((ciOpenDelayNum.Value * 4 < ciOpenDelayMin) || ((ciOpenDelayNum.Value * 4) > ciOpenDelayMax) || ((ciOpenDelayNum.Value*4) > ciOpenTimeNum.Value))
             {
-                int maxDelay = 250000 < (int)ciOpenTimeNum.Value? 250000: (int)ciOpenTimeNum.Value;
-                errorProvider1.SetError(this.ciOpenDelayNum, " minimum open delay time is " + 0.ToString() + "msec ,maximum open delay time is " + maxDelay.ToString() + " µsec");
+                int maxDelay = ciOpenDelayMax < (int)ciOpenTimeNum.Value? ciOpenDelayMax: (int)ciOpenTimeNum.Value;
+                errorProvider1.SetError(this.ciOpenDelayNum, " minimum open delay time is " + ciOpenDelayMin.ToString() + "msec ,maximum open delay time is " + maxDelay.ToString() + " µsec");
                 bOpenDelayError = true;
             }
             else
@@ -197,9 +197,9 @@ namespace DorviDor
         private void CiClosedDelayNum_Validating(object sender, CancelEventArgs e)
         {
             // The closed delay is in counts of 4 µsec each, like the open delay; the limit is in µsec.
-            if ((ciClosedDelayNum.Value * 4 < 0) || ((ciClosedDelayNum.Value * 4) > 250000))
+            if ((ciClosedDelayNum.Value * 4 < ciClosedDelayMin) || ((ciClosedDelayNum.Value * 4) > ciClosedDelayMax))
             {
-                errorProvider1.SetError(this.ciClosedDelayNum, " minimum closed delay time is " + ciClosedDelayMin.ToString() + " µsec, maximum closed delay  time is " + 250000.ToString() +" µsec");
+                errorProvider1.SetError(this.ciClosedDelayNum, " minimum closed delay time is " + ciClosedDelayMin.ToString() + " µsec, maximum closed delay  time is " + ciClosedDelayMax.ToString() +" µsec");
                 bClosedDelayError = true;
             }
             else
@@ -211,9 +211,9 @@ namespace DorviDor
 
         private void ciCorrNum_Validating(object sender, CancelEventArgs e)
         {
-            if ((ciCorrNum.Value < 0) || (ciCorrNum.Value > ciCorrMax))
+            if ((ciCorrNum.Value < ciCorrMin) || (ciCorrNum.Value > ciCorrMax))
             {
-                errorProvider1.SetError(this.ciCorrNum, " minimum correction factor is " + 0.ToString() + "% ,maximum correction factor is " + ciCorrMax.ToString());
+                errorProvider1.SetError(this.ciCorrNum, " minimum correction factor is " + ciCorrMin.ToString() + "% ,maximum correction factor is " + ciCorrMax.ToString());
                 bCorrectionError = true;
             }
             else
