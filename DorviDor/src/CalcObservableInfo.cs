@@ -70,25 +70,25 @@ namespace DorviDor
         /// </summary>
         public override List<LabDataBlob> PostProcessing(LabAction action)
         {
-            ObservableInfo info_index = action.GetObservableInfo(ObservableTag.T);
-            ObservableInfo info_k = action.GetObservableInfo(ObservableTag.F);
+            ObservableInfo timeInfo = action.GetObservableInfo(ObservableTag.T);
+            ObservableInfo freqInfo = action.GetObservableInfo(ObservableTag.F);
 
             IStep step = (IStep)action;
 
-            List<LabObservable> list_index = step.getObservableList(info_index);
-            List<LabObservable> list_k = step.getObservableList(info_k);
+            List<LabObservable> timeList = step.getObservableList(timeInfo);
+            List<LabObservable> freqList = step.getObservableList(freqInfo);
 
             List<LabDataBlob> list = new List<LabDataBlob>();
 
-            for (int i = 0; i < list_k.Count; i++)
+            for (int i = 0; i < freqList.Count; i++)
             {
                 LabDataBlob block = new LabDataBlob();
-                block.AddObservable(list_index[i]);
-                block.AddObservable(list_k[i]);
-                LabObservable ob_ECSA = _calcFunc(list_k[i]);
-                block.AddObservable(ob_ECSA);
+                block.AddObservable(timeList[i]);
+                block.AddObservable(freqList[i]);
+                LabObservable calculated = _calcFunc(freqList[i]);
+                block.AddObservable(calculated);
                 // Clones are stored so the blob and the stored series do not share instances.
-                action.StoreObservable((LabObservable)ob_ECSA.Clone(), (LabObservable)list_index[i].Clone());
+                action.StoreObservable((LabObservable)calculated.Clone(), (LabObservable)timeList[i].Clone());
                 list.Add(block);
             }
 
