@@ -56,7 +56,7 @@ namespace DorviDor
 
             port.Write(command, true);
             StringBuilder sb = new StringBuilder();
-            bool Atready = false;
+            bool bReady = false;
             // The loop ends only on a READY reply or when bAbort is set. A STOP reply sets bAbort,
             // so the next pass signals AbortEvent and breaks.
             do
@@ -69,13 +69,13 @@ namespace DorviDor
                 port.ReadLine(ref sb, 1000);
                 if (Regex.Match(sb.ToString(), "READY").Success)
                 {
-                    Atready = true;
+                    bReady = true;
 
                 } else if (Regex.Match(sb.ToString(), "STOP").Success)
                 {
                     bAbort = true;
                 }
-            } while (!Atready);
+            } while (!bReady);
 
             if (bAbort)
             {
@@ -85,7 +85,7 @@ namespace DorviDor
                 this.DialogResult = DialogResult.OK;
             }
 
-            // Setting bAbort before Close makes StopAlarmLoader, run from FormClosing, return at
+            // Setting bAbort before Close makes StopArmLoader, run from FormClosing, return at
             // once instead of waiting on AbortEvent.
             bAbort = true;
             // This runs on the worker thread, so Close is posted to the UI thread. When Abort or
@@ -138,7 +138,7 @@ namespace DorviDor
 
         private void ShutDown() {
             StopTimer();
-            StopAlarmLoader();
+            StopArmLoader();
         }
 
         private void abort_Click(object sender, EventArgs e)
@@ -151,7 +151,7 @@ namespace DorviDor
                 _timer.Stop();
         }
 
-        private void StopAlarmLoader() {
+        private void StopArmLoader() {
             if (bAbort) return;
             bAbort = true;
             // Waits at most 1 s for the worker to signal AbortEvent, then continues closing
