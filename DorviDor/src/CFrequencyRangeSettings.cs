@@ -47,11 +47,11 @@ namespace DorviDor
       }
     }
     #region ECFrequencyRange Enumeration and Parameters
-    public static double FREQ0 = (double)0.001;
-    public static  double FREQ1 = (double)1;
-    public static  double FREQ2 = (double)1000;
-    public static  double FREQ3 = (double)10000;
-    public static  double FREQ4 = (double)100000;
+    public static double FREQ0 = 0.001;
+    public static  double FREQ1 = 1;
+    public static  double FREQ2 = 1000;
+    public static  double FREQ3 = 10000;
+    public static  double FREQ4 = 100000;
 
     ECSweepSine _parent=null;
     public void SetParent(ECSweepSine parent)

@@ -125,7 +125,7 @@ namespace DorviDor
             }
             catch (Exception)
             {
-                return (int)-1;
+                return -1;
             }
         }
         public int GetNumberOfOuterLoops(int nVal)

@@ -1207,7 +1207,7 @@ namespace DorviDor
 				
 				// compute time
 				long newtime = (long)(startTime.getValue(TimeUnits.usec) + 0.5) + (long)(i1 * SampleRate.getValue(TimeUnits.usec) + 0.0);
-				time = new TimeObservable((double)newtime, TimeUnits.usec);
+				time = new TimeObservable(newtime, TimeUnits.usec);
 				i1++;
 				if (this.bFirst)
 				{

@@ -245,8 +245,8 @@ namespace DorviDor
 					// The instrument numbers current ranges from 1, the table from 0.
 					_instrument.SetIVRange(_currentRangeIndex + 1);
 				}
-				float rateI = (this as ECInstrumentSettings).IRCompensationSettings.PositiveFeedbackSettings.PositiveFeedback;
-				(this as ECInstrumentSettings).IRCompensationSettings.PositiveFeedbackSettings.PositiveFeedback = rateI;
+				float rateI = this.IRCompensationSettings.PositiveFeedbackSettings.PositiveFeedback;
+				this.IRCompensationSettings.PositiveFeedbackSettings.PositiveFeedback = rateI;
 				// Any exception from the child updates is swallowed and returned as false.
 				_miscSettings.UpdateInstrument();
 				_irCompensationSettings.UpdateInstrument();
@@ -532,8 +532,8 @@ namespace DorviDor
 				}
 
 
-				float rateI = (this as ECInstrumentSettings).IRCompensationSettings.PositiveFeedbackSettings.PositiveFeedback;
-				(this as ECInstrumentSettings).IRCompensationSettings.PositiveFeedbackSettings.PositiveFeedback = rateI;
+				float rateI = this.IRCompensationSettings.PositiveFeedbackSettings.PositiveFeedback;
+				this.IRCompensationSettings.PositiveFeedbackSettings.PositiveFeedback = rateI;
 			}//end set
 		}
 

@@ -120,7 +120,7 @@ namespace DorviDor
             {
                 if (_parent != null)
                 {
-                    ECInstrument ins = (ECInstrument)_parent.Instrument;
+                    ECInstrument ins = _parent.Instrument;
                 }
             }
             catch (Exception e)

@@ -111,40 +111,40 @@ namespace DorviDor
 
 
         //bit mask
-        public const UInt32 ACMask = (uint)0x01;
-        public const UInt32 CIStateMask = (uint)0x02;
-        public const UInt32 lineSyncMask = (uint)0x04;
-        public const UInt32 compLimitMask = (uint)0x08;
+        public const UInt32 ACMask = 0x01;
+        public const UInt32 CIStateMask = 0x02;
+        public const UInt32 lineSyncMask = 0x04;
+        public const UInt32 compLimitMask = 0x08;
         /// <summary>
         /// A 4-bit field in bits 4-7. For example, state 0x35 holds 3, from (0x35 &amp; 0xF0)
         /// &gt;&gt; 4.
         /// </summary>
-        public const UInt32 i2vRangeMask = (uint)0xF0;
+        public const UInt32 i2vRangeMask = 0xF0;
         /// <summary>
         /// A 3-bit field in bits 8-10, matching vmeterRangeBit 8 and width 3.
         /// </summary>
-        public const UInt32 vmeterRangeMask = (uint)0x700;
-        public const UInt32 rampActiveMask = (uint)0x800;
-        public const UInt32 rampCycleMask = (uint)0x1000;
-        public const UInt32 reserved13 = (uint)0x2000;
-        public const UInt32 frequencyMask = (uint)0x4000;
+        public const UInt32 vmeterRangeMask = 0x700;
+        public const UInt32 rampActiveMask = 0x800;
+        public const UInt32 rampCycleMask = 0x1000;
+        public const UInt32 reserved13 = 0x2000;
+        public const UInt32 frequencyMask = 0x4000;
         /// <summary>
         /// A 4-bit field in bits 15-18. For example, the value 5 is stored as 5 &lt;&lt; 15 =
         /// 0x28000.
         /// </summary>
-        public const UInt32 dataAveExpMask = (uint)0x78000;
-        public const UInt32 pulseActiveMask = (uint)0x80000;
-        public const UInt32 stepMarkerMask = (uint)0x100000;
-        public const UInt32 stepCycleMask = (uint)0x200000;
-        public const UInt32 arbActiveMask = (uint)0x400000;
-        public const UInt32 arbCycleMask = (uint)0x800000;
+        public const UInt32 dataAveExpMask = 0x78000;
+        public const UInt32 pulseActiveMask = 0x80000;
+        public const UInt32 stepMarkerMask = 0x100000;
+        public const UInt32 stepCycleMask = 0x200000;
+        public const UInt32 arbActiveMask = 0x400000;
+        public const UInt32 arbCycleMask = 0x800000;
 
         /// <summary>
         /// The top byte holds the sample counter. compareStatus ignores it.
         /// </summary>
-        public const UInt32 SampleCounterMask = (uint)0xFF000000;
-        private const UInt32 CurrentIndexMask = (uint)0xF00;
-        private const UInt32 VoltageIndexMask = (uint)0xE0;
+        public const UInt32 SampleCounterMask = 0xFF000000;
+        private const UInt32 CurrentIndexMask = 0xF00;
+        private const UInt32 VoltageIndexMask = 0xE0;
 
         //bit locations
         public const UInt16 ACMaskBit = 0;
@@ -194,7 +194,7 @@ namespace DorviDor
                 // whole word.
                 return (State & ((ECStateBitObservableInfo)info).Mask) > 0 ? 1 : 0;
             }
-            else return (double)Value;
+            else return Value;
         }
 
         /// <summary>
@@ -202,7 +202,7 @@ namespace DorviDor
         /// </summary>
         public override double getValue(LabUnits _units)
         {
-            return (double)this.Value;
+            return this.Value;
         }
 
         public override Object Clone()
