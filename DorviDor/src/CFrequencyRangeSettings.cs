@@ -35,7 +35,6 @@ namespace DorviDor
       {
         if ((destinationType == typeof(string)) && (value is CFrequencyRangeSettings))
         {
-          CFrequencyRangeSettings gs = (CFrequencyRangeSettings)value;
           // The collapsed grid row shows no summary text, only the expandable children.
           return (String.Empty);
         }

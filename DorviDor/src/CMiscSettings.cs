@@ -248,7 +248,6 @@ namespace DorviDor {
 			{
 				// Returning an empty string keeps the collapsed row blank in the property grid.
 				if( destinationType == typeof( string ) && value is CMiscSettings ) {
-					CMiscSettings v = (CMiscSettings)value;
 					return "";
 				}
 				if( destinationType == typeof( CMiscSettings ) && value is CMiscSettings ) {

@@ -162,10 +162,7 @@ namespace DorviDor
 
                 if (destinationType == typeof(string) && value is ControlLoopSettings)
                 {
-                    ControlLoopSettings mySettings = value as ControlLoopSettings;
-                    string output = "(...)";
-
-                    return output;
+                    return "(...)";
                 }
                 if (destinationType == typeof(ControlLoopSettings) && value is ControlLoopSettings)
                     return value;

@@ -164,7 +164,6 @@ namespace DorviDor
 
             try
             {
-                string sLastEvent = string.Empty;
                 int nRespCode = 0;
 
                 string sCmd = RemoteCommands.MakeQuery( FieldCalCommands.FCCSTP);
@@ -205,7 +204,6 @@ namespace DorviDor
             }
             try
             {
-                string sLastEvent = string.Empty;
                 int nRespCode = -1;
 
                 //first check which instrument mode we are in and try to start calibration in EC mode;
@@ -265,7 +263,6 @@ namespace DorviDor
             }
             try
             {
-                string sLastEvent = string.Empty;
                 int nRespCode = -1;
 
                 bool bOk = eCInstrument.HelperQueryState(RemoteCommands.MakeQuery(FieldCalCommands.FCCLO), out nRespCode);

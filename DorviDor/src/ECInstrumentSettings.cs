@@ -33,7 +33,6 @@ namespace DorviDor
 			{
 				if (destinationType == typeof(string) && value is ECInstrumentSettings)
 				{
-					ECInstrumentSettings settings = (ECInstrumentSettings)value;
 					return string.Empty;
 				}
 				if (destinationType == typeof(ECInstrumentSettings) && value is ECInstrumentSettings)
