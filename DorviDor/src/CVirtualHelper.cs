@@ -209,8 +209,7 @@ namespace DorviDor
                 return;
             }
 
-            TimeSpan ts = new TimeSpan();
-            ts = DateTime.Now.Subtract(_startTime);
+            TimeSpan ts = DateTime.Now.Subtract(_startTime);
 
             // Elapsed time is truncated to whole milliseconds; points with a stamp below it are
             // due. For example, 1234.9 ms elapsed releases stamps up to 1233.x ms.

@@ -167,8 +167,7 @@ namespace DorviDor
         virtual public LabObservable getTime()
         {
             // Time is stored in msec, so the observable is tagged with msec to match.
-            TimeObservable tmobs = new TimeObservable(this.Time, TimeUnits.msec);
-            return tmobs;
+            return new TimeObservable(this.Time, TimeUnits.msec);
         }
 
         virtual public LabObservable getCurrent()

@@ -455,8 +455,7 @@ namespace DorviDor
 			if (bSuccess == false) return false;
 			try
 			{
-				short value = Convert.ToInt16(output);
-				protocol = value;
+				protocol = Convert.ToInt16(output);
 			}
 			catch (Exception)
 			{

@@ -83,8 +83,7 @@ namespace DorviDor {
         #region ICloneable Members
 
         public object Clone() {
-            ECStateBitObservableInfo sInfo = new ECStateBitObservableInfo(ActiveState, BitTag, Mask, ParentInfo, Description, BVisible, BExport);
-            return sInfo;
+            return new ECStateBitObservableInfo(ActiveState, BitTag, Mask, ParentInfo, Description, BVisible, BExport);
         }
 
         #endregion

@@ -32,9 +32,7 @@ namespace DorviDor {
         /// The clone is built through the constructor, so it starts with an empty bit-tag list.
         /// </summary>
         public object Clone() {
-            ECStateObservableInfo vecStateObservableInfo = new ECStateObservableInfo(this.ActiveState, this.Tag, this.Type, this.StorageType, this.Units, this.AType, this.ObservableInfoType, this.Description, this.BVisible, this.BExport);
-
-            return vecStateObservableInfo;
+            return new ECStateObservableInfo(this.ActiveState, this.Tag, this.Type, this.StorageType, this.Units, this.AType, this.ObservableInfoType, this.Description, this.BVisible, this.BExport);
         }
 
         #endregion

@@ -21,9 +21,7 @@ namespace DorviDor
 
         public override object Clone()
         {
-            ECTTLStateObservable clone = new ECTTLStateObservable(Tag, _value, (NumericalUnits)Unit);
-
-            return clone;
+            return new ECTTLStateObservable(Tag, _value, (NumericalUnits)Unit);
         }
         #endregion
 

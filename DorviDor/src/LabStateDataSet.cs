@@ -108,8 +108,7 @@ namespace DorviDor
         public override void StoreObservable(NORRELIXInstrumentPool.LabObservable ob, object param = null)
         {
             // The cast throws if the observable's value in these units is not a boxed UInt32.
-            UInt32 var = (UInt32)ob.getValue(Units);
-            AddDataPoint(var);
+            AddDataPoint((UInt32)ob.getValue(Units));
         }
 
         /// <summary>

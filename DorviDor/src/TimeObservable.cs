@@ -278,15 +278,12 @@ namespace DorviDor
 
         private int GetCurrentIndex()
         {
-            int Current_index = _CurrentIndex;
-            return Current_index;
+            return _CurrentIndex;
         }
 
         private int GetVoltageIndex()
         {
-            int Voltage_index = ((int)(this.State & VoltageIndexMask)) >> 4;
-            
-            return Voltage_index;
+            return ((int)(this.State & VoltageIndexMask)) >> 4;
         }
         private int _CurrentIndex;
         private int _VoltageIndex;
@@ -320,8 +317,7 @@ namespace DorviDor
             // example, 0x01000005 equals 0x02000005.
             uint myState = this.State & 0x00FFFFFF;
             uint theirState = Framestate.State & 0x00FFFFFF;
-            bool ret = (myState == theirState);
-            return ret;
+            return (myState == theirState);
         }
 
         #endregion
