@@ -36,11 +36,11 @@ namespace DorviDor
             /// </summary>
             public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value)
             {
-                using (CBiasRejectionEditor CPPDEditor = new CBiasRejectionEditor(value as CBiasRejectionSettings))
+                using (CBiasRejectionEditor editor = new CBiasRejectionEditor(value as CBiasRejectionSettings))
                 {
-                    if (CPPDEditor.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                    if (editor.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                     {
-                        return CPPDEditor.BiasRejection;
+                        return editor.BiasRejection;
                     }
 
                     return value;
