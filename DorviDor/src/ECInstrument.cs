@@ -535,8 +535,8 @@ namespace DorviDor
             bool bSuccess = true;
 			try
 			{
-				ComLink m =  this.ActiveLink;
-				if (m == null || !m.IsConnected())
+				ComLink link =  this.ActiveLink;
+				if (link == null || !link.IsConnected())
 				{
 					CommunicationUnlock();
 					return false;
@@ -1705,11 +1705,11 @@ namespace DorviDor
 
         public bool QueryAutoRange()
         {
-                int nRange = 0;
-                bool bResult = HelperQueryState(RemoteCommands.MakeQuery(RemoteCommands.IRNAUT(0)), out nRange);
-                if (bResult == true && InstrumentSettings.currentRangeAuto != (nRange == 1))
+                int nAuto = 0;
+                bool bResult = HelperQueryState(RemoteCommands.MakeQuery(RemoteCommands.IRNAUT(0)), out nAuto);
+                if (bResult == true && InstrumentSettings.currentRangeAuto != (nAuto == 1))
                 {
-                    InstrumentSettings.currentRangeAuto = nRange == 1 ? true : false;
+                    InstrumentSettings.currentRangeAuto = nAuto == 1 ? true : false;
                 }
                 return bResult;
 
@@ -1722,11 +1722,11 @@ namespace DorviDor
 
         public bool QueryIVRange()
         {
-                int bState = 0;
-                bool bResult = HelperQueryState(RemoteCommands.MakeQuery(RemoteCommands.IRANGE(0)), out bState);
-                if (bResult == true && InstrumentSettings.currentRangeIndex != (bState - 1))
+                int nRange = 0;
+                bool bResult = HelperQueryState(RemoteCommands.MakeQuery(RemoteCommands.IRANGE(0)), out nRange);
+                if (bResult == true && InstrumentSettings.currentRangeIndex != (nRange - 1))
                 {
-                    InstrumentSettings.currentRangeIndex = bState - 1;
+                    InstrumentSettings.currentRangeIndex = nRange - 1;
                 }
                 return bResult;
         }
