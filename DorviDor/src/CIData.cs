@@ -42,8 +42,8 @@ namespace DorviDor
         public override bool CreateObservableStorage(ObservableInfo info, Type StorageType)
         {
             string name = info.Tag;
-            ObservableType _type = info.Type;
-            LabUnits _units = info.Units;
+            ObservableType type = info.Type;
+            LabUnits units = info.Units;
 
             LabDataSet obsset = null;
 
@@ -53,9 +53,9 @@ namespace DorviDor
 
             // TTL-state observables get a state data set here; every other type falls through to
             // the base storage.
-            if(_type == ObservableType.ECTTLState)
+            if(type == ObservableType.ECTTLState)
             {
-                obsset = new LabStateDataSet(name, _units, _type);
+                obsset = new LabStateDataSet(name, units, type);
                 _map.Add(name, obsset);
 
                 return true;
