@@ -128,22 +128,22 @@ namespace DorviDor
                 return -1;
             }
         }
-        public int GetNumberOfOuterLoops(int nVal)
+        public int GetNumberOfOuterLoops(int nStep)
         {
             ECInstrument eCInstrument = (ECInstrument)_instrument;
             int nOutVal = 0;
-            if(eCInstrument.HelperQueryState(FieldCalCommands.FCLPO(nVal), out nOutVal))
+            if(eCInstrument.HelperQueryState(FieldCalCommands.FCLPO(nStep), out nOutVal))
             {
                return nOutVal;
             }
             return 0;
         }
 
-        public int GetNumberOfInnerLoops(int nVal)
+        public int GetNumberOfInnerLoops(int nStep)
         {
             ECInstrument eCInstrument = (ECInstrument)_instrument;
             int nOutVal = 0;
-            if(eCInstrument.HelperQueryState(FieldCalCommands.FCLPI(nVal), out nOutVal))
+            if(eCInstrument.HelperQueryState(FieldCalCommands.FCLPI(nStep), out nOutVal))
             {
                return nOutVal;
             }
