@@ -46,7 +46,7 @@ namespace DorviDor
                 int errCode = 0;
                 // If the list query fails, the code stays 0 and the message is cleared as if no
                 // error occurred.
-                if (_instrument.QueryCommand(ERRLIST + RemoteCommands.TERMINATOR, ref data, 3000))
+                if (_instrument.QueryCommand(ERRLIST + RemoteCommands.TERMINATOR, ref data, RemoteCommands.TIMEOUT))
                 {
                     // A non-numeric reply makes int.Parse throw, which ends in the -1 path with
                     // the parse message.
@@ -59,7 +59,7 @@ namespace DorviDor
 
                 if (errCode != 0)
                 {
-                    if (_instrument.QueryCommand(ERRDCD + " " + errCode.ToString() + RemoteCommands.TERMINATOR, ref data, 3000))
+                    if (_instrument.QueryCommand(ERRDCD + " " + errCode.ToString() + RemoteCommands.TERMINATOR, ref data, RemoteCommands.TIMEOUT))
                         _errorMessage = data;
                     else
                         _errorMessage = "Couldn't to decode error message:" + errCode.ToString();
