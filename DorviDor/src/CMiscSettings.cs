@@ -76,7 +76,7 @@ namespace DorviDor {
 					_parent.Instrument.SetEADCFilterType( _eadcfilterType );
 				}
 			}
-			catch( Exception exc ) {
+			catch( Exception ) {
 				retVal = false;
 			}
 			return retVal;

@@ -51,8 +51,8 @@ namespace DorviDor
         {
             _ciSettings = (CISettings)info.GetValue("CISettings", typeof(CISettings));
             _positiveFeedbackSettings = (PositiveFeedbackSettings)info.GetValue("PositiveFeedbackSettings", typeof(PositiveFeedbackSettings));
-            _EnabledIR = (Boolean)info.GetValue("EnabledIR", typeof(Boolean)); ;
-            _irType = (Int32)info.GetValue("IRType", typeof(Int32)); ;
+            _EnabledIR = (Boolean)info.GetValue("EnabledIR", typeof(Boolean));
+            _irType = (Int32)info.GetValue("IRType", typeof(Int32));
         }
 
         public override void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)

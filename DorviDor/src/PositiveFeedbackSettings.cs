@@ -123,7 +123,7 @@ namespace DorviDor
                     ECInstrument ins = _parent.Instrument;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 ret = false;
             }
