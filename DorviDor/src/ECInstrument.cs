@@ -811,7 +811,7 @@ namespace DorviDor
             QueryIRCompensation();
 
 
-                if(this.InstrumentSettings.IRCompensationSettings.IRType == 0)
+                if(this.InstrumentSettings.IRCompensationSettings.IRType == (int)IRCompensationSettings.eIRType.eCIBoost)
             {
                 QueryCIPeriod();
                 QueryCIOpenTime();
@@ -1515,7 +1515,7 @@ namespace DorviDor
             SetIRCompensation(InstrumentSettings.IRCompensationSettings.Enabled);
             SetIRType(InstrumentSettings.IRCompensationSettings.IRType);
 
-            if(this.InstrumentSettings.IRCompensationSettings.IRType == 0)
+            if(this.InstrumentSettings.IRCompensationSettings.IRType == (int)IRCompensationSettings.eIRType.eCIBoost)
             {
                 SetCIPeriod(InstrumentSettings.IRCompensationSettings.CISettings.CiPeriod);
                 SetCIOpenTime(InstrumentSettings.IRCompensationSettings.CISettings.CiOpenTime);
@@ -1838,17 +1838,17 @@ namespace DorviDor
         public void SetExternalInputMode(int value)
         {
             this.RunCommand(RemoteCommands.DCNTRL(0));  // reset these two commands
-            if (value == 0)
+            if (value == (int)ControlLoopSettings.ExternalInputValue.Disabled)
             {
                 this.RunCommand(RemoteCommands.ADDSCN(0));
                 this.RunCommand(RemoteCommands.DCNTRL(0));
             }
-            else if (value == 1)
+            else if (value == (int)ControlLoopSettings.ExternalInputValue.AddToScan)
             {
                 this.RunCommand(RemoteCommands.DCNTRL(0));
                 this.RunCommand(RemoteCommands.ADDSCN(1));
             }
-            else if (value == 2)
+            else if (value == (int)ControlLoopSettings.ExternalInputValue.DirectControl)
             {
                 this.RunCommand(RemoteCommands.ADDSCN(0));
                 this.RunCommand(RemoteCommands.DCNTRL(1));
@@ -1874,15 +1874,15 @@ namespace DorviDor
                     // If both are on, which no mode produces, nType stays 0.
                     if (valAux == 0 && valI == 0)
                     {
-                        nType = 0;
+                        nType = (int)ControlLoopSettings.ExternalInputValue.Disabled;
                     }
                     else if (valAux == 1 && valI == 0)
                     {
-                        nType = 1;
+                        nType = (int)ControlLoopSettings.ExternalInputValue.AddToScan;
                     }
                     else if (valAux == 0 && valI == 1)
                     {
-                        nType = 2;
+                        nType = (int)ControlLoopSettings.ExternalInputValue.DirectControl;
                     }
                     if (InstrumentSettings.ControlLoopSettings.ExternalInputMode != nType)
                     {
