@@ -76,7 +76,7 @@ namespace DorviDor {
 					_parent.Instrument.SetEADCFilterType( _eadcfilterType );
 				}
 			}
-			catch( Exception exc ) {
+			catch( Exception ) {
 				retVal = false;
 			}
 			return retVal;
@@ -248,7 +248,6 @@ namespace DorviDor {
 			{
 				// Returning an empty string keeps the collapsed row blank in the property grid.
 				if( destinationType == typeof( string ) && value is CMiscSettings ) {
-					CMiscSettings v = (CMiscSettings)value;
 					return "";
 				}
 				if( destinationType == typeof( CMiscSettings ) && value is CMiscSettings ) {

@@ -125,25 +125,25 @@ namespace DorviDor
             }
             catch (Exception)
             {
-                return (int)-1;
+                return -1;
             }
         }
-        public int GetNumberOfOuterLoops(int nVal)
+        public int GetNumberOfOuterLoops(int nStep)
         {
             ECInstrument eCInstrument = (ECInstrument)_instrument;
             int nOutVal = 0;
-            if(eCInstrument.HelperQueryState(FieldCalCommands.FCLPO(nVal), out nOutVal))
+            if(eCInstrument.HelperQueryState(FieldCalCommands.FCLPO(nStep), out nOutVal))
             {
                return nOutVal;
             }
             return 0;
         }
 
-        public int GetNumberOfInnerLoops(int nVal)
+        public int GetNumberOfInnerLoops(int nStep)
         {
             ECInstrument eCInstrument = (ECInstrument)_instrument;
             int nOutVal = 0;
-            if(eCInstrument.HelperQueryState(FieldCalCommands.FCLPI(nVal), out nOutVal))
+            if(eCInstrument.HelperQueryState(FieldCalCommands.FCLPI(nStep), out nOutVal))
             {
                return nOutVal;
             }
@@ -164,7 +164,6 @@ namespace DorviDor
 
             try
             {
-                string sLastEvent = string.Empty;
                 int nRespCode = 0;
 
                 string sCmd = RemoteCommands.MakeQuery( FieldCalCommands.FCCSTP);
@@ -205,7 +204,6 @@ namespace DorviDor
             }
             try
             {
-                string sLastEvent = string.Empty;
                 int nRespCode = -1;
 
                 //first check which instrument mode we are in and try to start calibration in EC mode;
@@ -265,7 +263,6 @@ namespace DorviDor
             }
             try
             {
-                string sLastEvent = string.Empty;
                 int nRespCode = -1;
 
                 bool bOk = eCInstrument.HelperQueryState(RemoteCommands.MakeQuery(FieldCalCommands.FCCLO), out nRespCode);

@@ -455,8 +455,7 @@ namespace DorviDor
 			if (bSuccess == false) return false;
 			try
 			{
-				short value = Convert.ToInt16(output);
-				protocol = value;
+				protocol = Convert.ToInt16(output);
 			}
 			catch (Exception)
 			{
@@ -536,8 +535,8 @@ namespace DorviDor
             bool bSuccess = true;
 			try
 			{
-				ComLink m =  this.ActiveLink;
-				if (m == null || !m.IsConnected())
+				ComLink link =  this.ActiveLink;
+				if (link == null || !link.IsConnected())
 				{
 					CommunicationUnlock();
 					return false;
@@ -812,7 +811,7 @@ namespace DorviDor
             QueryIRCompensation();
 
 
-                if(this.InstrumentSettings.IRCompensationSettings.IRType == 0)
+                if(this.InstrumentSettings.IRCompensationSettings.IRType == (int)IRCompensationSettings.eIRType.eCIBoost)
             {
                 QueryCIPeriod();
                 QueryCIOpenTime();
@@ -1207,7 +1206,7 @@ namespace DorviDor
 				
 				// compute time
 				long newtime = (long)(startTime.getValue(TimeUnits.usec) + 0.5) + (long)(i1 * SampleRate.getValue(TimeUnits.usec) + 0.0);
-				time = new TimeObservable((double)newtime, TimeUnits.usec);
+				time = new TimeObservable(newtime, TimeUnits.usec);
 				i1++;
 				if (this.bFirst)
 				{
@@ -1516,7 +1515,7 @@ namespace DorviDor
             SetIRCompensation(InstrumentSettings.IRCompensationSettings.Enabled);
             SetIRType(InstrumentSettings.IRCompensationSettings.IRType);
 
-            if(this.InstrumentSettings.IRCompensationSettings.IRType == 0)
+            if(this.InstrumentSettings.IRCompensationSettings.IRType == (int)IRCompensationSettings.eIRType.eCIBoost)
             {
                 SetCIPeriod(InstrumentSettings.IRCompensationSettings.CISettings.CiPeriod);
                 SetCIOpenTime(InstrumentSettings.IRCompensationSettings.CISettings.CiOpenTime);
@@ -1706,11 +1705,11 @@ namespace DorviDor
 
         public bool QueryAutoRange()
         {
-                int nRange = 0;
-                bool bResult = HelperQueryState(RemoteCommands.MakeQuery(RemoteCommands.IRNAUT(0)), out nRange);
-                if (bResult == true && InstrumentSettings.currentRangeAuto != (nRange == 1))
+                int nAuto = 0;
+                bool bResult = HelperQueryState(RemoteCommands.MakeQuery(RemoteCommands.IRNAUT(0)), out nAuto);
+                if (bResult == true && InstrumentSettings.currentRangeAuto != (nAuto == 1))
                 {
-                    InstrumentSettings.currentRangeAuto = nRange == 1 ? true : false;
+                    InstrumentSettings.currentRangeAuto = nAuto == 1 ? true : false;
                 }
                 return bResult;
 
@@ -1723,11 +1722,11 @@ namespace DorviDor
 
         public bool QueryIVRange()
         {
-                int bState = 0;
-                bool bResult = HelperQueryState(RemoteCommands.MakeQuery(RemoteCommands.IRANGE(0)), out bState);
-                if (bResult == true && InstrumentSettings.currentRangeIndex != (bState - 1))
+                int nRange = 0;
+                bool bResult = HelperQueryState(RemoteCommands.MakeQuery(RemoteCommands.IRANGE(0)), out nRange);
+                if (bResult == true && InstrumentSettings.currentRangeIndex != (nRange - 1))
                 {
-                    InstrumentSettings.currentRangeIndex = bState - 1;
+                    InstrumentSettings.currentRangeIndex = nRange - 1;
                 }
                 return bResult;
         }
@@ -1839,17 +1838,17 @@ namespace DorviDor
         public void SetExternalInputMode(int value)
         {
             this.RunCommand(RemoteCommands.DCNTRL(0));  // reset these two commands
-            if (value == 0)
+            if (value == (int)ControlLoopSettings.ExternalInputValue.Disabled)
             {
                 this.RunCommand(RemoteCommands.ADDSCN(0));
                 this.RunCommand(RemoteCommands.DCNTRL(0));
             }
-            else if (value == 1)
+            else if (value == (int)ControlLoopSettings.ExternalInputValue.AddToScan)
             {
                 this.RunCommand(RemoteCommands.DCNTRL(0));
                 this.RunCommand(RemoteCommands.ADDSCN(1));
             }
-            else if (value == 2)
+            else if (value == (int)ControlLoopSettings.ExternalInputValue.DirectControl)
             {
                 this.RunCommand(RemoteCommands.ADDSCN(0));
                 this.RunCommand(RemoteCommands.DCNTRL(1));
@@ -1875,15 +1874,15 @@ namespace DorviDor
                     // If both are on, which no mode produces, nType stays 0.
                     if (valAux == 0 && valI == 0)
                     {
-                        nType = 0;
+                        nType = (int)ControlLoopSettings.ExternalInputValue.Disabled;
                     }
                     else if (valAux == 1 && valI == 0)
                     {
-                        nType = 1;
+                        nType = (int)ControlLoopSettings.ExternalInputValue.AddToScan;
                     }
                     else if (valAux == 0 && valI == 1)
                     {
-                        nType = 2;
+                        nType = (int)ControlLoopSettings.ExternalInputValue.DirectControl;
                     }
                     if (InstrumentSettings.ControlLoopSettings.ExternalInputMode != nType)
                     {

@@ -120,10 +120,10 @@ namespace DorviDor
             {
                 if (_parent != null)
                 {
-                    ECInstrument ins = (ECInstrument)_parent.Instrument;
+                    ECInstrument ins = _parent.Instrument;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 ret = false;
             }
