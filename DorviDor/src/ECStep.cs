@@ -511,9 +511,9 @@ namespace DorviDor
 
                 TimeObservable totaltime = GetTotalStepTime();
 
-                // The sampling interval is a clone so that later changes to _elapsedTime cannot
+                // The start time is a clone so that later changes to _elapsedTime cannot
                 // affect this run.
-                TimeObservable interval = _elapsedTime.Clone() as TimeObservable;
+                TimeObservable startTime = _elapsedTime.Clone() as TimeObservable;
                 if (this.BurstMode)
                 {
                     // In burst mode the run length comes from _duration and not from the computed
@@ -531,7 +531,7 @@ namespace DorviDor
                 {
                     this.SendStartExptCommand(eci);
 
-                    this.CommonDataProcessing(eci, interval, totaltime, worker, WaveType.ePulse);
+                    this.CommonDataProcessing(eci, startTime, totaltime, worker, WaveType.ePulse);
                 }
                 finally
                 {
