@@ -619,7 +619,7 @@ namespace DorviDor
                 cmdStr.Append(RemoteCommands.RAMPRS);
                 cmdStr.Append(RemoteCommands.DELIMITER);
 				// With more than one cycle, the scan type is 0 and a third ramp point back at p1
-				// is added (line 605), so each repeat returns to the start. A single cycle uses
+				// is added below, so each repeat returns to the start. A single cycle uses
 				// scan type 1 with only two points.
 				if (this._ncycles > 1)
 				{
